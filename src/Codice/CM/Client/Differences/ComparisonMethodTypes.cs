@@ -1,0 +1,13 @@
+namespace Codice.CM.Client.Differences
+{
+    /// <summary>
+    /// NotIgnore is 3, not 0, so a default-initialized field holds IgnoreEol.
+    /// </summary>
+    public enum ComparisonMethodTypes
+    {
+        IgnoreEol,
+        IgnoreWhiteSpaces,
+        IgnoreEolWhiteSpaces,
+        NotIgnore
+    }
+}

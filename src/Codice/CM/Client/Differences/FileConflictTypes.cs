@@ -1,0 +1,9 @@
+namespace Codice.CM.Client.Differences
+{
+    public enum FileConflictTypes
+    {
+        Automatic,
+        NotAutomatic,
+        Resolved
+    }
+}

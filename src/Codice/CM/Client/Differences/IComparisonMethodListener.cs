@@ -1,0 +1,11 @@
+namespace Codice.CM.Client.Differences
+{
+    /// <summary>
+    /// Called when the active comparison method changes.
+    /// </summary>
+    public interface IComparisonMethodListener
+    {
+        void OnComparisonMethodChanged(
+            ComparisonMethodTypes comparisonMethod);
+    }
+}

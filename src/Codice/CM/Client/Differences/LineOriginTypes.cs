@@ -1,0 +1,8 @@
+namespace Codice.CM.Client.Differences
+{
+    public enum LineOriginTypes
+    {
+        FromSource,
+        FromDestination
+    }
+}

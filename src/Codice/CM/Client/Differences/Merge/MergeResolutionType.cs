@@ -1,0 +1,11 @@
+namespace Codice.CM.Client.Differences.Merge
+{
+    public enum MergeResolutionType
+    {
+        OnlyOne,
+        OnlySrc,
+        OnlyDst,
+        Try,
+        Forced
+    }
+}

@@ -1,0 +1,8 @@
+namespace Codice.CM.Client.Gui
+{
+    public enum AnnotateColorMode
+    {
+        ColorByDate,
+        ColorByAuthor
+    }
+}

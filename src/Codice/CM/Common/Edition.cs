@@ -1,0 +1,10 @@
+namespace Codice.CM.Common
+{
+    public enum Edition
+    {
+        Enterprise,
+        Team,
+        Cloud,
+        Dvcs,
+    }
+}

@@ -1,0 +1,7 @@
+namespace Codice.CM.Common
+{
+    public interface IGetDefaultServer
+    {
+        string GetDefaultServer();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Codice.CM.Common.Merge
+{
+    internal interface IItemLoadedChecker
+    {
+        bool IsItemLoaded(string path, object itemId);
+    }
+}

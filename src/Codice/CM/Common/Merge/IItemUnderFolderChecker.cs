@@ -1,0 +1,7 @@
+namespace Codice.CM.Common.Merge
+{
+    internal interface IItemUnderFolderChecker
+    {
+        bool IsItemUnderFolder(string itemPath, object itemId, object folderItemId);
+    }
+}

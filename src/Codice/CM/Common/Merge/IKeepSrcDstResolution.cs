@@ -1,0 +1,8 @@
+namespace Codice.CM.Common.Merge
+{
+    public interface IKeepSrcDstResolution
+    {
+        void KeepSource();
+        void KeepDestination();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Codice.CM.Common.Merge
+{
+    public interface IRenameResolution
+    {
+        void RenameDestination(string newName);
+    }
+}

@@ -1,0 +1,8 @@
+namespace Codice.CM.Common.Merge
+{
+    public interface IXlinkConflict
+    {
+        DiffXlinkChanged Src { get; }
+        DiffXlinkChanged Dst { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Codice.CM.Common
+{
+    public enum TransferType
+    {
+        Uploaded,
+        Downloaded,
+        Deleted
+    }
+}

@@ -1,0 +1,9 @@
+namespace Codice.CM.Data
+{
+    public enum EnumCommandType
+    {
+        cmdNormal,
+        cmdInsertData,
+        cmdFillACL
+    } ;
+}

@@ -1,0 +1,4 @@
+namespace Codice.CM.Data
+{
+    public delegate string EscapeString(string text);
+}

@@ -1,0 +1,10 @@
+namespace Codice.CM.Data
+{
+    /// <summary>
+    /// Updates the usage record of the current transaction.
+    /// </summary>
+    public interface ITransactionUsageUpdater
+    {
+        void UpdateTransactionUsage();
+    }
+}

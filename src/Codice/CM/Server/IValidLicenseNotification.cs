@@ -1,0 +1,10 @@
+namespace Codice.CM.Server
+{
+    /// <summary>
+    /// Notified whenever license validity is re-evaluated.
+    /// </summary>
+    public interface IValidLicenseNotification
+    {
+        void SetValid(bool bIsExpired);
+    }
+}

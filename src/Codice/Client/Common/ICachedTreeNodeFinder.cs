@@ -1,0 +1,7 @@
+namespace Codice.Client.Common
+{
+    public interface ICachedTreeNodeFinder
+    {
+        void ClearCache();
+    }
+}

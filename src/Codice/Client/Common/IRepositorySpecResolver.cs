@@ -1,0 +1,9 @@
+using Codice.CM.Common;
+
+namespace Codice.Client.Common
+{
+    public interface IRepositorySpecResolver
+    {
+        RepositoryInfo GetRepInfo(RepositorySpec serverSpec);
+    }
+}

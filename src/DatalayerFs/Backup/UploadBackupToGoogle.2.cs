@@ -1,0 +1,11 @@
+using RepositoryBackup;
+
+namespace DatalayerFs.Backup
+{
+    /// <summary>
+    /// Backup storage target for Google Cloud Storage.
+    /// </summary>
+    class UploadBackupToGoogle : IBackupStorage
+    {
+    }
+}

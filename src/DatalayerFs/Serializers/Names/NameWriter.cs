@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+
+using DatalayerFs.Caches;
+
+using Codice.CM.Common.Serialization;
+
+namespace DatalayerFs.Serializers.Names
+{
+    public static class NameWriter
+    {
+        /// <summary>
+        /// Appends all names in one commit, and returns their offsets in input order. If any write
+        /// fails, the whole append is rolled back.
+        /// </summary>
+        public static List<long> Write(
+            List<string> names,
+            LockedStorageFile file)
+        {
+            PlasticBinaryWriter writer = file.AcquireBinaryWriterForAppend();
+
+            try
+            {
+                List<long> offsets = new List<long>(names.Count);
+
+                foreach (string name in names)
+                    offsets.Add(WriteName(name, writer));
+
+                file.CommitForAppend(writer);
+
+                return offsets;
+            }
+            catch
+            {
+                file.RollbackForAppend(writer);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Names already in the cache are skipped, so each one is stored once.
+        /// </summary>
+        public static void Write(
+            HashSet<string> names,
+            LockedStorageFile file,
+            ThreadSafeBidirectionalCache<string, UInt32> namesCache)
+        {
+            PlasticBinaryWriter writer = file.AcquireBinaryWriterForAppend();
+
+            try
+            {
+                foreach (string name in names)
+                {
+                    if (namesCache.ContainsDirectKey(name))
+                        continue;
+
+                    // The cache is updated before the commit, so after a rollback it may hold
+                    // offsets that were never committed.
+                    namesCache.Set(name, (uint)WriteName(name, writer));
+                }
+
+                file.CommitForAppend(writer);
+            }
+            catch
+            {
+                file.RollbackForAppend(writer);
+                throw;
+            }
+        }
+
+        public static long Write(string name, LockedStorageFile file)
+        {
+            PlasticBinaryWriter writer = file.AcquireBinaryWriterForAppend();
+
+            try
+            {
+                long offset = WriteName(name, writer);
+
+                file.CommitForAppend(writer);
+
+                return offset;
+            }
+            catch
+            {
+                file.RollbackForAppend(writer);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Returns the offset where the name starts, which is the key used later to read it back.
+        /// </summary>
+        static long WriteName(string name, PlasticBinaryWriter writer)
+        {
+            long offset = writer.Position;
+
+            writer.WriteString(name);
+
+            return offset;
+        }
+    }
+}

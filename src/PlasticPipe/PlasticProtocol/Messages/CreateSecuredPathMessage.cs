@@ -1,0 +1,44 @@
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
+
+namespace PlasticPipe.PlasticProtocol.Messages
+{
+    public class CreateSecuredPathMessage : INetworkMessage
+    {
+        public byte Version;
+
+        public RepId RepId;
+        public string Path;
+        public string Tag;
+        public LongArray BrIds;
+
+        /// <summary>
+        /// Serialize the supported Version of the message in byte.
+        /// </summary>
+        /// <param name="writer">Writer that contains the serialized message.</param>
+        public void Serialize(PlasticBinaryWriter writer)
+        {
+            MethodVersion.Serialize(writer, Version);
+
+            SerializedObjectManager.SerializeRepId(RepId, writer);
+            writer.WriteString(Path);
+            writer.WriteString(Tag);
+            BrIds.Serialize(writer);
+        }
+
+        /// <summary>
+        /// Deserialize the message in byte.
+        /// </summary>
+        /// <param name="writer">Reader that contains the serialized message.</param>
+        public void Deserialize(PlasticBinaryReader reader)
+        {
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
+
+            RepId = SerializedObjectManager.DeserializeRepId(reader);
+            Path = reader.ReadString();
+            Tag = reader.ReadString();
+            BrIds = new LongArray();
+            BrIds.Deserialize(reader);
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
+
+using PlasticPipe.PlasticProtocol.Messages.Serialization;
+
+namespace PlasticPipe.PlasticProtocol.Messages
+{
+    public class ExecuteAfterTriggerMessage : INetworkMessage
+    {
+        public byte Version;
+
+        public System.Guid GUID;
+
+        /// <summary>
+        /// Serialize the supported Version of the message in byte.
+        /// </summary>
+        /// <param name="writer">Writer that contains the serialized message.</param>
+        public void Serialize(PlasticBinaryWriter writer)
+
+        {
+            MethodVersion.Serialize(writer, Version);
+
+            SerializedObjectManager.SerializeGUID(GUID, writer);
+        }
+
+        /// <summary>
+        /// Deserialize the message in byte.
+        /// </summary>
+        /// <param name="writer">Reader that contains the serialized message.</param>
+        public void Deserialize(PlasticBinaryReader reader)
+        {
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
+
+            GUID = SerializedObjectManager.DeserializeGUID(reader);
+        }
+    }
+}

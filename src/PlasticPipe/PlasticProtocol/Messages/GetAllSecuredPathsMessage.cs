@@ -1,0 +1,34 @@
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
+
+namespace PlasticPipe.PlasticProtocol.Messages
+{
+    public class GetAllSecuredPathsMessage : INetworkMessage
+    {
+        public byte Version;
+
+        public RepId RepId;
+
+        /// <summary>
+        /// Serialize the supported Version of the message in byte.
+        /// </summary>
+        /// <param name="writer">Writer that contains the serialized message.</param>
+        public void Serialize(PlasticBinaryWriter writer)
+        {
+            MethodVersion.Serialize(writer, Version);
+
+            SerializedObjectManager.SerializeRepId(RepId, writer);
+        }
+
+        /// <summary>
+        /// Deserialize the message in byte.
+        /// </summary>
+        /// <param name="writer">Reader that contains the serialized message.</param>
+        public void Deserialize(PlasticBinaryReader reader)
+        {
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
+
+            RepId = SerializedObjectManager.DeserializeRepId(reader);
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
+
+namespace PlasticPipe.PlasticProtocol.Messages
+{
+    public class GetFullTriggerListMessage : INetworkMessage
+    {
+        public byte Version = 1;
+
+        /// <summary>
+        /// Serialize the supported Version of the message in byte.
+        /// </summary>
+        /// <param name="writer">Writer that contains the serialized message.</param>
+        public void Serialize(PlasticBinaryWriter writer)
+        {
+            MethodVersion.Serialize(writer, Version);
+        }
+
+        /// <summary>
+        /// Deserialize the message in byte.
+        /// </summary>
+        /// <param name="writer">Reader that contains the serialized message.</param>
+        public void Deserialize(PlasticBinaryReader reader)
+        {
+            Version = MethodVersion.DeserializeCheckVersionZeroOrOne(reader);
+        }
+    }
+}

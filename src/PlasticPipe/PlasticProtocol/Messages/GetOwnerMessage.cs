@@ -1,0 +1,36 @@
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
+
+using PlasticPipe.PlasticProtocol.Messages.Serialization;
+
+namespace PlasticPipe.PlasticProtocol.Messages
+{
+    public class GetOwnerMessage : INetworkMessage
+    {
+        public byte Version;
+        public ObjectInfo ObjInfo;
+
+        /// <summary>
+        /// Serialize the supported Version of the message in byte.
+        /// </summary>
+        /// <param name="writer">Writer that contains the serialized message.</param>
+        public void Serialize(PlasticBinaryWriter writer)
+        {
+            MethodVersion.Serialize(writer, Version);
+
+            SecurityHandlerMessagesSerialization.SerializeObjectInfo(
+                ObjInfo, writer);
+        }
+
+        /// <summary>
+        /// Deserialize the message in byte.
+        /// </summary>
+        /// <param name="writer">Reader that contains the serialized message.</param>
+        public void Deserialize(PlasticBinaryReader reader)
+        {
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
+
+            ObjInfo = SecurityHandlerMessagesSerialization.DeserializeObjectInfo(reader);
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using Codice.CM.Common.Serialization;
+
+namespace PlasticPipe.PlasticProtocol.Messages
+{
+    public class GetSEIDMessage : INetworkMessage
+    {
+        public byte Version;
+
+        public string User;
+
+        public string Password;
+
+        /// <summary>
+        /// Serialize the supported Version of the message in byte.
+        /// </summary>
+        /// <param name="writer">Writer that contains the serialized message.</param>
+        public void Serialize(PlasticBinaryWriter writer)
+        {
+            MethodVersion.Serialize(writer, Version);
+
+            writer.WriteString(User);
+            writer.WriteString(Password);
+        }
+
+        /// <summary>
+        /// Deserialize the message in byte.
+        /// </summary>
+        /// <param name="writer">Reader that contains the serialized message.</param>
+        public void Deserialize(PlasticBinaryReader reader)
+        {
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
+
+            User = reader.ReadString();
+            Password = reader.ReadString();
+        }
+    }
+}

@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
+
+using PlasticPipe.PlasticProtocol.Messages.Serialization;
+
+namespace PlasticPipe.PlasticProtocol.Messages
+{
+    public class SecuredPathInfoListResponseMessage : INetworkMessage
+    {
+        public byte Version;
+        public IList<SecuredPathInfo> SecPathInfoList;
+
+        /// <summary>
+        /// Serialize the supported Version of the message in byte.
+        /// </summary>
+        /// <param name="writer">Writer that contains the serialized message.</param>
+        public void Serialize(PlasticBinaryWriter writer)
+        {
+            MethodVersion.Serialize(writer, Version);
+
+            SecurityHandlerMessagesSerialization.SerializeSecuredPathInfoList(
+                SecPathInfoList, writer);
+        }
+
+        /// <summary>
+        /// Deserialize the message in byte.
+        /// </summary>
+        /// <param name="writer">Reader that contains the serialized message.</param>
+        public void Deserialize(PlasticBinaryReader reader)
+        {
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
+
+            SecPathInfoList = SecurityHandlerMessagesSerialization.
+                DeserializeSecuredPathInfoList(reader);
+        }
+    }
+}

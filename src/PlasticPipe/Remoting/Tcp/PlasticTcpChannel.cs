@@ -1,0 +1,11 @@
+using PlasticPipe.PlasticProtocol.Server;
+
+namespace PlasticPipe.Remoting.Tcp
+{
+    public class PlasticTcpChannel
+    {
+        public void SetPlasticProtocolServer(ServerBasedOnTcpSocket server)
+        {
+        }
+    }
+}

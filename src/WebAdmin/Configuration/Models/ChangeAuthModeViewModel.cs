@@ -1,0 +1,12 @@
+using Codice.CM.Common;
+
+namespace WebAdmin.Configuration.Models
+{
+    /// <summary>
+    /// Carries the chosen authentication mode.
+    /// </summary>
+    public class ChangeAuthModeViewModel
+    {
+        public SEIDWorkingMode Mode { get; set; }
+    }
+}

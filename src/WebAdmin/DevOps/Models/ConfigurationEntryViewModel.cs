@@ -1,0 +1,14 @@
+using Codice.CM.Server.Devops;
+using Codice.CM.Server.Devops.Plug;
+
+namespace WebAdmin.DevOps.Models
+{
+    /// <summary>
+    /// A configuration entry with the prefix used to name its fields in the form.
+    /// </summary>
+    public class ConfigurationEntryViewModel
+    {
+        public string Prefix { get; set; }
+        public object Entry { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace WebAdmin.DevOps.Models
+{
+    /// <summary>
+    /// ApplyAndRestart also restarts after saving the changes.
+    /// </summary>
+    public enum EditCommand
+    {
+        Apply,
+        ApplyAndRestart
+    }
+}

@@ -1,0 +1,11 @@
+namespace WebAdmin.DevOps.Models
+{
+    /// <summary>
+    /// Whether a plug is connected.
+    /// </summary>
+    public enum PlugStatus
+    {
+        Connected,
+        NotConnected
+    }
+}

@@ -1,0 +1,11 @@
+namespace WebAdmin.License.Models
+{
+    /// <summary>
+    /// Perpetual is 0, the default.
+    /// </summary>
+    public enum LicenseType
+    {
+        Perpetual,
+        Subscription
+    }
+}

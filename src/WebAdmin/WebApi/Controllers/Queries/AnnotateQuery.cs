@@ -1,0 +1,10 @@
+using Codice.CM.Common;
+
+using WebAdmin.WebApi.Models;
+
+namespace WebAdmin.WebApi.Controllers.Queries
+{
+    public partial class AnnotateQuery : IAnnotateQuery
+    {
+    }
+}

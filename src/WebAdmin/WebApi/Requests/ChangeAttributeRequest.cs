@@ -1,0 +1,25 @@
+using System.ComponentModel.DataAnnotations;
+
+using Newtonsoft.Json.Converters;
+using Newtonsoft.Json;
+
+using WebAdmin.Enums;
+
+namespace WebAdmin.WebApi.Requests
+{
+    public class ChangeAttributeRequest
+    {
+        [Required]
+        public string TargetName { get; set; }
+
+        /// <summary>
+        /// The target type is sent and read as the enum member name rather than a number.
+        /// </summary>
+        [JsonConverter(typeof(StringEnumConverter))]
+        [Required]
+        public AttributeTargetType TargetType { get; set; }
+
+        [Required]
+        public string Value { get; set; }
+    }
+}
