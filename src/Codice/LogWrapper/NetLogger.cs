@@ -253,3 +253,40 @@ namespace Codice.LogWrapper
         }
     }
 }
+
+namespace Codice.LogWrapper
+{
+    /// <summary>
+    /// Loads a log4net XML configuration file into the repository that LogManager uses.
+    /// </summary>
+    public static class NetLogger
+    {
+        public static void Configure(string path)
+        {
+            log4net.Config.XmlConfigurator.Configure(
+                LogManager.GetRepository(), new FileInfo(path));
+        }
+
+        public static void ConfigureAndWatch(string path)
+        {
+            log4net.Config.XmlConfigurator.ConfigureAndWatch(
+                LogManager.GetRepository(), new FileInfo(path));
+        }
+
+        /// <summary>
+        /// The properties (such as NodeName) are set globally before the file is read, so the
+        /// layouts that name them with %property{...} find them.
+        /// </summary>
+        public static void ConfigureAndWatchWithCustomProperties(
+            string path, Dictionary<string, string> customLogProperties)
+        {
+            if (customLogProperties != null)
+            {
+                foreach (KeyValuePair<string, string> property in customLogProperties)
+                    log4net.GlobalContext.Properties[property.Key] = property.Value;
+            }
+
+            ConfigureAndWatch(path);
+        }
+    }
+}
