@@ -4,7 +4,6 @@ using Codice.CM.Common.Tree.Filter;
 
 using Codice.CM.Common.Download;
 using Codice.CM.Common.Triggers;
-using velretia.CmCommon;
 
 namespace Codice.CM.Common
 {

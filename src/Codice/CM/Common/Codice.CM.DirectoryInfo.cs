@@ -1,13 +1,9 @@
-using Codice.CM.WorkspaceServer.DataStore.Abstraction;
 using Codice.CM.Common.Attributes;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Serialization.Replication;
 using Codice.CM.Common.Tree.Filter;
 
 using Codice.CM.Common.Download;
-using Codice.CM.WorkspaceServer.Diff;
-using velretia.CmCommon;
-using Codice.CM.Common.Recovery;
 
 namespace Codice.CM.Common
 {

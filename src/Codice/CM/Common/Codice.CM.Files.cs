@@ -3,14 +3,11 @@ using System.Xml.Serialization;
 
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Serialization.Replication;
-using Codice.CM.Common.Triggers.DataAccess;
-using velretia.CmCommon;
 using Codice.CM.Common.Tree;
 using Codice.CM.Common.Tree.Filter;
 using Codice.CM.Common.Triggers;
 using Codice.Utils;
 using Codice.Client.Common;
-using Codice.CM.Common.Checkin.Partial;
 using Codice.CM.Common.Mount;
 
 namespace Codice.CM.Common

@@ -3,7 +3,6 @@ using System;
 using Codice.Client.Common;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Tree.Filter;
-using velretia.CmCommon;
 
 namespace Codice.CM.Common
 {

@@ -3,7 +3,6 @@ using System;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Tree;
 
-using velretia.CmCommon;
 
 namespace Codice.CM.Common
 {

@@ -6,8 +6,6 @@ using Codice.CM.Common.Mount;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Tree;
 using Codice.CM.Common.Triggers;
-using velretia.CmCommon;
-using Codice.Client.Commands.Transform;
 
 namespace Codice.CM.Common
 {

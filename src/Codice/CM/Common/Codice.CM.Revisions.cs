@@ -4,7 +4,6 @@ using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Tree;
 
 using Codice.CM.Common.Download;
-using velretia.CmCommon;
 
 namespace Codice.CM.Common
 {

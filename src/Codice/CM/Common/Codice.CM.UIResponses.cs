@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Tree.Filter;
-using velretia.CmCommon;
 
 namespace Codice.CM.Common
 {

@@ -4,8 +4,6 @@ using System.IO;
 using System.Threading;
 
 using Codice.CM.Common;
-using Codice.CM.PlasticCacheServer.PlasticSCM.Storage;
-using Codice.CM.PlasticCacheServer.PlasticSCM.Storage.LRU;
 using Codice.CM.Server;
 using Codice.LogWrapper;
 

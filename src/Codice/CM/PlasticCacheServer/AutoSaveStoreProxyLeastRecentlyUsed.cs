@@ -1,8 +1,6 @@
 using System;
 using System.Threading;
 
-using Codice.CM.PlasticCacheServer.PlasticSCM.Storage;
-using Codice.CM.PlasticCacheServer.PlasticSCM.Storage.LRU;
 using Codice.CM.Server;
 using Codice.LogWrapper;
 

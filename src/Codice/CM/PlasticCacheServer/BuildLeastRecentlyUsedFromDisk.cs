@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Codice.CM.Common;
-using Codice.CM.PlasticCacheServer.PlasticSCM.Storage.LRU;
 using Codice.CM.Server;
 using Codice.LogWrapper;
 

@@ -7,7 +7,6 @@ using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
-using Codice.CM.Interfaces.Buffer;
 using Codice.CM.Server;
 using Codice.Client.BaseCommands.Download;
 using Codice.Client.BaseCommands.Merge;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Runtime.Serialization;
 
 using Codice;
-using Codice.Utils.IO;
 using Codice.CM.Common.Merge;
 
 namespace Codice.CM.Common.Serialization

@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 
 using Codice.LogWrapper;
-using Codice.Utils.IO.Formatters;
 
 namespace Codice.CM.Common.Serialization
 {

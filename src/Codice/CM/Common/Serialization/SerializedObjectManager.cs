@@ -4,9 +4,7 @@ using System.Collections.Generic;
 using Codice.CM.Common.Tree;
 using Codice.CM.Common.Locks;
 using Codice.CM.Common.Merge;
-using Codice.CM.Common.CheckIn.Partial;
 using Codice.CM.Common.Triggers;
-using Codice.CM.Common.Replication.Metadata;
 using Codice.CM.Common.Xml;
 
 using Codice.Utils.Buffers;

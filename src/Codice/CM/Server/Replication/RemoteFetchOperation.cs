@@ -3,7 +3,6 @@ using System.IO;
 using System.Collections.Generic;
 
 using Codice.Utils;
-using Codice.Utils.Serialization;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Db;

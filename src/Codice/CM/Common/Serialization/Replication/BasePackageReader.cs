@@ -108,7 +108,7 @@ namespace Codice.CM.Common.Serialization.Replication
             result.RepId = mRepSource.RepId;
 
             // If it's not a directory we are done
-            if (result.Type != EnumRevisionType.ERevTypeDirectory)
+            if (result.Type != EnumRevisionType.enDirectory)
                 return result;
 
             // Otherwise, we need to return the child items

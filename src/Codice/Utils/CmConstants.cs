@@ -1,0 +1,7 @@
+namespace Codice.Utils
+{
+    public static class CmConstants
+    {
+        public const int MinuteInSecs = 60;
+    }
+}
