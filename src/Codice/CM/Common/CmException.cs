@@ -155,6 +155,14 @@ namespace Codice.CM.Common
             }
         }
 
+        /// <summary>
+        /// Message keys whose texts name the object for the user.
+        /// </summary>
+        public static class UserReadableNames
+        {
+            public const string ObjectNotFoundById = "OBJECT_NOT_FOUND_BY_ID";
+        }
+
         const string EXCEPTION_ARGS_KEY = "mExceptionArgs";
         protected object[] mExceptionArgs;
         protected string mDefaultMessage;

@@ -95,6 +95,7 @@ namespace Codice.CM.Common
             { "EVERYBODY_KEY", "Everybody" },
             { "NOT_GROUPED_USERS_KEY", "Not grouped users" },
             { "OWNER_KEY", "Owner" },
+            { "OBJECT_NOT_FOUND_BY_ID", "The object with id {0} does not exist." },
             { "ERROR_IMPORTING_COMMIT", "Error importing commit {0}: {1}" },
             { "BISYNC_AUTO_LINKED_COMMENT_FORMAT", "Linked to {0}" },
             { "BISYNC_COMMIT_DISCARDED", "Commit {0} is already synchronized; it is discarded." },

@@ -13,6 +13,14 @@ namespace Codice.CM.Common
         {
         }
 
+        /// <summary>
+        /// A user (not a group) SEID.
+        /// </summary>
+        public SEID(string data)
+            : this(data, false)
+        {
+        }
+
         public SEID(string data, bool bIsGroup)
         {
             mData = data;

@@ -28,7 +28,7 @@ namespace Codice.CM.Server
         {
             DoTrackEvent(
             repId,
-            EventName.PlasticCreateReview,
+            EventName.PlasticCreateCodeReview,
             () => null);
         }
 
