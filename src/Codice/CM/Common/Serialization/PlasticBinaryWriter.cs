@@ -53,6 +53,14 @@ namespace Codice.CM.Common.Serialization
             Write(bytes);
         }
 
+        /// <summary>
+        /// The same format as WriteString, which PlasticBinaryReader.ReadString reads.
+        /// </summary>
+        public override void Write(string value)
+        {
+            WriteString(value);
+        }
+
         public long Position
         {
             get { return mCounter.Position; }
