@@ -2,10 +2,8 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Codice.CM.Common;
-using Codice.CM.Common.Mount;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
-using Codice.CM.Server.SRO;
 using SecurityManager.CheckPerm;
 
 namespace SecurityManager

@@ -3,7 +3,7 @@ using System;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Server;
-using Codice.CM.Server.SystemRunner;
+using static Codice.CM.Server.SystemRunner;
 using Codice.LogWrapper;
 
 using SecurityManager.License;
@@ -289,6 +289,19 @@ namespace SecurityManager
             return SecurityFactory.GetOwner().GetOwner(sot);
         }
 
+        /// <summary>
+        /// Both overloads check the user of the current call, as ICheckSOTPermission does.
+        /// </summary>
+        bool ISecurityHandler.CheckPermission(object obj, SEID seid, Permissions permissions)
+        {
+            return GetCheckPerm().CheckSOTPermission((SOT)obj, permissions);
+        }
+
+        bool ISecurityHandler.CheckPermission(ObjectInfo obj, SEID seid, Permissions permissions)
+        {
+            return GetCheckPerm().CheckSOTPermission(SotFromObjInfo.Get(obj), permissions);
+        }
+
         SecurityMember[] ISecurityHandler.GetSecurityMembers(
             string pattern)
         {
@@ -375,7 +388,7 @@ namespace SecurityManager
 
             string user = CmCallContext.Current.GetUser().Data;
 
-            UsersFile usersFile = UpProvider.ProviderConfiguration.GetUsersFile();
+            string usersFile = Codice.CM.Server.UpProvider.ProviderConfiguration.GetUsersFile();
 
             UserGroupManagement.ChangeUserPassword(user, oldPassword, newPassword, usersFile);
 

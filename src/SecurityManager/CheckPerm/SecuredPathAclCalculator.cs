@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Xml.Serialization;
 
 using Codice.CM.Server;
-using Codice.CM.Common.Util;
 using Codice.CM.Common;
 using Codice.CM.Common.Replication;
 

@@ -6,7 +6,6 @@ using Codice.Client.BaseCommands;
 using Codice.CM.Common;
 using Codice.CM.Data;
 
-using Codice.CM.Licensing.Common;
 using Codice.LogWrapper;
 using Codice.Utils;
 

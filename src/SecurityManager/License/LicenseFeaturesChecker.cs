@@ -47,7 +47,7 @@ namespace SecurityManager.License
             if (licData == null)
                 throw new System.Exception(LICENSE_NOT_FOUND);
 
-            return (licData.Edition == Edition.Cloud);
+            return ((Edition)licData.Edition == Edition.Cloud);
         }
 
         public static bool IsDvcsEdition()
@@ -57,7 +57,7 @@ namespace SecurityManager.License
             if (licData == null)
                 throw new System.Exception(LICENSE_NOT_FOUND);
 
-            return (licData.Edition == Edition.Dvcs);
+            return ((Edition)licData.Edition == Edition.Dvcs);
         }
 
         public static bool IsTubeEnabled()

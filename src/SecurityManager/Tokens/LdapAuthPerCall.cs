@@ -2,7 +2,7 @@ using System;
 
 using Codice.CM.Common;
 using Codice.CM.Server;
-using Codice.CM.Server.SystemRunner;
+using static Codice.CM.Server.SystemRunner;
 using Codice.LogWrapper;
 
 using SecurityManager.Users;

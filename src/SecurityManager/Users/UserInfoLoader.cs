@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using SecurityManager.CheckPerm;
 using SecurityManager.License;
 
-using Codice.Client.Commands.Lock;
 using Codice.CM.Common;
 using Codice.CM.Server;
 using Codice.CM.Server.AdProvider;

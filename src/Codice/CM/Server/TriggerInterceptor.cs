@@ -13,7 +13,7 @@ using Codice.CM.Interfaces;
 using Codice.CM.Server.Checkin;
 using Codice.CM.Server.History.Producers;
 using Codice.CM.Server.Replication;
-using Codice.CM.Server.SecurityManager;
+using SecurityManager;
 using Codice.CM.Server.Serialization.Replication;
 using Codice.CM.Server.Triggers;
 using Codice.CM.Server.WebSockets;

@@ -11,7 +11,7 @@ using Codice.CM.Common.Merge;
 using Codice.CM.Interfaces;
 using Codice.CM.Triggers;
 using Codice.CM.Data;
-using Codice.CM.SecurityManager;
+using SecurityManager;
 
 namespace Codice.CM.Server
 {

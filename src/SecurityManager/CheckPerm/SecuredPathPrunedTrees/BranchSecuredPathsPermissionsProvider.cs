@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Util;
 using Codice.CM.Server;
 
 using SecurityManager.CheckPerm;

@@ -1,7 +1,6 @@
 using Codice.CM.Common;
 
-using CheckPermission;
-using SecuredPathPermissions;
+using static SecurityManager.CheckPerm.CheckPermission;
 
 namespace SecurityManager.CheckPerm.SecuredPathPrunedTrees
 {

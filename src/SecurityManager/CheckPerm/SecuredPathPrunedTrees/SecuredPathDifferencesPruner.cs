@@ -2,7 +2,7 @@ using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Serialization;
 
-using CheckPermission;
+using static SecurityManager.CheckPerm.CheckPermission;
 using SecurityManager.CheckPerm.SecuredPathPrunedTrees;
 
 namespace SecurityManager.CheckPerm.SecuredPathPrunedTrees

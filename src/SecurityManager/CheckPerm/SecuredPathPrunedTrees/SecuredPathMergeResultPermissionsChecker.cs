@@ -5,7 +5,7 @@ using Codice.CM.Common.Merge;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Tree;
 
-using CheckPermission;
+using static SecurityManager.CheckPerm.CheckPermission;
 
 namespace SecurityManager.CheckPerm.SecuredPathPrunedTrees
 {

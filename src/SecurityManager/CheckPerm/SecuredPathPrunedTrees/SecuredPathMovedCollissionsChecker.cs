@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
 
-using CheckPermission;
-using SecuredPathPermissions;
+using static SecurityManager.CheckPerm.CheckPermission;
 
 namespace SecurityManager.CheckPerm.SecuredPathPrunedTrees
 {

@@ -6,7 +6,7 @@ using Codice.CM.Common.Tree;
 using Codice.CM.Common.Mount;
 using Codice.CM.Data;
 using Codice.CM.Server.Merge;
-using Codice.CM.Server.SecurityManager;
+using SecurityManager;
 
 using Codice.LogWrapper;
 

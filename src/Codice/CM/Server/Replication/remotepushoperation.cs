@@ -21,7 +21,7 @@ using Codice.CM.Server.Encryption;
 using Codice.CM.Server.Replication.Clone;
 using Codice.CM.Server.Replication.Data;
 using Codice.CM.Server.Replication.Protocol;
-using Codice.CM.Server.SecurityManager;
+using SecurityManager;
 using Codice.CM.Server.Store.DB;
 using Codice.CM.Server.Store.Entity;
 using Codice.Debug;

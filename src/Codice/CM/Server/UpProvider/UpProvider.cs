@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Codice.CM.Common;
-using Codice.CM.Server.GroupConf;
+using static Codice.CM.Server.UpProvider.GroupConf;
 using Codice.CM.Server.UpProvider;
 using Codice.CM.SEIDInfo;
 using Codice.LogWrapper;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using Codice.CM.Server.UpProvider;
-using Codice.CM.Server.GroupConf;
+using static Codice.CM.Server.UpProvider.GroupConf;
 using Codice.CM.Server.GroupInfo;
 
 using System.Collections;
