@@ -8,6 +8,8 @@ using Codice.CM.SEIDInfo;
 using Codice.LogWrapper;
 using Codice.Utils;
 
+using OSVersionInfo = Codice.Utils.OSVersion;
+
 namespace Codice.CM.Server.GroupInfo
 {
     /// <summary>

@@ -209,7 +209,7 @@ namespace Codice.CM.Server.LdapProvider
             if (entry == null)
                 return new SEID[0];
 
-            if (mConnectionSettings.TypeOfServer == ServerType.ActiveDirectory)
+            if (mConnectionSettings.TypeOfServer == TypeOfLDAPServer.ActiveDirectory)
                 return GetADSEIDGroups(entry);
 
             return GetLDAPSEIDGroups(entry);
@@ -324,7 +324,7 @@ namespace Codice.CM.Server.LdapProvider
         {
             lock (mConnectionLock)
             {
-                if (mConnectionSettings.TypeOfServer == ServerType.ActiveDirectory)
+                if (mConnectionSettings.TypeOfServer == TypeOfLDAPServer.ActiveDirectory)
                 {
                     return NameFromSID.Get(mActiveDirectorySidCache, mConnection, userId,
                         mConnectionSettings, mTimeoutConstraint, mSettings.UserDisplayNameAttribute);
@@ -337,7 +337,7 @@ namespace Codice.CM.Server.LdapProvider
         {
             lock (mConnectionLock)
             {
-                if (mConnectionSettings.TypeOfServer == ServerType.ActiveDirectory)
+                if (mConnectionSettings.TypeOfServer == TypeOfLDAPServer.ActiveDirectory)
                 {
                     return SIDFromName.Get(mActiveDirectorySidCache, mConnection, userName,
                         mConnectionSettings, mTimeoutConstraint, mSettings.UserDisplayNameAttribute, mSettings.MemberNameFilterOverride);
@@ -376,7 +376,7 @@ namespace Codice.CM.Server.LdapProvider
                 {
                     LdapOperations.EnsureConnectionIsAlive(mConnection.Get(), mConnectionSettings, mTimeoutConstraint);
 
-                    if (mConnectionSettings.TypeOfServer == ServerType.ActiveDirectory)
+                    if (mConnectionSettings.TypeOfServer == TypeOfLDAPServer.ActiveDirectory)
                     {
                         LdapOperations.CheckActiveDirectoryAccess(
                             mConnection.Get(),

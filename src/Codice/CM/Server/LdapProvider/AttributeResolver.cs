@@ -64,8 +64,7 @@ namespace Codice.CM.Server.LdapProvider
             if (entry == null)
                 return false;
 
-            // Class names are compared case-sensitively, so "groupOfUniqueNames" in the entry
-            // would not match "groupofuniquenames" here.
+            // Class names are compared ignoring case, as LDAP does.
             LdapAttribute attribute = GetAttribute("objectClass", entry);
 
             if (attribute == null)
@@ -585,7 +584,7 @@ namespace Codice.CM.Server.LdapProvider
         {
             foreach (string entry in values)
             {
-                if (string.Compare(entry, valueToCheck) == 0)
+                if (string.Compare(entry, valueToCheck, StringComparison.OrdinalIgnoreCase) == 0)
                     return true;
             }
 
