@@ -22,6 +22,9 @@ namespace Novell.Directory.Ldap
 
         public bool Connected { get { return mConnection != null; } }
 
+        /// <summary>
+        /// True after a bind with a DN; an anonymous bind leaves it false, as in the Novell API.
+        /// </summary>
         public bool Bound { get { return mbBound; } }
 
         /// <summary>
@@ -66,6 +69,7 @@ namespace Novell.Directory.Ldap
             {
                 if (string.IsNullOrEmpty(dn))
                 {
+                    conn.Credential = null;
                     conn.AuthType = Protocols.AuthType.Anonymous;
                     conn.Bind();
                 }
@@ -80,7 +84,7 @@ namespace Novell.Directory.Ldap
                 throw LdapException.From(e);
             }
 
-            mbBound = true;
+            mbBound = !string.IsNullOrEmpty(dn);
         }
 
         /// <summary>
