@@ -20,6 +20,12 @@ namespace DatalayerFs
     {
         public const string EDIT_TMP_FILE_PATH_SUFIX = ".tmp";
 
+        /// <summary>
+        /// Format versions written in the header: data files and config files.
+        /// </summary>
+        public const short DATA_FORMAT_VERSION = 1;
+        public const short CONFIG_FORMAT_VERSION = 1;
+
         public string FilePath { get { return mFilePath; } }
 
         /// <summary>

@@ -34,6 +34,12 @@ namespace DatalayerFs
         internal const int LENGTH_OFFSET = 2;
         public const int DataOffset = 10;
 
+        /// <summary>
+        /// Format versions written in the header; reviews and review comments are at version 2.
+        /// </summary>
+        public const short DATA_FORMAT_VERSION = 1;
+        public const short DATA_FORMAT_VERSION_2 = 2;
+
 
         /// <summary>
         /// High performance mode opens the file right away; the other modes return a file that maps

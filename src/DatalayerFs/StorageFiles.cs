@@ -340,7 +340,7 @@ namespace DatalayerFs
             return mMemoryFilesCache.Get(
                 mFilePaths.GetRepositoryRevisionsIndexFile(orgId, repId),
                 MemoryMappedStorageFile.DATA_FORMAT_VERSION,
-                RevisionIndexRow.StructSize);
+                IdOffsetIndexRow.StructSize);
         }
 
         public IMemoryMappedStorageFile GetRepositoryRevisionsDataFile(
@@ -393,7 +393,7 @@ namespace DatalayerFs
             return mMemoryFilesCache.Get(
                 mFilePaths.GetRepositoryChildItemIndexFile(orgId, repId),
                 MemoryMappedStorageFile.DATA_FORMAT_VERSION,
-                ChildItemIndexRow.StructSize);
+                IdOffsetIndexRow.StructSize);
         }
 
         /// <summary>
@@ -406,7 +406,7 @@ namespace DatalayerFs
             return mMemoryFilesCache.Get(
                 mFilePaths.GetRepositoryChildItemDataFile(orgId, repId),
                 MemoryMappedStorageFile.DATA_FORMAT_VERSION,
-                ChildItemDataRow.VariableStructSize);
+                Serializers.Tree.ChildItemDataRow.VariableStructSize);
         }
 
         public LockedStorageFile GetRepositoryXlinkDataFile(
@@ -485,7 +485,7 @@ namespace DatalayerFs
             return mMemoryFilesCache.Get(
                 mFilePaths.GetRepositoryBlobIndexFile(orgId, repId),
                 MemoryMappedStorageFile.DATA_FORMAT_VERSION,
-                BlobIndexRow.StructSize);
+                BlobIndex.StructSize);
         }
 
         public IMemoryMappedStorageFile GetRepositoryReferencesFile(
@@ -528,7 +528,7 @@ namespace DatalayerFs
             return mMemoryFilesCache.Get(
                 mFilePaths.GetRepositoryReplicationLogMappingFile(orgId, repId),
                 MemoryMappedStorageFile.DATA_FORMAT_VERSION,
-                ReplicationLogMappingRow.StructSize);
+                IdOffsetIndexRow.StructSize);
         }
 
         /// <summary>
@@ -598,7 +598,7 @@ namespace DatalayerFs
             return mMemoryFilesCache.Get(
                 mFilePaths.GetRepositoryWritingActivityFile(orgId, repId, utcDate),
                 MemoryMappedStorageFile.DATA_FORMAT_VERSION,
-                WritingActivityRow.StructSize);
+                RepositoryWritingActivityRow.StructSize);
         }
 
         public LockedStorageFile GetRepositoryReviewCommentSpecsFile(

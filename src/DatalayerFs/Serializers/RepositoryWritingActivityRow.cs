@@ -9,7 +9,7 @@ namespace DatalayerFs.Serializers
     [StructLayout(LayoutKind.Sequential, Pack=1)]
     public struct RepositoryWritingActivityRow
     {
-        public const int StructSize = 8;
+        public const int StructSize = sizeof(long) + sizeof(uint);
         /// <summary>
         /// Row format version. Bump it when the field layout changes.
         /// </summary>
