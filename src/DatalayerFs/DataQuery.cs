@@ -9,7 +9,7 @@ using Codice.CM.Common.Replication;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Tree;
 using Codice.CM.Data;
-using Codice.CM.Data.BranchNameResolver;
+using static Codice.CM.Data.BranchNameResolver;
 using Codice.CM.Server;
 using Codice.Utils;
 using Codice.LogWrapper;

@@ -1,6 +1,5 @@
 using System.IO;
 
-using Codice.CM.Common.Config;
 using Codice.CM.Server;
 
 namespace DatalayerFs

@@ -1,6 +1,5 @@
 using System;
 
-using Codice.CM.Common.Config;
 using Codice.CM.Server;
 using Codice.Utils;
 

@@ -22,7 +22,7 @@ using DatalayerFs.Backup.Scheduler;
 using DatalayerFs.Caches;
 using DatalayerFs.Cloud;
 using DatalayerFs.Cloud.Azure;
-using DatalayerFs.Cloud.CloudBlobQuery;
+using static DatalayerFs.Cloud.CloudBlobQuery;
 using DatalayerFs.Cloud.Google;
 using DatalayerFs.Cloud.S3;
 using DatalayerFs.DataQueries.Replication;

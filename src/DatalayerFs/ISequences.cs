@@ -1,4 +1,3 @@
-using PlasticPipe.Config;
 
 using Codice.CM.Common;
 using Codice.CM.Data;

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Codice.CM.Common;
 using DatalayerFs.Cloud.Google;
-using DatalayerFs.Environment;
 using Google.Apis.Auth.OAuth2;
 using Google.Cloud.Storage.V1;
 using RepositoryBackup;

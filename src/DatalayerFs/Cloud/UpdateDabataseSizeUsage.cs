@@ -2,11 +2,11 @@ using System;
 using System.IO;
 using System.Threading;
 
-using Codice.Client.Common.FsReader;
+using static Codice.Client.Common.FsReader;
 using Codice.CM.Server;
 using Codice.CM.Server.Azure.Usage;
 using Codice.CM.Server.Cloud;
-using Codice.CM.Server.OrganizationContext;
+using static Codice.CM.Server.OrganizationContext;
 using Codice.LogWrapper;
 
 namespace DatalayerFs.Cloud

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Common.BranchExplorerData;
+using static Codice.CM.Common.BranchExplorerData;
 using Codice.CM.Common.Replication;
 using Codice.CM.Data;
 using DatalayerFs.Caches;

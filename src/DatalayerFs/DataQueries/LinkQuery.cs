@@ -2,16 +2,14 @@ using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Common.NansiPath;
 using Codice.CM.Common.Serialization;
 using Codice.Utils;
 
 using Codice.CM.Data.Replication;
 
-using Codice.CM.Data.BranchNameResolver;
+using static Codice.CM.Data.BranchNameResolver;
 
 using DatalayerFs.FindConditions;
-using DatalayerFs.Filters;
 using DatalayerFs.Serializers;
 using DatalayerFs.Serializers.Names;
 using DatalayerFs.Caches;

@@ -6,7 +6,7 @@ using Codice.CM.Common;
 using DatalayerFs.Caches;
 using DatalayerFs.FindConditions;
 using DatalayerFs.Serializers;
-using DatalayerFs.Serializers.BlobIndex;
+using static DatalayerFs.Serializers.BlobIndex;
 
 namespace DatalayerFs.DataQueries
 {

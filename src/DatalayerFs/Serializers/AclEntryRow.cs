@@ -7,24 +7,24 @@ namespace DatalayerFs.Serializers
     {
         internal const short VERSION = 1;
 
+        public int Id;
         public int AclId;
         public int SeidId;
         public int Granted;
         public int Denied;
         public int OverrideGranted;
         public int OverrideDenied;
-        public int EntryId;
 
         /// <summary>
         /// 7 * 4 = 28 bytes per ACL entry record.
         /// </summary>
-        public const int StructSize = sizeof(int) // AclId
+        public const int StructSize = sizeof(int) // Id
+            + sizeof(int)                         // AclId
             + sizeof(int)                         // SeidId
             + sizeof(int)                         // Granted
             + sizeof(int)                         // Denied
             + sizeof(int)                         // OverrideGranted
             + sizeof(int)                         // OverrideDenied
-            + sizeof(int)                         // EntryId
             ;
     }
 }

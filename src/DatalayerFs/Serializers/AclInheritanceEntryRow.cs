@@ -7,16 +7,16 @@ namespace DatalayerFs.Serializers
     {
         internal const short VERSION = 1;
 
+        public int EntryId;
         public int AclId;
         public int InheritedId;
-        public int EntryId;
 
         /// <summary>
         /// 4 + 4 + 4 = 12 bytes per inheritance record.
         /// </summary>
-        public const int StructSize = sizeof(int) // AclId
+        public const int StructSize = sizeof(int) // EntryId
+            + sizeof(int)                         // AclId
             + sizeof(int)                         // InheritedId
-            + sizeof(int)                         // EntryId
             ;
     }
 }

@@ -12,11 +12,11 @@ namespace DatalayerFs.Serializers
         public fixed byte Guid[16];
         public int OwnerId;
         public int AclId;
-        public long Timestamp;
+        public long TimeStamp;
         public int BranchId;
         public int ParentId;
         public int ChangesetId;
-        public int RootRevisionId;
+        public int RootRevId;
         public bool IsComplete;
 
         /// <summary>
@@ -26,11 +26,11 @@ namespace DatalayerFs.Serializers
             + 16                                  // Guid
             + sizeof(int)                         // OwnerId
             + sizeof(int)                         // AclId
-            + sizeof(long)                        // Timestamp
+            + sizeof(long)                        // TimeStamp
             + sizeof(int)                         // BranchId
             + sizeof(int)                         // ParentId
             + sizeof(int)                         // ChangesetId
-            + sizeof(int)                         // RootRevisionId
+            + sizeof(int)                         // RootRevId
             + sizeof(bool)                        // IsComplete
             ;
 
@@ -41,7 +41,7 @@ namespace DatalayerFs.Serializers
             + 16                                           // Guid
             + sizeof(int)                                  // OwnerId
             + sizeof(int)                                  // AclId
-            + sizeof(long)                                 // Timestamp
+            + sizeof(long)                                 // TimeStamp
             ;
 
         /// <summary>
@@ -69,11 +69,11 @@ namespace DatalayerFs.Serializers
             this.Id = id;
             this.OwnerId = -1;
             this.AclId = -1;
-            this.Timestamp = 0;
+            this.TimeStamp = 0;
             this.BranchId = -1;
             this.ParentId = -1;
             this.ChangesetId = -1;
-            this.RootRevisionId = -1;
+            this.RootRevId = -1;
             this.IsComplete = false;
         }
 

@@ -13,8 +13,8 @@ namespace DatalayerFs.Serializers
         public int OwnerId;
         public long Timestamp;
         public int LinkId;
-        public int SourceId;
-        public int DestinationId;
+        public int SrcId;
+        public int DstId;
 
         /// <summary>
         /// 4 + 16 + 4 + 8 + 4 + 4 + 4 = 44 bytes per link realization record.
@@ -24,8 +24,8 @@ namespace DatalayerFs.Serializers
             + sizeof(int)                         // OwnerId
             + sizeof(long)                        // Timestamp
             + sizeof(int)                         // LinkId
-            + sizeof(int)                         // SourceId
-            + sizeof(int)                         // DestinationId
+            + sizeof(int)                         // SrcId
+            + sizeof(int)                         // DstId
             ;
 
         /// <summary>
@@ -39,18 +39,18 @@ namespace DatalayerFs.Serializers
             this.OwnerId = -1;
             this.Timestamp = 0;
             this.LinkId = -1;
-            this.SourceId = -1;
-            this.DestinationId = -1;
+            this.SrcId = -1;
+            this.DstId = -1;
         }
 
         public LinkRealizationRow(
-            int id, int linkId, int sourceId, int destinationId,
+            int id, int linkId, int srcId, int dstId,
             int ownerId, long timestamp, byte[] guid)
         {
             this.Id = id;
             this.LinkId = linkId;
-            this.SourceId = sourceId;
-            this.DestinationId = destinationId;
+            this.SrcId = srcId;
+            this.DstId = dstId;
             this.OwnerId = ownerId;
             this.Timestamp = timestamp;
 

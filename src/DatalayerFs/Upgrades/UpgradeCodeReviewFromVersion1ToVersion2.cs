@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 
 using Codice.CM.Common;
 using Codice.CM.Server;
-using Codice.CM.Server.MMap;
 using Codice.LogWrapper;
 
 using DatalayerFs.Upgrades;

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 
 using Azure;
 using Azure.Storage.Blobs;
-using Azure.Storage.Blobs.Batch;
 using Azure.Storage.Blobs.Models;
 
 using Codice.CM.Common;

@@ -12,7 +12,7 @@ using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Data;
 using Codice.CM.PlasticCacheServer;
-using Codice.CM.PlasticCacheServer.Proxy;
+using static Codice.CM.PlasticCacheServer.Proxy;
 using Codice.LogWrapper;
 
 using CloudBlobQuery;

@@ -13,7 +13,7 @@ using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Data;
 using Codice.CM.PlasticCacheServer;
-using Codice.CM.PlasticCacheServer.Proxy;
+using static Codice.CM.PlasticCacheServer.Proxy;
 using Codice.Utils.Buffers;
 
 using Google.Apis.Auth.OAuth2;

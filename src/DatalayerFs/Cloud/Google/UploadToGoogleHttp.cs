@@ -13,7 +13,7 @@ using Google.Apis.Auth.OAuth2;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.LogWrapper;
-using DatalayerFs.Cloud.UploadWriteCacheToCloud;
+using static DatalayerFs.Cloud.UploadWriteCacheToCloud;
 
 namespace DatalayerFs.Cloud.Google
 {

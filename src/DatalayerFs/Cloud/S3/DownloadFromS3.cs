@@ -11,11 +11,10 @@ using Codice.CM.Common;
 using Codice.LogWrapper;
 using CmSerialization = Codice.CM.Common.Serialization;
 using Codice.CM.PlasticCacheServer;
-using Codice.CM.PlasticCacheServer.Proxy;
+using static Codice.CM.PlasticCacheServer.Proxy;
 
 using Codice.CM.Data;
 
-using MultiLevelCacheLibrary;
 
 namespace DatalayerFs.Cloud.S3
 {

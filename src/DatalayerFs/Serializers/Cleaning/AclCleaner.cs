@@ -1,6 +1,5 @@
 using Codice.LogWrapper;
 
-using DatalayerFs.Structs;
 
 namespace DatalayerFs.Serializers.Cleaning
 {

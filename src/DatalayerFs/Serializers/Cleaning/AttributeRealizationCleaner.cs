@@ -4,7 +4,6 @@ using System.Linq;
 using Codice.LogWrapper;
 
 using DatalayerFs.Serializers.Names;
-using DatalayerFs.Structs;
 
 namespace DatalayerFs.Serializers.Cleaning
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Codice.LogWrapper;
 
 using DatalayerFs.Serializers.Names;
-using DatalayerFs.Structs;
 
 namespace DatalayerFs.Serializers.Cleaning
 {

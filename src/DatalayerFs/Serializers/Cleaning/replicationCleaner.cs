@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using DatalayerFs.Mmf;
 
 using Codice.CM.Common.Serialization;
 

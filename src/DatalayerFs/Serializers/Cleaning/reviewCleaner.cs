@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 using Codice.CM.Common.Serialization;
 
-using DatalayerFs.Mmf;
 using DatalayerFs.Serializers.Names;
 
 namespace DatalayerFs.Serializers.Cleaning

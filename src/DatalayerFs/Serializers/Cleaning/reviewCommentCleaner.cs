@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using DatalayerFs.Mmf;
 using DatalayerFs.Serializers.Names;
 
 namespace DatalayerFs.Serializers.Cleaning

@@ -1,4 +1,3 @@
-using DatalayerFs.Mmf;
 
 namespace DatalayerFs.Serializers.Cleaning
 {

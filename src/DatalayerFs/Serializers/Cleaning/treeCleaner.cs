@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using DatalayerFs.Mmf;
 
 namespace DatalayerFs.Serializers.Cleaning
 {

@@ -7,7 +7,6 @@ using Codice.LogWrapper;
 using Codice.CM.Server;
 
 using DatalayerFs.Caches;
-using DatalayerFs.Compression;
 using DatalayerFs.FindConditions;
 using DatalayerFs.Transactions;
 
