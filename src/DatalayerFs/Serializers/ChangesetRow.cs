@@ -55,9 +55,19 @@ namespace DatalayerFs.Serializers
         internal const int ChangesetFieldOffset = ParentFieldOffset + sizeof(int);
 
         /// <summary>
-        /// 44 + 4 + 4 = 52; IsComplete is the last byte of the record.
+        /// 44 + 4 = 48.
         /// </summary>
-        internal const int IsCompleteFieldOffset = ChangesetFieldOffset + sizeof(int) + sizeof(int);
+        internal const int RootRevFieldOffset = ChangesetFieldOffset + sizeof(int);
+
+        /// <summary>
+        /// 48 + 4 = 52; IsComplete is the last byte of the record.
+        /// </summary>
+        internal const int IsCompleteFieldOffset = RootRevFieldOffset + sizeof(int);
+
+        /// <summary>
+        /// The Guid follows the 4-byte Id.
+        /// </summary>
+        internal const int GuidFieldOffset = sizeof(int);
 
         /// <summary>
         /// Id -1 marks the empty row.
