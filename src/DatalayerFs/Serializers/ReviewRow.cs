@@ -13,7 +13,7 @@ namespace DatalayerFs.Serializers
         internal const short VERSION = 2;
 
         public int Id;
-        public fixed byte Guid[16];
+        public Buffer16 Guid;
         public int OwnerId;
         public long Timestamp;
         public long ModifiedTimestamp;
@@ -56,7 +56,7 @@ namespace DatalayerFs.Serializers
             LockedReviewers = lockedReviewers;
             LockedDevelopers = lockedDevelopers;
 
-            fixed (byte* g = Guid)
+            fixed (byte* g = &Guid.FixedElementField)
             {
                 ByteArrayCopier.Copy(guid, g);
             }
@@ -69,7 +69,7 @@ namespace DatalayerFs.Serializers
 
         public static Guid GetGuid(ref ReviewRow review)
         {
-            fixed (byte* g = review.Guid)
+            fixed (byte* g = &review.Guid.FixedElementField)
             {
                 return GuidBuilder.Build(g);
             }

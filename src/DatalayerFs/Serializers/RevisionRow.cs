@@ -13,13 +13,13 @@ namespace DatalayerFs.Serializers
         internal const short VERSION = 1;
 
         public int Id;
-        public fixed byte Guid[16];
+        public Buffer16 Guid;
         public int ItemId;
         public int ParentId;
         public int ChangesetId;
         public byte Type;
         public long Size;
-        public fixed byte Hash[16];
+        public Buffer16 Hash;
 
         /// <summary>
         /// 4 + 16 + 4 + 4 + 4 + 1 + 8 + 16 = 57 bytes per revision record.
@@ -74,7 +74,7 @@ namespace DatalayerFs.Serializers
 
         public static Guid GetGuid(ref RevisionRow revision)
         {
-            fixed(byte* pGuid = revision.Guid)
+            fixed(byte* pGuid = &revision.Guid.FixedElementField)
             {
                 return GuidBuilder.Build(pGuid);
             }

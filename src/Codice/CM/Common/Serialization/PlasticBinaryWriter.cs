@@ -59,6 +59,8 @@ namespace Codice.CM.Common.Serialization
             set { mCounter.Position = value; }
         }
 
+        public long Seek(long offset, SeekOrigin origin) { return mCounter.Seek(offset, origin); }
+
         public long Length
         {
             get { return mCounter.Length; }
