@@ -39,6 +39,11 @@ namespace DatalayerFs
         /// <summary>
         /// Builds a file guarded only by the in-process lock.
         /// </summary>
+        public static LockedStorageFile Build(string path)
+        {
+            return Build(path, DATA_FORMAT_VERSION);
+        }
+
         public static LockedStorageFile Build(string path, short fsVersion)
         {
             return new LockedStorageFile(path, fsVersion, null, null);
