@@ -1,24 +1,26 @@
+using System;
+
 namespace DatalayerFs.Serializers
 {
     /// <summary>
-    /// A repository row of the deleted repositories file, plus the time it was deleted.
+    /// A repository row of the deleted repositories file, plus the time (ticks) it was deleted.
     /// </summary>
     public struct DeletedRepositoryRow
     {
         internal const short VERSION = 1;
 
-        public int Id;
-        public int ModuleId;
-        public int ParentModuleId;
+        public uint Id;
+        public uint ModuleId;
+        public uint ParentModuleId;
         public int OwnerId;
         public byte[] Guid;
         public string Name;
         public long DeleteTimeStamp;
 
         internal static readonly DeletedRepositoryRow Empty = new DeletedRepositoryRow(
-            RepositoryRow.Empty, 0);
+            RepositoryRow.Empty, DateTime.MinValue);
 
-        public DeletedRepositoryRow(RepositoryRow repository, long deleteTimeStamp)
+        public DeletedRepositoryRow(RepositoryRow repository, DateTime utcDeleteTime)
         {
             Id = repository.Id;
             ModuleId = repository.ModuleId;
@@ -26,7 +28,7 @@ namespace DatalayerFs.Serializers
             OwnerId = repository.OwnerId;
             Guid = repository.Guid;
             Name = repository.Name;
-            DeleteTimeStamp = deleteTimeStamp;
+            DeleteTimeStamp = utcDeleteTime.Ticks;
         }
 
         public static bool IsEmpty(ref DeletedRepositoryRow repository)

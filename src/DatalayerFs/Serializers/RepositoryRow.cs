@@ -8,18 +8,21 @@ namespace DatalayerFs.Serializers
     {
         internal const short VERSION = 1;
 
-        public int Id;
-        public int ModuleId;
-        public int ParentModuleId;
+        public uint Id;
+        public uint ModuleId;
+        public uint ParentModuleId;
         public int OwnerId;
         public byte[] Guid;
         public string Name;
 
+        /// <summary>
+        /// The empty row has the largest id and module 0, so any module is newer than it.
+        /// </summary>
         internal static readonly RepositoryRow Empty = new RepositoryRow(
-            -1, -1, -1, -1, new byte[16], string.Empty);
+            uint.MaxValue, 0, 0, -1, new byte[16], string.Empty);
 
         public RepositoryRow(
-            int id, int moduleId, int parentModuleId, int ownerId, byte[] guid, string name)
+            uint id, uint moduleId, uint parentModuleId, int ownerId, byte[] guid, string name)
         {
             Id = id;
             ModuleId = moduleId;
