@@ -20,6 +20,8 @@ using DatalayerFs.Serializers;
 using DatalayerFs.Serializers.Tree;
 using DatalayerFs.DataQueries;
 using DatalayerFs.DataQueries.Replication;
+using BranchExplorerQuery = DatalayerFs.DataQueries.BranchExplorerQuery;
+using MergeConnectionsRetriever = DatalayerFs.DataQueries.MergeConnectionsRetriever;
 
 namespace DatalayerFs
 {

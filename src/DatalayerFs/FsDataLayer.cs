@@ -31,6 +31,7 @@ using DatalayerFs.Transactions;
 using DatalayerFs.Serializers.Cleaning;
 using DatalayerFs.Testing;
 using DatalayerFs.WritingActivity;
+using ChangesetTreeReplicator = DatalayerFs.DataQueries.Replication.ChangesetTreeReplicator;
 
 namespace DatalayerFs
 {

@@ -8,6 +8,7 @@ using Codice.LogWrapper;
 using DatalayerFs.Caches;
 using DatalayerFs.FindConditions;
 using DatalayerFs.Serializers;
+using LinkReader = DatalayerFs.Serializers.LinkReader;
 
 namespace DatalayerFs
 {

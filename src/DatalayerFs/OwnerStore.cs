@@ -6,6 +6,8 @@ using Codice.LogWrapper;
 using DatalayerFs.Caches;
 using DatalayerFs.FindConditions;
 using DatalayerFs.Serializers;
+using ChangesetReader = DatalayerFs.Serializers.ChangesetReader;
+using RepositoryWriter = DatalayerFs.Serializers.RepositoryWriter;
 
 namespace DatalayerFs
 {

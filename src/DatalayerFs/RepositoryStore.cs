@@ -13,6 +13,7 @@ using DatalayerFs.WritingActivity;
 using DatalayerFs.FindConditions;
 using DatalayerFs.Serializers;
 using DatalayerFs.Caches;
+using RepositoryWriter = DatalayerFs.Serializers.RepositoryWriter;
 
 namespace DatalayerFs
 {

@@ -8,6 +8,8 @@ using Codice.CM.Common;
 using Codice.CM.Data;
 using Codice.CM.Data.Security;
 using Codice.CM.Server;
+using SecuredPathReader = DatalayerFs.Serializers.SecuredPathReader;
+using SeidCache = DatalayerFs.Caches.SeidCache;
 
 namespace DatalayerFs
 {

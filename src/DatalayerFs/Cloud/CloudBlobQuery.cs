@@ -11,6 +11,7 @@ using Codice.CM.Server;
 using Codice.LogWrapper;
 
 using DatalayerFs.Caches;
+using DataRequest = Codice.CM.Data.DataRequest;
 
 namespace DatalayerFs.Cloud
 {

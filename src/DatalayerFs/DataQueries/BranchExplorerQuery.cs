@@ -11,6 +11,14 @@ using DatalayerFs.FindConditions;
 
 using FindByBranchDateInterval = DatalayerFs.FindConditions.FindByBranchDateInterval;
 using FindByChangesetDateInterval = DatalayerFs.FindConditions.FindByChangesetDateInterval;
+using Branch = Codice.CM.Common.BranchExplorerData.Branch;
+using BranchReader = DatalayerFs.Serializers.BranchReader;
+using Changeset = Codice.CM.Common.BranchExplorerData.Changeset;
+using ChangesetReader = DatalayerFs.Serializers.ChangesetReader;
+using LabelReader = DatalayerFs.Serializers.LabelReader;
+using LinkReader = DatalayerFs.Serializers.LinkReader;
+using LinkRealizationReader = DatalayerFs.Serializers.LinkRealizationReader;
+using MergeLink = Codice.CM.Common.BranchExplorerData.MergeLink;
 
 namespace DatalayerFs.DataQueries
 {

@@ -15,6 +15,9 @@ using DatalayerFs.Serializers;
 using DatalayerFs.Serializers.Names;
 using DatalayerFs.FindConditions;
 using DatalayerFs.Transactions;
+using BranchReader = DatalayerFs.Serializers.BranchReader;
+using ChangesetReader = DatalayerFs.Serializers.ChangesetReader;
+using LabelReader = DatalayerFs.Serializers.LabelReader;
 
 namespace DatalayerFs.DataQueries
 {

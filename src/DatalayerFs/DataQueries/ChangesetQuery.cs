@@ -11,6 +11,10 @@ using DatalayerFs.Serializers;
 using DatalayerFs.Transactions;
 
 using Codice.CM.Data;
+using BranchReader = DatalayerFs.Serializers.BranchReader;
+using ChangesetReader = DatalayerFs.Serializers.ChangesetReader;
+using LabelReader = DatalayerFs.Serializers.LabelReader;
+using LinkRealizationReader = DatalayerFs.Serializers.LinkRealizationReader;
 
 namespace DatalayerFs.DataQueries
 {

@@ -10,6 +10,8 @@ using DatalayerFs.Caches;
 using DatalayerFs.FindConditions;
 using DatalayerFs.Serializers;
 using DatalayerFs.Serializers.Names;
+using ChangesetReader = DatalayerFs.Serializers.ChangesetReader;
+using LabelReader = DatalayerFs.Serializers.LabelReader;
 
 namespace DatalayerFs.DataQueries
 {

@@ -5,6 +5,8 @@ using DatalayerFs.FindConditions;
 using Codice.CM.Common;
 using Codice.CM.Data;
 using DatalayerFs.Caches;
+using LinkRealizationReader = DatalayerFs.Serializers.LinkRealizationReader;
+using RevisionMergeReader = DatalayerFs.Serializers.RevisionMergeReader;
 
 namespace DatalayerFs.DataQueries
 {

@@ -10,6 +10,9 @@ using Codice.CM.Common;
 using Codice.CM.Data;
 using Codice.CM.Server;
 using Codice.CM.Server.Cloud;
+using MoveRealizationReader = DatalayerFs.Serializers.MoveRealizationReader;
+using ReviewCommentReader = DatalayerFs.Serializers.ReviewCommentReader;
+using ReviewReader = DatalayerFs.Serializers.ReviewReader;
 
 namespace DatalayerFs.Transactions
 {
