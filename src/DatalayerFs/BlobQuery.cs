@@ -115,7 +115,7 @@ namespace DatalayerFs
       {
         // Empty files and directories have no blob, so they are never counted as missing. Only
         // normal (enData) segment 0 is looked up here, not external data.
-        if (revInfo.Size == 0 || revInfo.Type == EnumRevisionType.enDir)
+        if (revInfo.Size == 0 || revInfo.Type == EnumRevisionType.enDirectory)
           continue;
 
         request.objId = revInfo.Id;

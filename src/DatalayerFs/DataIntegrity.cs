@@ -9,5 +9,14 @@ namespace DatalayerFs
     /// </summary>
     class DataIntegrity : IDataIntegrity
     {
+        System.Collections.IList IDataIntegrity.CheckRepository(RepId repId)
+        {
+            return new System.Collections.ArrayList();
+        }
+
+        System.Collections.IList IDataIntegrity.CheckRepositoryServer()
+        {
+            return new System.Collections.ArrayList();
+        }
     }
 }

@@ -9,6 +9,13 @@ namespace DatalayerFs
     /// </summary>
     class DataManager : IDataManager
     {
+        /// <summary>
+        /// The files are opened on use, so there is no connection to test.
+        /// </summary>
+        void IDataManager.TestConnection()
+        {
+        }
+
         void IDataManager.KeepTransactionAlive()
         {
         }

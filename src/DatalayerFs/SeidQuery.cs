@@ -6,6 +6,7 @@ using Codice.CM.Common;
 using Codice.CM.Data;
 using Codice.CM.Server;
 using Codice.LogWrapper;
+using DatalayerFs.Caches;
 using DatalayerFs.FindConditions;
 using DatalayerFs.Serializers;
 

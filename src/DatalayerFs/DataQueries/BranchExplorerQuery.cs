@@ -278,7 +278,7 @@ namespace DatalayerFs.DataQueries
             List<Changeset> changesets,
             StorageFiles storageFiles)
         {
-            string branchesFile = storageFiles.GetRepositoryBranchesFile(orgId, repId);
+            IMemoryMappedStorageFile branchesFile = storageFiles.GetRepositoryBranchesFile(orgId, repId);
 
             // Results between dates
             List<BranchRow> result = BranchReader.Read(

@@ -14,7 +14,6 @@ using DatalayerFs.Serializers;
 using DatalayerFs.Serializers.Names;
 using DatalayerFs.Caches;
 
-using Partitions = Codice.CM.Common.Partitions;
 
 namespace DatalayerFs.DataQueries
 {

@@ -30,7 +30,7 @@ namespace DatalayerFs.FindConditions
             {
                 // && and || short-circuit, so later conditions are not evaluated once the running
                 // result settles the outcome.
-                if (mOperators[i - 1] == FindConditionOperators.AND)
+                if (mOperators[i - 1] == FindConditionOperators.And)
                     bResult = bResult && mConditions[i].Matches(ref current);
                 else
                     bResult = bResult || mConditions[i].Matches(ref current);

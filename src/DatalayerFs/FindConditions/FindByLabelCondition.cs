@@ -8,7 +8,6 @@ using Codice.CM.Common.Serialization;
 
 using DatalayerFs.DataQueries;
 using DatalayerFs.Serializers;
-using DatalayerFs.Serializers.AttributeRealization;
 using DatalayerFs.Serializers.Names;
 
 namespace DatalayerFs.FindConditions
@@ -193,7 +192,7 @@ namespace DatalayerFs.FindConditions
 
         bool IFindCondition<LabelRow>.Matches(ref LabelRow current)
         {
-            return mCondition(current.GetGuid());
+            return mCondition(LabelRow.GetGuid(ref current));
         }
 
         private Func<Guid, bool> mCondition;

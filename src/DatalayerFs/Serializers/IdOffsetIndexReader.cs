@@ -39,9 +39,9 @@ namespace DatalayerFs.Serializers
         /// <summary>
         /// The ids of the index rows that point to those offsets.
         /// </summary>
-        internal static List<int> FindIdsForOffsets(HashSet<long> offsets, IMemoryMappedStorageFile file)
+        internal static HashSet<int> FindIdsForOffsets(HashSet<long> offsets, IMemoryMappedStorageFile file)
         {
-            List<int> result = new List<int>();
+            HashSet<int> result = new HashSet<int>();
             foreach (IdOffsetIndexRow row in FixedRowFile<IdOffsetIndexRow>.Read(null, file))
             {
                 if (offsets.Contains(row.Offset))

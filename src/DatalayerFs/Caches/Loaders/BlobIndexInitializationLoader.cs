@@ -29,7 +29,7 @@ namespace DatalayerFs.Caches.Loaders
                 mStorageFiles.GetRepositoryBlobIndexFile(orgId, repId),
                 cache);
 
-            PerfCounters.BlobPerformance.Counter.LogIndexBuildingTime(startTimestamp);
+            Codice.CM.Server.PerfCounters.BlobPerformance.Counter.LogIndexBuildingTime(startTimestamp);
         }
 
         private StorageFiles mStorageFiles;

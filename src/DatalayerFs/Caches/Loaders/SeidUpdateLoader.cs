@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
+using Codice.Utils;
 
 using DatalayerFs.Serializers;
 

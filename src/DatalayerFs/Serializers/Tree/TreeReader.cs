@@ -489,7 +489,7 @@ namespace DatalayerFs.Serializers.Tree
     /// Holds the per-repository caches, readers and mapped pointers for one tree read. Everything
     /// is loaded lazily on first use and released by Dispose or ReleaseFiles.
     /// </summary>
-    internal class TreeResolver
+    internal class TreeResolver : IDisposable
     {
         ThreadSafeCache<int, long> mRepRevisionsIndex;
         ThreadSafeCache<int, long> mRepChildrenIndex;
@@ -713,7 +713,7 @@ namespace DatalayerFs.Serializers.Tree
         /// Tries to release every resource even if one of them fails, then rethrows the last
         /// failure.
         /// </summary>
-        internal unsafe void Dispose()
+        public unsafe void Dispose()
         {
             Exception error = null;
 
