@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Merge;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Replication;
 using Codice.CM.Common.Serialization;

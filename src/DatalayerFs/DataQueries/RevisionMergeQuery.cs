@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using DatalayerFs.Serializers;
 using DatalayerFs.FindConditions;
 using Codice.CM.Common;
+using Codice.CM.Common.Merge;
 using Codice.CM.Data;
 using DatalayerFs.Caches;
 using LinkRealizationReader = DatalayerFs.Serializers.LinkRealizationReader;

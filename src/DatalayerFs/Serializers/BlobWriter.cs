@@ -222,7 +222,7 @@ namespace DatalayerFs.Serializers
                     // Type is derived from whether the data is archived, not taken from a stored
                     // field.
                     index.Type = fileData.IsArchivedData() ?
-                        (byte)EnumRevisionDataType.enExternal : (byte)EnumRevisionDataType.enData;
+                        (byte)EnumDataType.enExternal : (byte)EnumDataType.enData;
                     *blobIndex = index;
                     blobIndex++;
                 }

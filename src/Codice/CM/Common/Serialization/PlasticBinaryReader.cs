@@ -114,6 +114,8 @@ namespace Codice.CM.Common.Serialization
             return mCounter.Seek(offset, origin);
         }
 
+        public void Close(bool bLeaveStreamOpen) { if (!bLeaveStreamOpen) Close(); }
+
         public Stream GetInnerStream()
         {
             return mCounter.Inner;
