@@ -9,7 +9,7 @@ using Codice.CM.Common;
 using DatalayerFs.Cloud.Google;
 using Google.Apis.Auth.OAuth2;
 using Google.Cloud.Storage.V1;
-using RepositoryBackup;
+using static DatalayerFs.Backup.RepositoryBackup;
 using Datadog.Trace;
 
 namespace DatalayerFs.Backup

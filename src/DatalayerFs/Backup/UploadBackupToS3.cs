@@ -10,7 +10,7 @@ using Amazon.S3.Transfer;
 using Datadog.Trace;
 using DatalayerFs.Cloud.S3;
 using Codice.CM.Common;
-using RepositoryBackup;
+using static DatalayerFs.Backup.RepositoryBackup;
 
 namespace DatalayerFs.Backup
 {

@@ -15,7 +15,7 @@ using Codice.CM.PlasticCacheServer;
 using static Codice.CM.PlasticCacheServer.Proxy;
 using Codice.LogWrapper;
 
-using CloudBlobQuery;
+using static DatalayerFs.Cloud.CloudBlobQuery;
 
 namespace DatalayerFs.Cloud.Azure
 {

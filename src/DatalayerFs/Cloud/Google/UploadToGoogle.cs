@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Codice.LogWrapper;
 using Google.Cloud.Storage.V1;
-using UploadWriteCacheToCloud;
+using static DatalayerFs.Cloud.UploadWriteCacheToCloud;
 
 namespace DatalayerFs.Cloud.Google
 {
