@@ -218,9 +218,9 @@ namespace DatalayerFs.Backup
             // DeleteDirectoryAsync removes only one level.
             var objects = mClient.ListObjectsAsync(mBucketName, prefix, new ListObjectsOptions { Delimiter = "/" });
 
-            using (var enumerator = objects.GetEnumerator())
+            await using (var enumerator = objects.GetAsyncEnumerator(cancelToken))
             {
-                while (await enumerator.MoveNext(cancelToken))
+                while (await enumerator.MoveNextAsync())
                 {
                     yield return enumerator.Current.Name;
                 }
@@ -236,15 +236,37 @@ namespace DatalayerFs.Backup
             // per response page, not on the object sequence. A page with no prefixes can have
             // Prefixes null, hence the check.
             var responses = mClient.ListObjectsAsync(mBucketName, prefix, new ListObjectsOptions { Delimiter = "/" }).AsRawResponses();
-            using (var enumerator = responses.GetEnumerator())
+            await using (var enumerator = responses.GetAsyncEnumerator(cancelToken))
             {
-                while (await enumerator.MoveNext(cancelToken))
+                while (await enumerator.MoveNextAsync())
                 {
                     if (enumerator.Current.Prefixes != null)
                         prefixes.AddRange(enumerator.Current.Prefixes);
                 }
             }
             return prefixes;
+        }
+
+        /// <summary>
+        /// Only a 404 means "missing"; any other API error propagates.
+        /// </summary>
+        static async Task<bool> BlobExistsAsync(
+            StorageClient client,
+            string bucketName,
+            string blobName,
+            CancellationToken cancellationToken)
+        {
+            try
+            {
+                await client.GetObjectAsync(bucketName, blobName, null, cancellationToken);
+                return true;
+            }
+            catch (global::Google.GoogleApiException ex)
+            {
+                if (ex.Error.Code != (int)System.Net.HttpStatusCode.NotFound)
+                    throw;
+                return false;
+            }
         }
 
         readonly StorageClient mClient;

@@ -173,6 +173,23 @@ namespace DatalayerFs.Cloud.Azure
             public OrganizationPlusRepositoryComparer()
             {
             }
+
+            /// <summary>
+            /// Orders by organization, then repository id and module.
+            /// </summary>
+            public int Compare(
+                UploadWriteCacheToCloud.UploadRequest x, UploadWriteCacheToCloud.UploadRequest y)
+            {
+                int result = x.OrgId.CompareTo(y.OrgId);
+                if (result != 0)
+                    return result;
+
+                result = x.RepId.Id.CompareTo(y.RepId.Id);
+                if (result != 0)
+                    return result;
+
+                return x.RepId.ModuleId.CompareTo(y.RepId.ModuleId);
+            }
         }
 
         readonly string mServerId;

@@ -95,6 +95,31 @@ namespace DatalayerFs.Cloud.Google
             return glDelete.GetAwaiter().GetResult();
         }
 
+        /// <summary>
+        /// Lists every object under the prefix and deletes them all at once, each under the
+        /// throttle; returns the bytes freed.
+        /// </summary>
+        static async Task<ulong> DeleteBlobsWithPrefix(
+            string prefix,
+            string bucketName,
+            SemaphoreSlim throttle,
+            StorageClient client)
+        {
+            List<Task<ulong>> deleteTasks = new List<Task<ulong>>();
+
+            await foreach (global::Google.Apis.Storage.v1.Data.Object googleObject in
+                client.ListObjectsAsync(bucketName, prefix))
+            {
+                deleteTasks.Add(DeleteObjectAsync(googleObject, bucketName, throttle, client));
+            }
+
+            ulong deletedBytes = 0;
+            foreach (ulong objectBytes in await Task.WhenAll(deleteTasks))
+                deletedBytes += objectBytes;
+
+            return deletedBytes;
+        }
+
         static async Task<ulong> DeleteObjectAsync(
             global::Google.Apis.Storage.v1.Data.Object googleObject,
             string bucketName,

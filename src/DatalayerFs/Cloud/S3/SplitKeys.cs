@@ -13,7 +13,7 @@ namespace DatalayerFs.Cloud.S3
         /// loop never ends. The source is re-enumerated for each chunk.
         /// </summary>
         internal static IEnumerable<IEnumerable<T>> InChunks<T>(
-            IEnumerable<T> originalCollection,
+            this IEnumerable<T> originalCollection,
             int of)
         {
             while (originalCollection.Any())

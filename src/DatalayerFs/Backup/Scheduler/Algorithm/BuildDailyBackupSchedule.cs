@@ -119,7 +119,7 @@ namespace DatalayerFs.Backup.Scheduler.Algorithm
         {
             List<BackupTarget> result = new List<BackupTarget>();
 
-            uint[] orgIds = Organizations.Get().GetAllOrganizationIds();
+            List<uint> orgIds = Organizations.Get().GetAllOrganizationIds();
 
             foreach (uint orgId in orgIds)
             {
