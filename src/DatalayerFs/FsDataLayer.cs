@@ -22,7 +22,7 @@ using DatalayerFs.Backup.Scheduler;
 using DatalayerFs.Caches;
 using DatalayerFs.Cloud;
 using DatalayerFs.Cloud.Azure;
-using DatalayerFs.Cloud.CloudBlobQuery;
+using static DatalayerFs.Cloud.CloudBlobQuery;
 using DatalayerFs.Cloud.Google;
 using DatalayerFs.Cloud.S3;
 using DatalayerFs.DataQueries.Replication;
@@ -31,6 +31,7 @@ using DatalayerFs.Transactions;
 using DatalayerFs.Serializers.Cleaning;
 using DatalayerFs.Testing;
 using DatalayerFs.WritingActivity;
+using ChangesetTreeReplicator = DatalayerFs.DataQueries.Replication.ChangesetTreeReplicator;
 
 namespace DatalayerFs
 {
