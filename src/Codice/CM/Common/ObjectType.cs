@@ -10,6 +10,7 @@ namespace Codice.CM.Common
         Item = 2,
         Revision = 3,
         ChildItem = 4,
+        LabelDeprecated = 5,
         Marker = 8,
         Link = 9,
         LinkRealization = 10,

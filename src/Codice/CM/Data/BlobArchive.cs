@@ -40,12 +40,12 @@ namespace Codice.CM.Data
 
                     DataParam.AssignBinaryParam(storeDataParams.dataParam, externalDataInfo.ToByteArray());
                     // The reference record is stored uncompressed.
-                    storeDataParams.compressionParam.Value = (short)BlobStorageFormat.CompressionAlgorithm.None;
+                    storeDataParams.compressionParam.Value = (short)EnumCompressionType.None;
                     storeDataParams.fidobjectParam.Value = segment.RevId;
                     storeDataParams.segmentParam.Value = (long)segment.Segment;
                     // The last segment of a revision is marked "T" and every other segment "F".
                     storeDataParams.lastParam.Value = segment.bLast ? "T" : "F";
-                    storeDataParams.typeParam.Value = (short)BlobStorageFormat.DataType.Normal;
+                    storeDataParams.typeParam.Value = (short)RevisionDataType.ArchivedData;
 
                     cmd.ExecuteNonQuery();
                 }

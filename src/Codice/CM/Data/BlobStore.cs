@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
-using Codice.CM.Data.BlockStorer;
+using static Codice.CM.Data.BlockStorer;
 
 namespace Codice.CM.Data
 {

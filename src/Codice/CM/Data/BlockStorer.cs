@@ -184,7 +184,7 @@ namespace Codice.CM.Data
             childrenObjData.Segment = 0;
             // Only LZF or no compression is recorded, following the flag returned by the blobber,
             // and DataLen is the length reported alongside the bytes.
-            childrenObjData.CompressionType = bIsCompressed ? CompressionMode.LZF : CompressionMode.None;
+            childrenObjData.CompressionType = bIsCompressed ? (short)EnumCompressionType.ZLib : (short)EnumCompressionType.None;
             childrenObjData.ObjId = objId;
 
             return childrenObjData;

@@ -8,7 +8,7 @@ using Codice.LogWrapper;
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
 using Codice.CM.Common.Serialization;
-using Codice.CM.Common.BranchExplorerData;
+using static Codice.CM.Common.BranchExplorerData;
 using Codice.CM.Common.Replication;
 
 using Codice.CM.Data.Security;
@@ -62,7 +62,7 @@ namespace Codice.CM.Data
         /// order. The branch query has no date condition, so the start and end parameters are bound
         /// but never used. Out-of-range branches are dropped later by FilterUnusedBranches.
         /// </summary>
-        static List<Branch> GetBranches(
+        static List<BranchExplorerData.Branch> GetBranches(
             DataConnection dataConn, RepId repId,
             DateTime start, DateTime end,
             ServerBranchExplorerData.SecurityCheckData securityCheckData)
@@ -96,13 +96,13 @@ namespace Codice.CM.Data
                     // GetBranchesQuery: 0 id, 1 parent, 2 name, 3 date, 4 head, 5-6 guid, 7 acl, 8
                     // owner.
                     cmd.CommandText = GetBranchesQuery(dataConn.GetParametersNamePrefix());
-                    List<Branch> res = new List<Branch>();
+                    List<BranchExplorerData.Branch> res = new List<BranchExplorerData.Branch>();
                     CmDataReader reader = dataConn.ExecuteReader(cmConn, cmd);
                     try
                     {
                         while (reader.Read())
                         {
-                            Branch branch = new Branch();
+                            BranchExplorerData.Branch branch = new BranchExplorerData.Branch();
                             branch.BrId = reader.GetIntId(0);
                             branch.ParentBrId = reader.GetIntId(1);
                             branch.FullName = reader.Reader.GetString(2);
@@ -153,7 +153,7 @@ namespace Codice.CM.Data
         /// Returns complete changesets created within [start, end], ordered by branch, date and
         /// changeset id, each with the owner SEID data attached.
         /// </summary>
-        static List<Changeset> GetChangesets(
+        static List<BranchExplorerData.Changeset> GetChangesets(
             DataConnection dataConn, RepId repId,
             DateTime start, DateTime end,
             SeidCache seidCache)
@@ -168,7 +168,7 @@ namespace Codice.CM.Data
                 // closed.
                 Dictionary<long, long> csetIdToCSetObjId = new Dictionary<long, long>();
 
-                List<Changeset> res = new List<Changeset>();
+                List<BranchExplorerData.Changeset> res = new List<BranchExplorerData.Changeset>();
                 CmCommand cmd = dataConn.CreateCommand(cmConn, EnumCommandType.cmdNormal);
                 try
                 {
@@ -193,7 +193,7 @@ namespace Codice.CM.Data
                     {
                         while (reader.Read())
                         {
-                            Changeset changeset = new Changeset();
+                            BranchExplorerData.Changeset changeset = new BranchExplorerData.Changeset();
                             changeset.TimeStamp = DataParam.GetTimeStamp(
                                 reader.DataConnection.Provider, reader.Reader[0]);
                             changeset.BrId = reader.GetIntId(1);
@@ -230,7 +230,7 @@ namespace Codice.CM.Data
 
                 // SEIDs are looked up only after the reader is released, but still on the same
                 // connection. The seidCache keeps repeated owners from costing repeated lookups.
-                foreach(Changeset changeset in res)
+                foreach(BranchExplorerData.Changeset changeset in res)
                 {
                     SEID seid = SeidReader.GetSeidFromId(
                         dataConn, cmConn, seidCache, csetIdToCSetObjId[changeset.ObjectId]);
@@ -412,14 +412,14 @@ namespace Codice.CM.Data
         /// created before start is still kept when one of its changesets falls in range.
         /// </summary>
         static void FilterUnusedBranches(
-            List<Branch> branches, List<Changeset> changesets,
+            List<BranchExplorerData.Branch> branches, List<BranchExplorerData.Changeset> changesets,
             DateTime start, DateTime end)
         {
             int iTimeStart = Environment.TickCount;
             // Used as a set, so only the keys matter and the values stay null.
             Dictionary<long, object> branchesWithChangesets = new Dictionary<long, object>();
 
-            foreach (Changeset changeset in changesets)
+            foreach (BranchExplorerData.Changeset changeset in changesets)
             {
                 if (!branchesWithChangesets.ContainsKey(changeset.BrId))
                 {
@@ -431,7 +431,7 @@ namespace Codice.CM.Data
             // visited.
             for (int i = branches.Count - 1; i >= 0; i--)
             {
-                Branch branch = branches[i];
+                BranchExplorerData.Branch branch = branches[i];
                 if (branch.TimeStamp >= start && branch.TimeStamp <= end)
                 {
                     continue;
@@ -451,7 +451,7 @@ namespace Codice.CM.Data
 
         static void FillFullNameForBranches(RepId repId,
             BranchNameResolver.IDataProvider brNamesDataProvider,
-            List<Branch> branches)
+            List<BranchExplorerData.Branch> branches)
         {
             int iTimeStart = Environment.TickCount;
             BranchNameResolver.ResolveBranchNames(
@@ -513,7 +513,7 @@ where
 order by 
   b.iobjid",
                 paramPrefix,
-                (int)ObjectManager.CmObjects.ObjectType.Branch);
+                (int)ObjectType.Branch);
 
             return query;
         }
@@ -552,7 +552,7 @@ order BY
   o.dtimestamp, 
   c.ichangesetid ",
                 paramPrefix,
-                (int)ObjectManager.CmObjects.ObjectType.Changeset);
+                (int)ObjectType.ChangeSet);
             return query;
         }
 
@@ -578,7 +578,7 @@ WHERE
 ORDER BY
    m.iobjid ",
                 paramPrefix,
-                (int)ObjectManager.CmObjects.ObjectType.Label);
+                (int)ObjectType.Marker);
             return query;
         }
 
@@ -605,8 +605,8 @@ FROM linkrealization lr
          ON (odst.itype = {2} AND odst.iobjid = lr.fiddestinationobject)
 WHERE olreal.dtimestamp BETWEEN {0}startdate AND {0}enddate",
                 paramPrefix,
-                (int)ObjectManager.CmObjects.ObjectType.LinkRealization,
-                (int)ObjectManager.CmObjects.ObjectType.Changeset);
+                (int)ObjectType.LinkRealization,
+                (int)ObjectType.ChangeSet);
 
             return query;
         }

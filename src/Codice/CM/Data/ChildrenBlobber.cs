@@ -16,6 +16,7 @@ using Codice.CM.Common.Serialization.Replication;
 using Codice.CM.Server.Serialization;
 
 using Codice.LogWrapper;
+using Compression = Codice.CM.Common.Compression;
 
 namespace Codice.CM.Data
 {

@@ -455,7 +455,7 @@ namespace Codice.CM.Data
                     // inserted.
                     if (blobWriter.IsExternalData(data))
                     {
-                        blobWriter.SaveBlob(data.FIdObject, data.Data, data.Segment);
+                        blobWriter.SaveBlob(data.FIdObject, data.Data, (long)data.Segment);
 
                         storeParams.typeParam.Value = (short)RevisionDataType.DataInExternalStorage;
 
@@ -580,7 +580,7 @@ namespace Codice.CM.Data
 
                                 // The blob is keyed by the translated id, matching the fidobject
                                 // stored in the row.
-                                blobWriter.SaveBlob(objId, fdata.Data, fdata.segment);
+                                blobWriter.SaveBlob(objId, fdata.Data, (long)fdata.segment);
 
                                 DataParam.AssignBinaryParam(storeParams.dataParam, null, 0);
                             }

@@ -30,7 +30,11 @@ namespace Codice.CM.Data
         DataInDB = 0,
         ArchivedData = 1,
         DataInExternalStorage = 2,
-        DirectoryChildren = 5
+        Linked = 3,
+        DirectoryChildren = 5,
+        Source = DataInDB,
+        ChildInfo = DirectoryChildren,
+        DATA_TYPE_DIR_ENTRY = DirectoryChildren
     }
 
     /// <summary>

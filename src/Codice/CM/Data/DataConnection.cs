@@ -62,7 +62,7 @@ namespace Codice.CM.Data
       // construction proceeds in this order.
       mTransactionManager = new SQLTransactionManager(this);
 
-      mTransactionManager.Initialize();
+      ((ITransactionOperations)mTransactionManager).Initialize();
 
       mIsolationLevel = GetIsolationLevel(defaultLevel);
     }
@@ -406,7 +406,7 @@ namespace Codice.CM.Data
     /// </summary>
     internal void CloseAllConnections()
     {
-      mTransactionManager.Finish();
+      ((ITransactionOperations)mTransactionManager).Finish();
 
       DoCloseAllConnections();
     }

@@ -5,7 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Mount;
 using Codice.Utils;
 
 namespace Codice.CM.Data
@@ -276,7 +275,7 @@ namespace Codice.CM.Data
 
             // One command and one parameter are prepared once and reused for every id. Only the
             // parameter value changes on each iteration.
-            CmCommand command = mDataConn.CreateCommand(conn);
+            CmCommand command = mDataConn.CreateCommand(conn, EnumCommandType.cmdNormal);
 
             try
             {

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Log;
 using Codice.CM.Server;
 using Codice.LogWrapper;
 

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Merge;
 using Codice.CM.Common.Replication;
 using Codice.CM.Server;
 using Codice.LogWrapper;

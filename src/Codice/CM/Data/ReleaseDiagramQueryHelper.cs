@@ -350,7 +350,7 @@ namespace Codice.CM.Data
                 "ORDER BY " +
                 "  m.iobjid ",
                 mDataConn.GetParametersNamePrefix(),
-                (int)ObjectType.Label
+                (int)ObjectType.Marker
                 );
         }
 

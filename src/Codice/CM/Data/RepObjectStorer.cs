@@ -2,13 +2,9 @@ using System;
 using System.Data;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Mount;
 using Codice.CM.Server;
-using Codice.Client.Common.Threading.Async;
 using Codice.CM.Common.Replication;
-using Codice.CM.Data.Replications;
 using Codice.CM.Server.Replication;
-using Codice.CM.Server.Crypt;
 using Codice.CM.Data.Security;
 using System.Collections.Generic;
 

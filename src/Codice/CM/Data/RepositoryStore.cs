@@ -5,8 +5,7 @@ using Codice.LogWrapper;
 using Codice.CM.Common;
 using Codice.CM.Data.SqlServerAzure;
 using Codice.CM.Data.Security;
-using Hashes;
-using Type = Codice.CM.Common.Type;
+using Type = Codice.CM.Common.ObjectType;
 using Codice.CM.Server;
 
 namespace Codice.CM.Data
@@ -583,7 +582,7 @@ namespace Codice.CM.Data
             repObject.GUID = newRep.GUID;
             repObject.Owner = newRep.Owner;
             repObject.FIdAcl = 0;
-            repObject.Type = Type.REPOSITORY;
+            repObject.Type = (short)Type.Repository;
             repObject.TimeStamp = SystemDateTime.GetDateTime();
 
             if (!bIsNew)

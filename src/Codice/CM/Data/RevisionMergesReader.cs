@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Text;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Merge;
 
 namespace Codice.CM.Data
 {

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Merge;
 using Codice.LogWrapper;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Replication;
@@ -2341,7 +2342,7 @@ namespace Codice.CM.Data
 
                     IDataParameter revUserParam = command.CreateParameter();
                     revUserParam.ParameterName = reviewUserTypeFieldName;
-                    revUserParam.Value = (short)ReviewUserType.Assignee;
+                    revUserParam.Value = (short)ReviewUserType.Reviewer;
                     command.Parameters.Add(revUserParam);
 
                     IDataParameter reviewIdParam = command.CreateParameter();
@@ -2568,7 +2569,7 @@ namespace Codice.CM.Data
                 command.Parameters.Add(reviewIdParam);
                 IDataParameter revUserParam = command.CreateParameter();
                 revUserParam.ParameterName = reviewUserTypeFieldName;
-                revUserParam.Value = (short)ReviewUserType.Assignee;
+                revUserParam.Value = (short)ReviewUserType.Reviewer;
                 command.Parameters.Add(revUserParam);
 
                 return dataConn.ExecuteScalarInt64(conn, command);

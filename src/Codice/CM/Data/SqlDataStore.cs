@@ -1947,7 +1947,7 @@ namespace Codice.CM.Data
                     "  WHERE r.itype = {1}" +
                     "    AND r.fiditem = {0}" +
                     "    AND (mvr.fidsourcedirrev = r.iobjid OR mvr.fiddestinationdirrev = r.iobjid)",
-                    itemId, (int)EnumRevisionType.ERevType_Dir);
+                    itemId, (int)EnumRevisionType.enDirectory);
 
                 ids = ReadObjidsFromQuery(conn, query);
 
@@ -2052,8 +2052,8 @@ namespace Codice.CM.Data
 
             // The compression column tells readers whether to unzip the blob.
             short compressionMode = isCompressed ?
-                (short) CompressionMode.ZIPPED_ROW :
-                (short) CompressionMode.PLAIN;
+                (short) EnumCompressionType.ZLib :
+                (short) EnumCompressionType.None;
 
             try
             {

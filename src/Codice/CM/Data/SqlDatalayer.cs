@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Server;
 using Codice.CM.Server.Cloud;
-using Codice.CM.Server.UserCreationControl;
+using static Codice.CM.Server.UserCreationControl;
 using Codice.CM.Data.Security;
 using Codice.CM.Data.TreeReader;
 using Codice.CM.Data.TreeReader.Cache.Local;

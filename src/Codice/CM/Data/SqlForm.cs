@@ -1177,7 +1177,7 @@ namespace Codice.CM.Data
       string strOtherCol = IsSource ? destinationdirrev : sourcedirrev;
       if ( !pred.IsNegated )
       {
-        EnumJoinTable eType = IsSource ? EnumJoinTable.enMoveRevSrc : EnumJoinTable.enMoveRevDst;
+        EnumJoinTable eType = IsSource ? EnumJoinTable.enRevisionBySrc : EnumJoinTable.enRevisionByDst;
         string strCond = string.Format( "mvr.{0} = {1}.iobjid", strCol, strAlias1 );
         InnerJoinWithTableIfItsNecessary( eType, "revision", ref strAlias1, strCond );
         strRes = GetOperatorForm( pred,

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Data;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Serialization.PacketFileReader;
+using static Codice.CM.Common.Serialization.PacketFileReader;
 
 namespace Codice.CM.Data
 {

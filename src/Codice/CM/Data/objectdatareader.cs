@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Serialization.PacketFileReader;
+using static Codice.CM.Common.Serialization.PacketFileReader;
 using Codice.CM.Data.TreeReader.Cache.Local;
 using Codice.CM.Server;
 
@@ -470,7 +470,7 @@ namespace Codice.CM.Data
                         continue;
                     }
 
-                    if (localCache != null && eachRequest.type == EnumDataType.enRevision)
+                    if (localCache != null && eachRequest.type == EnumDataType.enData)
                     {
                         long revSize = localCache.GetRevisionSize(eachRequest.objId);
                         // A revision cached with size 0 is answered as empty content without a

@@ -5,7 +5,6 @@ using Codice.CM.Common.Replication;
 using Codice.CM.Data.Security;
 using Codice.CM.Server.Replication;
 using System.Data.Common;
-using Codice.CM.Common.Db;
 
 namespace Codice.CM.Data.Cloud
 {

@@ -3,7 +3,6 @@ using System;
 using Codice.CM.Common;
 using Codice.CM.Data.Security;
 using Codice.CM.Server.Cloud;
-using Codice.CM.Common.Db;
 using Codice.CM.Common.Replication;
 
 namespace Codice.CM.Data.Cloud

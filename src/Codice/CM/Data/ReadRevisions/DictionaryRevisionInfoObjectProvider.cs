@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using Codice.CM.Server.Objects.IO;
 using Codice.CM.Common;
 
 namespace Codice.CM.Data.ReadRevisions

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Server.Objects.IO;
 
 namespace Codice.CM.Data.ReadRevisions
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Replication;
-using Codice.CM.Common.Db;
 using Codice.CM.Data.Security;
 
 namespace Codice.CM.Data.Replication

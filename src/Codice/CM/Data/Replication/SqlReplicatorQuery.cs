@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.Collections.Generic;
-using Codice.Logger;
 using Codice.CM.Common;
 using Codice.CM.Common.Replication;
 using Codice.CM.Common.Serialization.Replication;
@@ -202,7 +201,7 @@ namespace Codice.CM.Data.Replication
                     INNER JOIN review rv ON o.iobjid = rv.iobjid 
                 WHERE rv.itargettype = {0} 
                   AND rv.fidtarget = {1}",
-                (int) ReviewTargetType.Branch, brId);
+                (int) ObjectType.Branch, brId);
 
             List<ReviewInfo> reviews = mReader.ReadObjectsFromQuery (
                repId,
@@ -227,7 +226,7 @@ namespace Codice.CM.Data.Replication
                 WHERE rv.itargettype = {0}   
                    AND rv.fidtarget = cs.ichangesetid    
                    AND cs.fidbranch = {1} ",
-                   (int) ReviewTargetType.Changeset, brId);
+                   (int) ObjectType.ChangeSet, brId);
 
             reviews.AddRange (
                 mReader.ReadObjectsFromQuery (repId, queryForChangesetCreatedReviews,

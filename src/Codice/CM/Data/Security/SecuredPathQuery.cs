@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Data.Branch;
+using static Codice.CM.Data.Branch;
 using Codice.LogWrapper;
 
 namespace Codice.CM.Data.Security

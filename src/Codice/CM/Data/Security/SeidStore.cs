@@ -276,7 +276,7 @@ namespace Codice.CM.Data.Security
                 if (seid == null)
                     return INVALID_ID;
 
-                SeidCreatorLocker locker = SeidCreatorLockerProvider.GetSeidCreatorLocker();
+                ISeidCreatorLocker locker = SeidCreatorLockerProvider.GetSeidCreatorLocker();
 
                 object lockObj = locker.AcquireRepositoryLock(repId);
                 try
@@ -362,7 +362,7 @@ namespace Codice.CM.Data.Security
                 if (seid == null)
                     return INVALID_ID;
 
-                SeidCreatorLocker locker = SeidCreatorLockerProvider.GetSeidCreatorLocker();
+                ISeidCreatorLocker locker = SeidCreatorLockerProvider.GetSeidCreatorLocker();
 
                 object lockObj = locker.AcquireRepositoriesLock();
                 try

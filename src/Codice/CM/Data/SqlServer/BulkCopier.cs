@@ -9,7 +9,6 @@ using Codice.LogWrapper;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
-using Codice.CM.Common.Purge;
 
 using Codice.CM.Data.Security;
 using Codice.CM.Server;
@@ -787,7 +786,7 @@ namespace Codice.CM.Data.SqlServer
                 else
                 {
                     row["itype"] = (short) RevisionDataType.DataInExternalStorage;
-                    externalBlobWriter.SaveBlob(objData.FIdObject, objData.Data, objData.Segment);
+                    externalBlobWriter.SaveBlob(objData.FIdObject, objData.Data, (long)objData.Segment);
                 }
 
                 if (objData.Data != null)
@@ -855,7 +854,7 @@ namespace Codice.CM.Data.SqlServer
                 // marked DataInExternalStorage, so the bytes are not stored twice.
                 if (externalBlobWriter.IsExternalData(revisionDataType, fileData.Data.Length))
                 {
-                    externalBlobWriter.SaveBlob(newObjId, fileData.Data, fileData.segment);
+                    externalBlobWriter.SaveBlob(newObjId, fileData.Data, (long)fileData.segment);
 
                     row["itype"] = (short)RevisionDataType.DataInExternalStorage;
                     row["bdata"] = new byte[0];

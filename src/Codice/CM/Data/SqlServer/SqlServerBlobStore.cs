@@ -194,7 +194,7 @@ namespace Codice.CM.Data.SqlServer
             /// </summary>
             bool SaveDataInBlock(DataConnection dataConn, int size)
             {
-                DBConfigParams paramsToSave = dataConn.Config.ConfigParams;
+                ConnectionConfig.Params paramsToSave = dataConn.Config.ConfigParams;
 
                 return size >= paramsToSave.GetBulkInsertMinSize();
             }

@@ -4,18 +4,12 @@ using System.Linq;
 using System.Text;
 
 using Codice.CM.Common;
-using Codice.CM.Common.NameResolver;
 using Codice.CM.Common.Merge;
-using Codice.CM.Common.Db;
-using Codice.CM.Data.Diff;
-using Codice.CM.Data.Merge;
 using Codice.CM.Data.ReadRevisions;
 using Codice.CM.Data.Replication;
 using Codice.CM.Data.Security;
 using Codice.CM.Data.TreeReader;
 using Codice.CM.Data.TreeReader.Cache.Local;
-using Codice.CM.ObjectsCache;
-using Codice.Logger;
 using Codice.CM.Server;
 
 namespace Codice.CM.Data.SqlServer

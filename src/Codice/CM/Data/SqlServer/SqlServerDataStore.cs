@@ -5,9 +5,7 @@ using System.Data.SqlClient;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Tasks;
 using Codice.CM.Data.Security;
-using Codice.CM.Data.Xlinks;
 using Codice.Utils;
 
 namespace Codice.CM.Data.SqlServer

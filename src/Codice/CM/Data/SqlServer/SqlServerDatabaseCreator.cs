@@ -3,7 +3,6 @@ using System.Data.SqlClient;
 using System.Text.RegularExpressions;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Purge;
 using Codice.Utils;
 
 namespace Codice.CM.Data.SqlServer

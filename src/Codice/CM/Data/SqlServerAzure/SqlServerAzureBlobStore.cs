@@ -1,10 +1,8 @@
 using System;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Replication.Cloud;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Serialization.Replication;
-using Codice.CM.Common.Storage;
 using Codice.Utils;
 
 namespace Codice.CM.Data.SqlServerAzure

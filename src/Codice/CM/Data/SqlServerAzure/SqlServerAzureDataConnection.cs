@@ -3,12 +3,9 @@ using Codice.CM.Server;
 using Codice.LogWrapper;
 using System;
 using System.Collections.Generic;
-using Codice.CM.Common.Internal;
 using System.Data.SqlClient;
-using Codice.CM.Common.Storage;
 using System.Collections;
 using Codice.CM.Common.Serialization.Replication;
-using Codice.CM.Server.Storage;
 
 namespace Codice.CM.Data.SqlServerAzure
 {

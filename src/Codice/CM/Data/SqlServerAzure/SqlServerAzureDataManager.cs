@@ -1,10 +1,8 @@
 using System.Data.SqlClient;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Security;
 using Codice.CM.Common.Serialization.Replication;
 using Codice.CM.Server;
-using Codice.CM.Server.Storage;
 using Codice.LogWrapper;
 
 namespace Codice.CM.Data.SqlServerAzure

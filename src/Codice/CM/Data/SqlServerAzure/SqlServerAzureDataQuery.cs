@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization.Replication;
-using Codice.CM.Common.Storage;
-using Codice.CM.Common.Trigger;
 using Codice.CM.Common.Tree;
 using Codice.CM.Data.Cloud;
 using Codice.CM.Data.Security;
@@ -46,7 +44,7 @@ namespace Codice.CM.Data.SqlServerAzure
             List<long> dirRevIds = new List<long>();
             dirRevIds.Add(dirRevId);
 
-            RevisionInfo[] revInfos = GetRevisionInfos(repId, dirRevIds);
+            List<RevisionInfo> revInfos = GetRevisionInfos(repId, dirRevIds);
             RevisionInfo dirRevInfo = revInfos[0];
 
             if (dirRevInfo == null)

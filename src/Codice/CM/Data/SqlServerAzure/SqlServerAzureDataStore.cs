@@ -9,7 +9,7 @@ using Codice.CM.Data.Security;
 using Codice.CM.Server;
 using Codice.CM.Server.Cloud;
 
-using BlockStorer = Codice.CM.Data.SqlServerAzure.BlockStorer;
+using BlockStorer = Codice.CM.Data.BlockStorer;
 
 namespace Codice.CM.Data.SqlServerAzure
 {
@@ -95,7 +95,7 @@ namespace Codice.CM.Data.SqlServerAzure
                     // changeset id is bound as a parameter.
                     command.CommandText = "SELECT r.iobjid, r.isize " +
                         "  FROM revision r " +
-                        " WHERE r.itype<>" + (short)ObjectInfoType.DIRECTORY +
+                        " WHERE r.itype<>" + (short)EnumRevisionType.enDirectory +
                         "   AND r.fidchangeset=" + param.ParameterName;
                     CmDataReader reader = mDataConn.ExecuteReader(
                         conn, command);

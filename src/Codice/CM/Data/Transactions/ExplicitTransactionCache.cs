@@ -53,6 +53,7 @@ namespace Codice.CM.Data.Transactions
                     throw new CmException("ORPHAN_TRANSACTION");
 
                 case TransactionNotFoundAction.Create:
+                case TransactionNotFoundAction.CreateEvenIfExpired:
                     return CreateExplicitTransaction(trId);
 
                 default:

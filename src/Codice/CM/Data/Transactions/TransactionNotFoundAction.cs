@@ -7,6 +7,7 @@ namespace Codice.CM.Data.Transactions
     {
         None,
         Create,
-        Fail
+        Fail,
+        CreateEvenIfExpired
     }
 }

@@ -5,7 +5,6 @@ using System.Data;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
-using Codice.CM.Common.Mount;
 using Codice.CM.Data.Security;
 using Codice.CM.Server;
 using Codice.LogWrapper;

@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 
-using Codice.Core;
 using Codice.Utils;
 using Codice.Utils.Buffers;
 using Codice.LogWrapper;
@@ -59,7 +58,7 @@ namespace Codice.CM.Data.TreeReader
             if (revInfo == null)
                 return null;
 
-            if (revInfo.Type != RevisionType.DirectoryType)
+            if (revInfo.Type != EnumRevisionType.enDirectory)
             {
                 // file
                 return new TreeNode(string.Empty, revInfo);

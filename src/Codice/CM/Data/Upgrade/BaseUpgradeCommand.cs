@@ -1,6 +1,5 @@
 using Codice.LogWrapper;
 
-using Codice.CM.Data.Query;
 
 namespace Codice.CM.Data.Upgrade
 {

@@ -8,7 +8,6 @@ using Codice.LogWrapper;
 
 using Codice.CM.Server;
 using Codice.CM.Common;
-using Codice.CM.Data.Query;
 
 namespace Codice.CM.Data.Upgrade
 {

@@ -119,7 +119,7 @@ namespace Codice.CM.Data.Upgrade
             {
                 Dictionary<long, object> dirRevCache = new Dictionary<long, object>();
                 reader = mDataConn.ExecuteReader(conn, "SELECT iobjid FROM revision WHERE itype = " +
-                    (int)ObjectKind.Directory);
+                    (int)EnumRevisionType.enDirectory);
 
                 while (reader.Read())
                 {

@@ -2,8 +2,6 @@ using System;
 
 using Codice.LogWrapper;
 
-using Codice.CM.Data.Query;
-using Codice.CM.Data.Schema;
 using Codice.CM.Data.Upgrade;
 using Codice.CM.Common;
 

@@ -1,7 +1,6 @@
 using System;
 
 using Codice.CM.Common;
-using Codice.CM.Common.SqlServer;
 using Codice.CM.Data.SqlServer;
 using Codice.CM.Data.Upgrade;
 using Codice.LogWrapper;

@@ -471,7 +471,7 @@ namespace Codice.CM.Data.TreeReader.Cache.Local
 
             mRevisionIndex.Remove(csetTreeNode.RevInfo.Id);
 
-            if (csetTreeNode.RevInfo.Type != EnumRevisionType.EnumRevisionType_Directory)
+            if (csetTreeNode.RevInfo.Type != EnumRevisionType.enDirectory)
                 return;
 
             mTreeNodesCache.Remove(csetTreeNode);
@@ -527,7 +527,7 @@ namespace Codice.CM.Data.TreeReader.Cache.Local
                     continue;
                 }
 
-                if (childNode.RevInfo.Type != EnumRevisionType.EnumRevisionType_Directory)
+                if (childNode.RevInfo.Type != EnumRevisionType.enDirectory)
                 {
                     UpdateRevIndex(childNode);
 
