@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Codice.CM.Interfaces;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
-using Codice.CM.Common.Attributes;
 using Codice.CM.Data;
 
 namespace Codice.CM.Server

@@ -1,6 +1,6 @@
 using Codice.CM.Common;
-using Codice.CM.Common.BranchExplorerData;
-using Codice.CM.Data.ServerBranchExplorerData;
+using static Codice.CM.Common.BranchExplorerData;
+using static Codice.CM.Data.ServerBranchExplorerData;
 
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-using SystemRunner;
+using static Codice.CM.Server.SystemRunner;
 
 namespace Codice.CM.Server
 {

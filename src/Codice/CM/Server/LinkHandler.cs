@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.CM.Interfaces;
-using Codice.CM.Server.SecurityManager;
+using SecurityManager;
 using Codice.CM.Data;
 
 namespace Codice.CM.Server

@@ -3,7 +3,7 @@ using System.Threading;
 
 using Codice.CM.Common;
 using Codice.CM.Interfaces;
-using Codice.CM.Server.SecurityManager;
+using SecurityManager;
 
 namespace Codice.CM.Server
 {

@@ -4,7 +4,6 @@ using Codice.CM.Common;
 using Codice.LogWrapper;
 using Codice.CM.Interfaces;
 using Codice.CM.Data;
-using Codice.Threads;
 
 namespace Codice.CM.Server
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Common.NamedLocks.Exceptions;
 using Codice.CM.Interfaces;
 
 namespace Codice.CM.Server

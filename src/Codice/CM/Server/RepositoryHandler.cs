@@ -3,7 +3,6 @@ using System.Collections;
 using System.Diagnostics;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Util;
 using Codice.CM.Interfaces;
 using Codice.CM.Data;
 using PlasticPipe.Server;

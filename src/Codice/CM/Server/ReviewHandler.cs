@@ -211,6 +211,32 @@ namespace Codice.CM.Server
                 changesetId);
         }
 
+        /// <summary>
+        /// Reads the object that a review targets (a branch or a changeset) or the review itself;
+        /// null when the id names no such object.
+        /// </summary>
+        public ObjectInRepInfo GetObjectFromId(
+            RepId repId,
+            long objId)
+        {
+            ObjectType objType = DataQueryFactory.Get().GetObjectType(repId, objId);
+
+            switch (objType)
+            {
+                case ObjectType.Branch:
+                    return DataQueryFactory.Get().GetBranchInfo(repId, objId);
+
+                case ObjectType.ChangeSet:
+                    return DataQueryFactory.Get().FindChangesetByObjectId(repId, objId);
+
+                case ObjectType.Review:
+                    return DataQueryFactory.Get().GetReviewInfo(repId, objId);
+
+                default:
+                    return null;
+            }
+        }
+
         IReviewHandler mChained;
         bool mbIsInitialized;
     }

@@ -4,7 +4,6 @@ using System.Linq;
 using Codice.CM.Server;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
-using Codice.CM.Common.Attributes;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
 

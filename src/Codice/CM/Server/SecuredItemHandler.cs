@@ -13,18 +13,9 @@ using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Serialization.Replication;
 using Codice.CM.Common.Merge;
-using Codice.CM.Common.Sockets;
 using Codice.CM.Common.Tree;
 using Codice.CM.Common.Tree.Partial;
-using Codice.CM.Common.Mount;
-using Codice.CM.Common.Purge;
-using Codice.CM.Server.Store.Model;
-using Codice.CM.Server.Store.Model.Annotations;
-using Codice.CM.Server.Store.Model.Query;
 using Codice.CM.Data;
-using Codice.CM.Data.Obliterate;
-using Codice.CM.Data.Partial;
-using Codice.CM.Data.Purge;
 using Codice.CM.Server.Annotate;
 using Codice.CM.Server.Cloaked;
 using Codice.CM.Server.Diff;
@@ -729,6 +720,25 @@ namespace Codice.CM.Server
             CheckPermission(repId, changesetInfo.BranchId, Permissions.rmchangeset, true);
 
             return mChained.DeleteChangeset(repId, changesetId);
+        }
+
+        /// <summary>
+        /// Deletes the items with all their revisions; needs the obliterate permission on the
+        /// repository.
+        /// </summary>
+        public void Obliterate(RepId repId, LongArray itemIds)
+        {
+            if (mChained == null)
+                return;
+
+            if (!SecurityManager.SecurityFactory.GetCheckPermission().CheckRepositoryPermission(
+                repId, Permissions.obliterate))
+            {
+                throw SecurityManager.SecurityHandler.NewSecurityAclException(new SOTRepository(repId),
+                    Permissions.obliterate.ToString());
+            }
+
+            mChained.Obliterate(repId, itemIds);
         }
 
         public void ResetRepositoryDateIfEmpty(RepId repId, ulong utcTimeTicks)

@@ -2,7 +2,7 @@ using System;
 
 using Codice.CM.Common;
 using Codice.CM.Interfaces;
-using Codice.CM.Server.SecurityManager;
+using SecurityManager;
 
 namespace Codice.CM.Server
 {

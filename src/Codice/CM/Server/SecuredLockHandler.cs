@@ -3,7 +3,6 @@ using System;
 using Codice.CM.Common;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
-using Codice.Threads;
 
 namespace Codice.CM.Server
 {

@@ -1,11 +1,8 @@
 using System;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Attributes;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
-using Codice.CM.Server.Diagnostics;
-using Codice.Threads;
 
 namespace Codice.CM.Server
 {

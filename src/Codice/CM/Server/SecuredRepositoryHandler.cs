@@ -6,7 +6,6 @@ using Codice.LogWrapper;
 using PlasticPipe.Server;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Security;
 using Codice.CM.Interfaces;
 using Codice.CM.Data;
 
@@ -333,6 +332,8 @@ namespace Codice.CM.Server
             if ((mChained as RepositoryHandler)!=null)
                 (mChained as RepositoryHandler).InitOrganization(organization);
         }
+
+        IRepositoryHandler mChained;
 
         static readonly ILog mLog = LogManager.GetLogger("Repository");
     }

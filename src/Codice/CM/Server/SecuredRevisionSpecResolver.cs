@@ -1,7 +1,7 @@
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
-using Codice.CM.Server.SecurityManager;
+using SecurityManager;
 using Codice.CM.Data;
 
 namespace Codice.CM.Server

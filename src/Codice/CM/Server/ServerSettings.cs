@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 
 using Codice.CM.ConfigureHelper;
 using Codice.CM.Common;
-using Codice.CM.Common.Config;
 using Codice.CM.Server.Locator;
 using Codice.Utils;
 using Codice.LogWrapper;

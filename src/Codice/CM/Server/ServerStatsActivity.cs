@@ -1,13 +1,8 @@
 using System.Net.Sockets;
 
 using Codice.Client.BaseCommands;
-using Codice.Client.BaseCommands.BranchExplorer;
 using Codice.CM.Common;
 using Codice.CM.ConfigureHelper;
-using Codice.CM.IssueTracker;
-using Codice.CM.Server.Helpers;
-using Codice.CM.Server.Stats;
-using Codice.Database;
 using Codice.LogWrapper;
 
 using Codice.Utils;

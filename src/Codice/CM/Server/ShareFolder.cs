@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Storage;
 
 namespace Codice.CM.Server
 {

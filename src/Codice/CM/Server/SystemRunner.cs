@@ -14,7 +14,6 @@ using PlasticPipe.PlasticProtocol.Server;
 using PlasticPipe.PlasticProtocol.Server.Stubs;
 using PlasticPipe.Remoting;
 using PlasticPipe.Server;
-using PlasticPipe.RpcSocket;
 
 using Codice.GitRepo;
 using Codice.GitRepo.Config;
@@ -26,7 +25,6 @@ using Codice.Utils.Buffers;
 using CodiceApp.EventTracking;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Mergeinfo;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
 using Codice.CM.Server.Api;
@@ -41,8 +39,6 @@ using Codice.CM.Server.MergeRules;
 using Codice.CM.Server.Shell;
 using Codice.CM.Server.WatchDog;
 using Codice.CM.Server.WebSockets;
-using Codice.CM.Server.WebSockets.Handlers;
-using Codice.CM.Server.WebSockets.Handlers.Factories;
 
 namespace Codice.CM.Server
 {
@@ -665,7 +661,7 @@ namespace Codice.CM.Server
         /// it. Entries changed in place are removed and added again with the new EndPoint, so the
         /// next diff compares against the settings now in force.
         /// </summary>
-        internal void ReloadNetworkConf(Diff diff)
+        internal void ReloadNetworkConf(Configuration.NetworkConfiguration.Diff diff)
         {
             foreach (EndPoint endpoint in diff.ToStop())
             {
@@ -1014,7 +1010,7 @@ namespace Codice.CM.Server
                     List<EndPoint> runningEndPoints = mRunningServers.Select(
                         r => r.EndPoint).ToList();
 
-                    Diff diff = Diff.Create(runningEndPoints, networkConf);
+                    Configuration.NetworkConfiguration.Diff diff = Configuration.NetworkConfiguration.Diff.Create(runningEndPoints, networkConf);
                     if (diff.NothingChanged())
                     {
                         mLog.Info("network.conf file changed, but no relevant configuration changes detected. Skipping.");

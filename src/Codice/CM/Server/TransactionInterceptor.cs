@@ -10,7 +10,7 @@ using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Serialization.Replication;
 using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
-using Codice.CM.Server.PerfCounters.BlobPerformance;
+using static Codice.CM.Server.PerfCounters.BlobPerformance;
 using PlasticPipe.Server;
 using Codice.LogWrapper;
 
@@ -41,17 +41,17 @@ namespace Codice.CM.Server
             TransactionManager.Get().Shutdown();
         }
 
-        void OnInit(ICmService handler)
+        void OnInit(object handler)
         {
             OnInitRepId(RepId.Invalid, handler);
         }
 
-        void OnInitRepId(RepId repId, ICmService handler)
+        void OnInitRepId(RepId repId, object handler)
         {
             OnInit(repId, handler, false);
         }
 
-        void OnInitWithExplicitTransaction(RepId repId, ICmService handler)
+        void OnInitWithExplicitTransaction(RepId repId, object handler)
         {
             OnInit(repId, handler, true);
         }
@@ -66,7 +66,7 @@ namespace Codice.CM.Server
         /// method runs outside each caller's try block, so anything it throws skips OnError and no
         /// rollback runs.
         /// </summary>
-        void OnInit(RepId repId, ICmService handler, bool bCreateExplicitTransaction)
+        void OnInit(RepId repId, object handler, bool bCreateExplicitTransaction)
         {
             var organization = CmCallContext.Current.GetOrganization();
 

@@ -6,9 +6,7 @@ using System.Collections;
 using Codice.CM.Interfaces;
 using Codice.LogWrapper;
 using Codice.Utils;
-using Codice.CM.Common.Triggers;
 using Codice.CM.Common;
-using Codice.CM.Common.Transactions;
 using Codice.CM.Data;
 
 namespace Codice.CM.Server

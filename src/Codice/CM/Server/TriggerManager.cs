@@ -4,14 +4,13 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
-using Codice.CM.Common.Ideas;
 using Codice.CM.Common.Replication;
 using Codice.CM.Common.Merge;
 
 using Codice.CM.Interfaces;
-using Codice.CM.Triggers;
 using Codice.CM.Data;
-using Codice.CM.SecurityManager;
+using SecurityManager;
+using Codice.CM.Server.Triggers;
 
 namespace Codice.CM.Server
 {

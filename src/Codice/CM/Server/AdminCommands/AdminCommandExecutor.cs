@@ -4,7 +4,6 @@ using Codice.CM.Common;
 
 using PlasticPipe.Server;
 using Codice.CM.Data;
-using Codice.CM.EncryptionEngine;
 using Codice.Utils;
 
 namespace Codice.CM.Server.AdminCommands

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using PlasticPipe.Server;
-using Codice.CM.EncryptionEngine;
 using Codice.Utils;
 
 namespace Codice.CM.Server.AdminCommands

@@ -5,20 +5,7 @@ using Codice.CM.Common.Merge;
 
 namespace Codice.CM.Server.Checkin
 {
-    [Flags]
-    public enum TryCheckinOptions
-    {
-        None = 0,
-        IsGluonTryCheckin = 1,
-        SkipCheckMergeNeeded = 2
-    }
-
-    [Flags]
-    public enum CheckinOptions
-    {
-        None = 0,
-        SkipCheckMergeNeeded = 1
-    }
+    // CheckinOptions and TryCheckinOptions are declared in CheckinOptions.cs.
 
     /// <summary>
     /// Options travel as fake merge links appended at the end of the array, marked by a merge type

@@ -4,23 +4,16 @@ using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Tree;
-using Codice.CM.Common.Triggers;
 
 using Codice.CM.Data;
-using Codice.CM.Data.BlockStorage;
 
 using Codice.CM.Interfaces;
-using Codice.CM.Common.Checkin;
 
 using Codice.Utils;
 using Codice.LogWrapper;
-using Codice.CM.Server.DataStoreNotifications;
-using Codice.CM.Precondition;
 using Codice.CM.Common.Replication;
 using Codice.CM.Server.Checkin.Cloud;
 using Codice.CM.Server.Checkin;
-using Codice.CM.Server.Tree;
-using Codice.CM.Server.Triggers;
 
 namespace Codice.CM.Server.Checkin
 {

@@ -3,7 +3,7 @@ using System.Collections;
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
 
-using Codice.CM.Server.SecurityManager;
+using SecurityManager;
 
 namespace Codice.CM.Server.Checkin
 {

@@ -1,5 +1,4 @@
 using System;
-using Codice.CM.Common.Checkin;
 
 namespace Codice.CM.Server.Checkin
 {

@@ -3,10 +3,9 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
-using Codice.CM.Common.Mount;
 using Codice.CM.Data;
 using Codice.CM.Server.Merge;
-using Codice.CM.Server.SecurityManager;
+using SecurityManager;
 
 using Codice.LogWrapper;
 

@@ -1,7 +1,6 @@
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Tree;
-using Codice.CM.Common.Tree.Enums;
 using Codice.CM.Data;
 using Codice.LogWrapper;
 using System;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Server.Azure.Usage;
 using Codice.LogWrapper;
 
 namespace Codice.CM.Server.Cloud

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 
 using Codice.CM.Common;
-using Codice.CM.Server.Azure.Usage;
 using Codice.LogWrapper;
 
 namespace Codice.CM.Server.Cloud

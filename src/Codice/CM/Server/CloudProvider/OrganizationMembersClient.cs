@@ -7,9 +7,7 @@ using Codice.LogWrapper;
 using Newtonsoft.Json;
 using Codice.CM.Common;
 using System.ComponentModel.DataAnnotations;
-using Codice.CM.Server.Cfg;
 using System.Collections.Generic;
-using Codice.CM.EncryptionEngine;
 using Codice.Utils;
 
 namespace Codice.CM.Server.CloudProvider

@@ -1,4 +1,3 @@
-using Codice.CM.EncryptionEngine;
 using Codice.Utils;
 using System.Collections.Generic;
 

@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 
 using Codice.LogWrapper;
-using Codice.Utils.Text;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Collections.Generic;
 
 using Codice.LogWrapper;
-using Codice.Utils.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Reflection;
 using System.Collections.Generic;
 
-using Codice.Utils.Text;
 using Codice.LogWrapper;
 
 using Newtonsoft.Json;

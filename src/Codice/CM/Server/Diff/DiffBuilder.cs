@@ -1,7 +1,7 @@
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Tree;
-using Codice.CM.Common.Merge.Difference;
+using static Codice.CM.Common.Merge.Difference;
 
 namespace Codice.CM.Server.Diff
 {

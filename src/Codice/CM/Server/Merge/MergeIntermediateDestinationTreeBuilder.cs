@@ -1,5 +1,4 @@
 using Codice.CM.Common.Merge;
-using Codice.CM.Common.ObjectIdReservation;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Tree;
 using Codice.Utils;

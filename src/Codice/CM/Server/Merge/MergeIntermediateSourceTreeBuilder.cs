@@ -1,5 +1,4 @@
 using Codice.CM.Common.Merge;
-using Codice.CM.Common.ObjectIdReservation;
 using Codice.CM.Common.Tree;
 
 namespace Codice.CM.Server.Merge

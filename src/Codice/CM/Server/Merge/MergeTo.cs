@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Checkin;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Tree;
@@ -14,7 +13,6 @@ using Codice.CM.Server.Merge.MultiFile;
 using Codice.Client.BaseCommands.Merge;
 using Codice.Client.BaseCommands.Merge.MergeTo;
 using Codice.Client.Common.FsNodeReaders;
-using Codice.Client.Common.Merge;
 using Codice.Client.Common.Tree;
 using Codice.Client.Common.Xlinks;
 using Codice.LogWrapper;

@@ -8,11 +8,12 @@ using Codice.CM.Common.Serialization;
 using Codice.CM.Client.Differences;
 using Codice.CM.Client.Differences.Merge;
 using Codice.CM.SemanticMerge;
-using Codice.CM.SemanticMerge.TextComparer;
+using static Codice.CM.SemanticMerge.TextComparer;
 using Codice.CM.Server.Merge.MultiFile;
 using Codice.LogWrapper;
 using Codice.Tree;
 using Codice.Utils;
+using FileConflict = Codice.CM.Common.Merge.FileConflict;
 
 namespace Codice.CM.Server.Merge
 {

@@ -2,7 +2,6 @@ using System;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
-using Codice.CM.Common.Triggers;
 using Codice.CM.Common.Tree;
 using Codice.CM.Data;
 using Codice.LogWrapper;

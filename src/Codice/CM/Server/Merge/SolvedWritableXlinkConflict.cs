@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 
+using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 
 namespace Codice.CM.Server.Merge

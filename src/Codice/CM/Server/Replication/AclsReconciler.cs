@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.CM.Data;
-using Codice.CM.Data.Sql;
 using Codice.CM.Server.Serialization.Replication;
 using Codice.LogWrapper;
 

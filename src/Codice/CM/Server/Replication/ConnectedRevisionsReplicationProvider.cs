@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Mount;
-using Codice.CM.Common.Purge;
 using Codice.CM.Common.Replication;
 using Codice.CM.Server.Merge;
 using Codice.LogWrapper;

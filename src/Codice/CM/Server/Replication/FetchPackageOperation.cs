@@ -1,10 +1,8 @@
 using System;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Mount;
 using Codice.CM.Common.Replication;
 using Codice.CM.Common.Serialization;
-using Codice.CM.Common.Update;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
 using Codice.CM.Server.Replication.Clone;

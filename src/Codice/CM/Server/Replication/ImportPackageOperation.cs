@@ -5,10 +5,8 @@ using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.Replication;
 using Codice.CM.Common.Serialization;
-using Codice.CM.Common.Update;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
-using Codice.CM.Server.Mount;
 using Codice.CM.Server.PerfCounters;
 using Codice.LogWrapper;
 

@@ -11,26 +11,19 @@ using Codice.CM.Server.Cloud;
 using Codice.CM.Server.Replication.Cloud;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Mount;
 using Codice.CM.Common.Replication;
 
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Serialization.Replication;
 
-using Codice.Net.ServerProxy;
 using Codice.Utils;
 
 using Codice.LogWrapper;
 
-using Codice.CM.Server.Dispatcher;
 using Codice.CM.Server.PerfCounters;
 
 using Codice.CM.Data;
-using Codice.CM.Interfaces.Replication;
-using Codice.CM.Interfaces.Replication.Push;
 
-using Codice.CM.Server.Replication.Status;
-using Codice.CM.Server.NamedStreams;
 
 using RevisionInfo = Codice.CM.Common.RevisionInfo;
 

@@ -3,12 +3,9 @@ using System.IO;
 using System.Collections.Generic;
 
 using Codice.Utils;
-using Codice.Utils.Serialization;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Db;
 using Codice.CM.Common.Blobs;
-using Codice.CM.Common.Locks;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Serialization.Replication;
 
@@ -19,11 +16,9 @@ using Codice.CM.Data;
 using Codice.CM.Interfaces;
 
 using Codice.CM.Server;
-using Codice.CM.Server.Blobs;
 using Codice.CM.Server.Serialization;
 using Codice.CM.Server.Serialization.Replication;
 using Codice.CM.Server.Encryption;
-using Codice.CM.Server.Unification.Lock;
 using Codice.CM.Server.Replication.Data;
 using Codice.CM.Server.Replication.Hydrate;
 

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using Codice.CM.Common.Replication;
 using Codice.CM.Common;
 using Codice.CM.Data;
-using Codice.CM.Server.Replication.Producer;
 using Codice.CM.Server.Serialization.Replication;
 using Codice.CM.Common.Serialization.Replication;
 using Codice.LogWrapper;

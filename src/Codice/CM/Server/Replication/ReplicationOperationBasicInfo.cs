@@ -1,8 +1,6 @@
 using System.Collections;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Data;
-using Codice.CM.Common.NotFound;
 using Codice.CM.Common.Replication;
 using Codice.CM.Data;
 

@@ -2,7 +2,6 @@ using Codice.CM.Common;
 using Codice.CM.Server;
 
 using SecurityManager;
-using Codice.CM.Server.Info;
 
 namespace Codice.CM.Server.Replication
 {

@@ -10,17 +10,11 @@ using Codice.LogWrapper;
 
 using Codice.CM.Server.Serialization.Replication;
 using Codice.CM.Server.PerfCounters;
-using Codice.CM.Server.Replication.ObjIdExtInfo;
 
 using Codice.CM.Data;
-using Codice.CM.Data.Filter.Acl;
 using Codice.CM.Data.Replication;
 
 using Codice.CM.Common.Serialization.Replication;
-using Codice.CM.Common.Serialization.History;
-using Codice.CM.Common.Serialization.Config;
-using Codice.CM.Common.Serialization.Xlinks;
-using Codice.CM.Common.Serialization.Audit;
 
 namespace Codice.CM.Server.Replication
 {

@@ -4,12 +4,9 @@ using System.Collections.Generic;
 using System.Threading;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Locks;
 using Codice.CM.Common.Replication;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Data;
-using Codice.CM.Serialization;
-using Codice.CM.Server.Notifications;
 using Codice.CM.Server.Serialization.Replication;
 using Codice.LogWrapper;
 using Codice.Utils;

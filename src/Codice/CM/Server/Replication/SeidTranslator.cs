@@ -6,7 +6,7 @@ using Codice.CM.Common;
 using Codice.CM.Common.Replication;
 using Codice.CM.Server.Replication;
 using Codice.CM.Server.Serialization.Replication;
-using Codice.CM.SecurityManager;
+using SecurityManager;
 using Codice.LogWrapper;
 
 namespace Codice.CM.Server.Replication

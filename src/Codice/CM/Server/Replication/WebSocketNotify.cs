@@ -4,7 +4,7 @@ using System.Linq;
 using Codice.CM.Common;
 using Codice.CM.Common.Replication;
 using Codice.CM.Data;
-using Codice.CM.SecurityManager;
+using SecurityManager;
 using Codice.CM.Server.WebSockets;
 using Codice.LogWrapper;
 

@@ -5,31 +5,20 @@ using System.Net.Sockets;
 using System.Threading;
 
 using Codice.Client.Common;
-using Codice.Client.Common.Licensing;
 using Codice.CM.Common;
 using Codice.CM.Common.Replication;
-using Codice.CM.Common.CloudStorage.Manager;
-using Codice.CM.Common.Log;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Serialization.Replication;
-using Codice.CM.Common.Sockets;
-using Codice.CM.Common.Topology;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
 using Codice.CM.Server.Encryption;
 using Codice.CM.Server.Replication.Clone;
 using Codice.CM.Server.Replication.Data;
-using Codice.CM.Server.Replication.Protocol;
-using Codice.CM.Server.SecurityManager;
-using Codice.CM.Server.Store.DB;
-using Codice.CM.Server.Store.Entity;
-using Codice.Debug;
+using SecurityManager;
 using Codice.LogWrapper;
 using Codice.Utils;
-using Codice.CM.Common.Serialization.RemoteAccess;
 using Codice.CM.Common.Blobs;
-using Codice.CM.Server.Replication.Merge;
 using Codice.Client.Common.FsNodeReaders;
 
 namespace Codice.CM.Server.Replication

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Codice.CM.Common.Merge;
 using Codice.CM.SemanticMerge;
 using Codice.Tree;
+using Difference = Codice.CM.Common.Merge.Difference;
 
 namespace Codice.CM.Server.Merge.MultiFile
 {

@@ -2,8 +2,9 @@ using System.Collections.Generic;
 
 using Codice.CM.Common.Merge;
 using Codice.CM.SemanticMerge;
-using Codice.CM.SemanticMerge.TextComparer;
+using static Codice.CM.SemanticMerge.TextComparer;
 using Codice.Tree;
+using Difference = Codice.CM.Common.Merge.Difference;
 
 namespace Codice.CM.Server.Merge.MultiFile
 {

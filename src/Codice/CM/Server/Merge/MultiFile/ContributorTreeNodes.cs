@@ -5,6 +5,7 @@ using Codice.CM.SemanticMerge;
 using Codice.CM.SemanticMerge.MultiFile;
 using Codice.Tree;
 using System.Text;
+using Difference = Codice.CM.Common.Merge.Difference;
 
 namespace Codice.CM.Server.Merge.MultiFile
 {

@@ -8,6 +8,7 @@ using Codice.CM.SemanticMerge;
 using Codice.CM.SemanticMerge.MultiFile;
 using Codice.Tree;
 using Codice.Utils;
+using DiffChanged = Codice.CM.Common.Merge.DiffChanged;
 
 namespace Codice.CM.Server.Merge.MultiFile
 {

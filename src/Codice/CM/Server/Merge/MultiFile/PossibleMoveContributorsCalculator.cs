@@ -6,6 +6,7 @@ using Codice.CM.Common.Merge;
 using Codice.CM.SemanticMerge;
 using Codice.CM.SemanticMerge.MultiFile;
 using Codice.Tree;
+using Difference = Codice.CM.Common.Merge.Difference;
 
 namespace Codice.CM.Server.Merge.MultiFile
 {

@@ -2,6 +2,7 @@ using System.IO;
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.SemanticMerge;
+using Difference = Codice.CM.Common.Merge.Difference;
 
 namespace Codice.CM.Server.Merge.MultiFile
 {

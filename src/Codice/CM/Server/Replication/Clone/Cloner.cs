@@ -4,7 +4,6 @@ using System.Threading;
 
 
 using Codice.CM.Common;
-using Codice.CM.Common.Hash;
 using Codice.CM.Common.Replication;
 using System.Diagnostics;
 using Codice.CM.Server.Serialization.Replication;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Codice.CM.Common.Mount;
 
 namespace Codice.CM.Server.Replication.Cloud
 {
