@@ -23,7 +23,7 @@ namespace Codice.CM.Server.Apm
             List<ApmRequestEntry> requests,
             List<ApmEventEntry> events)
         {
-            IBulkResponse bulkResponse = null;
+            BulkResponse bulkResponse = null;
 
             try
             {
@@ -67,7 +67,7 @@ namespace Codice.CM.Server.Apm
             return result;
         }
 
-        static IBulkResponse TryBulkData<T>(
+        static BulkResponse TryBulkData<T>(
             ElasticClient client, string organization, string type, List<T> data) where T : class
         {
             int before = Environment.TickCount;
@@ -76,7 +76,7 @@ namespace Codice.CM.Server.Apm
                 organization, type, DateTime.UtcNow);
 
             var bulkResponse = client.Bulk(desc => desc.IndexMany(data,
-                (e, entry) => e.Index(indexName).Type(type).Document(entry)));
+                (e, entry) => e.Index(indexName).Document(entry)));
 
             mLog.DebugFormat("Uploading {0} {1} to elasticsearch in {2} ms",
                 data.Count, type, Environment.TickCount - before);
@@ -101,7 +101,7 @@ namespace Codice.CM.Server.Apm
         /// A response with an HTTP status counts as ApiError. No status at all, for example when
         /// the connection failed, counts as UnexpectedError.
         /// </summary>
-        static ResponseCode GetResponseCode(IBulkResponse response)
+        static ResponseCode GetResponseCode(BulkResponse response)
         {
             if (response.IsValid)
                 return ResponseCode.Ok;
@@ -115,7 +115,7 @@ namespace Codice.CM.Server.Apm
         /// Response details are logged only when an earlier bulk call had already returned before
         /// the exception.
         /// </summary>
-        static void LogException(Exception ex, IBulkResponse response)
+        static void LogException(Exception ex, BulkResponse response)
         {
             mLog.ErrorFormat("Try sending data to elasticsearch failed: {0}",
                 ex.Message);

@@ -1,5 +1,3 @@
-using Plug = Codice.CM.Common.Notification.Plug;
-
 namespace Codice.CM.Server.Devops
 {
     [System.Reflection.ObfuscationAttribute(Exclude = true)]

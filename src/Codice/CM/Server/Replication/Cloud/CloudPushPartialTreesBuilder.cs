@@ -7,7 +7,6 @@ using Codice.CM.Interfaces;
 using Codice.CM.Server.Cloud;
 using Codice.CM.Server.Serialization;
 using Codice.Utils;
-using PathHelper = Codice.CM.Common.PathHelper;
 
 namespace Codice.CM.Server.Replication.Cloud
 {

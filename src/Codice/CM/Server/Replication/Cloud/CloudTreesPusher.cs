@@ -26,7 +26,7 @@ namespace Codice.CM.Server.Replication.Cloud
         CloudTreesPusher(
             ICloudTreeWriter writer,
             ICloudTreeReader reader,
-            Data.ITransactionUsageUpdater transactionUsageUpdater)
+            Codice.CM.Data.ITransactionUsageUpdater transactionUsageUpdater)
         {
             mTreeWriter = writer;
             mTreeReader = reader;
@@ -36,7 +36,7 @@ namespace Codice.CM.Server.Replication.Cloud
         public static CloudTreesPusher Build(
             ICloudTreeWriter writer,
             ICloudTreeReader reader,
-            Data.ITransactionUsageUpdater transactionUsageUpdater)
+            Codice.CM.Data.ITransactionUsageUpdater transactionUsageUpdater)
         {
             CloudTreesPusher result = new CloudTreesPusher(
                 writer, reader, transactionUsageUpdater);
@@ -370,7 +370,7 @@ namespace Codice.CM.Server.Replication.Cloud
         ICloudTreeWriter mTreeWriter;
         ICloudTreeReader mTreeReader;
 
-        readonly Data.ITransactionUsageUpdater mTransactionUsageUpdater;
+        readonly Codice.CM.Data.ITransactionUsageUpdater mTransactionUsageUpdater;
 
         ChildrenItemsDiskCache mChildrenCache;
     }
