@@ -318,7 +318,7 @@ namespace Codice.CM.Server
             if (mbIsApmTrackingEnabled)
                 StartApmTracking(mApmScheduler);
 
-            mEventSenderScheduler = CodiceApp.EventTracking
+            mEventSenderScheduler = Codice.CM.Server
                 .EventTracking.Configure(
                     ServerConf.Get().IsCloud1(),
                     mbIsCloudEditionLocalServer,

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Merge;
 using Codice.CM.Server.Annotate;
 using Codice.LogWrapper;
 using Codice.CM.Data;
@@ -80,7 +81,7 @@ namespace Codice.CM.Server.Annotate
         void InitializeReplacedInfo(RepId repId, long itemId)
         {
             RevisionMerge[] allMerges = DataQueryFactory.Get().GetRevisionMerges(
-                repId, itemId, ObjectType.Item, MergeChangeType.Replace);
+                repId, itemId, ObjectType.Item, MergeChangeType.Replaced);
 
             foreach (RevisionMerge replacedMerge in allMerges)
             {

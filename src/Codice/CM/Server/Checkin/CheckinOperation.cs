@@ -616,7 +616,7 @@ namespace Codice.CM.Server.Checkin
             CmAssert.AssertIsNotNull(itemInfo, "Checkin: The item does not exist");
 
             // Only a directory revision can be a changeset root.
-            if (itemInfo.Type != ItemType.Directory)
+            if (itemInfo.Type != EnumItemType.enRootDirectory && itemInfo.Type != EnumItemType.enDirectory)
                 throw new CmException("NO_ROOT_REVISION", revInfo.Id);
         }
 

@@ -120,7 +120,7 @@ namespace Codice.CM.Server.Cloaked
             byte[] data,
             EnumCompressionType compression)
         {
-            if (compression == EnumCompressionType.Uncompressed)
+            if (compression == EnumCompressionType.None)
                 return LoadRulesFromData(data, data.Length);
 
             // Decompressed data is capped by this 5 MB pooled buffer; the finally block always

@@ -105,7 +105,7 @@ namespace Codice.CM.Server.Cloud
             return new ReferenceTreeNode(child.Name, child.FileRevisionId,
                 child.ItemFSProtection, child.IsDirectory ? 
                     EnumRevisionType.enDirectory :
-                    EnumRevisionType.enFile);
+                    EnumRevisionType.enBinaryFile);
         }
 
         RevisionInfo GetNewRevision(long revId)

@@ -317,7 +317,7 @@ namespace Codice.CM.Server.Merge
             // Past the moved case, the diff is expected to be a DiffChanged.
             DiffChanged removedChanged = changed as DiffChanged;
 
-            if (removedChanged.Status == Difference.DiffNodeStatus.New ||
+            if (removedChanged.Status == Difference.DiffNodeStatus.Added ||
                 removedChanged.Status == Difference.DiffNodeStatus.Changed)
             {
                 if (mbSrcDstWay)

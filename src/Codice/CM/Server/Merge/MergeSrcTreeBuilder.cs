@@ -65,7 +65,7 @@ namespace Codice.CM.Server.Merge
                 mv.ItemFSProtection,
                 mv.DstPath,
                 mv.DstParentItemId,
-                Difference.DiffNodeStatus.ItemDeleted);
+                Difference.DiffNodeStatus.Deleted);
         }
     }
 }

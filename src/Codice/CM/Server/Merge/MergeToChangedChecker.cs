@@ -100,7 +100,7 @@ namespace Codice.CM.Server.Merge
         /// </summary>
         static bool IsStructureChange(TreeChangedNode chgNode)
         {
-            if (!chgNode.Status.Equals(TreeChangedNode.TreeChangedNodeStatus.Changed))
+            if (!chgNode.Status.Equals(Common.Tree.TreeNodeStatus.Normal))
                 return false;
 
             if (!chgNode.HasChildren)

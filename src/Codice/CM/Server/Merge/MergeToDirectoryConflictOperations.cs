@@ -63,7 +63,7 @@ namespace Codice.CM.Server.Merge
             // move's destination path.
             return new DiffChanged(tree.RevInfo, dstDelete.ItemFSProtection,
                 dstDelete.DstPath, dstDelete.DstParentItemId,
-                Difference.DiffNodeStatus.ItemDeleted);
+                Difference.DiffNodeStatus.Deleted);
         }
 
         private static void AddRangeToDifferencesList(

@@ -144,7 +144,7 @@ namespace Codice.CM.Server.Merge
                 src.Base ?? src.RevInfo,
                 -1, src.Path,
                 src.ParentItemId,
-                Difference.DiffNodeStatus.enAdded);
+                Difference.DiffNodeStatus.Added);
 
             IntermediateFileConflict solvedFileConflict =
                 new IntermediateFileConflict(src, newConflictedVersion);

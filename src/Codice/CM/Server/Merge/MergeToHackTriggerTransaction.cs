@@ -23,7 +23,7 @@ namespace Codice.CM.Server.Merge
             RevisionInfo revInfo = new RevisionInfo();
             // The 128-bit guid is split across the two 64-bit fields Id and ItemId.
             GUIDStorer.GuidToLongs(guid, out revInfo.Id, out revInfo.ItemId);
-            ChangedNode changedNode = new ChangedNode("", revInfo, TreeNodeStatus.enNormal);
+            ChangedNode changedNode = new ChangedNode("", revInfo, TreeNodeStatus.Normal);
             mergeSource.wkChanges =
                 new SerializedTreeChangedNode(RepId.Invalid, changedNode, false);
         }

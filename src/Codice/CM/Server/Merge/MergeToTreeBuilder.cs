@@ -778,7 +778,7 @@ namespace Codice.CM.Server.Merge
 
             // A file is rebuilt from the delete's own revision info. A directory needs its full
             // subtree.
-            if (!rm.RevInfo.IsDirectory)
+            if (rm.RevInfo.Type != EnumRevisionType.enDirectory)
                 return new TreeNode(name, rm.RevInfo, rm.ItemFSProtection);
 
             // The deleted tree revinfo's are not valid, the full deleted tree

@@ -64,7 +64,7 @@ namespace Codice.CM.Server.Merge
                 LogApplyOperationError(
                     "The delete operation for the item {0} cannot be applied." +
                     "Because the item is missing in the tree.",
-                    op.Path);
+                    op.Path, error);
 
                 error = "Item cannot be deleted because it cannot be found.";
 
@@ -86,7 +86,7 @@ namespace Codice.CM.Server.Merge
                 LogApplyOperationError(
                     "The delete operation for the item {0} cannot be applied." +
                     "Because the parent item cannot be found",
-                    op.Path);
+                    op.Path, error);
 
                 error = "Item cannot be deleted because its parent cannot be found.";
 
@@ -99,7 +99,7 @@ namespace Codice.CM.Server.Merge
                 LogApplyOperationError(
                     "The delete operation for the item {0} cannot be applied." +
                     "Because the parent cannot be found",
-                    op.Path);
+                    op.Path, error);
 
                 error = "Item cannot be deleted because its parent cannot be found.";
 
@@ -113,7 +113,7 @@ namespace Codice.CM.Server.Merge
                 LogApplyOperationError(
                     "The delete operation for the item {0} cannot be applied." +
                     "Because the node cannot be found.",
-                    op.Path);
+                    op.Path, error);
 
                 error = "Item cannot be deleted because it cannot be found.";
 
@@ -142,7 +142,7 @@ namespace Codice.CM.Server.Merge
             {
                 LogApplyOperationError(
                     "The add operation for the item {0} cannot be applied." +
-                    "Because the parent is missing", op.Path);
+                    "Because the parent is missing", op.Path, error);
 
                 error = "Item cannot be added because its parent cannot be found.";
 
@@ -154,7 +154,7 @@ namespace Codice.CM.Server.Merge
             {
                 LogApplyOperationError(
                     "The add operation for the item {0} cannot be applied." +
-                    "Because the path is already in use.", op.Path);
+                    "Because the path is already in use.", op.Path, error);
 
                 error = "Item cannot be added because the path is already in use.";
 
@@ -183,7 +183,7 @@ namespace Codice.CM.Server.Merge
                 LogApplyMoveOperationError(
                     "The move operation  {0} -> {1} cannot be applied. " +
                     "Because the src parent item cannot be found.",
-                    op.SrcPath, op.DstPath);
+                    op.SrcPath, op.DstPath, error);
 
                 error = "Item cannot be moved because it cannot be found.";
 
@@ -196,7 +196,7 @@ namespace Codice.CM.Server.Merge
                 LogApplyMoveOperationError(
                     "The move operation  {0} -> {1} cannot be applied. " +
                     "Because the dst parent cannot be found.",
-                    op.SrcPath, op.DstPath);
+                    op.SrcPath, op.DstPath, error);
 
                 error = "Item cannot be moved because its destination cannot be found.";
 
@@ -209,7 +209,7 @@ namespace Codice.CM.Server.Merge
                 LogApplyMoveOperationError(
                     "The move operation  {0} -> {1} cannot be applied. " +
                     "Because the item cannot be found.",
-                    op.SrcPath, op.DstPath);
+                    op.SrcPath, op.DstPath, error);
 
                 error = "Item cannot be moved because it cannot be found.";
 
@@ -230,7 +230,7 @@ namespace Codice.CM.Server.Merge
                 LogApplyMoveOperationError(
                     "The move operation  {0} -> {1} cannot be applied. " +
                     "Because the src parent cannot be found.",
-                    op.SrcPath, op.DstPath);
+                    op.SrcPath, op.DstPath, error);
 
                 error = "Item cannot be moved because its source parent cannot be found.";
 
@@ -242,7 +242,7 @@ namespace Codice.CM.Server.Merge
                 LogApplyMoveOperationError(
                     "The move operation  {0} -> {1} cannot be applied. " +
                     "Because the dst path is already in use.",
-                    op.SrcPath, op.DstPath);
+                    op.SrcPath, op.DstPath, error);
 
                 error = "Item cannot be moved because the destination path is already in use.";
 
@@ -257,7 +257,7 @@ namespace Codice.CM.Server.Merge
                 LogApplyMoveOperationError(
                     "The move operation  {0} -> {1} cannot be applied. " +
                     "Because the item dst path is inside the own item",
-                    op.SrcPath, op.DstPath);
+                    op.SrcPath, op.DstPath, error);
 
                 error = "Item cannot be moved because the destination folder is a subfolder of the source folder.";
 

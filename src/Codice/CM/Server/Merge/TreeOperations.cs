@@ -137,7 +137,7 @@ namespace Codice.CM.Server.Merge
             // Directory revisions are never replaced; the call only logs a warning and returns.
             if (newRevInfo != null)
             {
-                if (newRevInfo.Type == RevisionInfo.Types.Directory)
+                if (newRevInfo.Type == EnumRevisionType.enDirectory)
                 {
                     mLog.WarnFormat("Directory revision can't be replaced (Item:{0}).", path);
                     return;

@@ -91,7 +91,7 @@ namespace Codice.CM.Server.Merge
         {
             // Only file or xlink replacement is allowed. A directory revision is logged and the
             // call returns null, so callers must handle null.
-            if (newRevInfo != null && newRevInfo.Type == RevisionType.Directory)
+            if (newRevInfo != null && newRevInfo.Type == EnumRevisionType.enDirectory)
             {
                 mLog.WarnFormat("Directory revision can't be replaced (Item:{0}).", path);
                 return null;

@@ -1043,7 +1043,7 @@ namespace Codice.CM.Server.Merge
 
             // Any other non-success status, such as an already done merge, is returned without
             // resolving.
-            if (mergeResult.Result.ResultStatus != MergeResultStatus.NoError)
+            if (mergeResult.Result.ResultStatus != MergeResultStatus.AncestorCalculated)
             {
                 // dstCsetId is restored to its value before classification, since the classifier
                 // may have changed it.
@@ -1155,8 +1155,8 @@ namespace Codice.CM.Server.Merge
         {
             MergeResult result = new MergeResult();
             result.ResultStatus = IsSubstractiveMerge(mergeType) ?
-                MergeResultStatus.SubstractiveMergeAlreadyDone :
-                MergeResultStatus.MergeAlreadyDone;
+                MergeResultStatus.AlreadySubtracted :
+                MergeResultStatus.MergeNotNeededAlreadyConnected;
 
             return result;
         }

@@ -1987,7 +1987,7 @@ namespace Codice.CM.Server.Replication
 
                 // Only file revisions are recorded as pushed files. A duplicate source id here
                 // would throw from Dictionary.Add.
-                if (newRevInfo.Type != RevisionInfoType.Directory)
+                if (newRevInfo.Type != EnumRevisionType.enDirectory)
                     mPushedSrcFileRevisionsBySrcId.Add(revInfo.Id, revInfo);
 
                 repObjBuilder.FillRevisionRepObject(

@@ -5,6 +5,7 @@ using Codice.CM.Common;
 using Codice.CM.Common.Replication;
 using Codice.CM.Data;
 using SecurityManager;
+using Codice.CM.Server.Serialization.Replication;
 using Codice.CM.Server.WebSockets;
 using Codice.LogWrapper;
 

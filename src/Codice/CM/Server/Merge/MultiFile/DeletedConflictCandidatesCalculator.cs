@@ -6,6 +6,7 @@ using Codice.CM.SemanticMerge;
 using Codice.CM.SemanticMerge.MultiFile;
 using static Codice.CM.SemanticMerge.TextComparer;
 using Codice.Tree;
+using ChangeDeleteConflict = Codice.CM.Common.Merge.ChangeDeleteConflict;
 
 namespace Codice.CM.Server.Merge.MultiFile
 {

@@ -9,6 +9,7 @@ using Codice.CM.SemanticMerge.MultiFile;
 using Codice.Tree;
 using Codice.Utils;
 using DiffChanged = Codice.CM.Common.Merge.DiffChanged;
+using FileConflict = Codice.CM.Common.Merge.FileConflict;
 
 namespace Codice.CM.Server.Merge.MultiFile
 {

@@ -7,6 +7,7 @@ using Codice.CM.SemanticMerge;
 using Codice.CM.SemanticMerge.MultiFile;
 using Codice.Tree;
 using Difference = Codice.CM.Common.Merge.Difference;
+using DiffMoved = Codice.CM.Common.Merge.DiffMoved;
 
 namespace Codice.CM.Server.Merge.MultiFile
 {

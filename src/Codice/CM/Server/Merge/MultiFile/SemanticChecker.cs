@@ -3,6 +3,7 @@ using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.SemanticMerge;
 using Difference = Codice.CM.Common.Merge.Difference;
+using DiffMoved = Codice.CM.Common.Merge.DiffMoved;
 
 namespace Codice.CM.Server.Merge.MultiFile
 {
