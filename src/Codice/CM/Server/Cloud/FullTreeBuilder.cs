@@ -140,7 +140,7 @@ namespace Codice.CM.Server.Cloud
                 if (!node.HasChildren)
                     continue;
 
-                foreach (var child in node.Children)
+                foreach (TreeNode child in node.Children)
                 {
                     remainingNodes.Enqueue(child);
                 }

@@ -62,7 +62,7 @@ namespace Codice.CM.Server.Cloud
             resolvedNode = new TreeNode(
                 reference.Name, referencedNode.RevInfo, reference.ItemFSProtection);
 
-            TreeNodeServer.SetChildren(resolvedNode, referencedNode, bIsPartial: true);
+            TreeNodeServer.SetChildren(resolvedNode, referencedNode, bCloneList: true);
             return true;
         }
 

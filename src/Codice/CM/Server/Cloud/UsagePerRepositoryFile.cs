@@ -4,6 +4,7 @@ using System.Linq;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
+using Codice.CM.Server.Azure.Usage;
 using Codice.LogWrapper;
 
 namespace Codice.CM.Server.Cloud

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 
 using Codice.CM.Common;
+using Codice.CM.Server.Azure.Usage;
 using Codice.LogWrapper;
 
 namespace Codice.CM.Server.Cloud

@@ -362,7 +362,7 @@ namespace Codice.CM.Server.Merge
                 }
 
                 ConflictListOperations.AddConflict(mResult.LoadedTwiceConflicts,
-                    new LoadedTwiceConflict(srcAdd, dstAdd), addToXlinkList: false);
+                    new LoadedTwiceConflict(srcAdd, dstAdd));
             }
         }
 

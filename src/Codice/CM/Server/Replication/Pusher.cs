@@ -758,7 +758,7 @@ namespace Codice.CM.Server.Replication
 
         void LockChangesets()
         {
-            TransactionLocker locker = TransactionManager.Get().Locker;
+            TransactionManager.ObjectLocker locker = TransactionManager.Get().Locker;
             locker.LockChangesetsInReplication(mRepId, mChangesets);
         }
 

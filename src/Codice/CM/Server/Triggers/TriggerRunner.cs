@@ -136,14 +136,33 @@ namespace Codice.CM.Server.Triggers
                 if (text == null)
                     continue;
 
-                int idx = text.IndexOf('#');
-                string path = idx < 0 ? text : text.Substring(0, idx);
-
-                if (MatchesAny(filter, path))
+                if (MatchesAny(filter, GetInputPath(text)))
                     return true;
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// Input lines are "path#spec" or, for check-ins, "ST path[ DIR][ XLINK]"
+        /// (PathWithStatusUtils).
+        /// </summary>
+        static string GetInputPath(string line)
+        {
+            int idx = line.IndexOf('#');
+            if (idx >= 0)
+                return line.Substring(0, idx);
+
+            if (line.Length > 3 && line[2] == ' ')
+                line = line.Substring(3);
+
+            if (line.EndsWith(" XLINK"))
+                line = line.Substring(0, line.Length - " XLINK".Length);
+
+            if (line.EndsWith(" DIR"))
+                line = line.Substring(0, line.Length - " DIR".Length);
+
+            return line;
         }
 
         static bool MatchesAny(string filter, string value)

@@ -157,7 +157,7 @@ namespace Codice.CM.Server.WebSockets
         /// </summary>
         bool IWebSocketRestAPIService.IsIssueTrackerConnected(string issueTrackerName)
         {
-            List<ClientsRegistry.Trigger> clientsFound = mClientsRegistry.GetClientsByTypeAndName(
+            List<string> clientsFound = mClientsRegistry.GetClientsByTypeAndName(
                 ClientType.IssueTrackerPlug, issueTrackerName);
 
             if (clientsFound.Count == 0)
@@ -175,7 +175,7 @@ namespace Codice.CM.Server.WebSockets
         async Task<string> IWebSocketRestAPIService.GetIssueUrl(
             string issueTrackerName, string taskNumber, string projectKey)
         {
-            List<ClientsRegistry.Trigger> clientsFound = mClientsRegistry.GetClientsByTypeAndName(
+            List<string> clientsFound = mClientsRegistry.GetClientsByTypeAndName(
                 ClientType.IssueTrackerPlug, issueTrackerName);
 
             // A missing plug is reported as PlugNotFoundException. The other plug requests below
@@ -212,7 +212,7 @@ namespace Codice.CM.Server.WebSockets
             string issueTrackerName, string taskNumber,
             string projectKey, string fieldName)
         {
-            List<ClientsRegistry.Trigger> clientsFound = mClientsRegistry.GetClientsByTypeAndName(
+            List<string> clientsFound = mClientsRegistry.GetClientsByTypeAndName(
                 ClientType.IssueTrackerPlug, issueTrackerName);
 
             if (clientsFound.Count == 0)
@@ -241,7 +241,7 @@ namespace Codice.CM.Server.WebSockets
         async Task IWebSocketRestAPIService.SetIssueFieldValue(string issueTrackerName,
             string taskNumber, string projectKey, string fieldName, string newValue)
         {
-            List<ClientsRegistry.Trigger> clientsFound = mClientsRegistry.GetClientsByTypeAndName(
+            List<string> clientsFound = mClientsRegistry.GetClientsByTypeAndName(
                 ClientType.IssueTrackerPlug, issueTrackerName);
 
             if (clientsFound.Count == 0)
@@ -270,7 +270,7 @@ namespace Codice.CM.Server.WebSockets
         async Task IWebSocketRestAPIService.CreateRelease(string issueTrackerName,
             string projectKey, string releaseName, string releaseComment, List<string> taskNumbers)
         {
-            List<ClientsRegistry.Trigger> clientsFound = mClientsRegistry.GetClientsByTypeAndName(
+            List<string> clientsFound = mClientsRegistry.GetClientsByTypeAndName(
                 ClientType.IssueTrackerPlug, issueTrackerName);
 
             if (clientsFound.Count == 0)
@@ -298,7 +298,7 @@ namespace Codice.CM.Server.WebSockets
         async Task<List<string>> IWebSocketRestAPIService.GetReleaseTasks(
             string issueTrackerName, string projectKey, string releaseName)
         {
-            List<ClientsRegistry.Trigger> clientsFound = mClientsRegistry.GetClientsByTypeAndName(
+            List<string> clientsFound = mClientsRegistry.GetClientsByTypeAndName(
                 ClientType.IssueTrackerPlug, issueTrackerName);
 
             if (clientsFound.Count == 0)
@@ -328,7 +328,7 @@ namespace Codice.CM.Server.WebSockets
         async Task IWebSocketRestAPIService.NotifyMessage(
             string notifierName, string text, List<string> recipients)
         {
-            List<ClientsRegistry.Trigger> clientsFound = mClientsRegistry.GetClientsByTypeAndName(
+            List<string> clientsFound = mClientsRegistry.GetClientsByTypeAndName(
                 ClientType.NotifierPlug, notifierName);
 
             if (clientsFound.Count == 0)
@@ -357,7 +357,7 @@ namespace Codice.CM.Server.WebSockets
             string ciName, string planName, string objectSpec,
             string comment, Dictionary<string, string> properties)
         {
-            List<ClientsRegistry.Trigger> clientsFound = mClientsRegistry.GetClientsByTypeAndName(
+            List<string> clientsFound = mClientsRegistry.GetClientsByTypeAndName(
                 ClientType.CIPlug, ciName);
 
             if (clientsFound.Count == 0)
@@ -389,7 +389,7 @@ namespace Codice.CM.Server.WebSockets
         async Task<PlanStatus> IWebSocketRestAPIService.GetPlanStatus(
             string ciName, string planName, string executionId)
         {
-            List<ClientsRegistry.Trigger> clientsFound = mClientsRegistry.GetClientsByTypeAndName(
+            List<string> clientsFound = mClientsRegistry.GetClientsByTypeAndName(
                 ClientType.CIPlug, ciName);
 
             if (clientsFound.Count == 0)

@@ -85,7 +85,7 @@ namespace Codice.CM.Server.Checkin.Cloud
                 if (!node.HasChildren)
                     continue;
 
-                foreach (var child in node.Children)
+                foreach (Codice.CM.Common.Tree.TreeNode child in node.Children)
                 {
                     // Add throws if the same node object appears twice, for example a node reached
                     // through two parents.
