@@ -9,6 +9,7 @@ using Codice.CM.Common;
 using System.ComponentModel.DataAnnotations;
 using System.Collections.Generic;
 using Codice.Utils;
+using static Codice.CM.Server.CloudProvider.CloudProvider;
 
 namespace Codice.CM.Server.CloudProvider
 {

@@ -1,4 +1,5 @@
 using Codice.Utils;
+using static Codice.CM.Server.CloudProvider.CloudProvider;
 using System.Collections.Generic;
 
 namespace Codice.CM.Server.CloudProvider

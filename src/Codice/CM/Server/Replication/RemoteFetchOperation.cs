@@ -290,11 +290,11 @@ namespace Codice.CM.Server.Replication
                 "Details: TotalRetries:{4} TotalDownloadedSizeWithRetries:{5}" +
                 "TotalMissing:{6} TotalErrors:{7}",
                 stats.TotalBlobs,
-                Client.Common.SizeConverter.ConvertToSizeString(stats.TotalBlobsSizeInBytes),
+                Codice.Client.Common.SizeConverter.ConvertToSizeString(stats.TotalBlobsSizeInBytes),
                 mRemoteRepInfo.Id,
                 stats.TotalTimeInMs,
                 stats.TotalRetries,
-                Client.Common.SizeConverter.ConvertToSizeString(stats.TotalTransmittedSizeInBytes),
+                Codice.Client.Common.SizeConverter.ConvertToSizeString(stats.TotalTransmittedSizeInBytes),
                 stats.MissingBlobs,
                 stats.FailedBlobs);
         }

@@ -605,7 +605,7 @@ namespace Codice.CM.Server.Replication
                         {
                             // Replication callers always see the subtransaction; other sources see
                             // it only until it finishes, then see the parent.
-                            if (source == ReplicationStatus.RequestSource.REPLICATION)
+                            if (source == ReplicationStatus.RequestSource.Server)
                                 return subtransactionOp;
 
                             if (!subtransactionOp.IsFinished())

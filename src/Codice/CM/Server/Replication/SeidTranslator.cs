@@ -93,7 +93,7 @@ namespace Codice.CM.Server.Replication
             EnumReplicationSEIDTranslationMode mode,
             SEIDTranslationTable translationTable)
         {
-            if (mode == EnumReplicationSEIDTranslationMode.estmCopySEIDWhenNotFound)
+            if (mode == EnumReplicationSEIDTranslationMode.estmCopy)
             {
                 return TranslateCopy(repseid);
             }
