@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
-using Codice.CM.Common.Mount;
 using Codice.CM.Data;
 using Codice.CM.Server.Merge;
 using SecurityManager;

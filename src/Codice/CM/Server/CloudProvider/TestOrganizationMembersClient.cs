@@ -1,5 +1,5 @@
-using Codice.CM.EncryptionEngine;
 using Codice.Utils;
+using static Codice.CM.Server.CloudProvider.CloudProvider;
 using System.Collections.Generic;
 
 namespace Codice.CM.Server.CloudProvider
