@@ -12,6 +12,10 @@ namespace Codice.Tree
         C,
         External,
         CPlusPlus,
-        PHP
+        PHP,
+        TEXT,
+        Unknown = Unsupported,
+        Invalid = Unsupported,
+        CPP = CPlusPlus
     }
 }

@@ -30,7 +30,7 @@ namespace Codice.CM.SemanticMerge
         /// FileDeclaration, or the cast yields null and the Errors assignment throws.
         /// </summary>
         Codice.Tree.TreeNode AdaptTree(
-            Tree tree,
+            ClangTree tree,
             List<Codice.Tree.Error> parsingErrors)
         {
             TreeConverter nodeConverter = new TreeConverter(mTranslationUnit);
@@ -117,7 +117,7 @@ namespace Codice.CM.SemanticMerge
                     // previous file behind.
                     mStats = null;
 
-                    Tree tree = Tree.Build(mTranslationUnit, filePath);
+                    ClangTree tree = ClangTree.Build(mTranslationUnit, filePath);
 
                     if (recoverer.NeedsToRewriteCode())
                         mTranslationUnit.UpdateAsciiSource(recoverer.RestoreOriginalText);

@@ -469,7 +469,7 @@ namespace Codice.CM.SemanticMerge
 
                 // if it's a container we want to find the comments inside the scope
                 int nodeEnd = node.End;
-                if (Tree.ContainerKinds.Contains(node.CursorKind)
+                if (ClangTree.ContainerKinds.Contains(node.CursorKind)
                     && node.Children.Count > 0)
                     nodeEnd = node.Children[0].Start;
 

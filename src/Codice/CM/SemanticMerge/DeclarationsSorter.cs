@@ -30,7 +30,7 @@ namespace Codice.CM.SemanticMerge
 
             foreach (Node n in node.Children)
             {
-                if (!Tree.ContainerKinds.Contains(n.CursorKind))
+                if (!ClangTree.ContainerKinds.Contains(n.CursorKind))
                     continue;
 
                 containers.Add(n);

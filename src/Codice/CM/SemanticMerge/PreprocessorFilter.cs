@@ -17,7 +17,7 @@ namespace Codice.CM.SemanticMerge
         }
 
         internal void ProcessPreprocessorDirectives(
-            Tree tree, List<Node> declarations
+            ClangTree tree, List<Node> declarations
         )
         {
             List<Node>
@@ -41,7 +41,7 @@ namespace Codice.CM.SemanticMerge
         }
 
         internal void FilterInnerMacroExpansion(
-            Tree tree, List<Node> declarations)
+            ClangTree tree, List<Node> declarations)
         {
             HashSet<Node> toRemove = new HashSet<Node>();
             // Walking backwards keeps the indexes of the entries not yet visited valid while nodes

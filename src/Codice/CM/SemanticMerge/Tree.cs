@@ -9,7 +9,7 @@ namespace Codice.CM.SemanticMerge
     /// Builds the declaration tree for one file from the libclang AST, keeping only the kinds in
     /// _parsed that belong to that file.
     /// </summary>
-    class Tree
+    class ClangTree
     {
         /// <summary>
         /// Only these kinds are descended into; members of other kinds are not visited.
@@ -71,7 +71,7 @@ namespace Codice.CM.SemanticMerge
         string _accessibility;
         readonly ClangSharp.File _file;
 
-        Tree(TranslationUnit tu, string path)
+        ClangTree(TranslationUnit tu, string path)
         {
             _tu = tu;
 
@@ -85,9 +85,9 @@ namespace Codice.CM.SemanticMerge
                 _accessibility);
         }
 
-        public static Tree Build(TranslationUnit tu, string path)
+        public static ClangTree Build(TranslationUnit tu, string path)
         {
-            Tree result = new Tree(tu, path);
+            ClangTree result = new ClangTree(tu, path);
             result.VisitAll();
             return result;
         }
