@@ -2,7 +2,6 @@ using System.Collections;
 using Codice.CM.Common;
 using Codice.CM.Client.Differences;
 using Codice.CM.Client.Differences.Graphic;
-using Codice.Diagnostics;
 
 namespace XDiffGui
 {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 using Codice.CM.Client.Differences.Graphic;
 using Codice.CM.SemanticMerge;
-using Codice.CM.SemanticMerge.TextComparer;
+using static Codice.CM.SemanticMerge.TextComparer;
 using Codice.Tree;
 
 namespace XDiffGui.Semantic

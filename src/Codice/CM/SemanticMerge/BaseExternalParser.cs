@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text;
 
-using Codice.CM.Common.Hash;
 using Codice.Client.Common;
 using Codice.LogWrapper;
 using Codice.Tree;

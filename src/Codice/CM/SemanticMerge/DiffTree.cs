@@ -1,5 +1,5 @@
 using Codice.Tree;
-using TextComparer;
+using static Codice.CM.SemanticMerge.TextComparer;
 
 namespace Codice.CM.SemanticMerge
 {

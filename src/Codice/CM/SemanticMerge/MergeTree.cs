@@ -1,10 +1,5 @@
 using Codice.Client.BaseCommands;
-using Codice.Client.BaseCommands.TextSyntax;
-using Codice.Client.BaseCommands.TextSyntax.Text;
-using Codice.Client.BaseCommands.TextSyntax.Text.Utils;
-using Codice.Client.BaseCommands.TextSyntax.Xml;
 using Codice.Client.Common;
-using Codice.Client.Common.Serializer.Protocol;
 
 using Codice.Utils;
 

@@ -5,11 +5,7 @@ using Codice.CM.Common.Merge;
 
 using Codice.Utils;
 using Codice.Client.Common;
-using Codice.Client.BaseCommands.TextSyntax;
-using Codice.Client.BaseCommands.TextSyntax.Text;
-using Codice.Client.BaseCommands.TextSyntax.Xml;
 
-using DDD = Codice.Client.Common.Serializer.Protocol;
 
 namespace Codice.CM.SemanticMerge
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 using Codice.CM.Common.Merge;
 
-using Codice.Client.BaseCommands.TextSyntax.Xml;
 using Codice.Client.Common;
 
 namespace Codice.CM.SemanticMerge

@@ -1,5 +1,5 @@
 using Codice.Tree;
-using TextComparer;
+using static Codice.CM.SemanticMerge.TextComparer;
 
 namespace Codice.CM.SemanticMerge
 {
@@ -82,7 +82,7 @@ namespace Codice.CM.SemanticMerge
 
             double deleteWeight = 0;
 
-            TreeNodeDictionary<TreeNode> deletedDictionary =
+            Dictionary<TreeNode, TreeNode> deletedDictionary =
                 differences.GetDeletedDictionary();
             foreach (var diff in deletedDictionary)
             {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 using Codice.Tree;
-using TextComparer;
+using static Codice.CM.SemanticMerge.TextComparer;
 
 namespace Codice.CM.SemanticMerge
 {

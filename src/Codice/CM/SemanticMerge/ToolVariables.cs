@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 
-using Codice.Client.BaseCommands.WebApi;
 
 namespace Codice.CM.SemanticMerge
 {

@@ -1,4 +1,3 @@
-using Codice.CM.Common.Diff;
 
 namespace Codice.CM.Client.Differences
 {

@@ -8,6 +8,8 @@ namespace Codice.CM.Client.Differences
         IgnoreEol,
         IgnoreWhiteSpaces,
         IgnoreEolWhiteSpaces,
-        NotIgnore
+        NotIgnore,
+        TextComparison = NotIgnore,
+        IgnoreIndentationChanges = IgnoreWhiteSpaces
     }
 }

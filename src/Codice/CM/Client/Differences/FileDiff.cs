@@ -6,10 +6,6 @@ using System.Text;
 using Codice.Client.BaseCommands;
 using Codice.Client.Common;
 using Codice.Client.Common.Threading;
-using Codice.Client.Common.WkTrees;
-using Codice.CM.Common.Diff;
-using Codice.Client.Differences.Algorithm;
-using Codice.Client.Differences;
 using Codice.Utils;
 
 namespace Codice.CM.Client.Differences

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Codice.CM.Common.Diff;
 
 namespace Codice.CM.Client.Differences
 {

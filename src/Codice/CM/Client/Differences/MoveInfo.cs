@@ -1,5 +1,3 @@
-using Codice.CM.Common.Diff;
-using Codice.Client.Differences;
 
 namespace Codice.CM.Client.Differences
 {

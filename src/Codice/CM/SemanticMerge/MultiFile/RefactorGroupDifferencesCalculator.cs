@@ -2,8 +2,6 @@ using System.Collections.Generic;
 
 using Codice.Utils;
 using Codice.Tree;
-using Codice.CM.Common.Differences.Visualization;
-using Codice.CM.Common.Differences.Semantic;
 
 namespace Codice.CM.SemanticMerge.MultiFile
 {

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 
 using Codice.Tree;
-using Codice.CM.Common.Differences.Semantic;
-using Codice.CM.Common.Differences.Visualization;
 
 namespace Codice.CM.SemanticMerge.MultiFile
 {

@@ -1,5 +1,4 @@
 using Codice.Tree;
-using Codice.CM.Common.Differences.Semantic;
 
 namespace Codice.CM.SemanticMerge.MultiFile {
     public class SemanticDiffInfoPair {

@@ -8,7 +8,7 @@ using Codice.CM.Common.Serialization;
 using Codice.CM.Client.Differences;
 using Codice.CM.Client.Differences.Merge;
 using Codice.CM.SemanticMerge;
-using Codice.CM.SemanticMerge.TextComparer;
+using static Codice.CM.SemanticMerge.TextComparer;
 using Codice.CM.Server.Merge.MultiFile;
 using Codice.LogWrapper;
 using Codice.Tree;

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 
 using Codice.LogWrapper;
-using Codice.Client.Common.Algorithms;
 
 namespace Codice.CM.Client.Differences.Graphic
 {

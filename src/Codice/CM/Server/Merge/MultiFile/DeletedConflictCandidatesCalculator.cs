@@ -4,7 +4,7 @@ using Codice.CM.Common.Merge;
 using Codice.CM.Common.Serialization;
 using Codice.CM.SemanticMerge;
 using Codice.CM.SemanticMerge.MultiFile;
-using Codice.CM.SemanticMerge.TextComparer;
+using static Codice.CM.SemanticMerge.TextComparer;
 using Codice.Tree;
 
 namespace Codice.CM.Server.Merge.MultiFile
