@@ -64,6 +64,14 @@ namespace ClangSharp
             return new File(InteropResolver.GetInterop().clang_getFile(Native, fileName));
         }
 
+        /// <summary>
+        /// The text from the offset to the end of the file.
+        /// </summary>
+        public string GetText(int offset)
+        {
+            return GetText(offset, AsciiSource.Length - offset);
+        }
+
         public string GetText(int offset, int length)
         {
             return Encoding.UTF8.GetString(Encoding.Latin1.GetBytes(AsciiSource, offset, length));

@@ -24,6 +24,8 @@ namespace Codice.CM.SemanticMerge
     {
         void Init(ParserRunnerInfo runnerInfo);
 
+        void SetDefaultRunnerInfo(ParserRunnerInfo runnerInfo);
+
         /// <summary>
         /// The result of each file is written to the descriptor file.
         /// </summary>

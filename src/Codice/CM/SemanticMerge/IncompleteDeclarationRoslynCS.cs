@@ -2,6 +2,7 @@ using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 
 using Codice.Tree;
+using Codice.CM.SemanticMerge.Parse.CS.Roslyn;
 
 namespace Codice.CM.SemanticMerge
 {

@@ -3,7 +3,7 @@ namespace Codice.CM.SemanticMerge
     /// <summary>
     /// Flag helpers for MovedType. They assume a bit-flag enum in which None is zero.
     /// </summary>
-    public class MovedTypesOperator
+    public static class MovedTypesOperator
     {
         public static bool IsEmpty(MovedType types)
         {
@@ -15,7 +15,7 @@ namespace Codice.CM.SemanticMerge
             return types == matchTo;
         }
 
-        public static bool ContainsAny(MovedType types, MovedType matchTo)
+        public static bool ContainsAny(this MovedType types, MovedType matchTo)
         {
             return (types & matchTo) != 0;
         }

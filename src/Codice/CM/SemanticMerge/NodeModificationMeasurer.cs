@@ -82,7 +82,7 @@ namespace Codice.CM.SemanticMerge
 
             double deleteWeight = 0;
 
-            Dictionary<TreeNode, TreeNode> deletedDictionary =
+            System.Collections.Generic.Dictionary<TreeNode, TreeNode> deletedDictionary =
                 differences.GetDeletedDictionary();
             foreach (var diff in deletedDictionary)
             {

@@ -6,6 +6,7 @@ using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 
 using Codice.Tree;
+using Codice.CM.SemanticMerge.Parse.CS.Roslyn;
 
 using Codice.LogWrapper;
 using Codice.Utils;

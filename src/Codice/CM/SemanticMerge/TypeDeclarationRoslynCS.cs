@@ -5,6 +5,7 @@ using Microsoft.CodeAnalysis.CSharp.Syntax;
 
 using Codice.LogWrapper;
 using Codice.Tree;
+using Codice.CM.SemanticMerge.Parse.CS.Roslyn;
 
 namespace Codice.CM.SemanticMerge
 {

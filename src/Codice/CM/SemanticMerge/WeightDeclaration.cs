@@ -7,31 +7,31 @@ namespace Codice.CM.SemanticMerge
     internal class WeightDeclaration
     {
         internal WeightDeclaration(
-            double variablesWeight,
-            double aliasWeight,
-            double typeWeight,
-            double returnTypeWeight,
-            double modifiersWeight,
-            double inheritanceWeight,
-            double initialializerWeight,
-            double atributesWeight,
-            double leadingCommentsWeight,
-            double trealingCommetnsWeight,
-            double bodyWeight,
-            double parameterWeight)
+            double variablesTotalWeight,
+            double optionalTypeOrAliasTotalWeight,
+            double optionalTypeTotalWeight,
+            double optionalReturnTypeTotalWeight,
+            double modifiersTotalWeight,
+            double inheritanceTotalWeight,
+            double initializerTotalWeight,
+            double attributesTotalWeight,
+            double leadingCommentsTotalWeight,
+            double trailingCommentsTotalWeight,
+            double bodyTotalWeight,
+            double parametersTotalWeight)
         {
-            mVariablesWeight = variablesWeight;
-            mAliasWeight = aliasWeight;
-            mTypeWeight = typeWeight;
-            mReturnTypeWeight = returnTypeWeight;
-            mModifiersWeight = modifiersWeight;
-            mInheritanceWeight = inheritanceWeight;
-            mInitialializerWeight = initialializerWeight;
-            mAtributesWeight = atributesWeight;
-            mLeadingCommentsWeight = leadingCommentsWeight;
-            mTrealingCommetnsWeight = trealingCommetnsWeight;
-            mBodyWeight = bodyWeight;
-            mParameterWeight = parameterWeight;
+            mVariablesWeight = variablesTotalWeight;
+            mAliasWeight = optionalTypeOrAliasTotalWeight;
+            mTypeWeight = optionalTypeTotalWeight;
+            mReturnTypeWeight = optionalReturnTypeTotalWeight;
+            mModifiersWeight = modifiersTotalWeight;
+            mInheritanceWeight = inheritanceTotalWeight;
+            mInitialializerWeight = initializerTotalWeight;
+            mAtributesWeight = attributesTotalWeight;
+            mLeadingCommentsWeight = leadingCommentsTotalWeight;
+            mTrealingCommetnsWeight = trailingCommentsTotalWeight;
+            mBodyWeight = bodyTotalWeight;
+            mParameterWeight = parametersTotalWeight;
             
             // The total is computed once, so every weight must be set through this constructor.
             // Example: body 5 and parameters 2, with the rest 0, gives 7.

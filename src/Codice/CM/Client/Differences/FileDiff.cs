@@ -5,7 +5,6 @@ using System.Text;
 
 using Codice.Client.BaseCommands;
 using Codice.Client.Common;
-using Codice.Client.Common.Threading;
 using Codice.Utils;
 
 namespace Codice.CM.Client.Differences

@@ -104,5 +104,10 @@ namespace Codice.CM.SemanticMerge.Parse.CS.Roslyn
         }
 
         const string SEPARATOR = ", ";
+
+        static VariableDeclarationSyntax GetVariableList(BaseFieldDeclarationSyntax entity)
+        {
+            return entity.Declaration;
+        }
     }
 }

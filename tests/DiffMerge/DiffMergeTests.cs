@@ -1,0 +1,191 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+
+using Codice.CM.Client.Differences;
+using Codice.CM.Client.Differences.Graphic;
+using Codice.CM.Client.Differences.Merge;
+using Codice.CM.SemanticMerge;
+using Codice.Tree;
+using XDiffGui.Semantic;
+
+using Xunit;
+
+namespace Tests.DiffMerge
+{
+    /// <summary>
+    /// Text diff, 3-way merge and semantic diff and merge, driven the way the server's merge-to
+    /// and the web admin's diff drive them.
+    /// </summary>
+    public class DiffMergeTests : IDisposable
+    {
+        public DiffMergeTests()
+        {
+            mDir = Path.Combine(Path.GetTempPath(), "diffmerge-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(mDir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(mDir, true);
+        }
+
+        [Fact]
+        public void TextMergeTakesChangesFromBothSides()
+        {
+            string result = Path.Combine(mDir, "result.txt");
+
+            bool merged = Automatic3WayMerge.Merge(
+                Write("base.txt", "a\nb\nc\nd\ne\nf\n"),
+                Write("src.txt", "a\nB\nc\nd\ne\nf\n"),
+                Write("dst.txt", "a\nb\nc\nd\nE\nf\n"),
+                result, ComparisonMethodTypes.IgnoreEol);
+
+            Assert.True(merged);
+            Assert.Equal("a\nB\nc\nd\nE\nf\n", File.ReadAllText(result));
+        }
+
+        [Fact]
+        public void TextMergeStopsOnConflict()
+        {
+            string result = Path.Combine(mDir, "result.txt");
+
+            bool merged = Automatic3WayMerge.Merge(
+                Write("base.txt", "a\nb\nc\n"),
+                Write("src.txt", "a\nsource\nc\n"),
+                Write("dst.txt", "a\ndestination\nc\n"),
+                result, ComparisonMethodTypes.IgnoreEol);
+
+            Assert.False(merged);
+            Assert.False(File.Exists(result));
+        }
+
+        [Fact]
+        public void LineDiffFindsMovedBlock()
+        {
+            string block = "moved one\nmoved two\nmoved three\nmoved four\n";
+            DiffComparableContent left = new DiffComparableContent(
+                DiffContent.Build("first\n" + block + "second\nthird\nfourth\n"),
+                ComparisonMethodTypes.IgnoreEol);
+            DiffComparableContent right = new DiffComparableContent(
+                DiffContent.Build("first\nsecond\nthird\nfourth\n" + block),
+                ComparisonMethodTypes.IgnoreEol);
+
+            DiffCollection diffs = TextDiffInfoCalculator.CalculateDifferences(
+                left, right, ComparisonMethodTypes.IgnoreEol);
+            ArrayList blocks = TextDiffInfoCalculator.GenerateDifferencesBlock(diffs);
+
+            IList moves = FileDiff.GetMoveInfo(blocks, ComparisonMethodTypes.IgnoreEol, 0.2, 3);
+
+            MoveBlock move = Assert.IsType<MoveBlock>(Assert.Single(moves.Cast<object>()));
+            Assert.Equal(2, move.BaseRange.StartLine);
+            Assert.Equal(5, move.BaseRange.EndLine);
+            Assert.Equal(5, move.CompareRange.StartLine);
+            Assert.Equal(8, move.CompareRange.EndLine);
+        }
+
+        [Fact]
+        public void SemanticMergeOfCSharpEditsToTwoMethods()
+        {
+            string baseCode = "class C\n{\n    int A() { return 1; }\n    int B() { return 2; }\n}\n";
+            string srcCode = "class C\n{\n    int A() { return 10; }\n    int B() { return 2; }\n}\n";
+            string dstCode = "class C\n{\n    int A() { return 1; }\n    int B() { return 20; }\n}\n";
+
+            AssertTextMergeConflicts(".cs", baseCode, srcCode, dstCode);
+
+            Assert.Equal(
+                "class C\n{\n    int A() { return 10; }\n    int B() { return 20; }\n}\n",
+                SemanticMerge(".cs", Language.CSharp, baseCode, srcCode, dstCode));
+        }
+
+        [Fact]
+        public void SemanticMergeOfCEditsToTwoFunctions()
+        {
+            string baseCode = "int a(void) { return 1; }\nint b(void) { return 2; }\n";
+            string srcCode = "int a(void) { return 10; }\nint b(void) { return 2; }\n";
+            string dstCode = "int a(void) { return 1; }\nint b(void) { return 20; }\n";
+
+            AssertTextMergeConflicts(".c", baseCode, srcCode, dstCode);
+
+            Assert.Equal(
+                "int a(void) { return 10; }\nint b(void) { return 20; }\n",
+                SemanticMerge(".c", Language.C, baseCode, srcCode, dstCode));
+        }
+
+        [Fact]
+        public void SemanticMergeLeavesSameMethodChangedTwiceToTheUser()
+        {
+            string baseCode = "class C\n{\n    int A() { return 1; }\n}\n";
+
+            Assert.False(AutomaticSemanticMerge.Merge(
+                Write("base.cs", baseCode),
+                Write("src.cs", baseCode.Replace("1", "2")),
+                Write("dst.cs", baseCode.Replace("1", "3")),
+                Path.Combine(mDir, "result.cs"), Language.CSharp,
+                ComparisonMethodTypes.IgnoreEol, new TextComparer.Settings(4, true)));
+        }
+
+        [Fact]
+        public void SemanticMergeThrowsWhenAContributorDoesNotParse()
+        {
+            string baseCode = "class C\n{\n    int A() { return 1; }\n}\n";
+
+            Assert.ThrowsAny<Exception>(() => AutomaticSemanticMerge.Merge(
+                Write("base.cs", baseCode),
+                Write("src.cs", "class C\n{\n    int A( { return 1; \n"),
+                Write("dst.cs", baseCode),
+                Path.Combine(mDir, "result.cs"), Language.CSharp,
+                ComparisonMethodTypes.IgnoreEol, new TextComparer.Settings(4, true)));
+        }
+
+        [Fact]
+        public void SemanticDiffFindsRenamedMethod()
+        {
+            SemanticDiffInfo info = SemanticDiffInfoCalculator.CalculateDifferences(
+                "class C\n{\n    int Old() { return 1; }\n}\n",
+                "class C\n{\n    int New() { return 1; }\n}\n",
+                new LanguageInfo(Language.CSharp, ".cs"),
+                new TextComparer.Settings(4, true));
+
+            DiffMoved renamed = Assert.IsType<DiffMoved>(Assert.Single(info.DiffResult.Differences));
+            Assert.Equal(MovedType.Renamed, renamed.MovedType);
+            Assert.Equal("Old", renamed.BaseDeclaration.Identifier);
+            Assert.Equal("New", renamed.Declaration.Identifier);
+        }
+
+        void AssertTextMergeConflicts(string extension, string baseCode, string srcCode, string dstCode)
+        {
+            Assert.False(Automatic3WayMerge.Merge(
+                Write("base" + extension, baseCode),
+                Write("src" + extension, srcCode),
+                Write("dst" + extension, dstCode),
+                Path.Combine(mDir, "text-result" + extension),
+                ComparisonMethodTypes.IgnoreEol));
+        }
+
+        string SemanticMerge(
+            string extension, Language language, string baseCode, string srcCode, string dstCode)
+        {
+            string result = Path.Combine(mDir, "result" + extension);
+
+            Assert.True(AutomaticSemanticMerge.Merge(
+                Write("base" + extension, baseCode),
+                Write("src" + extension, srcCode),
+                Write("dst" + extension, dstCode),
+                result, language,
+                ComparisonMethodTypes.IgnoreEol, new TextComparer.Settings(4, true)));
+
+            return File.ReadAllText(result);
+        }
+
+        string Write(string name, string content)
+        {
+            string path = Path.Combine(mDir, name);
+            File.WriteAllText(path, content);
+            return path;
+        }
+
+        readonly string mDir;
+    }
+}
