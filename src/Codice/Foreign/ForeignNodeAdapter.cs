@@ -6,6 +6,8 @@ using Codice.LogWrapper;
 
 namespace Codice.Foreign
 {
+    using Tree = LibGit2Sharp.Tree;
+
     /// <summary>
     /// Builds TreeForeignNode trees from Git trees. Directory subtrees are reused through a cache
     /// keyed by tree sha that persists across calls.

@@ -8,7 +8,7 @@ using Codice.LogWrapper;
 using Codice.CM.Common;
 
 using Codice.GitRepo.Config;
-using ValidateUser;
+using static Codice.GitRepo.ValidateUser;
 using LibGit2Sharp;
 using Codice.Foreign;
 

@@ -5,6 +5,8 @@ using LibGit2Sharp;
 
 namespace Codice.GitRepo
 {
+    using Tree = LibGit2Sharp.Tree;
+
     internal static class GitTreeWalker
     {
         /// <summary>

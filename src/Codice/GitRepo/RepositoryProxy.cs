@@ -7,7 +7,6 @@ using LibGit2Sharp;
 
 using Codice.Client.BaseCommands.Sync;
 using Codice.Client.BaseCommands.Sync.Storage;
-using Codice.Client.Common.Connection.ToPlastic;
 using Codice.CM.Common;
 using Codice.CM.Common.Sync;
 using Codice.Foreign;

@@ -9,10 +9,7 @@ using Codice.Client.Commands;
 using Codice.Client.BaseCommands.Sync;
 using Codice.Client.BaseCommands.Sync.Storage;
 using Codice.Client.Common;
-using Codice.Client.Common.Configuration;
-using Codice.Client.Common.Connection.ToPlastic;
 using Codice.CM.Common;
-using Codice.CM.Common.Selector;
 using Codice.CM.Interfaces;
 
 using PlasticPipe.Server;
@@ -135,7 +132,7 @@ namespace Codice.GitRepo
         {
             string repositoryName = GetRepositoryNameFromRequest(path);
 
-            GitServerConf gitServerConf = GitServerConf.GetConfiguration();
+            GitServerConfData gitServerConf = GitServerConf.GetConfiguration();
 
             if (!gitServerConf.IsExported(repositoryName))
                 throw new Exception(string.Format(

@@ -1,14 +1,10 @@
-using Codice.Client.Commands.Merge.Conflicts;
 using Codice.Client.Commands.Tree;
 using Codice.Client.Common;
 using Codice.CM.Common;
-using Codice.CM.Common.CheckinPolicies;
-using Codice.CM.Common.Sockets;
 using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
 using Codice.Foreign;
 using Codice.LogWrapper;
-using GitImporter;
 using System;
 
 namespace Codice.Client.BaseCommands.Import

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Codice.Client.BaseCommands.Import.Commit;
+using static Codice.Client.BaseCommands.Import.Commit;
 using Codice.Client.Common;
 using Codice.Foreign;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Codice.Client.BaseCommands.Sync.Drivers.Notification.FileSystem;
 using Codice.Client.BaseCommands.Sync.Storage;
 using Codice.Client.Common.FsNodeReaders;
 using Codice.CM.Common;

@@ -3,7 +3,6 @@ using Codice.Client.BaseCommands.Sync.Xlinks.Git;
 using Codice.CM.Common;
 
 using SyncData = Codice.Client.BaseCommands.Sync.Pull.Data;
-using Codice.Client.BaseCommands.Sync.Pull.Data.Git;
 
 namespace Codice.Client.BaseCommands.Sync
 {

@@ -6,12 +6,7 @@ using Codice.Client.Common;
 using Codice.CM.Common;
 using Codice.Client.Commands.TransformerRule;
 using Codice.Client.Commands.Mount;
-using Codice.Client.Renames;
-using Codice.Client.Common.WebApi;
-using static Codice.CM.Common.PlasticParallelProcess;
-using Codice.Client.Common.Connection;
 using Codice.LogWrapper;
-using Codice.Client.Common.Time;
 
 namespace Codice.Client.Commands.CheckIn
 {

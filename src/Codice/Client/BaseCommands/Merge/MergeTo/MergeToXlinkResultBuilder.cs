@@ -2,7 +2,7 @@ using System;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
-using Codice.CM.Common.Merge.Difference;
+using static Codice.CM.Common.Merge.Difference;
 using Codice.CM.Common.Tree;
 
 namespace Codice.Client.BaseCommands.Merge.MergeTo

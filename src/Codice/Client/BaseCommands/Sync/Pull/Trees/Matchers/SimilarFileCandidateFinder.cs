@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 
 using Codice.Client.BaseCommands.Sync.Pull.Data;
-using Codice.Client.BaseCommands.Sync.Pull.Trees.MergeGenerator;
 using Codice.Client.Commands.Tree;
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
-using Codice.Diff;
-using Codice.Threading;
 
 namespace Codice.Client.BaseCommands.Sync.Pull.Trees.Matchers
 {
