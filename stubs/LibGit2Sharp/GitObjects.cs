@@ -101,7 +101,18 @@ namespace LibGit2Sharp
         /// <summary>
         /// Throws when the tree is not in the database.
         /// </summary>
-        public Tree Tree { get { return new Tree(mDatabase, mCommit.Tree); } }
+        public Tree Tree
+        {
+            get
+            {
+                stock::LibGit2Sharp.Tree tree = mCommit.Tree;
+                if (tree == null)
+                    throw new InvalidOperationException(
+                        string.Format("The commit {0} is not in the database", Sha));
+
+                return new Tree(mDatabase, tree);
+            }
+        }
 
         public ObjectId TreeId { get { return new ObjectId(mCommit.Tree.Id); } }
 
