@@ -176,6 +176,14 @@ namespace Codice.Foreign
         }
 
         /// <summary>
+        /// Null when the object is not in the package or is of another type.
+        /// </summary>
+        T GetObject<T>(string sha, GitObjectType type) where T : GitObject
+        {
+            return mDatabase.Lookup(new ObjectId(sha), type) as T;
+        }
+
+        /// <summary>
         /// A sha not present in the local database counts as a reference.
         /// </summary>
         internal bool IsReference(string sha)

@@ -13,7 +13,7 @@ namespace Codice.Foreign
     /// Reads a remote Git repository for sync: downloads the pack, turns its commits into GitCommit
     /// entries, and serves trees, blobs, tags and reference names from the package.
     /// </summary>
-    public class GitPuller : IGitPuller, ICommitReferenceResolver, IRepositoryPuller
+    public class GitPuller : IGitPuller, ICommitReferenceResolver, IRepositoryPuller, IDisposable
     {
         /// <summary>
         /// Builds no downloader, so GetRevisions and Initialize, which use mDownloader, cannot run

@@ -31,7 +31,7 @@ namespace Codice.GitRepo
             List<ObjectId> commitObjects = new List<ObjectId>();
             mTreeHasher.ProcessTree(tree, commitObjects);
 
-            GitCommit commitToStore = mCommitBuilder.Build(commit, tree.Revision);
+            ObjectId commitToStore = mCommitBuilder.Build(commit, tree.Revision);
             string commitSha = commitToStore.Sha;
             mCommitsStorage.SaveCommitObjects(commitSha, commitObjects);
             return commitSha;

@@ -187,7 +187,7 @@ namespace Codice.GitRepo
 
             foreach (BranchInfo branch in branches)
             {
-                string sMapping = storage.GetBranchMapping(branch.Id);
+                TranslatedForeignReference sMapping = storage.GetBranchMapping(branch.Id);
                 if (sMapping == null && branch.Changeset != 0)
                     missingBranches.Add(branch);
             }
@@ -205,7 +205,7 @@ namespace Codice.GitRepo
             IList<MarkerInfo> missingMarkers = new List<MarkerInfo>();
             foreach (MarkerInfo marker in markers)
             {
-                string sMapping = storage.GetTagMapping(marker.Id);
+                TranslatedForeignReference sMapping = storage.GetTagMapping(marker.Id);
                 if (sMapping == null)
                     missingMarkers.Add(marker);
             }
@@ -311,7 +311,7 @@ namespace Codice.GitRepo
 
             foreach (BranchInfo branch in missingBranches)
             {
-                string sMapping = storage.GetBranchMapping(branch.Id);
+                TranslatedForeignReference sMapping = storage.GetBranchMapping(branch.Id);
 
                 if (sMapping == null)
                 {
@@ -330,7 +330,7 @@ namespace Codice.GitRepo
 
             foreach (MarkerInfo marker in missingMarkers)
             {
-                string sMapping = storage.GetTagMapping(marker.Id);
+                TranslatedForeignReference sMapping = storage.GetTagMapping(marker.Id);
 
                 if (sMapping == null && storage.HasChangesetMapping(marker.Changeset))
                 {
