@@ -61,7 +61,7 @@ namespace Codice.GitRepo
                 bool bForceAuth = GitServerConf.GetConfiguration().UseHttpBasicAuthentication;
                 if (bForceAuth)
                 {
-                    mListener.AuthenticationSchemes = AuthenticationSchemes.Basic;
+                    mListener.AuthenticationSchemeSelectorDelegate = SelectAuthenticationScheme;
                 }
 
                 string sPrefix = string.Format("http://+:{0}/", mPort);
@@ -192,10 +192,24 @@ namespace Codice.GitRepo
             return Server.GetRepositoryNameFromRequest(request.Repo);
         }
 
+        /// <summary>
+        /// Basic only for requests that carry credentials: the listener's own challenge of a
+        /// request without them stalls it when the client keeps the connection open, so that
+        /// challenge is sent by SetStatusCode.
+        /// </summary>
+        static AuthenticationSchemes SelectAuthenticationScheme(HttpListenerRequest req)
+        {
+            return req.Headers["Authorization"] == null ?
+                AuthenticationSchemes.Anonymous : AuthenticationSchemes.Basic;
+        }
+
         static void SetStatusCode(HttpListenerResponse resp, HttpStatusCode code)
         {
             try
             {
+                if (code == HttpStatusCode.Unauthorized)
+                    resp.AddHeader("WWW-Authenticate", "Basic realm=\"git\"");
+
                 resp.StatusCode = (int)code;
             }
             catch (Exception ex)
