@@ -5,7 +5,6 @@ using System.Net.Sockets;
 
 using Codice.Client.Common;
 using Codice.CM.Common;
-using Codice.CM.Common.NetworkPing;
 using Codice.LogWrapper;
 
 namespace PlasticPipe.Client

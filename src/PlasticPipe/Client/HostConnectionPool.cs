@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 
-using Codice.CM.Common.UI;
 using Codice.LogWrapper;
 
 

@@ -5,8 +5,8 @@ using System.Net.Sockets;
 using System.Threading;
 
 using PlasticPipe.PlasticProtocol.Messages;
-using PlasticPipe.PlasticProtocol.Client.StartSsl;
-using PlasticPipe.PlasticProtocol.Client.CapabilityNegotiation;
+using static PlasticPipe.PlasticProtocol.Client.StartSsl;
+using static PlasticPipe.PlasticProtocol.Client.CapabilityNegotiation;
 using Codice.CM.Common.Serialization;
 using Codice.LogWrapper;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Codice.LogWrapper;
 using PlasticPipe.Client;
-using PlasticPipe.Server.Auth;
 
 namespace PlasticPipe.Server
 {

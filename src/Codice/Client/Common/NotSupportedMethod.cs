@@ -3,7 +3,7 @@ using System.IO;
 using System.Net.Sockets;
 using System.Runtime.Serialization;
 
-using PlasticPipe.PlasticProtocol.Messages.MethodVersion;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 using Codice.CM.Common;
 

@@ -11,7 +11,7 @@ using Codice.Utils.Buffers;
 
 using PlasticPipe.Client;
 using PlasticPipe.PlasticProtocol.Messages;
-using PlasticPipe.PlasticProtocol.Messages.MethodVersion;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 using PlasticPipe.PlasticProtocol.Messages.Serialization;
 
 using static PlasticPipe.Client.InvokeMethodRetry;

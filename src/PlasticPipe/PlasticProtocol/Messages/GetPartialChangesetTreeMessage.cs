@@ -4,8 +4,6 @@ using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using PlasticPipe.PlasticProtocol.Messages.Serialization;
 using Codice.CM.Common.Tree;
-using Codice.CM.Common.Diff;
-using EnumerableAsync;
 
 namespace PlasticPipe.PlasticProtocol.Messages
 {

@@ -11,6 +11,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             ServerActivateRetryWrite,
             ClientPleaseStartLz4,
             Ok,
+            ServerActivateZip = Ok,
         };
 
         /// <summary>

@@ -11,11 +11,10 @@ using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.LogWrapper;
 using Codice.Utils.Buffers;
-using PlasticPipe.IO;
 using PlasticPipe.Server;
 using PlasticPipe.PlasticProtocol.Server.Stubs;
 using PlasticPipe.PlasticProtocol.Messages;
-using PlasticPipe.PlasticProtocol.Messages.MethodVersion;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 using PlasticPipe.PlasticProtocol.Messages.Serialization;
 using System.Security.Cryptography.X509Certificates;
 
@@ -551,7 +550,7 @@ namespace PlasticPipe.PlasticProtocol.Server
                         // Any number of call-context changes may come before the method byte. They
                         // change the stored context, which persists for later requests on this
                         // connection.
-                        while (method == PlasticMethods.ChangeCallContext)
+                        while (method == PlasticMethods.ChangeInCallContext)
                         {
                             ReceiveChangeInCallContext(mReader, mInitialCmCallContext);
                             CallLog.SetCallerInfo(mInitialCmCallContext);

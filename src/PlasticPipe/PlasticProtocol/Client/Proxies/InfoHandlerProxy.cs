@@ -7,7 +7,7 @@ using Codice.CM.Common.Serialization;
 
 using PlasticPipe;
 using PlasticPipe.PlasticProtocol.Messages;
-using PlasticPipe.PlasticProtocol.Messages.MethodVersion;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 using System.IO.Compression;
 
 namespace PlasticPipe.PlasticProtocol.Client.Proxies

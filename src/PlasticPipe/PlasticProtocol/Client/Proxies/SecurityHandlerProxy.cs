@@ -485,7 +485,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
         /// <summary>
         /// Gives wrappers access to the same invoker this proxy uses.
         /// </summary>
-        PlasticPipe.PlasticProtocol.Client.IInvokeMethod IPlasticProtocolProxy.GetInvokeMethod()
+        IInvokeMethod IPlasticProtocolProxy.GetInvokeMethod()
         {
             return mInvokeMethod;
         }

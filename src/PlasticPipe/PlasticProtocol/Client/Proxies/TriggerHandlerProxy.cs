@@ -125,7 +125,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
                 mServer, PlasticMethods.UpdateTrigger, request, response);
         }
 
-        PlasticPipe.PlasticProtocol.Client.IInvokeMethod IPlasticProtocolProxy.GetInvokeMethod()
+        IInvokeMethod IPlasticProtocolProxy.GetInvokeMethod()
         {
             return mInvokeMethod;
         }

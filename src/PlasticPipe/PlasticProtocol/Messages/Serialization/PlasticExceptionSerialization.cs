@@ -4,7 +4,7 @@ using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Merge;
 
-using MethodVersion;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 using Codice.CM.Common.Serialization.Replication;
 
 namespace PlasticPipe.PlasticProtocol.Messages.Serialization

@@ -54,8 +54,7 @@ namespace PlasticPipe.PlasticProtocol.Server.Stubs
                     return DeleteComment(reader, finished);
                 case PlasticMethods.EditComment:
                     return EditComment(reader, finished);
-                // GetObjectFromId sits at the end of the range and its handler is declared in
-                // another part of this partial class.
+                // GetObjectFromId sits at the end of the range.
                 case PlasticMethods.GetObjectFromId:
                     return GetObjectFromId(reader, finished);
                 case PlasticMethods.CreateCodeReviewComment:
@@ -156,6 +155,23 @@ namespace PlasticPipe.PlasticProtocol.Server.Stubs
 
             ReviewCommentInfoResponseMessage outMessage = new ReviewCommentInfoResponseMessage();
             outMessage.CommentInfo = comment;
+
+            return outMessage;
+        }
+
+        /// <summary>
+        /// Replies with the object of any type that has the id in the repository.
+        /// </summary>
+        INetworkMessage GetObjectFromId(PlasticBinaryReader reader, IStubReadFinished finished)
+        {
+            GetObjectFromIdMessage message = new GetObjectFromIdMessage();
+            message.Deserialize(reader);
+            finished.Notify();
+
+            ObjectInRepInfo objInfo = mReviewHandler.GetObjectFromId(message.RepId, message.ObjId);
+
+            ObjectInRepInfoResponseMessage outMessage = new ObjectInRepInfoResponseMessage();
+            outMessage.ObjInfo = objInfo;
 
             return outMessage;
         }
