@@ -105,9 +105,9 @@ namespace PlasticPipe.Server
 
                 foreach (Thread t in threads)
                 {
-                    // Threads still running a request after 100 ms are aborted.
-                    if (!t.Join(100))
-                        t.Abort();
+                    // Threads still running a request after 100 ms are left to end it: they are
+                    // background threads, and this runtime cannot abort a thread.
+                    t.Join(100);
                 }
 
                 mLog.DebugFormat("WorkerThreadPool. {0} threads finished", threads.Count);
@@ -225,8 +225,8 @@ namespace PlasticPipe.Server
                 if (runningThread == null)
                     return;
 
-                // Removed before the abort, so the pool count stops including the dying thread,
-                // and a replacement starts if work is waiting.
+                // Removed from the count, so a replacement starts if work is waiting while this
+                // thread is busy with the closed connection.
                 mThreadsCreated.Remove(runningThread.RunningThread);
                 mLog.DebugFormat("Thread {0} aborted. {1} still running",
                     runningThread.RunningThread.ManagedThreadId, mThreadsCreated.Count);
@@ -245,13 +245,12 @@ namespace PlasticPipe.Server
             CallLog.SetAborted(runningThread.RunningThread);
             int initTime = Environment.TickCount;
             int threadId = runningThread.RunningThread.ManagedThreadId;
-            // since we don't want to touch the socket, pass by the threadpool's locking
-            // now let's abort the thread and hope for the best
+            // since we don't want to touch the socket, pass by the threadpool's locking.
+            // This runtime cannot abort a thread (Thread.Abort throws), so the thread ends the
+            // request by itself on the closed socket and then goes back to wait for work.
             try
             {
-                //docs.microsoft.com/en-us/dotnet/api/system.threading.thread.abort
-                runningThread.RunningThread.Abort();
-                mLog.WarnFormat("Thread {0} aborted in {1} ms. conn {2,4}", threadId, Environment.TickCount - initTime, conn.GetConnId());
+                mLog.WarnFormat("Thread {0} left to end its request in {1} ms. conn {2,4}", threadId, Environment.TickCount - initTime, conn.GetConnId());
             }
             catch (Exception e)
             {

@@ -89,7 +89,7 @@ namespace Codice.CM.Server
 
                 IPlasticProtocolServer newServer = null;
 
-                if (endPoint.Type == NetworkConfiguration.EndPointType.Tcp)
+                if (endPoint.Type == NetworkConfiguration.EndPoint.TransportType.Tcp)
                 {
                     newServer = ServerBasedOnTcpSocket.Create(
                         stubList,
@@ -113,9 +113,9 @@ namespace Codice.CM.Server
 
                 System.Security.Cryptography.X509Certificates.X509Certificate cert = null;
 
-                // TLS 1.2 without encryption needs no certificate; every other security type needs
-                // one, or the endpoint is skipped.
-                if (endPoint.Security != NetworkConfiguration.SecurityType.TLSv1_2_without_encryption)
+                // An endpoint without security needs no certificate; every other security type
+                // needs one, or the endpoint is skipped.
+                if (endPoint.Security != NetworkConfiguration.EndPoint.SecurityType.None)
                 {
                     if (!string.IsNullOrEmpty(endPoint.SslPfxFile))
                     {
@@ -185,7 +185,7 @@ namespace Codice.CM.Server
         }
 
         const string DEFAULT_SELF_SIGNED_CERT_NAME = "ssl-certificate.pfx";
-        const string DEFAULT_SELF_SIGNED_CERT_PASS = "<self-signed-cert-password>";
+        const string DEFAULT_SELF_SIGNED_CERT_PASS = "PFX_PASSWORD_PLACEHOLDER";
 
         static readonly ILog mLog = LogManager.GetLogger("Daemon");
     }

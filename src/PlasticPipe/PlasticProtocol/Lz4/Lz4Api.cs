@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using Codice.Utils;
+using K4os.Compression.LZ4;
 
 namespace PlasticPipe.PlasticProtocol.Lz4
 {
@@ -24,11 +25,19 @@ namespace PlasticPipe.PlasticProtocol.Lz4
         [DllImport("lz4X64.dll", EntryPoint = "dll_LZ4_uncompress", CallingConvention = CallingConvention.Cdecl)]
         private static extern unsafe int LZ4_uncompress_x64(byte* source, byte* destination, int compressedSize, int maxDecompressedSize);
 
-        [DllImport("liblz4")]
-        private static extern unsafe int LZ4_compress_default(byte* source, byte* destination, int sourceSize, int maxDestSize);
+        /// <summary>
+        /// Elsewhere the managed LZ4 codec does the work: the same block format as the native
+        /// LZ4_compress_default and LZ4_decompress_safe, with no native library to install.
+        /// </summary>
+        private static unsafe int LZ4_compress_default(byte* source, byte* destination, int sourceSize, int maxDestSize)
+        {
+            return LZ4Codec.Encode(source, sourceSize, destination, maxDestSize);
+        }
 
-        [DllImport("liblz4")]
-        private static extern unsafe int LZ4_decompress_safe(byte* source, byte* destination, int compressedSize, int maxDecompressedSize);
+        private static unsafe int LZ4_decompress_safe(byte* source, byte* destination, int compressedSize, int maxDecompressedSize)
+        {
+            return LZ4Codec.Decode(source, compressedSize, destination, maxDecompressedSize);
+        }
 
         public static unsafe int LZ4_compress(byte* source, byte* destination, int sourceSize, int maxDestSize)
         {
