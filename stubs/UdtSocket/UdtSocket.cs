@@ -50,6 +50,8 @@ namespace PlasticPipe.Udt
         /// </summary>
         public void SetSocketOption(Enum option, int value) { throw NotAvailable(); }
 
+        public void SetLingerOption(LingerOption lingerOption) { throw NotAvailable(); }
+
         public int GetSocketOption(Enum option) { throw NotAvailable(); }
 
         public void Close()

@@ -106,7 +106,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
             RepId = SerializedObjectManager.DeserializeRepId(reader);
 
-            RevIds = new LongArray();
+            RevIds = new LongArray(null);
             RevIds.Deserialize(reader);
         }
     }

@@ -37,7 +37,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             RepId = SerializedObjectManager.DeserializeRepId(reader);
             Path = reader.ReadString();
             Tag = reader.ReadString();
-            BrIds = new LongArray();
+            BrIds = new LongArray(null);
             BrIds.Deserialize(reader);
         }
     }

@@ -55,7 +55,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
         public void Deserialize(PlasticBinaryReader reader)
         {
             Version = MethodVersion.DeserializeCheckVersionZero(reader);
-            RepIds = new RepIdArray();
+            RepIds = new RepIdArray(null);
             RepIds.Deserialize(reader);
 
             // The count read here sizes the array directly, so zero gives an empty array and a

@@ -28,7 +28,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             // A fresh source is built and then filled from the stream.
-            MergeSource = new SerializedMergeSource();
+            MergeSource = new SerializedMergeSource(null);
             MergeSource.Deserialize(reader);
 
             ItemId = reader.ReadInt64();

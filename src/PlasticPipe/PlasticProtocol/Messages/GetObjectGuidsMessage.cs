@@ -27,7 +27,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
             RepId = SerializedObjectManager.DeserializeRepId(reader);
             // A fresh array is built on each read and then filled from the stream.
-            ObjIds = new LongArray();
+            ObjIds = new LongArray(null);
             ObjIds.Deserialize(reader);
         }
     }

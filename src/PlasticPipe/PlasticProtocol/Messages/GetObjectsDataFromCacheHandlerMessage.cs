@@ -38,7 +38,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             Version = MethodVersion.DeserializeCheckVersionZero(reader);
             RepInfo = PlasticPipe.PlasticProtocol.Messages.Serialization.
                 ObjectSerialization.DeserializeRepositoryInfo(reader);
-            RevIds = new LongArray();
+            RevIds = new LongArray(null);
             RevIds.Deserialize(reader);
             int n = reader.ReadInt32();
             // A negative count is rejected. A count of zero gives an empty array.
@@ -49,7 +49,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             for (int i = 0; i < n; i++)
                 types.Add((EnumDataType)reader.ReadByte());
             Types = types.ToArray();
-            Segments = new ULongArray();
+            Segments = new ULongArray(null);
             Segments.Deserialize(reader);
         }
     }

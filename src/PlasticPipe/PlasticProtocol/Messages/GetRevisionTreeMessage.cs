@@ -80,7 +80,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             Version = MethodVersion.DeserializeCheckVersionZero(reader);
             RepId = SerializedObjectManager.DeserializeRepId(reader);
 
-            ItemIds = new LongArray();
+            ItemIds = new LongArray(null);
             ItemIds.Deserialize(reader);
         }
     }

@@ -25,7 +25,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             writer.WriteString(Tag);
 
             if (BrIds == null)
-                BrIds = new LongArray();
+                BrIds = new LongArray(null);
 
             BrIds.Serialize(writer);
         }
@@ -41,7 +41,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             RepId = SerializedObjectManager.DeserializeRepId(reader);
             Path = reader.ReadString();
             Tag = reader.ReadString();
-            BrIds = new LongArray();
+            BrIds = new LongArray(null);
             BrIds.Deserialize(reader);
         }
     }

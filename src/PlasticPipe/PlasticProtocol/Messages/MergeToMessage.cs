@@ -20,7 +20,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
         public void Deserialize(PlasticBinaryReader reader)
         {
             Version = MethodVersion.DeserializeCheckVersionZeroOrOne(reader);
-            MergeSource = new SerializedMergeSource();
+            MergeSource = new SerializedMergeSource(null);
             MergeSource.Deserialize(reader);
         }
     }
@@ -48,7 +48,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
         {
             Version = MethodVersion.DeserializeCheckVersionZeroOrOne(reader);
 
-            MergeSource = new SerializedMergeSource();
+            MergeSource = new SerializedMergeSource(null);
             MergeSource.Deserialize(reader);
             Comment = reader.ReadString();
         }

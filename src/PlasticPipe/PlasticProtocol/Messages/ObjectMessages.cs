@@ -4,6 +4,7 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
+using Codice.CM.Common.Merge;
 using Codice.CM.Common.Tree;
 
 using PlasticPipe.PlasticProtocol.Messages.Serialization;

@@ -26,7 +26,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             // A fresh array is built on each read and then filled from the stream.
-            RevisionInfos = new RevisionInfoArray();
+            RevisionInfos = new RevisionInfoArray(null);
             RevisionInfos.Deserialize(reader);
         }
     }

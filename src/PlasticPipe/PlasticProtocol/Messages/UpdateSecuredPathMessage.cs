@@ -34,7 +34,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
             RepId = SerializedObjectManager.DeserializeRepId(reader);
             SecuredPathId = reader.ReadInt64();
-            BrIds = new LongArray();
+            BrIds = new LongArray(null);
             BrIds.Deserialize(reader);
         }
     }

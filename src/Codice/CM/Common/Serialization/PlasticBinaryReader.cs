@@ -119,9 +119,9 @@ namespace Codice.CM.Common.Serialization
             return mCounter.Inner;
         }
 
-        public long GetReadBytes()
+        public int GetReadBytes()
         {
-            return mCounter.ReadBytes;
+            return (int)mCounter.ReadBytes;
         }
 
         static T Guard<T>(Func<T> read)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Codice.Client.Common;
 using Codice.LogWrapper;
-using PlasticPipe.Configuration;
 
 namespace Codice.CM.Server.Configuration
 {
