@@ -61,7 +61,7 @@ namespace PlasticPipe.Tube
                 ct.Stop("authenticate");
 
                 writer = new PlasticBinaryWriter(sslTubeServerStream);
-                reader = new BinaryReader(sslTubeServerStream);
+                reader = new PlasticBinaryReader(sslTubeServerStream);
 
                 ct.Start("handshake");
                 remoteHostname = PerformHandshake(

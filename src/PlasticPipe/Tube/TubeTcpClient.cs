@@ -18,7 +18,7 @@ namespace PlasticPipe.Tube
             get
             {
                 if (mBinaryReader == null)
-                    mBinaryReader = new BinaryReader(mSslStream);
+                    mBinaryReader = new PlasticBinaryReader(mSslStream);
 
                 return mBinaryReader;
             }
