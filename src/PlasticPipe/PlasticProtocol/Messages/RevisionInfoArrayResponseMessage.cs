@@ -2,7 +2,6 @@ using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using PlasticPipe.PlasticProtocol.Messages.Serialization;
 using Codice.CM.Common.Tree;
-using Codice.CM.Common.Diff;
 
 namespace PlasticPipe.PlasticProtocol.Messages
 {
@@ -27,7 +26,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             // A fresh array is built on each read and then filled from the stream.
-            RevisionInfos = new RevisionInfoArray();
+            RevisionInfos = new RevisionInfoArray(null);
             RevisionInfos.Deserialize(reader);
         }
     }
