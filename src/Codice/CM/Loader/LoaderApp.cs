@@ -127,7 +127,7 @@ namespace Codice.CM.Loader
                 return JetConvertToCloudBlobCommand.Run(sargs);
 
             if (subcommand == ServerArguments.ADMIN_PWD_SUBCOMMAND)
-                return Codice.CM.Loader.AdminConsolePwd.AdminConsolePwd.Run(subcommandArgs);
+                return global::AdminConsolePwd.AdminConsolePwd.Run(subcommandArgs);
 
             return 1;
         }
@@ -252,10 +252,10 @@ namespace Codice.CM.Loader
             // The configured value is combined with the default size table; each entry pairs a
             // buffer size with a count, e.g. "32KB=40" allows 40 buffers of 32KB before callers
             // wait.
-            FlexibleBufferPoolConfig numBuffersBeforeWait = FlexibleBufferPoolConfig.GetNumBuffersBeforeWaitBySize(ServerConf.Get().GetBufferPoolNumBuffersBeforeWait(), "32KB=40;64KB=40;128KB=20;256KB=20;512KB=10;1MB=10;2MB=10;4MB=20;8MB=20;16MB=10");
+            Dictionary<int, int> numBuffersBeforeWait = FlexibleBufferPoolConfig.GetNumBuffersBeforeWaitBySize(ServerConf.Get().GetBufferPoolNumBuffersBeforeWait(), "32KB=40;64KB=40;128KB=20;256KB=20;512KB=10;1MB=10;2MB=10;4MB=20;8MB=20;16MB=10");
             // Same size keys as above, but the values are wait times; larger buffers get longer
             // waits, from 10 for 32KB up to 200 for 16MB.
-            FlexibleBufferPoolConfig waitTimes = FlexibleBufferPoolConfig.GetWaitTimesBySize(ServerConf.Get().GetBufferPoolWaitTime(), "32KB=10;64KB=10;128KB=25;256KB=25;512KB=25;1MB=50;2MB=50;4MB=100;8MB=150;16MB=200");
+            Dictionary<int, int> waitTimes = FlexibleBufferPoolConfig.GetWaitTimesBySize(ServerConf.Get().GetBufferPoolWaitTime(), "32KB=10;64KB=10;128KB=25;256KB=25;512KB=25;1MB=50;2MB=50;4MB=100;8MB=150;16MB=200");
 
             FlexibleBufferPool flexibleBufferPool = FlexibleBufferPool.BuildPool(minBufferSize, maxBufferSize, numBuffersBeforeWait, waitTimes);
             // The pool is published as the shared instance, so it must be built before any
@@ -1222,8 +1222,8 @@ namespace Codice.CM.Loader
         {
             EnumEditionCapabilities capability =
                 ServerArguments.IsWindows() ?
-                    EnumEditionCapabilities.WindowsServer :
-                    EnumEditionCapabilities.LinuxServer;
+                    EnumEditionCapabilities.Windows :
+                    EnumEditionCapabilities.OtherOS;
 
             if (EditionManager.Get().CheckCapability(capability))
                 return;

@@ -111,7 +111,7 @@ namespace Codice.CM.PlasticCacheServer
                 lruFile,
                 mLru,
                 TimeSpan.FromMinutes(3),
-                new Codice.CM.Server.StandardMemoryLock());
+                new Codice.CM.Server.StandardMemoryLock(), null);
 
             // The cache is trimmed to the maximum size every 10 minutes, starting 10 minutes after
             // startup.
@@ -121,7 +121,7 @@ namespace Codice.CM.PlasticCacheServer
                 lruFile,
                 mLru,
                 TimeSpan.FromMinutes(10),
-                TimeSpan.FromMinutes(10));
+                TimeSpan.FromMinutes(10), null, null);
         }
 
         /// <summary>
@@ -166,7 +166,7 @@ namespace Codice.CM.PlasticCacheServer
             StubList stubs = new StubList();
             stubs.RegisterHandler(CACHEHANDLER_SERVICE_NAME, cacheHandler);
 
-            return ServerBasedOnTcpSocket.ForRemoting(stubs);
+            return ServerBasedOnTcpSocket.ForRemoting(stubs, Codice.Utils.Buffers.FlexibleBufferPool.Shared);
         }
 
         string mRemotingFile;

@@ -17,7 +17,6 @@ using Codice.CM.Server;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Daemon;
-using Codice.CM.Daemon.ServiceLauncher;
 
 namespace Codice.CM.PlasticCacheServer
 {
@@ -42,7 +41,7 @@ namespace Codice.CM.PlasticCacheServer
             InitLocalization();
 
             LoggerSetup.SetLogConfFile("plasticcached.log.conf");
-            LoggerSetup.ConfigureLogging();
+            LoggerSetup.ConfigureLogging(null);
 
             CertificateUi.RegisterHandler(
                 new WhitelistServerCertificateChecker());
@@ -175,7 +174,7 @@ namespace Codice.CM.PlasticCacheServer
         {
             try
             {
-                ServiceHandler.LaunchService(runner, SERVICE_NAME);
+                ServiceHandler.LaunchService(runner, SERVICE_NAME, null);
             }
             catch (Exception e)
             {
@@ -194,7 +193,7 @@ namespace Codice.CM.PlasticCacheServer
                 Daemon.Daemon.LaunchUnixDaemon(
                     runner,
                     PLASTICD_LOCK_FILE,
-                    bListenAfterStart);
+                    bListenAfterStart, null);
             }
             catch (Exception e)
             {
@@ -215,7 +214,7 @@ namespace Codice.CM.PlasticCacheServer
 
                 // The callback runs on another thread and only sets the flag the polling loop
                 // checks.
-                runner.Init(false, () => { bEndLoop = true; });
+                runner.Init(false, () => { bEndLoop = true; }, null);
 
                 while (true)
                 {

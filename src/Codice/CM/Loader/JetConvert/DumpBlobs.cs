@@ -8,7 +8,7 @@ using Codice.Utils.Buffers;
 
 using DatalayerFs;
 using DatalayerFs.Serializers;
-using DatalayerFs.Cloud.UploadWriteCacheToCloud;
+using static DatalayerFs.Cloud.UploadWriteCacheToCloud;
 
 namespace Codice.CM.Loader.JetConvert
 {

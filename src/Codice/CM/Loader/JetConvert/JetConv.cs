@@ -6,7 +6,7 @@ using Codice.LogWrapper;
 using Codice.Utils.Buffers;
 using Codice.CM.Common.Serialization;
 using DatalayerFs;
-using DatalayerFs.Cloud.UploadWriteCacheToCloud;
+using static DatalayerFs.Cloud.UploadWriteCacheToCloud;
 using DatalayerFs.DataQueries.Replication;
 using DatalayerFs.Serializers;
 using System.Collections.Generic;
@@ -317,9 +317,9 @@ namespace Codice.CM.Loader.JetConvert
                 {
                     // Converts the global offset stored in the index into a position inside this
                     // source file.
-                    long offset = BlobReader.GetFileOffset(item.Offset, blobDataFileSize);
+                    long offset = DatalayerFs.Serializers.BlobReader.GetFileOffset(item.Offset, blobDataFileSize);
 
-                    BlobReader.ReadBufferedBlob(srcReader, offset, ref blob);
+                    DatalayerFs.Serializers.BlobReader.ReadBufferedBlob(srcReader, offset, ref blob);
 
                     WriteData(dstBlobsInfo, blobDataFileSize, blob, dataOffsets);
                 }

@@ -19,7 +19,7 @@ using DatalayerFs.Serializers;
 using DatalayerFs.Cloud.Azure;
 using DatalayerFs.Cloud.S3;
 using DatalayerFs.Cloud.Google;
-using DatalayerFs.Cloud.UploadWriteCacheToCloud;
+using static DatalayerFs.Cloud.UploadWriteCacheToCloud;
 
 namespace Codice.CM.Loader.JetConvert
 {
@@ -44,7 +44,7 @@ namespace Codice.CM.Loader.JetConvert
 
             FsConf conf = FsConfParser.ParseFile(
                 jetConfFilePath, 
-                storageDirectoryPath: DefaultJetStorageDirectoryPath.Get());
+                defaultBasePath: DefaultJetStorageDirectoryPath.Get());
 
             // Shrink does not need any cloud configuration, so it returns before the cloud
             // settings are parsed or checked.

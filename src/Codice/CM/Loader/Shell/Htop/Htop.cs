@@ -6,14 +6,13 @@ using System.Threading;
 
 using Codice.CM.Common.Serialization;
 using Codice.CM.Server.Shell;
-using Codice.CM.Server.Shell.HtopStatsCommand;
+using static Codice.CM.Server.Shell.HtopStatsCommand;
 
 using PlasticPipe.Server;
-using PlasticPipe.Server.MonitorStats;
+using static PlasticPipe.Server.MonitorStats;
 
 using Newtonsoft.Json;
 
-using Mono.Terminal;
 using Terminal.Gui;
 
 namespace Codice.CM.Loader.Shell.Htop
@@ -585,11 +584,11 @@ namespace Codice.CM.Loader.Shell.Htop
 
                 // Creates a statusbar at the bottom of the toplevel view. 
                 StatusBar statusBar = new StatusBar(new StatusItem[] {
-                    new StatusItem(Key.ESC, "~ESC~ Quit", ()=> { 
+                    new StatusItem(Key.Esc, "~ESC~ Quit", ()=> { 
                         // Clearing Running ends Application.Run in Run.
                         if (Quit())
                             top.Running = false; }),
-                    new StatusItem(Key.ControlP, "~Ctrl-P~ Toggle Pause", ()=> {
+                    new StatusItem(Key.CtrlMask | Key.P, "~Ctrl-P~ Toggle Pause", ()=> {
                         mUpdater.TogglePause(); }),
                     new StatusItem(Key.F5, "~F5~ Refresh", ()=> {
                         mUpdater.Refresh(); }),
@@ -614,7 +613,7 @@ namespace Codice.CM.Loader.Shell.Htop
                         new MenuItem ("Open conns", "", () => {
                             mDisplayMode = DisplayMode.OpenNetworkConnections; })}),
                     new MenuBarItem ("_Sort", new MenuItem [] {
-                        new MenuItem ("Method stats", new MenuBarItem (new MenuItem [] {
+                        new MenuBarItem ("Method stats", new MenuItem [] {
                             new MenuItem ("Hour request count", "", () => {
                                 mMethodStastsSortOrder = MethodStatsSortOrder.LastHourRequestCount; }),
                             new MenuItem ("Minute request count", "", () => {
@@ -627,7 +626,7 @@ namespace Codice.CM.Loader.Shell.Htop
                                 mMethodStastsSortOrder = MethodStatsSortOrder.LastHourAvg; }),
                             new MenuItem ("Min proc avg", "", () => {
                                 mMethodStastsSortOrder = MethodStatsSortOrder.LastMinAvg; })
-                        }))
+                        })
                     })
                 });
 
@@ -643,7 +642,7 @@ namespace Codice.CM.Loader.Shell.Htop
                 greenOnBlack.Focus = Terminal.Gui.Attribute.Make(Color.White, Color.DarkGray);
 
                 ColorScheme yellowOnBlack = new ColorScheme();
-                yellowOnBlack.Normal = Terminal.Gui.Attribute.Make(Color.BrighCyan, Color.Black);
+                yellowOnBlack.Normal = Terminal.Gui.Attribute.Make(Color.BrightCyan, Color.Black);
 
                 List<HtopProgressBar> progressBars = new List<HtopProgressBar>();
 
@@ -774,7 +773,7 @@ namespace Codice.CM.Loader.Shell.Htop
                 out Label processTime, out Label networkTime)
             {
                 ColorScheme yellowOnBlack = new ColorScheme();
-                yellowOnBlack.Normal = Terminal.Gui.Attribute.Make(Color.BrighCyan, Color.Black);
+                yellowOnBlack.Normal = Terminal.Gui.Attribute.Make(Color.BrightCyan, Color.Black);
 
                 ColorScheme white = new ColorScheme();
                 white.Normal = Terminal.Gui.Attribute.Make(Color.White, Color.Black);
