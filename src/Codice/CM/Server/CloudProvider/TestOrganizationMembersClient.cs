@@ -19,8 +19,8 @@ namespace Codice.CM.Server.CloudProvider
         OrganizationMembers IOrganizationMembers.Get(string organization)
         {
             // Groups stays null here, unlike the empty result of the real client.
-            OrganizationMembers result = new CloudProvider.OrganizationMembers();
-            result.Users = new List<CloudProvider.OrganizationMembers.UserInfo>(mNumUsers);
+            OrganizationMembers result = new OrganizationMembers();
+            result.Users = new List<OrganizationMembers.UserInfo>(mNumUsers);
 
             for (int i = 0; i < mNumUsers; i++)
             {
@@ -32,7 +32,7 @@ namespace Codice.CM.Server.CloudProvider
                 string encryptedUserPwd =
                     CryptoServices.GetOneWayCipherPassword(userpwd, false);
 
-                result.Users.Add(new CloudProvider.OrganizationMembers.UserInfo
+                result.Users.Add(new OrganizationMembers.UserInfo
                 {
                     Email = username,
                     HashedPassword = encryptedUserPwd
