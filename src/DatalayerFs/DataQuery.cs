@@ -4,12 +4,13 @@ using System.Collections.Generic;
 using System.Data;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Merge;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Replication;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Tree;
 using Codice.CM.Data;
-using Codice.CM.Data.BranchNameResolver;
+using static Codice.CM.Data.BranchNameResolver;
 using Codice.CM.Server;
 using Codice.Utils;
 using Codice.LogWrapper;
@@ -20,6 +21,8 @@ using DatalayerFs.Serializers;
 using DatalayerFs.Serializers.Tree;
 using DatalayerFs.DataQueries;
 using DatalayerFs.DataQueries.Replication;
+using BranchExplorerQuery = DatalayerFs.DataQueries.BranchExplorerQuery;
+using MergeConnectionsRetriever = DatalayerFs.DataQueries.MergeConnectionsRetriever;
 
 namespace DatalayerFs
 {

@@ -113,8 +113,8 @@ namespace Codice.CM.Server
 
                 System.Security.Cryptography.X509Certificates.X509Certificate cert = null;
 
-                // Security None needs no certificate; every other security type needs
-                // one, or the endpoint is skipped.
+                // An endpoint without security needs no certificate; every other security type
+                // needs one, or the endpoint is skipped.
                 if (endPoint.Security != NetworkConfiguration.EndPoint.SecurityType.None)
                 {
                     if (!string.IsNullOrEmpty(endPoint.SslPfxFile))
@@ -185,7 +185,7 @@ namespace Codice.CM.Server
         }
 
         const string DEFAULT_SELF_SIGNED_CERT_NAME = "ssl-certificate.pfx";
-        const string DEFAULT_SELF_SIGNED_CERT_PASS = "<self-signed-cert-password>";
+        const string DEFAULT_SELF_SIGNED_CERT_PASS = "PFX_PASSWORD_PLACEHOLDER";
 
         static readonly ILog mLog = LogManager.GetLogger("Daemon");
     }
