@@ -337,9 +337,9 @@ internal abstract class MergeIntermediateTreeBuilder : TreeOperations.INodeCreat
 	private TreeNode GetTreeFromRevision(RevisionInfo revInfo, TreeNode resultTree)
 	{
 		TreeNode treeForRevision = mTreeProvider.GetTreeForRevision(revInfo.RepId, revInfo.Id, revInfo.ItemId);
-		// Only real revisions go through the filter, which drops items the result tree already
-		// holds so nothing is loaded twice.
-		if (revInfo.Type != ObjectInfo.ObjectType.Revision)
+		// Only checked-in revisions go through the filter, which drops items the result tree
+		// already holds so nothing is loaded twice.
+		if (revInfo.CheckedOut)
 		{
 			return treeForRevision;
 		}

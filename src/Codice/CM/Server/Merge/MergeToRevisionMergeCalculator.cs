@@ -169,7 +169,7 @@ namespace Codice.CM.Server.Merge
                 return;
             }
 
-            if (opToUndo.RevInfo.Type != RevisionInfo.RevType.CHANGESET)
+            if (opToUndo.RevInfo.CheckedOut)
             {
                 AppendRevisionMergeForDiff(opToUndo,
                     MergeChangeType.Copied, changedChecker, revisionMerges);

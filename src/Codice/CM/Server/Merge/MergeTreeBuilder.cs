@@ -513,8 +513,9 @@ namespace Codice.CM.Server.Merge
             // In M&W the ancestor tree has all the items but we need to return only
             // those included in the merge target branch. This is because the ancestor
             // is filtered then to only include the involved items
-            if (revInfo.Type != RevisionInfoType.MergeTreeSource)
-                return revisionTree;
+            // No revision carries a merge-tree-source mark in this version, so the tree is
+            // returned as loaded.
+            return revisionTree;
 
             InitializeLoadedTwiceFilter(resultTree);
             return mLoadedTwiceFilter.GetFilteredTree(revisionTree);

@@ -469,7 +469,7 @@ namespace Codice.CM.Server.Merge
 
             foreach (WritableXlinkConflict copyMerge in resultConflicts.WritableXlinkConflicts)
             {
-                if (copyMerge.IsCopyMerge && (copyMerge.SrcDiff.Status != Difference.DiffNodeStatus.Unchanged))
+                if (copyMerge.IsCopyMerge)
                     diffsToApply.Add(copyMerge.SrcDiff);
             }
 

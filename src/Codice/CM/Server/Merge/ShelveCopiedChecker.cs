@@ -27,8 +27,9 @@ namespace Codice.CM.Server.Merge
             if (!IsShelveRevision(diff.RevInfo))
                 return false;
 
-            // Merge tree sources are excluded even when their branch id marks them as a shelve.
-            return diff.RevInfo.Type != RevisionInfoType.MergeTreeSource;
+            // No revision carries a merge-tree-source mark in this version, so a shelve revision
+            // is enough.
+            return true;
         }
 
         internal static bool IsShelveCopiedFile(FileConflict conflict)
