@@ -1,0 +1,69 @@
+using System;
+using System.IO;
+
+using Codice.CM.Common;
+using Codice.CM.Data;
+using Codice.CM.Server;
+
+namespace Tests.Jet
+{
+    /// <summary>
+    /// A Jet store in a temp folder, set up as the server sets it up: a jet.conf with the base
+    /// path, no db.conf, and the datalayer initialized from them.
+    /// </summary>
+    internal class JetStore : IDisposable
+    {
+        internal readonly string JetPath;
+        internal readonly SEID Owner = new SEID("jetuser", false);
+
+        internal JetStore()
+        {
+            mServerDir = Path.Combine(Path.GetTempPath(), "jet-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(mServerDir);
+
+            JetPath = Path.Combine(mServerDir, "jet");
+            string jetConf = Path.Combine(mServerDir, "jet.conf");
+            File.WriteAllText(jetConf, "basepath=" + JetPath + Environment.NewLine);
+
+            ServerConf.InitializeForDatalayerTesting(Path.Combine(mServerDir, "db.conf"), jetConf);
+            Datalayer.Initialize();
+
+            RepositoryStoreFactory.Get().CreateRepositoriesData();
+        }
+
+        internal void Reopen()
+        {
+            Datalayer.CloseAllConnections();
+            Datalayer.Initialize();
+        }
+
+        /// <summary>
+        /// The logical length stored in the header of a storage file.
+        /// </summary>
+        internal static long GetStoredLength(string filePath)
+        {
+            using (FileStream stream = new FileStream(
+                filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (BinaryReader reader = new BinaryReader(stream))
+            {
+                stream.Seek(sizeof(short), SeekOrigin.Begin);
+                return reader.ReadInt64();
+            }
+        }
+
+        public void Dispose()
+        {
+            Datalayer.CloseAllConnections();
+
+            try
+            {
+                Directory.Delete(mServerDir, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        readonly string mServerDir;
+    }
+}
