@@ -164,15 +164,15 @@ namespace DatalayerFs
         }
 
         /// <summary>
-        /// A missing file gives a default FsConf built from defaultBasePath. Any exception while
+        /// A missing file gives a default FsConf built from storageDirectoryPath. Any exception while
         /// reading or parsing also gives a full default config, never a partially filled one. Such
         /// exceptions include a bad number, a bad bool or TimeSpan, or a duplicate key.
         /// </summary>
-        public static FsConf ParseFile(string file, string defaultBasePath)
+        public static FsConf ParseFile(string file, string storageDirectoryPath)
         {
             if (!File.Exists(file))
             {
-                return new FsConf(defaultBasePath);
+                return new FsConf(storageDirectoryPath);
             }
 
             try
@@ -180,8 +180,8 @@ namespace DatalayerFs
                 string[] lines = File.ReadAllLines(file);
                 Dictionary<string, string> indexedParameters = GetIndexedParams(lines);
 
-                // An absent or empty basepath uses defaultBasePath.
-                FsConf fsConf = new FsConf(GetValueUsingDefault(BASE_PATH, defaultBasePath, indexedParameters));
+                // An absent or empty basepath uses storageDirectoryPath.
+                FsConf fsConf = new FsConf(GetValueUsingDefault(BASE_PATH, storageDirectoryPath, indexedParameters));
 
                 string foundParamValue;
 
@@ -373,7 +373,7 @@ namespace DatalayerFs
                 mLog.ErrorFormat("Unable to load datalayerfs configuration from '{0}': {1}", file, e.Message);
                 mLog.DebugFormat("Stack trace:{0}{1}", Environment.NewLine, e.StackTrace);
 
-                return new FsConf(defaultBasePath);
+                return new FsConf(storageDirectoryPath);
             }
         }
 
