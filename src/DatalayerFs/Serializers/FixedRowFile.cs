@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace DatalayerFs.Serializers
@@ -12,38 +13,15 @@ namespace DatalayerFs.Serializers
         internal static List<T> Read(IFindCondition<T> condition, IMemoryMappedStorageFile file)
         {
             List<T> result = new List<T>();
-
-            long fileSize;
-            byte* ptrFile = file.AcquireReadPointer(out fileSize);
-            try
-            {
-                for (long index = FileHeader.StructSize; index + sizeof(T) <= fileSize; index += sizeof(T))
-                {
-                    T* scanned = (T*)(ptrFile + index);
-                    if (IsDeleted(ptrFile + index))
-                        continue;
-
-                    if (condition != null && !condition.Matches(ref *scanned))
-                        continue;
-
-                    result.Add(*scanned);
-                }
-            }
-            finally
-            {
-                file.ReleaseReadPointer();
-            }
-
+            Scan(condition, file, (offset, row) => { result.Add(row); return true; });
             return result;
         }
 
         internal static T ReadFirst(IFindCondition<T> condition, IMemoryMappedStorageFile file, T empty)
         {
-            long offset = FindOffset(condition, file);
-            if (offset == -1)
-                return empty;
-
-            return ReadAt(offset, file);
+            T result = empty;
+            Scan(condition, file, (offset, row) => { result = row; return false; });
+            return result;
         }
 
         internal static T ReadAt(long offset, IMemoryMappedStorageFile file)
@@ -65,53 +43,15 @@ namespace DatalayerFs.Serializers
         /// </summary>
         internal static long FindOffset(IFindCondition<T> condition, IMemoryMappedStorageFile file)
         {
-            long fileSize;
-            byte* ptrFile = file.AcquireReadPointer(out fileSize);
-            try
-            {
-                for (long index = FileHeader.StructSize; index + sizeof(T) <= fileSize; index += sizeof(T))
-                {
-                    if (IsDeleted(ptrFile + index))
-                        continue;
-
-                    if (condition != null && !condition.Matches(ref *(T*)(ptrFile + index)))
-                        continue;
-
-                    return index;
-                }
-
-                return -1;
-            }
-            finally
-            {
-                file.ReleaseReadPointer();
-            }
+            long result = -1;
+            Scan(condition, file, (offset, row) => { result = offset; return false; });
+            return result;
         }
 
         internal static List<long> FindOffsets(IFindCondition<T> condition, IMemoryMappedStorageFile file)
         {
             List<long> result = new List<long>();
-
-            long fileSize;
-            byte* ptrFile = file.AcquireReadPointer(out fileSize);
-            try
-            {
-                for (long index = FileHeader.StructSize; index + sizeof(T) <= fileSize; index += sizeof(T))
-                {
-                    if (IsDeleted(ptrFile + index))
-                        continue;
-
-                    if (condition != null && !condition.Matches(ref *(T*)(ptrFile + index)))
-                        continue;
-
-                    result.Add(index);
-                }
-            }
-            finally
-            {
-                file.ReleaseReadPointer();
-            }
-
+            Scan(condition, file, (offset, row) => { result.Add(offset); return true; });
             return result;
         }
 
@@ -121,26 +61,12 @@ namespace DatalayerFs.Serializers
         internal static T Select(ISelectFunction<T> select, IMemoryMappedStorageFile file, T empty)
         {
             T result = empty;
-
-            long fileSize;
-            byte* ptrFile = file.AcquireReadPointer(out fileSize);
-            try
+            Scan(null, file, (offset, row) =>
             {
-                for (long index = FileHeader.StructSize; index + sizeof(T) <= fileSize; index += sizeof(T))
-                {
-                    if (IsDeleted(ptrFile + index))
-                        continue;
-
-                    T* scanned = (T*)(ptrFile + index);
-                    if (select.IsSelected(ref *scanned, ref result))
-                        result = *scanned;
-                }
-            }
-            finally
-            {
-                file.ReleaseReadPointer();
-            }
-
+                if (select.IsSelected(ref row, ref result))
+                    result = row;
+                return true;
+            });
             return result;
         }
 
@@ -255,9 +181,34 @@ namespace DatalayerFs.Serializers
             return offsets.Count;
         }
 
-        static bool IsDeleted(byte* pRow)
+        /// <summary>
+        /// Hands each live row that matches to onMatch, with its offset, until it returns false.
+        /// </summary>
+        static void Scan(
+            IFindCondition<T> condition, IMemoryMappedStorageFile file, Func<long, T, bool> onMatch)
         {
-            return *(int*)pRow < 0;
+            long fileSize;
+            byte* ptrFile = file.AcquireReadPointer(out fileSize);
+            try
+            {
+                for (long index = FileHeader.StructSize; index + sizeof(T) <= fileSize; index += sizeof(T))
+                {
+                    // A negative id, the first int of every row, marks a deleted row.
+                    if (*(int*)(ptrFile + index) < 0)
+                        continue;
+
+                    T row = *(T*)(ptrFile + index);
+                    if (condition != null && !condition.Matches(ref row))
+                        continue;
+
+                    if (!onMatch(index, row))
+                        return;
+                }
+            }
+            finally
+            {
+                file.ReleaseReadPointer();
+            }
         }
     }
 }
