@@ -7,10 +7,9 @@ using Codice.LogWrapper;
 using Newtonsoft.Json;
 using Codice.CM.Common;
 using System.ComponentModel.DataAnnotations;
-using Codice.CM.Server.Cfg;
 using System.Collections.Generic;
-using Codice.CM.EncryptionEngine;
 using Codice.Utils;
+using static Codice.CM.Server.CloudProvider.CloudProvider;
 
 namespace Codice.CM.Server.CloudProvider
 {

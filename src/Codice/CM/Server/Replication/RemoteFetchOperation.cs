@@ -5,9 +5,7 @@ using System.Collections.Generic;
 using Codice.Utils;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Db;
 using Codice.CM.Common.Blobs;
-using Codice.CM.Common.Locks;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Serialization.Replication;
 
@@ -18,11 +16,9 @@ using Codice.CM.Data;
 using Codice.CM.Interfaces;
 
 using Codice.CM.Server;
-using Codice.CM.Server.Blobs;
 using Codice.CM.Server.Serialization;
 using Codice.CM.Server.Serialization.Replication;
 using Codice.CM.Server.Encryption;
-using Codice.CM.Server.Unification.Lock;
 using Codice.CM.Server.Replication.Data;
 using Codice.CM.Server.Replication.Hydrate;
 
@@ -294,11 +290,11 @@ namespace Codice.CM.Server.Replication
                 "Details: TotalRetries:{4} TotalDownloadedSizeWithRetries:{5}" +
                 "TotalMissing:{6} TotalErrors:{7}",
                 stats.TotalBlobs,
-                Client.Common.SizeConverter.ConvertToSizeString(stats.TotalBlobsSizeInBytes),
+                Codice.Client.Common.SizeConverter.ConvertToSizeString(stats.TotalBlobsSizeInBytes),
                 mRemoteRepInfo.Id,
                 stats.TotalTimeInMs,
                 stats.TotalRetries,
-                Client.Common.SizeConverter.ConvertToSizeString(stats.TotalTransmittedSizeInBytes),
+                Codice.Client.Common.SizeConverter.ConvertToSizeString(stats.TotalTransmittedSizeInBytes),
                 stats.MissingBlobs,
                 stats.FailedBlobs);
         }

@@ -4,12 +4,9 @@ using System.Collections.Generic;
 using System.Threading;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Locks;
 using Codice.CM.Common.Replication;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Data;
-using Codice.CM.Serialization;
-using Codice.CM.Server.Notifications;
 using Codice.CM.Server.Serialization.Replication;
 using Codice.LogWrapper;
 using Codice.Utils;
@@ -608,7 +605,7 @@ namespace Codice.CM.Server.Replication
                         {
                             // Replication callers always see the subtransaction; other sources see
                             // it only until it finishes, then see the parent.
-                            if (source == ReplicationStatus.RequestSource.REPLICATION)
+                            if (source == ReplicationStatus.RequestSource.Server)
                                 return subtransactionOp;
 
                             if (!subtransactionOp.IsFinished())
