@@ -104,6 +104,10 @@ namespace ClangSharp
             SetAsciiSource(update(AsciiSource));
         }
 
+        /// <summary>
+        /// The tokens of the file, spelled from the source as it is now, so a source rewritten
+        /// back after parsing gives back its own words.
+        /// </summary>
         public IEnumerable<Token> Tokenize()
         {
             IInterop interop = InteropResolver.GetInterop();
@@ -128,10 +132,12 @@ namespace ClangSharp
                     Interop.Token token = Marshal.PtrToStructure<Interop.Token>(
                         tokens + i * tokenSize);
 
+                    SourceRange extent = new SourceRange(interop.clang_getTokenExtent(Native, token));
+
                     result.Add(new Token(
                         interop.clang_getTokenKind(token),
-                        interop.clang_getTokenSpelling(Native, token).ManagedString,
-                        new SourceRange(interop.clang_getTokenExtent(Native, token))));
+                        GetText(extent.Start.Offset, extent.End.Offset - extent.Start.Offset),
+                        extent));
                 }
             }
             finally

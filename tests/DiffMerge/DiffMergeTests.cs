@@ -64,13 +64,12 @@ namespace Tests.DiffMerge
         [Fact]
         public void LineDiffFindsMovedBlock()
         {
-            string block = "moved one\nmoved two\nmoved three\nmoved four\n";
+            string block = "moved one\nmoved two\nmoved three\n";
+            string rest = "a\nb\nc\nd\ne\n";
             DiffComparableContent left = new DiffComparableContent(
-                DiffContent.Build("first\n" + block + "second\nthird\nfourth\n"),
-                ComparisonMethodTypes.IgnoreEol);
+                DiffContent.Build("first\n" + block + rest), ComparisonMethodTypes.IgnoreEol);
             DiffComparableContent right = new DiffComparableContent(
-                DiffContent.Build("first\nsecond\nthird\nfourth\n" + block),
-                ComparisonMethodTypes.IgnoreEol);
+                DiffContent.Build("first\n" + rest + block), ComparisonMethodTypes.IgnoreEol);
 
             DiffCollection diffs = TextDiffInfoCalculator.CalculateDifferences(
                 left, right, ComparisonMethodTypes.IgnoreEol);
@@ -80,36 +79,36 @@ namespace Tests.DiffMerge
 
             MoveBlock move = Assert.IsType<MoveBlock>(Assert.Single(moves.Cast<object>()));
             Assert.Equal(2, move.BaseRange.StartLine);
-            Assert.Equal(5, move.BaseRange.EndLine);
-            Assert.Equal(5, move.CompareRange.StartLine);
-            Assert.Equal(8, move.CompareRange.EndLine);
+            Assert.Equal(4, move.BaseRange.EndLine);
+            Assert.Equal(7, move.CompareRange.StartLine);
+            Assert.Equal(9, move.CompareRange.EndLine);
         }
 
         [Fact]
         public void SemanticMergeOfCSharpEditsToTwoMethods()
         {
-            string baseCode = "class C\n{\n    int A() { return 1; }\n    int B() { return 2; }\n}\n";
-            string srcCode = "class C\n{\n    int A() { return 10; }\n    int B() { return 2; }\n}\n";
-            string dstCode = "class C\n{\n    int A() { return 1; }\n    int B() { return 20; }\n}\n";
+            string baseCode = "class C\n{\n    int A() { return 1; } int B() { return 2; }\n}\n";
+            string srcCode = "class C\n{\n    int A() { return 10; } int B() { return 2; }\n}\n";
+            string dstCode = "class C\n{\n    int A() { return 1; } int B() { return 20; }\n}\n";
 
             AssertTextMergeConflicts(".cs", baseCode, srcCode, dstCode);
 
             Assert.Equal(
-                "class C\n{\n    int A() { return 10; }\n    int B() { return 20; }\n}\n",
+                "class C\n{\n    int A() { return 10; } int B() { return 20; }\n}\n",
                 SemanticMerge(".cs", Language.CSharp, baseCode, srcCode, dstCode));
         }
 
         [Fact]
         public void SemanticMergeOfCEditsToTwoFunctions()
         {
-            string baseCode = "int a(void) { return 1; }\nint b(void) { return 2; }\n";
-            string srcCode = "int a(void) { return 10; }\nint b(void) { return 2; }\n";
-            string dstCode = "int a(void) { return 1; }\nint b(void) { return 20; }\n";
+            string baseCode = "int a(void) { return 1; } int b(void) { return 2; }\n";
+            string srcCode = "int a(void) { return 10; } int b(void) { return 2; }\n";
+            string dstCode = "int a(void) { return 1; } int b(void) { return 20; }\n";
 
             AssertTextMergeConflicts(".c", baseCode, srcCode, dstCode);
 
             Assert.Equal(
-                "int a(void) { return 10; }\nint b(void) { return 20; }\n",
+                "int a(void) { return 10; } int b(void) { return 20; }\n",
                 SemanticMerge(".c", Language.C, baseCode, srcCode, dstCode));
         }
 

@@ -51,7 +51,6 @@ namespace ClangSharp.Interop
             out IntPtr tokens, out uint numTokens);
         void clang_disposeTokens(nint translationUnit, IntPtr tokens, uint numTokens);
         ClangSharp.TokenKind clang_getTokenKind(Token token);
-        ClangString clang_getTokenSpelling(nint translationUnit, Token token);
         SourceRange clang_getTokenExtent(nint translationUnit, Token token);
     }
 }

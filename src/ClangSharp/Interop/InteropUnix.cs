@@ -186,11 +186,6 @@ namespace ClangSharp.Interop
             return Native.clang_getTokenKind(token);
         }
 
-        public ClangString clang_getTokenSpelling(nint translationUnit, Token token)
-        {
-            return Native.clang_getTokenSpelling(translationUnit, token);
-        }
-
         public SourceRange clang_getTokenExtent(nint translationUnit, Token token)
         {
             return Native.clang_getTokenExtent(translationUnit, token);
@@ -205,7 +200,7 @@ namespace ClangSharp.Interop
             internal static extern void clang_disposeIndex(nint index);
 
             [DllImport(LIBCLANG, CallingConvention = CallingConvention.Cdecl)]
-            internal static extern nint clang_parseTranslationUnit(nint index, [MarshalAs(UnmanagedType.LPUTF8Str)] string sourceFilename, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPUTF8Str)] string[] commandLineArgs, int numCommandLineArgs, IntPtr unsavedFiles, uint numUnsavedFiles, uint options);
+            internal static extern nint clang_parseTranslationUnit(nint index, [MarshalAs(UnmanagedType.LPUTF8Str)] string sourceFilename, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr)] string[] commandLineArgs, int numCommandLineArgs, IntPtr unsavedFiles, uint numUnsavedFiles, uint options);
 
             [DllImport(LIBCLANG, CallingConvention = CallingConvention.Cdecl)]
             internal static extern nint clang_createTranslationUnit(nint index, [MarshalAs(UnmanagedType.LPUTF8Str)] string astFilename);
@@ -287,9 +282,6 @@ namespace ClangSharp.Interop
 
             [DllImport(LIBCLANG, CallingConvention = CallingConvention.Cdecl)]
             internal static extern ClangSharp.TokenKind clang_getTokenKind(Token token);
-
-            [DllImport(LIBCLANG, CallingConvention = CallingConvention.Cdecl)]
-            internal static extern ClangString clang_getTokenSpelling(nint translationUnit, Token token);
 
             [DllImport(LIBCLANG, CallingConvention = CallingConvention.Cdecl)]
             internal static extern SourceRange clang_getTokenExtent(nint translationUnit, Token token);

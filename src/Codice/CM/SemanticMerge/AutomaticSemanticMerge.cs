@@ -17,7 +17,7 @@ namespace Codice.CM.SemanticMerge
     {
         /// <summary>
         /// Returns false, writing nothing, when a conflict is left for the user. Throws when the
-        /// language has no parser here or a contributor cannot be parsed, so the caller can fall
+        /// language has no parser here or a contributor has parse errors, so the caller can fall
         /// back to a text merge.
         /// </summary>
         public static bool Merge(
@@ -41,10 +41,9 @@ namespace Codice.CM.SemanticMerge
 
             SemanticMergeSource mergeSource = new SemanticMergeSource(contributors, parser);
 
-            if (mergeSource.ErrorContainer.HasUnparsedFiles() ||
-                mergeSource.ErrorContainer.HasUnrebuiltFiles())
+            if (mergeSource.HasErrors)
                 throw new Exception(string.Format(
-                    "The {0} parser could not rebuild the contributors of {1}",
+                    "The {0} parser found errors in the contributors of {1}",
                     language.GetName(), srcPath));
 
             IFormatter formatter = FormatterFactory.GetFormatter(language);
