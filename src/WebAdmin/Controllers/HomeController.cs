@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Diagnostics;
 
 using Codice.LogWrapper;
 
+using WebAdmin.Configuration.Controllers;
 using WebAdmin.Models;
 using WebAdmin.Shared;
 

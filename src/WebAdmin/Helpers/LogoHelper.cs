@@ -18,13 +18,13 @@ namespace WebAdmin.Helpers
                 return string.Empty;
             }
 
-            switch (licenseData.Edition)
+            switch ((Edition)licenseData.Edition)
             {
-                case LicenseData.LicenseEdition.Team:
+                case Edition.Team:
                     return GetImageName(TEAM_EDITION, licenseData);
-                case LicenseData.LicenseEdition.Enterprise:
+                case Edition.Enterprise:
                     return GetImageName(ENTERPRISE_EDITION, licenseData);
-                case LicenseData.LicenseEdition.PlasticCloud:
+                case Edition.Cloud:
                     return GetImageName(CLOUD_EDITION, licenseData);
                 default:
                     return string.Empty;

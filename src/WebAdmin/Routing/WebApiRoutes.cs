@@ -175,8 +175,8 @@ namespace WebAdmin.Routing
             // Each branch name here matches a single segment, so names containing "/" do not reach
             // this route.
             routes.MapWebApiRoute("merge-can-take-place",
-                                  "repos/{repoName}/mergeto/{sourceBranchName}/{dstBranchName}",
-                                  "MergeTo", "CanTakePlace");
+                                  "repos/{repoName}/mergeto/{srcBranchName}/{dstBranchName}",
+                                  "MergeTo", "IsAllowed");
 
             // The catch-all takes nested branch names. The "changesets" route below is a different
             // literal segment, so the two do not overlap.

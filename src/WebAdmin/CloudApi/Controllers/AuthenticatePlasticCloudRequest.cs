@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Primitives;
 using Codice.CM.Server;
 using Codice.CM.Server.CloudProvider;
-using Codice.CM.Server.Security;
 using WebAdmin.WebApi.Controllers;
 using WebAdmin.WebApi.Models;
 namespace WebAdmin.CloudApi.Controllers

@@ -2,7 +2,6 @@ using System;
 using Codice.CM.Common;
 using Codice.CM.SEIDInfo;
 using Codice.CM.Server;
-using Codice.CM.Server.Notifications;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using WebAdmin.Configuration.Controllers.Authentication;

@@ -1,5 +1,4 @@
 using Codice.CM.Server.Devops;
-using Codice.CM.Server.Devops.Plug;
 
 namespace WebAdmin.DevOps.Models
 {

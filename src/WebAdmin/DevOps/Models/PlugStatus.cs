@@ -6,6 +6,8 @@ namespace WebAdmin.DevOps.Models
     public enum PlugStatus
     {
         Connected,
-        NotConnected
+        NotConnected,
+        Running,
+        Stopped
     }
 }

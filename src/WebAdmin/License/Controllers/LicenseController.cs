@@ -87,7 +87,7 @@ namespace WebAdmin.License.Controllers
         public IActionResult SwitchToEnterpriseEdition()
         {
             // Replaces the license file with the built-in enterprise trial data.
-            File.WriteAllBytes(
+            System.IO.File.WriteAllBytes(
                 LicenseFiles.GetLicenseFilePath(),
                 BuiltInTrialLicense.GetEnterpriseLicenseData());
 
@@ -98,7 +98,7 @@ namespace WebAdmin.License.Controllers
         [ValidateAntiForgeryToken]
         public IActionResult SwitchToTeamEdition()
         {
-            File.WriteAllBytes(
+            System.IO.File.WriteAllBytes(
                 LicenseFiles.GetLicenseFilePath(),
                 BuiltInTrialLicense.GetTeamLicenseData());
 

@@ -5,8 +5,6 @@ using Newtonsoft.Json.Converters;
 
 using Codice;
 using Codice.CM.Common;
-using Codice.Diff;
-using PlasticGui.SemanticMerge;
 
 
 namespace WebAdmin.WebApi.Models

@@ -3,7 +3,6 @@ using System.ComponentModel.DataAnnotations;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json;
 
-using WebAdmin.Enums;
 
 namespace WebAdmin.WebApi.Requests
 {

@@ -38,7 +38,7 @@ namespace WebAdmin.Configuration.Controllers.Audit
         {
             errorMessage = string.Empty;
 
-            if (model.Level == WAModels.AuditLevel.None)
+            if (model.Level == WAModels.AuditLevel.Level0)
             {
                 return true;
             }

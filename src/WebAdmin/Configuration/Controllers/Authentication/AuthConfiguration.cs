@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 
-using Codice.Client.BaseCommands.UserManager;
 using Codice.CM.Common;
 using Codice.CM.SEIDInfo;
 using Codice.CM.Server;

@@ -8,7 +8,7 @@ namespace WebAdmin.Configuration.Controllers.MergeRules
     /// </summary>
     public static class MergeRulesModelConvert
     {
-        public static WebAdmin.Configuration.Models.MergeRuleWebModel[] ToWebModel(Codice.CM.Server.MergeRules.MergeRule[] mergeRules)
+        public static WebAdmin.Configuration.Models.MergeRuleWebModel[] ToWebModel(this Codice.CM.Server.MergeRules.MergeRule[] mergeRules)
         {
             if (mergeRules == null)
             {
@@ -31,7 +31,7 @@ namespace WebAdmin.Configuration.Controllers.MergeRules
             return webModels.ToArray();
         }
 
-        public static Codice.CM.Server.MergeRules.MergeRule[] ToMergeRule(WebAdmin.Configuration.Models.MergeRuleWebModel[] webModels)
+        public static Codice.CM.Server.MergeRules.MergeRule[] ToMergeRule(this WebAdmin.Configuration.Models.MergeRuleWebModel[] webModels)
         {
             if (webModels == null)
             {

@@ -59,7 +59,7 @@ namespace WebAdmin.DevOps.Controllers.ConfigUI
         static void UpdateInput(string prefix, Input input, IDictionary<string, string> form)
         {
             string fullName = prefix + input.Name;
-            if (input.InputType == EntryType.Boolean)
+            if (input.InputType == Input.Type.Bool)
             {
                 // An unchecked HTML checkbox is not posted at all, so the value depends only on
                 // whether the key is present.

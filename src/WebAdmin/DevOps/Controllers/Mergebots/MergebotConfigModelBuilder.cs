@@ -199,7 +199,7 @@ namespace WebAdmin.DevOps.Controllers.Mergebots
                 System.Environment.MachineName,
                 ServerConf.Get().Port.Number);
 
-            return ConfigBuilder.BuildConfig(new Dictionary<string, string>
+            return WebAdmin.WebApi.Controllers.Config.ConfigBuilder.BuildConfig(new Dictionary<string, string>
             {
                 {plasticServerTemplateEntryName, plasticServerValue}
             });

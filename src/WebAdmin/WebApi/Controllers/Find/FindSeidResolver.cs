@@ -1,5 +1,5 @@
 using Codice.CM.Common;
-using Codice.CM.Common.AttributeChecker;
+using static Codice.CM.Common.AttributeChecker;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
 

@@ -3,7 +3,7 @@ using System;
 using Codice.Client.Common.Specs;
 using Codice.Client.Common.Specs.Generators;
 using Codice.CM.Common;
-using Codice.CM.Common.AttributeChecker;
+using static Codice.CM.Common.AttributeChecker;
 
 namespace WebAdmin.WebApi.Controllers.Find
 {

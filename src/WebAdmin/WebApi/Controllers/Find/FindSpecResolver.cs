@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Codice.Client.Common;
 using Codice.Client.Common.Specs.Generators;
 using Codice.CM.Common;
-using Codice.CM.Common.AttributeChecker;
+using static Codice.CM.Common.AttributeChecker;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;

@@ -40,6 +40,14 @@ namespace WebAdmin.WebApi.Controllers.Queries
         }
 
         /// <summary>
+        /// Runs the call for the organization without opening a transaction.
+        /// </summary>
+        internal static T RunForOrganization<T>(string organization, SEID seid, Func<T> call)
+        {
+            return RunForOrganization(organization, seid, call, false);
+        }
+
+        /// <summary>
         /// The caller's call context is saved and restored in the finally block, so the identity
         /// swap never leaks into the thread even when the call throws. The call log is always
         /// closed with the elapsed milliseconds.

@@ -4,7 +4,7 @@ using System.Text;
 using Codice.CM.Client.Differences;
 using Codice.CM.Client.Differences.Graphic;
 using Codice.CM.SemanticMerge;
-using Codice.CM.SemanticMerge.TextComparer;
+using static Codice.CM.SemanticMerge.TextComparer;
 using Codice.LogWrapper;
 using Codice.Tree;
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
-using Codice.Security.Engine;
 using Codice.Utils;
 
 using Codice.CM.Interfaces;

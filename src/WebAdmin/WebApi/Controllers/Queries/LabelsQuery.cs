@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
-using Codice.Net.Exceptions;
 using Codice.CM.Server;
 
 using WebAdmin.WebApi.Models;

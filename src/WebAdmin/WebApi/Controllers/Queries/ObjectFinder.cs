@@ -7,7 +7,6 @@ using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Server;
 using Codice.Utils;
-using Codice.Security.Engine;
 
 using Codice.CM.Interfaces;
 

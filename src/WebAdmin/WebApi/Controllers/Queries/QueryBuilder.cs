@@ -64,7 +64,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
             Query query = BuildQuery(EnumQueryObjectType.Review);
 
             // No filter leaves the review query without conditions, so every review matches.
-            if (filter == CodeReviewFilter.None)
+            if (filter == CodeReviewFilter.All)
                 return query;
 
             query.Conditions = BuildCodeReviewFilterPredicate(filter, currentUserSeid.Data);

@@ -9,9 +9,7 @@ using Codice.CM.Interfaces;
 using Codice.CM.Server;
 using Codice.LogWrapper;
 
-using WebAdmin.WebApi.Models.Ordering;
 using WebAdmin.WebApi.Models;
-using WebAdmin.WebApi.Elements;
 
 namespace WebAdmin.WebApi.Controllers.Queries
 {

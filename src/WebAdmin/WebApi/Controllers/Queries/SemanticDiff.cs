@@ -4,7 +4,7 @@ using Codice.CM.Client.Differences;
 using Codice.CM.Client.Differences.Graphic;
 using Codice.CM.Common;
 using Codice.CM.SemanticMerge;
-using Codice.CM.SemanticMerge.TextComparer;
+using static Codice.CM.SemanticMerge.TextComparer;
 using Codice.CM.Server;
 using Codice.Tree;
 using XDiffGui.Semantic;
