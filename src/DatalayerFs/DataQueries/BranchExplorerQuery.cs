@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Common.BranchExplorerData;
+using static Codice.CM.Common.BranchExplorerData;
 using Codice.CM.Common.Replication;
 using Codice.CM.Data;
 using DatalayerFs.Caches;
@@ -11,6 +11,14 @@ using DatalayerFs.FindConditions;
 
 using FindByBranchDateInterval = DatalayerFs.FindConditions.FindByBranchDateInterval;
 using FindByChangesetDateInterval = DatalayerFs.FindConditions.FindByChangesetDateInterval;
+using Branch = Codice.CM.Common.BranchExplorerData.Branch;
+using BranchReader = DatalayerFs.Serializers.BranchReader;
+using Changeset = Codice.CM.Common.BranchExplorerData.Changeset;
+using ChangesetReader = DatalayerFs.Serializers.ChangesetReader;
+using LabelReader = DatalayerFs.Serializers.LabelReader;
+using LinkReader = DatalayerFs.Serializers.LinkReader;
+using LinkRealizationReader = DatalayerFs.Serializers.LinkRealizationReader;
+using MergeLink = Codice.CM.Common.BranchExplorerData.MergeLink;
 
 namespace DatalayerFs.DataQueries
 {
@@ -270,7 +278,7 @@ namespace DatalayerFs.DataQueries
             List<Changeset> changesets,
             StorageFiles storageFiles)
         {
-            string branchesFile = storageFiles.GetRepositoryBranchesFile(orgId, repId);
+            IMemoryMappedStorageFile branchesFile = storageFiles.GetRepositoryBranchesFile(orgId, repId);
 
             // Results between dates
             List<BranchRow> result = BranchReader.Read(

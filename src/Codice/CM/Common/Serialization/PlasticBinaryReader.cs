@@ -114,14 +114,16 @@ namespace Codice.CM.Common.Serialization
             return mCounter.Seek(offset, origin);
         }
 
+        public void Close(bool bLeaveStreamOpen) { if (!bLeaveStreamOpen) Close(); }
+
         public Stream GetInnerStream()
         {
             return mCounter.Inner;
         }
 
-        public long GetReadBytes()
+        public int GetReadBytes()
         {
-            return mCounter.ReadBytes;
+            return (int)mCounter.ReadBytes;
         }
 
         static T Guard<T>(Func<T> read)

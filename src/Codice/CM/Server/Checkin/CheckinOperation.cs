@@ -4,23 +4,16 @@ using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Tree;
-using Codice.CM.Common.Triggers;
 
 using Codice.CM.Data;
-using Codice.CM.Data.BlockStorage;
 
 using Codice.CM.Interfaces;
-using Codice.CM.Common.Checkin;
 
 using Codice.Utils;
 using Codice.LogWrapper;
-using Codice.CM.Server.DataStoreNotifications;
-using Codice.CM.Precondition;
 using Codice.CM.Common.Replication;
 using Codice.CM.Server.Checkin.Cloud;
 using Codice.CM.Server.Checkin;
-using Codice.CM.Server.Tree;
-using Codice.CM.Server.Triggers;
 
 namespace Codice.CM.Server.Checkin
 {
@@ -623,7 +616,7 @@ namespace Codice.CM.Server.Checkin
             CmAssert.AssertIsNotNull(itemInfo, "Checkin: The item does not exist");
 
             // Only a directory revision can be a changeset root.
-            if (itemInfo.Type != ItemType.Directory)
+            if (itemInfo.Type != EnumItemType.enRootDirectory && itemInfo.Type != EnumItemType.enDirectory)
                 throw new CmException("NO_ROOT_REVISION", revInfo.Id);
         }
 

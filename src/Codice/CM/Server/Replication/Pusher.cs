@@ -11,26 +11,19 @@ using Codice.CM.Server.Cloud;
 using Codice.CM.Server.Replication.Cloud;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Mount;
 using Codice.CM.Common.Replication;
 
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Serialization.Replication;
 
-using Codice.Net.ServerProxy;
 using Codice.Utils;
 
 using Codice.LogWrapper;
 
-using Codice.CM.Server.Dispatcher;
 using Codice.CM.Server.PerfCounters;
 
 using Codice.CM.Data;
-using Codice.CM.Interfaces.Replication;
-using Codice.CM.Interfaces.Replication.Push;
 
-using Codice.CM.Server.Replication.Status;
-using Codice.CM.Server.NamedStreams;
 
 using RevisionInfo = Codice.CM.Common.RevisionInfo;
 
@@ -765,7 +758,7 @@ namespace Codice.CM.Server.Replication
 
         void LockChangesets()
         {
-            TransactionLocker locker = TransactionManager.Get().Locker;
+            TransactionManager.ObjectLocker locker = TransactionManager.Get().Locker;
             locker.LockChangesetsInReplication(mRepId, mChangesets);
         }
 
@@ -1994,7 +1987,7 @@ namespace Codice.CM.Server.Replication
 
                 // Only file revisions are recorded as pushed files. A duplicate source id here
                 // would throw from Dictionary.Add.
-                if (newRevInfo.Type != RevisionInfoType.Directory)
+                if (newRevInfo.Type != EnumRevisionType.enDirectory)
                     mPushedSrcFileRevisionsBySrcId.Add(revInfo.Id, revInfo);
 
                 repObjBuilder.FillRevisionRepObject(
