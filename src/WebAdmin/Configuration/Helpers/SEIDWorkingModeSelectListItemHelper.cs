@@ -44,7 +44,6 @@ namespace WebAdmin.Configuration.Helpers
                 case SEIDWorkingMode.LDAPWorkingMode:
                 case SEIDWorkingMode.NameIDWorkingMode:
                 case SEIDWorkingMode.UPWorkingMode:
-                case SEIDWorkingMode.RACUserPasswordMode:
                     return true;
             }
 
