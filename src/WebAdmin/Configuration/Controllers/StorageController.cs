@@ -102,9 +102,7 @@ namespace WebAdmin.Configuration.Controllers
             catch (System.Exception ex)
             {
                 ModelState.AddModelError("", ex.Message);
-                // The error view is the generic SQL one, not the SQL Server one it was posted
-                // from.
-                return View(SQL_VIEW, model);
+                return View(SQL_SERVER_VIEW, model);
             }
 
             return RedirectToAction("Index");
@@ -126,7 +124,7 @@ namespace WebAdmin.Configuration.Controllers
             catch (System.Exception ex)
             {
                 ModelState.AddModelError("", ex.Message);
-                return View(SQL_VIEW, model);
+                return View(MYSQL_VIEW, model);
             }
 
             return RedirectToAction("Index");
