@@ -1,0 +1,171 @@
+// Waits for the server core in the build (WebServer, Startup and the account and network
+// controllers need SecurityManager, the data layer and the licence reader): define
+// WEBADMIN_IN_BUILD in tests/Tests.csproj once notbuilt.py lists none of them.
+#if WEBADMIN_IN_BUILD
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading;
+
+using Codice.CM.Server;
+using Codice.CM.Server.WebAdmin;
+using Xunit;
+
+namespace Tests.WebAdmin
+{
+    /// <summary>
+    /// The web host the server starts, on 127.0.0.1 and a free port, over a server.conf in a temp
+    /// folder. One host per process: WebServer keeps a single static instance.
+    /// </summary>
+    public class WebAdminHost
+    {
+        public readonly string BaseUrl;
+        public readonly string ConfigFolder;
+
+        public WebAdminHost()
+        {
+            ServerConf.UnitTesting = true;
+
+            ConfigFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(ConfigFolder);
+
+            ConfigFiles files = new ConfigFiles();
+            files.ServerConfigFile = Path.Combine(ConfigFolder, "server.conf");
+            files.RemotingConfigFile = Path.Combine(ConfigFolder, "remoting.conf");
+            files.NetworkConfigFile = Path.Combine(ConfigFolder, "network.conf");
+            ServerConfigDataFile.Save(files.ServerConfigFile, new ServerConfigData());
+            ServerConf.Initialize(files);
+
+            File.Delete(Path.Combine(ServerPath.Get(), "webadmin.conf"));
+
+            int port = GetFreePort();
+            BaseUrl = "http://127.0.0.1:" + port;
+            WebServer.Start(port, true, false);
+            WaitUntilListening(port);
+        }
+
+        public HttpClient NewClient()
+        {
+            HttpClientHandler handler = new HttpClientHandler()
+            {
+                CookieContainer = new CookieContainer(),
+                AllowAutoRedirect = false
+            };
+            return new HttpClient(handler) { BaseAddress = new Uri(BaseUrl) };
+        }
+
+        static int GetFreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        static void WaitUntilListening(int port)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    using (TcpClient client = new TcpClient("127.0.0.1", port))
+                        return;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+        }
+    }
+
+    public class WebAdminSiteTests : IClassFixture<WebAdminHost>
+    {
+        public WebAdminSiteTests(WebAdminHost host)
+        {
+            mHost = host;
+        }
+
+        [Fact]
+        public void RegisterLogInAndSaveANetworkPortChange()
+        {
+            HttpClient admin = mHost.NewClient();
+            Register(admin, "s3cret");
+
+            HttpResponseMessage page = admin.GetAsync("/configuration/network").Result;
+            Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+            string html = page.Content.ReadAsStringAsync().Result;
+            Assert.Contains("TCP ports", html);
+
+            HttpResponseMessage saved = Post(admin, "/configuration/network/save", html,
+                new Dictionary<string, string>()
+                {
+                    { "TcpPorts[0].PortNumber", "8099" },
+                    { "TcpPorts[0].BindTo", "any" },
+                    { "OverriddenHostName", "" },
+                });
+            Assert.Equal(HttpStatusCode.Redirect, saved.StatusCode);
+
+            string reloaded = admin.GetAsync("/configuration/network").Result
+                .Content.ReadAsStringAsync().Result;
+            Assert.Contains("value=\"8099\"", reloaded);
+
+            HttpClient other = mHost.NewClient();
+            Assert.Contains("Invalid login attempt", LogIn(other, "wrong")
+                .Content.ReadAsStringAsync().Result);
+            Assert.Equal(HttpStatusCode.Redirect, LogIn(other, "s3cret").StatusCode);
+            Assert.Equal(HttpStatusCode.OK, other.GetAsync("/configuration/network").Result.StatusCode);
+        }
+
+        [Fact]
+        public void AdminPagesSendAnonymousVisitorsToTheLogin()
+        {
+            HttpResponseMessage response = mHost.NewClient().GetAsync("/configuration/network").Result;
+
+            Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+            Assert.StartsWith("/account/login", response.Headers.Location.PathAndQuery);
+        }
+
+        void Register(HttpClient client, string password)
+        {
+            string form = client.GetAsync("/account/register").Result.Content.ReadAsStringAsync().Result;
+
+            HttpResponseMessage response = Post(client, "/account/register", form,
+                new Dictionary<string, string>()
+                {
+                    { "Password", password },
+                    { "ConfirmPassword", password },
+                    { "RememberMe", "true" },
+                });
+
+            Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        }
+
+        HttpResponseMessage LogIn(HttpClient client, string password)
+        {
+            string form = client.GetAsync("/account/login").Result.Content.ReadAsStringAsync().Result;
+
+            return Post(client, "/account/login", form,
+                new Dictionary<string, string>() { { "Password", password } });
+        }
+
+        static HttpResponseMessage Post(
+            HttpClient client, string url, string formPage, Dictionary<string, string> fields)
+        {
+            Match token = Regex.Match(formPage,
+                "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"");
+            Assert.True(token.Success, "the page has no antiforgery token");
+
+            fields["__RequestVerificationToken"] = token.Groups[1].Value;
+            return client.PostAsync(url, new FormUrlEncodedContent(fields)).Result;
+        }
+
+        readonly WebAdminHost mHost;
+    }
+}
+#endif
