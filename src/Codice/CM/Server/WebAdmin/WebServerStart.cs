@@ -190,7 +190,7 @@ namespace Codice.CM.Server.WebAdmin
         }
 
         const string DEFAULT_SSL_PFX = "ssl-certificate.pfx";
-        const string DEFAULT_SSL_PASSWORD = "<DEFAULT_SSL_PASSWORD>";
+        const string DEFAULT_SSL_PASSWORD = "PFX_PASSWORD_PLACEHOLDER";
 
         static readonly ILog mLog = LogManager.GetLogger("WebServerStart");
 
