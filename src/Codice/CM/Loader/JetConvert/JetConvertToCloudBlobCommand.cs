@@ -44,7 +44,7 @@ namespace Codice.CM.Loader.JetConvert
 
             FsConf conf = FsConfParser.ParseFile(
                 jetConfFilePath, 
-                defaultBasePath: DefaultJetStorageDirectoryPath.Get());
+                storageDirectoryPath: DefaultJetStorageDirectoryPath.Get());
 
             // Shrink does not need any cloud configuration, so it returns before the cloud
             // settings are parsed or checked.
