@@ -1,0 +1,167 @@
+#if LOADER_IN_BUILD
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+using Codice.CM.Common;
+using Codice.CM.Interfaces;
+using Codice.CM.Loader;
+using Codice.CM.Server;
+using Codice.CM.Server.UpProvider;
+
+using PlasticPipe;
+using PlasticPipe.Client;
+using PlasticPipe.PlasticProtocol.Client;
+using PlasticPipe.PlasticProtocol.Messages;
+
+using Xunit;
+
+namespace Tests.Loader
+{
+    /// <summary>
+    /// The whole server started by LoaderApp.Main in console mode, on a Jet store in a temp folder
+    /// and a TCP endpoint on 127.0.0.1. The test's own call turns on the code's testing licence.
+    /// </summary>
+    [Collection("ServerConf")]
+    public class ServerStartTests
+    {
+        [Fact]
+        public void ConsoleServerAnswersClientsConsoleAndShellAndStopsOnShutdown()
+        {
+            ServerConf.UnitTesting = true;
+
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            int port = GetFreePort();
+
+            using (new ServerFolder())
+            using (ConsoleScope console = new ConsoleScope())
+            {
+                ServerConfigData config = new ServerConfigData();
+                config.Language = "en";
+                config.WorkingMode = SEIDWorkingMode.UPWorkingMode.ToString();
+                // The web admin host is one per process; the web admin tests own it.
+                config.StartWebAdminTool = false;
+                ServerConfigDataFile.Save(Path.Combine(folder, "server.conf"), config);
+                File.WriteAllText(Path.Combine(folder, "jet.conf"),
+                    "basepath=" + Path.Combine(folder, "jet") + Environment.NewLine);
+                File.WriteAllText(ServerFolder.PathOf("network.conf"), string.Format(
+                    "[{{\"Port\": {0}, \"BindTo\": \"127.0.0.1\"}}]", port));
+                UserGroupManagement.CreateUser(new User("alice", "alicepwd"), ProviderConfiguration.GetUsersFile());
+
+                int exitCode = -1;
+                Thread server = new Thread(() => exitCode = LoaderApp.Main(new string[] {
+                    "--console",
+                    "--configfile=" + Path.Combine(folder, "server.conf"),
+                    "--fsconffile=" + Path.Combine(folder, "jet.conf"),
+                    "--dbconffile=" + Path.Combine(folder, "db.conf"),
+                    "--remotingfile=" + Path.Combine(folder, "remoting.conf") }));
+                server.Start();
+
+                try
+                {
+                    WaitUntilListening(port);
+
+                    CmCallContext.Current.Set(CmCallContext.Create());
+                    CmCallContext.Current.SetCredentials(new Credentials(
+                        new SEID("alice", false), SEIDWorkingMode.UPWorkingMode));
+                    IInfoHandler info = (IInfoHandler)CreateProxy("InfoHandler", port);
+                    TimeSpan difference = DateTime.UtcNow - new DateTime(info.GetUtcTimestamp(), DateTimeKind.Utc);
+                    Assert.True(Math.Abs(difference.TotalMinutes) < 1, difference.ToString());
+
+                    console.Feed(server, "stats");
+                    Assert.True(console.WaitForOutput("USER STATS", 10000), console.Output);
+
+                    int shellExitCode = -1;
+                    Thread shell = new Thread(() => shellExitCode = LoaderApp.Main(new string[] { "shell" }));
+                    console.Feed(shell, "gcinfo");
+                    console.Feed(shell, "exit");
+                    shell.Start();
+                    Assert.True(shell.Join(30000), console.Output);
+                    Assert.Equal(0, shellExitCode);
+                    Assert.Contains(Environment.MachineName + ":" + port + ">", console.Output);
+                }
+                finally
+                {
+                    console.Feed(server, "shutdown");
+                    Assert.True(server.Join(60000), console.Output);
+                    ServerConf.UnitTesting = false;
+                }
+
+                Assert.Equal(0, exitCode);
+                Assert.Contains("No more requests in process, closing", console.Output);
+            }
+
+            Directory.Delete(folder, true);
+        }
+
+        static object CreateProxy(string handler, int port)
+        {
+            PlasticServer server = new BuildPlasticServer().FromString("plastic://127.0.0.1:" + port);
+
+            ClientTransport transport = ClientTransport.Create(
+                new SslSupportedByServer(),
+                new CallContextMsgSupportByServer(),
+                null,
+                new DnsResolveNameToIp(),
+                5000,
+                null);
+
+            return ProxyCreator.Create(handler, server, new InvokeWithCallContextCreds(transport));
+        }
+
+        static int GetFreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        static void WaitUntilListening(int port)
+        {
+            for (int i = 0; i < 600; i++)
+            {
+                try
+                {
+                    using (new TcpClient("127.0.0.1", port))
+                        return;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            throw new TimeoutException("The server did not listen on port " + port);
+        }
+
+        /// <summary>
+        /// Sends each call with the credentials of the current call context.
+        /// </summary>
+        class InvokeWithCallContextCreds : IInvokeMethod
+        {
+            internal InvokeWithCallContextCreds(ClientTransport transport)
+            {
+                mTransport = transport;
+            }
+
+            void IInvokeMethod.Invoke(
+                PlasticServer server, PlasticMethods method,
+                INetworkMessage msg, INetworkMessage response)
+            {
+                mTransport.InvokeMethod(
+                    server, method, CmCallContext.Current.GetCredentials(), msg, response);
+            }
+
+            ulong IInvokeMethod.GetSentBytes() { return 0; }
+
+            ulong IInvokeMethod.GetRecvBytes() { return 0; }
+
+            readonly ClientTransport mTransport;
+        }
+    }
+}
+#endif
