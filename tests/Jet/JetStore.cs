@@ -25,6 +25,10 @@ namespace Tests.Jet
             string jetConf = Path.Combine(mServerDir, "jet.conf");
             File.WriteAllText(jetConf, "basepath=" + JetPath + Environment.NewLine);
 
+            // The code's own testing mode, with the user limit its testing licence sets.
+            ServerConf.UnitTesting = true;
+            ServerSettings.Get().SetMaxUserNumber(5);
+
             ServerConf.InitializeForDatalayerTesting(Path.Combine(mServerDir, "db.conf"), jetConf);
             Datalayer.Initialize();
 
@@ -48,6 +52,19 @@ namespace Tests.Jet
             {
                 stream.Seek(sizeof(short), SeekOrigin.Begin);
                 return reader.ReadInt64();
+            }
+        }
+
+        /// <summary>
+        /// The format version stored at the start of a storage file.
+        /// </summary>
+        internal static short GetStoredVersion(string filePath)
+        {
+            using (FileStream stream = new FileStream(
+                filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (BinaryReader reader = new BinaryReader(stream))
+            {
+                return reader.ReadInt16();
             }
         }
 

@@ -98,8 +98,8 @@ namespace Tests.Jet
                 MarkerInfo deleted = store.CreateMarker(rep.Id, "deleted", 0, null, 0, -1, jet.Owner);
                 store.DeleteMarkerFull(rep.Id, deleted.Id);
 
-                string labelsFile = new StorageFilePaths(jet.JetPath, null, string.Empty, string.Empty)
-                    .GetRepositoryLabelsFile(0, rep.Id);
+                string labelsFile = Directory.GetFiles(
+                    jet.JetPath, "labels.dat", SearchOption.AllDirectories)[0];
                 Assert.Equal(10 + 2 * 48, JetStore.GetStoredLength(labelsFile));
 
                 StorageCleaner.CleanDatalayerFs();
@@ -129,29 +129,35 @@ namespace Tests.Jet
                 int ownerSeidId = (int)DataQueryFactory.GetSeidQuery().GetRepositorySeidId(rep.Id, jet.Owner);
 
                 StorageFilePaths paths = new StorageFilePaths(jet.JetPath, null, string.Empty, string.Empty);
-                WriteVersion1Review(paths.GetRepositoryReviewsFile(0, rep.Id), 900, main.Id, ownerSeidId);
+                long titleOffset = DatalayerFs.Serializers.Names.NameWriter.Write("old review",
+                    LockedStorageFile.Build(Directory.GetFiles(
+                        jet.JetPath, "reviewtitles.dat", SearchOption.AllDirectories)[0]));
+                WriteVersion1Review(
+                    paths.GetRepositoryReviewsFile(0, rep.Id), 900, titleOffset, main.Id, ownerSeidId);
                 DatabaseInfoFactory.Get().SetRepositoryDatabaseVersion(rep.Id, 1);
 
                 Assert.False(UpgradeManagerFactory.Get().IsRepositoryUpgraded(rep.Id));
                 Assert.True(UpgradeManagerFactory.Get().UpgradeRepositories());
                 Assert.True(UpgradeManagerFactory.Get().IsRepositoryUpgraded(rep.Id));
 
-                Assert.Equal(2, MemoryMappedStorageFile.GetFileVersion(paths.GetRepositoryReviewsFile(0, rep.Id)));
+                Assert.Equal(2, JetStore.GetStoredVersion(paths.GetRepositoryReviewsFile(0, rep.Id)));
                 ReviewInfo review = DataQueryFactory.Get().GetReviewInfo(rep.Id, 900);
+                Assert.Equal("old review", review.Title);
                 Assert.Equal(main.Id, review.TargetId);
                 Assert.Equal(jet.Owner, review.Assignee);
             }
         }
 
-        static void WriteVersion1Review(string reviewsFile, int reviewId, long branchId, int seidId)
+        static void WriteVersion1Review(
+            string reviewsFile, int reviewId, long titleOffset, long branchId, int seidId)
         {
             UpgradeCodeReviewFromVersion1ToVersion2.ReviewRow_Version1 row =
                 new UpgradeCodeReviewFromVersion1ToVersion2.ReviewRow_Version1(
                     reviewId, Guid.NewGuid().ToByteArray(), seidId, DateTime.UtcNow.Ticks,
-                    DateTime.UtcNow.Ticks, -1, (int)branchId, 0, seidId, (byte)ObjectType.Branch);
+                    DateTime.UtcNow.Ticks, titleOffset, (int)branchId, 0, seidId, (byte)ObjectType.Branch);
 
             byte[] rowBytes = new byte[UpgradeCodeReviewFromVersion1ToVersion2.ReviewRow_Version1.StructSize];
-            MemoryMarshal.Write(rowBytes, ref row);
+            MemoryMarshal.Write(rowBytes, in row);
 
             using (FileStream stream = new FileStream(reviewsFile, FileMode.Create, FileAccess.Write))
             using (BinaryWriter writer = new BinaryWriter(stream))
