@@ -1,0 +1,222 @@
+using System;
+using System.IO;
+
+using Codice.CM.Common;
+using Codice.CM.Data;
+using Codice.CM.Server;
+using MySql.Data.MySqlClient;
+using Xunit;
+
+namespace Tests.Sql
+{
+    /// <summary>
+    /// A db.conf for MySQL in a temp folder, pointing at the MariaDB that .ci/run starts on
+    /// 127.0.0.1 (user and password plastictest, rights on the databases named plastictest_*),
+    /// with a suffix of its own for the database names. The SQL datalayer is started from it the
+    /// way the server does, with one repositories database and one repository.
+    /// </summary>
+    public class MySqlServer : IDisposable
+    {
+        public MySqlServer()
+        {
+            mSuffix = "_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            mConfDir = Path.Combine(Path.GetTempPath(), "sqltest" + mSuffix);
+            Directory.CreateDirectory(mConfDir);
+
+            DbConfig dbConfig = new DbConfig();
+            dbConfig.ProviderName = ProviderName.mysql;
+            dbConfig.ConnectionString = SERVER_CONNECTION + "Database={0};Pooling=true";
+            dbConfig.DatabasePrefix = DATABASE_PREFIX;
+            dbConfig.DatabaseSuffix = mSuffix;
+            string dbConfPath = Path.Combine(mConfDir, "db.conf");
+            DbConfigStore.Save(dbConfPath, dbConfig);
+
+            ServerConf.UnitTesting = true;
+            ServerConf.InitializeForDatalayerTesting(
+                dbConfPath, Path.Combine(mConfDir, "jet.conf"));
+            // Reload builds the backend the config files name, whichever one another test left.
+            Datalayer.Reload();
+            SecurityManager.License.LicenseManagerFactory.Get().GetLicense();
+
+            RepositoryStoreFactory.Get().CreateRepositoriesData();
+
+            ExecuteServerTransactedCall.Run(() =>
+            {
+                RepositoryInfo repInfo = RepositoryStoreFactory.Get().CreateRepository(
+                    "sqltest", null, RepId.Invalid, Owner);
+                RepositoryStoreFactory.Get().RegisterNewRepository(repInfo, null, RepId.Invalid);
+                RepId = repInfo.Id;
+            });
+        }
+
+        public RepId RepId;
+        public readonly SEID Owner = new SEID("tester");
+
+        /// <summary>
+        /// Runs statements straight on one of the databases, as an older server would have left it.
+        /// </summary>
+        public void Execute(string database, string sql)
+        {
+            using (MySqlConnection conn = new MySqlConnection(
+                SERVER_CONNECTION + "Database=" + DATABASE_PREFIX + database + mSuffix))
+            {
+                conn.Open();
+                MySqlCommand cmd = conn.CreateCommand();
+                cmd.CommandText = sql;
+                cmd.ExecuteNonQuery();
+            }
+        }
+
+        public void Dispose()
+        {
+            Datalayer.CloseAllConnections();
+
+            using (MySqlConnection conn = new MySqlConnection(SERVER_CONNECTION))
+            {
+                conn.Open();
+                foreach (string database in new string[] {
+                    "repositories", "rep_" + RepId.Id })
+                {
+                    MySqlCommand cmd = conn.CreateCommand();
+                    cmd.CommandText = "DROP DATABASE IF EXISTS `" +
+                        DATABASE_PREFIX + database + mSuffix + "`";
+                    cmd.ExecuteNonQuery();
+                }
+            }
+
+            Directory.Delete(mConfDir, true);
+        }
+
+        readonly string mSuffix;
+        readonly string mConfDir;
+
+        const string SERVER_CONNECTION =
+            "Server=127.0.0.1;Port=3306;User ID=plastictest;Password=plastictest;";
+        const string DATABASE_PREFIX = "plastictest_";
+    }
+
+    [Collection("Datalayer")]
+    public class MySqlDatalayerTests : IClassFixture<MySqlServer>
+    {
+        public MySqlDatalayerTests(MySqlServer server)
+        {
+            mServer = server;
+            mRepId = server.RepId;
+            mOwner = server.Owner;
+        }
+
+        [Fact]
+        public void ABranchAChangesetAndALabelAreStoredAndReadBack()
+        {
+            long csetId = 0;
+            BranchInfo branch = null;
+            MarkerInfo label = null;
+
+            ExecuteServerTransactedCall.Run(() =>
+            {
+                branch = DataStoreFactory.Get().CreateBranch(
+                    mRepId, -1, "main", -1, "the main branch", 0, Guid.Empty, -1, mOwner);
+
+                csetId = DataQueryFactory.Get().GetNextChangesetId(mRepId);
+                DataStoreFactory.Get().CreateChangeset(
+                    mRepId, csetId, "first changeset", branch.Id, DateTime.Now,
+                    -1, true, -1, mOwner);
+                DataStoreFactory.Get().UpdateBranchHead(mRepId, branch.Id, csetId);
+
+                label = DataStoreFactory.Get().CreateMarker(
+                    mRepId, "BL001", csetId, "first label", 0, -1, mOwner);
+            });
+
+            ExecuteServerTransactedCall.Run(() =>
+            {
+                Assert.Equal("sqltest",
+                    RepositoryQueryFactory.Get().GetRepositoryInfo(mRepId).Name);
+
+                BranchInfo readBranch = DataQueryFactory.Get().GetBranchInfo(mRepId, branch.Id);
+                Assert.Equal("main", readBranch.Name);
+                Assert.Equal("the main branch", readBranch.Comment);
+                Assert.Equal(csetId, readBranch.Changeset);
+
+                ChangesetInfo readCset = DataQueryFactory.Get().FindChangesetByNumber(mRepId, csetId);
+                Assert.Equal(branch.Id, readCset.BranchId);
+                Assert.Equal("first changeset", readCset.Comment);
+                Assert.Equal(mOwner, readCset.Owner);
+
+                MarkerInfo readLabel = DataQueryFactory.Get().FindMarkerByName(mRepId, "BL001");
+                Assert.Equal(label.Id, readLabel.Id);
+                Assert.Equal(csetId, readLabel.Changeset);
+                Assert.Equal("first label", readLabel.Comment);
+            });
+        }
+
+        [Fact]
+        public void NamesAndCommentsWithQuotesAreStoredIntact()
+        {
+            const string branchName = "it's \"quoted\" \\ back";
+            const string comment = "O'Neil's fix; DROP TABLE branch; -- \\' done";
+
+            BranchInfo branch = null;
+
+            ExecuteServerTransactedCall.Run(() =>
+            {
+                branch = DataStoreFactory.Get().CreateBranch(
+                    mRepId, -1, branchName, -1, comment, 0, Guid.Empty, -1, mOwner);
+            });
+
+            ExecuteServerTransactedCall.Run(() =>
+            {
+                BranchInfo readBranch = DataQueryFactory.Get().GetBranchInfo(mRepId, branch.Id);
+                Assert.Equal(branchName, readBranch.Name);
+                Assert.Equal(comment, readBranch.Comment);
+
+                Assert.Equal(branch.Id,
+                    DataQueryFactory.Get().GetBranchByNameAndParent(mRepId, branchName, -1).Id);
+            });
+        }
+
+        [Fact]
+        public void DatabasesOfVersion59AreUpgradedTo66AndKeepTheReviewAssignee()
+        {
+            long reviewId = 0;
+            ExecuteServerTransactedCall.Run(() =>
+            {
+                reviewId = DataStoreFactory.Get().CreateReview(
+                    mRepId, -1, "review", 1, 0, mOwner, (int)ObjectType.Branch,
+                    DateTime.Now, -1, Guid.Empty, mOwner);
+            });
+
+            // The schema of version 59: no modules in the repository table, the assignee on
+            // the review itself, and none of the tables and columns added since.
+            mServer.Execute("repositories",
+                "ALTER TABLE repository DROP PRIMARY KEY, DROP COLUMN imoduleid, " +
+                "DROP COLUMN scomment, DROP COLUMN fidparentmodule, ADD PRIMARY KEY (iobjid);" +
+                "UPDATE databaseinfo SET iversion = 59");
+            mServer.Execute("rep_" + mRepId.Id,
+                "ALTER TABLE review ADD fidassignee BIGINT, " +
+                "DROP COLUMN slockedreviewers, DROP COLUMN slockeddevelopers;" +
+                "UPDATE review SET fidassignee = " +
+                "(SELECT fiduser FROM reviewuser WHERE fidreview = review.iobjid);" +
+                "ALTER TABLE reviewcomment DROP COLUMN fidchangeset, " +
+                "DROP COLUMN fidparentcomment, DROP COLUMN itype, DROP COLUMN fidappliedinchangeset;" +
+                "DROP TABLE revisionmerge, reviewuser, reviewprogress, reviewprogressdetail;" +
+                "UPDATE databaseinfo SET iversion = 59");
+
+            Datalayer.Reload();
+            Assert.True(UpgradeManagerFactory.Get().UpgradeRepositories());
+
+            ExecuteServerTransactedCall.Run(() =>
+            {
+                Assert.Equal(66, DatabaseInfoFactory.Get().GetRepositoriesDatabaseVersion());
+                Assert.Equal(66, DatabaseInfoFactory.Get().GetRepositoryDatabaseVersion(mRepId));
+                Assert.Equal("sqltest",
+                    RepositoryQueryFactory.Get().GetRepositoryInfo(mRepId).Name);
+                Assert.Equal(mOwner,
+                    DataQueryFactory.Get().GetReviewInfo(mRepId, reviewId).Assignee);
+            });
+        }
+
+        readonly MySqlServer mServer;
+        readonly RepId mRepId;
+        readonly SEID mOwner;
+    }
+}
