@@ -52,9 +52,15 @@ namespace Codice.CM.Data.MySql
             string databaseName,
             string connectionString)
         {
+            // MySqlRevisionsTmpTableBuilder loads ids with LOAD DATA LOCAL INFILE, which the
+            // client keeps off unless the connection allows it.
+            MySqlConnectionStringBuilder builder =
+                new MySqlConnectionStringBuilder(connectionString);
+            builder.AllowLoadLocalInfile = true;
+
             return new CmConnection(
                 databaseName,
-                new MySqlConnection(connectionString));
+                new MySqlConnection(builder.ConnectionString));
         }
 
         /// <summary>
