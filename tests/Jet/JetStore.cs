@@ -30,7 +30,8 @@ namespace Tests.Jet
             ServerSettings.Get().SetMaxUserNumber(5);
 
             ServerConf.InitializeForDatalayerTesting(Path.Combine(mServerDir, "db.conf"), jetConf);
-            Datalayer.Initialize();
+            // Reload builds the backend the config files name, whichever one another test left.
+            Datalayer.Reload();
 
             RepositoryStoreFactory.Get().CreateRepositoriesData();
         }
