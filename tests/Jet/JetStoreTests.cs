@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Tree;
 using Codice.CM.Data;
 using Codice.CM.Server;
 using DatalayerFs;
@@ -27,8 +29,26 @@ namespace Tests.Jet
                 IDataStore store = DataStoreFactory.Get();
                 BranchInfo main = store.CreateBranch(
                     rep.Id, 0, "main", -1, "the main branch", 0, Guid.Empty, -1, jet.Owner);
+
+                // The tree of changeset 0: the root directory with one file.
+                IDataQuery query = DataQueryFactory.Get();
+                IBlockDataStore blockStore = DataStoreFactory.GetBlockStore();
+                ItemInfo rootItem = BuildItem(query.GetNextRepositoryObjectId(rep.Id), EnumItemType.enRootDirectory, jet.Owner);
+                ItemInfo fileItem = BuildItem(query.GetNextRepositoryObjectId(rep.Id), EnumItemType.enFile, jet.Owner);
+                blockStore.SaveItems(rep.Id, new List<ItemInfo> { rootItem, fileItem }, -1, null);
+
+                RevisionInfo rootRev = BuildRevision(
+                    query.GetNextRepositoryObjectId(rep.Id), rootItem.Id, EnumRevisionType.enDirectory, 0, string.Empty, jet.Owner);
+                RevisionInfo fileRev = BuildRevision(
+                    query.GetNextRepositoryObjectId(rep.Id), fileItem.Id, EnumRevisionType.enTextFile,
+                    5, Convert.ToBase64String(MD5.HashData(new byte[] { 1, 2, 3, 4, 5 })), jet.Owner);
+                blockStore.SaveRevisions(
+                    rep.Id, new List<RevisionInfo> { rootRev, fileRev }, new List<RepObjectInfo>(), -1, null);
+                blockStore.SaveChildItems(rep.Id, new List<ChildItem> {
+                    new ChildItem("a.txt", rootRev.Id, fileRev.Id, fileItem.Id, 420) }, null);
+
                 long csetObjId = store.CreateChangeset(
-                    rep.Id, 0, "first changeset", main.Id, DateTime.UtcNow, -1, true, -1, jet.Owner);
+                    rep.Id, 0, "first changeset", main.Id, DateTime.UtcNow, -1, true, rootRev.Id, jet.Owner);
                 store.CreateMarker(rep.Id, "BL001", 0, "first label", 0, -1, jet.Owner);
                 AttributeInfo status = store.CreateAttribute(
                     rep.Id, -1, "status", "build status", 0, Guid.Empty, -1, jet.Owner, -1);
@@ -55,7 +75,7 @@ namespace Tests.Jet
 
                 Assert.Equal(rep.Id, RepositoryQueryFactory.Get().GetRepositoryInfoByName("jetrep").Id);
 
-                IDataQuery query = DataQueryFactory.Get();
+                query = DataQueryFactory.Get();
                 BranchInfo readBranch = query.GetBranchInfo(rep.Id, main.Id);
                 Assert.Equal("main", readBranch.Name);
                 Assert.Equal("the main branch", readBranch.Comment);
@@ -64,6 +84,12 @@ namespace Tests.Jet
                 Assert.Equal(csetObjId, cset.Id);
                 Assert.Equal(main.Id, cset.BranchId);
                 Assert.Equal("first changeset", cset.Comment);
+
+                TreeNode file = query.GetChangesetTree(rep.Id, 0, false, "/").GetChildByName("a.txt");
+                Assert.Equal(fileRev.Id, file.RevInfo.Id);
+                Assert.Equal(fileItem.Id, file.RevInfo.ItemId);
+                Assert.Equal(fileRev.Hash, file.RevInfo.Hash);
+                Assert.Equal(5, file.RevInfo.Size);
 
                 Assert.Equal(0, query.FindMarkerByName(rep.Id, "BL001").Changeset);
                 Assert.Equal("passed", query.FindAttributeRealizationForObject(
@@ -146,6 +172,32 @@ namespace Tests.Jet
                 Assert.Equal(main.Id, review.TargetId);
                 Assert.Equal(jet.Owner, review.Assignee);
             }
+        }
+
+        static ItemInfo BuildItem(long id, EnumItemType type, SEID owner)
+        {
+            ItemInfo item = new ItemInfo();
+            item.Id = id;
+            item.Type = type;
+            item.GUID = Guid.NewGuid();
+            item.Owner = owner;
+            item.UtcTimeStamp = DateTime.UtcNow;
+            return item;
+        }
+
+        static RevisionInfo BuildRevision(
+            long id, long itemId, EnumRevisionType type, long size, string hash, SEID owner)
+        {
+            RevisionInfo revision = new RevisionInfo();
+            revision.Id = id;
+            revision.ItemId = itemId;
+            revision.Type = type;
+            revision.Size = size;
+            revision.Hash = hash;
+            revision.Changeset = 0;
+            revision.GUID = Guid.NewGuid();
+            revision.Owner = owner;
+            return revision;
         }
 
         static void WriteVersion1Review(
