@@ -1,8 +1,6 @@
 #if LOADER_IN_BUILD
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 
 using Codice.CM.Common;
@@ -11,10 +9,6 @@ using Codice.CM.Loader;
 using Codice.CM.Server;
 using Codice.CM.Server.UpProvider;
 
-using PlasticPipe;
-using PlasticPipe.Client;
-using PlasticPipe.PlasticProtocol.Client;
-using PlasticPipe.PlasticProtocol.Messages;
 
 using Xunit;
 
@@ -34,7 +28,7 @@ namespace Tests.Loader
 
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(folder);
-            int port = GetFreePort();
+            int port = TestClient.GetFreePort();
 
             using (new ServerFolder())
             using (ConsoleScope console = new ConsoleScope())
@@ -62,12 +56,12 @@ namespace Tests.Loader
 
                 try
                 {
-                    WaitUntilListening(port);
+                    TestClient.WaitUntilListening(port);
 
                     CmCallContext.Current.Set(CmCallContext.Create());
                     CmCallContext.Current.SetCredentials(new Credentials(
                         new SEID("alice", false), SEIDWorkingMode.UPWorkingMode));
-                    IInfoHandler info = (IInfoHandler)CreateProxy("InfoHandler", port);
+                    IInfoHandler info = (IInfoHandler)TestClient.CreateProxy("InfoHandler", port);
                     TimeSpan difference = DateTime.UtcNow - new DateTime(info.GetUtcTimestamp(), DateTimeKind.Utc);
                     Assert.True(Math.Abs(difference.TotalMinutes) < 1, difference.ToString());
 
@@ -95,72 +89,6 @@ namespace Tests.Loader
             }
 
             Directory.Delete(folder, true);
-        }
-
-        static object CreateProxy(string handler, int port)
-        {
-            PlasticServer server = new BuildPlasticServer().FromString("plastic://127.0.0.1:" + port);
-
-            ClientTransport transport = ClientTransport.Create(
-                new SslSupportedByServer(),
-                new CallContextMsgSupportByServer(),
-                null,
-                new DnsResolveNameToIp(),
-                5000,
-                null);
-
-            return ProxyCreator.Create(handler, server, new InvokeWithCallContextCreds(transport));
-        }
-
-        static int GetFreePort()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        static void WaitUntilListening(int port)
-        {
-            for (int i = 0; i < 600; i++)
-            {
-                try
-                {
-                    using (new TcpClient("127.0.0.1", port))
-                        return;
-                }
-                catch (SocketException)
-                {
-                    Thread.Sleep(100);
-                }
-            }
-            throw new TimeoutException("The server did not listen on port " + port);
-        }
-
-        /// <summary>
-        /// Sends each call with the credentials of the current call context.
-        /// </summary>
-        class InvokeWithCallContextCreds : IInvokeMethod
-        {
-            internal InvokeWithCallContextCreds(ClientTransport transport)
-            {
-                mTransport = transport;
-            }
-
-            void IInvokeMethod.Invoke(
-                PlasticServer server, PlasticMethods method,
-                INetworkMessage msg, INetworkMessage response)
-            {
-                mTransport.InvokeMethod(
-                    server, method, CmCallContext.Current.GetCredentials(), msg, response);
-            }
-
-            ulong IInvokeMethod.GetSentBytes() { return 0; }
-
-            ulong IInvokeMethod.GetRecvBytes() { return 0; }
-
-            readonly ClientTransport mTransport;
         }
     }
 }
