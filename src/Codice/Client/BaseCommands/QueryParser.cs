@@ -101,6 +101,12 @@ public class QueryParser : Parser
 			get { return "..\\..\\..\\..\\01plastic\\src\\client\\basecommands\\find\\queryparser\\Query.g"; }
 		}
 		
+		[Conditional("ANTLR_DEBUG")]
+		protected virtual void DebugEnterDecision(int decisionNumber)
+		{
+			DebugEnterDecision(decisionNumber, false);
+		}
+
 		[Conditional("ANTLR_TRACE")]
     	protected virtual void OnCreated()
     	{

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Codice.LogWrapper;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
 
@@ -93,7 +94,7 @@ namespace Codice.Client.BaseCommands.Import
 
           try
           {
-            DirectoryInfoTreeResult result = mItemHandler.GetChangesetTree(
+            SerializedTreeNode result = mItemHandler.GetChangesetTree(
                 mRepInfo.Id, csId, "/", TreeOptions.Recursive);
             return result.Data;
           }

@@ -272,9 +272,9 @@ namespace Codice.Client.BaseCommands.Sync
 
                     dirInfo.PlasticChangedNode.AddChildWithoutChecks(chgNode);
 
-                    // Any change to a child marks its parent directory as checked out.
-                    if (chgNode.Status != TreeChangedNodeStatus.Unchanged)
-                        dirInfo.PlasticChangedNode.CheckedOut = true;
+                    // Any changed child (every node built here is one) marks its parent
+                    // directory as checked out.
+                    dirInfo.PlasticChangedNode.CheckedOut = true;
                 }
 
                 TreeNode plasticResultNode = CalculatePlasticTreeNode(
