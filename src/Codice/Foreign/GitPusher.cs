@@ -49,7 +49,7 @@ namespace Codice.Foreign
         public Dictionary<string, string> Upload()
         {
             SyncPhase packagingPhase = new SyncPhase(
-                PhaseIdentifier.Packaging, "BISYNC_PACKAGING", new CreatePackageProgress(mCommitExporter.PackBuilder));
+                PhaseIdentifier.Packaging, "BISYNC_PACKAGING", new CreatePackageProgress(mCommitExporter.PackBuilder), false);
 
             mStatusContainer.Push(packagingPhase);
 

@@ -28,7 +28,7 @@ namespace Codice.Foreign
         internal string Download()
         {
             mCompressionPhase = new SyncPhase(
-                PhaseIdentifier.Compressing, "BISYNC_COMPRESSING");
+                PhaseIdentifier.Compressing, "BISYNC_COMPRESSING", false);
             mStatus.Push(mCompressionPhase);
 
             mStatus.SetDownloadProgress(new DownloadPackageProgress(mRemote));

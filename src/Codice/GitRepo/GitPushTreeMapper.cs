@@ -115,9 +115,9 @@ namespace Codice.GitRepo
             if (firstParent is null)
                 return null;
 
-            Tree tree = commit.Tree;
+            LibGit2Sharp.Tree tree = commit.Tree;
 
-            Tree parentTree = null;
+            LibGit2Sharp.Tree parentTree = null;
             try
             {
                 parentTree = firstParent.Tree;

@@ -101,6 +101,13 @@ public class QueryParser : Parser
 			get { return "..\\..\\..\\..\\01plastic\\src\\client\\basecommands\\find\\queryparser\\Query.g"; }
 		}
 		
+		// The runtime's overload takes whether the decision can backtrack; this grammar never does.
+		[Conditional("ANTLR_DEBUG")]
+		protected virtual void DebugEnterDecision(int decisionNumber)
+		{
+			DebugEnterDecision(decisionNumber, false);
+		}
+
 		[Conditional("ANTLR_TRACE")]
     	protected virtual void OnCreated()
     	{

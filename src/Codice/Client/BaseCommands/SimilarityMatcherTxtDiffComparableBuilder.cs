@@ -18,8 +18,8 @@ namespace Codice.Client.BaseCommands
             bool bIgnoreEolAndWhitespaces)
         {
             mComparisonMethod = bIgnoreEolAndWhitespaces ?
-                            ComparisonMethodTypes.COMPARISON_IGNORE_WHITESPACES :
-                            ComparisonMethodTypes.COMPARISON_BY_LINES;
+                            ComparisonMethodTypes.IgnoreEolWhiteSpaces :
+                            ComparisonMethodTypes.NotIgnore;
         }
 
         internal TextFile BuildDiffComparable(string path, byte[] hash)

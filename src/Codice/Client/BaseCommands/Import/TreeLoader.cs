@@ -93,7 +93,7 @@ namespace Codice.Client.BaseCommands.Import
 
           try
           {
-            DirectoryInfoTreeResult result = mItemHandler.GetChangesetTree(
+            Codice.CM.Common.Serialization.SerializedTreeNode result = mItemHandler.GetChangesetTree(
                 mRepInfo.Id, csId, "/", TreeOptions.Recursive);
             return result.Data;
           }

@@ -504,7 +504,7 @@ namespace Codice.Client.BaseCommands.Sync
         /// </summary>
         string GetOwner(GitCommit c)
         {
-            if (mOwnerType == SyncCommit.PlasticOwnerType.AUTHOR)
+            if (mOwnerType == SyncCommit.PlasticOwnerType.Author)
                 return c.AuthorInfo.Name;
 
             return c.CommitterInfo.Name;
@@ -512,7 +512,7 @@ namespace Codice.Client.BaseCommands.Sync
 
         long GetTimestamp(GitCommit c)
         {
-            GitCommit.UserInfo userInfo = (mOwnerType == SyncCommit.PlasticOwnerType.AUTHOR) ?
+            GitCommit.UserInfo userInfo = (mOwnerType == SyncCommit.PlasticOwnerType.Author) ?
                 c.AuthorInfo : c.CommitterInfo;
 
             return userInfo.Timestamp.UtcTicks;

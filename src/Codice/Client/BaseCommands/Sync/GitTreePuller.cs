@@ -273,7 +273,7 @@ namespace Codice.Client.BaseCommands.Sync
                     dirInfo.PlasticChangedNode.AddChildWithoutChecks(chgNode);
 
                     // Any change to a child marks its parent directory as checked out.
-                    if (chgNode.Status != TreeChangedNodeStatus.Unchanged)
+                    if (chgNode.Status != TreeNodeStatus.Normal || chgNode.CheckedOut)
                         dirInfo.PlasticChangedNode.CheckedOut = true;
                 }
 

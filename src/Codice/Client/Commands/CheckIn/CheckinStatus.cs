@@ -19,7 +19,7 @@ namespace Codice.Client.Commands.CheckIn
         /// </summary>
         public long TotalSize = 0;
         public long TransferredSize = 0;
-        public CurrentUploadBlock CurrentCheckinBlock = null;
+        public CurrentUploadBlock CurrentCheckinBlock;
 
         EnumCheckinStatus mStatus;
     }

@@ -32,7 +32,7 @@ namespace Codice.Client.BaseCommands.Merge.MergeTo
                     conflict.Dst.ItemFSProtection,
                     conflict.Dst.Path,
                     conflict.Dst.ParentItemId,
-                    DiffNodeStatus.Modified,
+                    DiffNodeStatus.Changed,
                     conflict.Dst.Xlink,
                     conflict.Dst.BaseItemFSProtection);
             }
@@ -55,7 +55,7 @@ namespace Codice.Client.BaseCommands.Merge.MergeTo
                 conflict.Src.ItemFSProtection,
                 conflict.Src.Path,
                 conflict.Src.ParentItemId,
-                DiffNodeStatus.Modified,
+                DiffNodeStatus.Changed,
                 conflict.Src.Xlink,
                 conflict.Src.BaseItemFSProtection);
         }

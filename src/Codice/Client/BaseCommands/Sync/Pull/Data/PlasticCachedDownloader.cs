@@ -29,7 +29,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Data
             if (revInfo == null)
                 return null;
 
-            if (revInfo.Type == ObjectType.Dir)
+            if (revInfo.Type == EnumRevisionType.enDirectory)
                 return null;
 
             string result;

@@ -61,7 +61,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees
             TreeChangedNode node = new TreeChangedNode(
                     gitNode.Name,
                     null,
-                    TreeNodeStatus.Changed);
+                    TreeNodeStatus.Normal);
 
             node.CheckedOut = true;
 
@@ -106,7 +106,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees
             Foreign.TreeForeignNode gitNode, RevisionInfo revInfo)
         {
             TreeChangedNode chgNode = new TreeChangedNode(
-                gitNode.Name, revInfo, TreeNodeStatus.Changed);
+                gitNode.Name, revInfo, TreeNodeStatus.Normal);
 
             chgNode.CheckedOut = true;
 
@@ -128,7 +128,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees
             Foreign.TreeForeignNode gitNode, RevisionInfo revInfo)
         {
             TreeChangedNode chgNode = new TreeChangedNode(
-                gitNode.Name, revInfo, TreeNodeStatus.Changed);
+                gitNode.Name, revInfo, TreeNodeStatus.Normal);
 
             if (gitNode.IsDirectory)
             {
@@ -377,7 +377,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees
             TreeChangedNode chgNode = new TreeChangedNode(
                 dst.Name,
                 dst.RevInfo,
-                TreeNodeStatus.Changed);
+                TreeNodeStatus.Normal);
 
             chgNode.CheckedOut = dst.CheckedOut;
             chgNode.ItemFSProtection = dst.ItemFSProtection;

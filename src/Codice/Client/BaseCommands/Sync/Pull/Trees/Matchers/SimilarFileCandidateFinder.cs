@@ -78,7 +78,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees.Matchers
                 return null;
 
             // revinfo type of TreeNodes that are deleted and exist only in the source, is enUnknownType;
-            if (deleted.RevInfo.Type == (EnumRevisionType)(int)EnumCommonRevisionType.enUnknownType)
+            if (!System.Enum.IsDefined(typeof(EnumRevisionType), deleted.RevInfo.Type))
                 return null;
 
             bool isTxt = deleted.RevInfo.Type == EnumRevisionType.enTextFile;
