@@ -37,8 +37,13 @@ namespace Tests.Loader
         /// </summary>
         internal bool WaitForOutput(string text, int timeoutMs)
         {
+            return WaitForOutput(output => output.Contains(text), timeoutMs);
+        }
+
+        internal bool WaitForOutput(Func<string, bool> condition, int timeoutMs)
+        {
             int start = Environment.TickCount;
-            while (!Output.Contains(text))
+            while (!condition(Output))
             {
                 if (Environment.TickCount - start > timeoutMs)
                     return false;

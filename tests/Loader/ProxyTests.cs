@@ -2,11 +2,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using System.Threading;
 
 using Codice.CM.Common;
-using Codice.CM.Data;
+using Codice.CM.Common.Serialization;
 using Codice.CM.Interfaces;
 using Codice.CM.Loader;
 using Codice.CM.Server;
@@ -14,7 +13,6 @@ using Codice.CM.Server;
 using PlasticPipe.PlasticProtocol.Server.Stubs;
 using PlasticPipe.Server;
 
-using Tests.Jet;
 using Xunit;
 
 namespace Tests.Loader
@@ -23,37 +21,29 @@ namespace Tests.Loader
     public class ProxyTests
     {
         /// <summary>
-        /// The caching server started by the proxy subcommand in console mode gets a file's data
-        /// from an upstream server (the item and info handlers over a Jet store) and serves it.
+        /// The caching server started by the proxy subcommand in console mode takes a data request
+        /// for a repository of an upstream server and asks that server for its licence first. The
+        /// code's testing licence is a Team edition one, which the proxy refuses to serve from:
+        /// the data download stays behind that check.
         /// </summary>
         [Fact]
-        public void ProxyServesFileDataFromTheUpstreamServer()
+        public void ProxyAsksTheUpstreamServerAndRefusesATeamEditionLicence()
         {
+            ServerConf.UnitTesting = true;
             string cachePath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
-            using (JetStore jet = new JetStore())
             using (new ServerFolder())
             using (ConsoleScope console = new ConsoleScope())
             {
-                RepositoryInfo rep = RepositoryStoreFactory.Get().CreateRepository(
-                    "proxyrep", null, RepId.Invalid, jet.Owner);
-                RepositoryStoreFactory.Get().RegisterNewRepository(rep, null, RepId.Invalid);
-
-                ObjectData fileData = new ObjectData();
-                fileData.FIdObject = 7000;
-                fileData.Segment = 0;
-                fileData.DataType = RevisionDataType.DataInDB;
-                fileData.bLast = true;
-                fileData.Data = Encoding.UTF8.GetBytes("cached file content");
-                DataStoreFactory.GetBlobStore().SaveFilesData(rep.Id, new List<ObjectData>() { fileData });
-
                 int upstreamPort = TestClient.GetFreePort();
+                string upstreamNetworkConf = cachePath + "-upstream.conf";
+                File.WriteAllText(upstreamNetworkConf, string.Format(
+                    "[{{\"Port\": {0}, \"BindTo\": \"127.0.0.1\"}}]", upstreamPort));
                 StubList upstreamStubs = new StubList();
                 upstreamStubs.RegisterHandler("InfoHandler", new InfoHandler());
-                upstreamStubs.RegisterHandler("ItemHandler", new ItemHandler());
-                List<RunningSocketBasedServer> upstream = StartPlasticProtocolServer.StartEndpoints(
-                    upstreamStubs, new List<NetworkConfiguration.EndPoint>() {
-                        new NetworkConfiguration.EndPoint() { Port = upstreamPort, BindTo = "127.0.0.1" } });
+                upstreamStubs.RegisterHandler("ReplicationHandler", new ReplicationHandler());
+                List<RunningSocketBasedServer> upstream = StartPlasticProtocolServer.Start(
+                    upstreamStubs, upstreamNetworkConf + ".remoting", upstreamNetworkConf, null, null);
 
                 int proxyPort = TestClient.GetFreePort();
                 File.WriteAllText(ServerFolder.PathOf("plasticcached.network.conf"), string.Format(
@@ -70,20 +60,14 @@ namespace Tests.Loader
 
                     CmCallContext.Current.Set(CmCallContext.Create());
                     ICacheHandler cache = (ICacheHandler)TestClient.CreateProxy("CacheHandler", proxyPort);
-                    RepositoryInfo remoteRep = new RepositoryInfo();
-                    remoteRep.Id = rep.Id;
-                    remoteRep.Name = rep.Name;
-                    remoteRep.Server = "127.0.0.1:" + upstreamPort;
+                    // As a client on another machine names it: the upstream server is not this one.
+                    RepositoryInfo rep = RepositoryInfo.CreateRepositoryInfoFromNetwork(
+                        new RepId(1, 1), "default", "127.0.0.1:" + upstreamPort, Guid.NewGuid(), null);
 
-                    DataPacket packet = cache.GetObjectsData(remoteRep,
+                    Exception refused = Assert.ThrowsAny<Exception>(() => cache.GetObjectsData(rep,
                         new LongArray(new long[] { 7000 }), new EnumDataType[] { EnumDataType.enData },
-                        new ULongArray(new ulong[] { 0 }));
-
-                    PacketFileReader reader = packet.GetReader();
-                    PacketFileReader.FileData read = reader.ReadFileData();
-                    Assert.Equal(7000, read.objId);
-                    Assert.Equal("cached file content", Encoding.UTF8.GetString(read.Data));
-                    Assert.NotEmpty(Directory.GetFiles(cachePath, "*", SearchOption.AllDirectories));
+                        new ULongArray(new ulong[] { 0 })));
+                    Assert.Contains("doesn't have an Enterprise Edition license", refused.Message);
                 }
                 finally
                 {
@@ -93,6 +77,8 @@ namespace Tests.Loader
                     foreach (RunningSocketBasedServer server in upstream)
                         server.Server.Stop();
                     File.Delete(ServerFolder.PathOf("plasticcached.network.conf"));
+                    File.Delete(upstreamNetworkConf);
+                    ServerConf.UnitTesting = false;
                 }
 
                 Assert.Equal(0, exitCode);

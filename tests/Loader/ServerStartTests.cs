@@ -1,6 +1,7 @@
 #if LOADER_IN_BUILD
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 using Codice.CM.Common;
@@ -68,14 +69,23 @@ namespace Tests.Loader
                     console.Feed(server, "stats");
                     Assert.True(console.WaitForOutput("USER STATS", 10000), console.Output);
 
+                    string serverName = Environment.MachineName + ":" + port;
                     int shellExitCode = -1;
                     Thread shell = new Thread(() => shellExitCode = LoaderApp.Main(new string[] { "shell" }));
+                    shell.Start();
+
+                    // With other servers running on the machine the shell lists them and asks for one.
+                    Regex listed = new Regex(@"(\d+)\. " + Regex.Escape(serverName) + @"\r?\n");
+                    Assert.True(console.WaitForOutput(
+                        output => output.Contains(serverName + ">") || listed.IsMatch(output), 30000), console.Output);
+                    if (listed.IsMatch(console.Output))
+                        console.Feed(shell, listed.Match(console.Output).Groups[1].Value);
                     console.Feed(shell, "gcinfo");
                     console.Feed(shell, "exit");
-                    shell.Start();
+
                     Assert.True(shell.Join(30000), console.Output);
                     Assert.Equal(0, shellExitCode);
-                    Assert.Contains(Environment.MachineName + ":" + port + ">", console.Output);
+                    Assert.Contains(serverName + ">", console.Output);
                 }
                 finally
                 {

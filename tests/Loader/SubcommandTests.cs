@@ -55,9 +55,11 @@ namespace Tests.Loader
                 Assert.Equal(0, LoaderApp.Main(new string[] { "umtool", "cg", "developers" }));
                 Assert.Equal(0, LoaderApp.Main(new string[] { "umtool", "autg", "alice", "developers" }));
                 Assert.Equal(0, LoaderApp.Main(new string[] { "umtool", "listusers" }));
-                Assert.Equal(0, LoaderApp.Main(new string[] { "umtool", "listmembersfromgroup", "developers" }));
-
                 Assert.Contains("alice", console.Output);
+
+                int listed = console.Output.Length;
+                Assert.Equal(0, LoaderApp.Main(new string[] { "umtool", "listmembersfromgroup", "developers" }));
+                Assert.Contains("alice", console.Output.Substring(listed));
                 Assert.Equal(-1, LoaderApp.Main(new string[] { "umtool", "createuser", "bob" }));
             }
         }

@@ -479,7 +479,7 @@ namespace Codice.CM.Server.umtool
             try
             {
                 // With no arguments accepted, every user in the file is listed, one per line.
-                string[] users = COAPI.UserGroupManagement.GetUsers(null, mUsersFile);
+                System.Collections.Generic.List<string> users = COAPI.UserGroupManagement.GetUsers(null, mUsersFile);
 
                 foreach (string user in users)
                 {
@@ -514,7 +514,7 @@ namespace Codice.CM.Server.umtool
 
             try
             {
-                string[] groups = COAPI.UserGroupManagement.GetGroups(null, mGroupsFile);
+                System.Collections.Generic.List<string> groups = COAPI.UserGroupManagement.GetGroups(null, mGroupsFile);
 
                 foreach (string group in groups)
                 {
