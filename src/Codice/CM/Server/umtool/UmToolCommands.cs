@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 using COAPI = Codice.CM.Server.UpProvider;
 
@@ -479,7 +480,7 @@ namespace Codice.CM.Server.umtool
             try
             {
                 // With no arguments accepted, every user in the file is listed, one per line.
-                string[] users = COAPI.UserGroupManagement.GetUsers(null, mUsersFile);
+                List<string> users = COAPI.UserGroupManagement.GetUsers(null, mUsersFile);
 
                 foreach (string user in users)
                 {
@@ -514,7 +515,7 @@ namespace Codice.CM.Server.umtool
 
             try
             {
-                string[] groups = COAPI.UserGroupManagement.GetGroups(null, mGroupsFile);
+                List<string> groups = COAPI.UserGroupManagement.GetGroups(null, mGroupsFile);
 
                 foreach (string group in groups)
                 {
