@@ -7,7 +7,6 @@ namespace Codice.Client.BaseCommands
     /// quoted strings, numbers, comparison operators, parentheses and colons. Blanks and new
     /// lines go to the hidden channel.
     /// </summary>
-    [System.CLSCompliant(false)]
     public class QueryLexer : Lexer
     {
         public QueryLexer(ICharStream input)
