@@ -1,13 +1,19 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
 using Codice.CM.Interfaces;
 
 using Xunit;
 
 namespace Tests.Server
 {
+    /// <summary>
+    /// The handlers of repositories, branches, labels, attributes, reviews and locks, called
+    /// through the client proxies of a server started by the test.
+    /// </summary>
     [Collection("ServerConf")]
     public class ServerTests
     {
@@ -22,6 +28,164 @@ namespace Tests.Server
 
                 Assert.Contains(reps.GetRepositoryList(), r => r.Name == "first" && r.Id.Equals(rep.Id));
             }
+        }
+
+        [Fact]
+        public void DuplicateRepositoryNameIsRefused()
+        {
+            using (TestServer server = new TestServer())
+            {
+                IRepositoryHandler reps = server.Get<IRepositoryHandler>("RepositoryHandler");
+                reps.CreateRepository("twice");
+
+                CmException error = Assert.Throws<CmException>(() => reps.CreateRepository("twice"));
+                Assert.Equal("REP_ALREADY_EXISTS", error.KeyMessage);
+            }
+        }
+
+        [Fact]
+        public void CreateRenameAndDeleteBranch()
+        {
+            using (TestServer server = new TestServer())
+            {
+                RepositoryInfo rep = server.CreateRepository("branches");
+                IBranchHandler branches = server.Get<IBranchHandler>("BranchHandler");
+
+                BranchInfo task = branches.CreateBranch(
+                    NewBranch(rep, branches.GetMainBranch(rep.Id).Id, "task1"));
+
+                branches.RenameBranch(rep.Id, task.Id, "task2");
+                Assert.Equal("/main/task2", branches.GetBranchInfo(rep.Id, task.Id).Name);
+
+                branches.DeleteBranch(rep.Id, task.Id);
+                Assert.DoesNotContain(branches.GetBranchList(rep.Id), b => b.Id == task.Id);
+            }
+        }
+
+        [Fact]
+        public void MissingBranchIsReported()
+        {
+            using (TestServer server = new TestServer())
+            {
+                RepositoryInfo rep = server.CreateRepository("nobranch");
+                IBranchHandler branches = server.Get<IBranchHandler>("BranchHandler");
+
+                CmException error = Assert.ThrowsAny<CmException>(() => branches.RenameBranch(rep.Id, 4242, "other"));
+                Assert.Equal("BR_NOT_FOUND", error.KeyMessage);
+            }
+        }
+
+        [Fact]
+        public void CreateLabelOnChangesetAndRenameIt()
+        {
+            using (TestServer server = new TestServer())
+            {
+                RepositoryInfo rep = server.CreateRepository("labels");
+                IMarkerHandler markers = server.Get<IMarkerHandler>("MarkerHandler");
+
+                MarkerInfo info = new MarkerInfo();
+                info.Name = "BL001";
+                info.Changeset = 0;
+                MarkerInfo label = markers.CreateMarker(rep.Id, info);
+
+                markers.RenameMarker(rep.Id, label.Id, "BL002");
+
+                MarkerInfo renamed = Assert.Single(markers.GetMarkerList(rep.Id));
+                Assert.Equal("BL002", renamed.Name);
+                Assert.Equal(0, renamed.Changeset);
+            }
+        }
+
+        [Fact]
+        public void CreateAttributeAndSetItOnBranch()
+        {
+            using (TestServer server = new TestServer())
+            {
+                RepositoryInfo rep = server.CreateRepository("attributes");
+                IAttributeHandler attributes = server.Get<IAttributeHandler>("AttributeHandler");
+                BranchInfo main = server.Get<IBranchHandler>("BranchHandler").GetMainBranch(rep.Id);
+
+                AttributeInfo info = new AttributeInfo();
+                info.Name = "status";
+                AttributeInfo status = attributes.CreateAttribute(rep.Id, info);
+
+                attributes.AddAttributesToObjects(
+                    rep.Id, status.Id, new LongArray(new long[] { main.Id }), new string[] { "open" });
+
+                IList<AttributeRealizationInfo> values = attributes.GetAttributeRealizationForObjects(
+                    rep.Id, "status", new List<long> { main.Id });
+                Assert.Equal("open", Assert.Single(values).Value);
+            }
+        }
+
+        [Fact]
+        public void CreateReviewWithComment()
+        {
+            using (TestServer server = new TestServer())
+            {
+                RepositoryInfo rep = server.CreateRepository("reviews");
+                IReviewHandler reviews = server.Get<IReviewHandler>("ReviewHandler");
+                BranchInfo main = server.Get<IBranchHandler>("BranchHandler").GetMainBranch(rep.Id);
+
+                ReviewInfo info = new ReviewInfo();
+                info.Title = "review main";
+                info.TargetId = main.Id;
+                info.TargetType = ObjectType.Branch;
+                ReviewInfo review = reviews.CreateReview(rep.Id, info);
+
+                ReviewCommentInfo comment = new ReviewCommentInfo();
+                comment.ReviewId = review.Id;
+                comment.Comment = "looks fine";
+                Assert.True(reviews.CreateComment(rep.Id, comment).Id > 0);
+
+                Assert.IsType<BranchInfo>(reviews.GetObjectFromId(rep.Id, review.TargetId));
+            }
+        }
+
+        [Fact]
+        public void LockItemAndListTheLock()
+        {
+            using (TestServer server = new TestServer())
+            {
+                ILockHandler locks = server.Get<ILockHandler>("LockHandler");
+                Guid item = Guid.NewGuid();
+
+                locks.Lock(new LockItem[] { new LockItem(item, "/src/big.bin") }, "wk1");
+
+                Assert.Contains(locks.ListLocks(), l => l.ItemLock.ItemGuid == item);
+            }
+        }
+
+        [Fact]
+        public void UserDeniedByTheAclIsRefused()
+        {
+            using (TestServer server = new TestServer())
+            {
+                RepositoryInfo rep = server.CreateRepository("secured");
+                IBranchHandler branches = server.Get<IBranchHandler>("BranchHandler");
+                long mainId = branches.GetMainBranch(rep.Id).Id;
+
+                server.SetUser(TestServer.OTHER);
+                branches.CreateBranch(NewBranch(rep, mainId, "allowed"));
+
+                server.SetUser(TestServer.OWNER);
+                server.Get<ISecurityHandler>("SecurityHandler").SetPermissions(
+                    rep, new SEID(TestServer.OTHER, false), Permissions.NO_PERMISSIONS,
+                    Permissions.mkchildbranch, Permissions.NO_PERMISSIONS, Permissions.NO_PERMISSIONS);
+
+                server.SetUser(TestServer.OTHER);
+                CmException error = Assert.ThrowsAny<CmException>(
+                    () => branches.CreateBranch(NewBranch(rep, mainId, "denied")));
+                Assert.Equal("SECURITY_NO_PERM_FOR_REPO_OPERATION", error.KeyMessage);
+            }
+        }
+
+        static BranchInfo NewBranch(RepositoryInfo rep, long parentId, string name)
+        {
+            BranchInfo result = new BranchInfo(name);
+            result.RepId = rep.Id;
+            result.ParentBranch = parentId;
+            return result;
         }
     }
 }

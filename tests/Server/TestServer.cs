@@ -94,6 +94,11 @@ namespace Tests.Server
             return (T)ServiceLocator.GetRemoteService(server, typeof(T), handlerName);
         }
 
+        internal RepositoryInfo CreateRepository(string name)
+        {
+            return Get<IRepositoryHandler>("RepositoryHandler").CreateRepository(name);
+        }
+
         /// <summary>
         /// Logs the user in as a client does (its SEID from the server for its password); the
         /// next calls of this thread are made as that user.
