@@ -21,6 +21,11 @@ namespace Codice.Audit
         public const int SecurityError = 2;
     }
 
+    public static class AuditEvent
+    {
+        public const int UpdateAction = 3;
+    }
+
     public static class OperationType
     {
         public const int Deletion = 1;

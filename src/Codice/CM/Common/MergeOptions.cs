@@ -3,7 +3,7 @@ using System;
 namespace Codice.CM.Common
 {
     /// <summary>
-    /// Bits 3, 8 to 11, 14 to 20 and 28 to 31 are unused. EnsureNoDstChanges (bit 25) is declared
+    /// Bits 3, 8 to 11, 14 to 20, 30 and 31 are unused. EnsureNoDstChanges (bit 25) is declared
     /// before CreateShelve (bit 24); only the numbers count. There is no zero member, so an empty
     /// set is (MergeOptions)0.
     /// </summary>
@@ -26,5 +26,7 @@ namespace Codice.CM.Common
         CreateShelve            = 1 << 24,
         SolveConflictsInServer  = 1 << 26,
         SkipMergeRulesCheck     = 1 << 27,
+        MergeShelveInServer     = 1 << 28,
+        MergeChangesetInServer  = 1 << 29,
     }
 }

@@ -151,6 +151,165 @@ namespace Codice.CM.Server.CloudProvider
         {
         }
 
+        /// <summary>
+        /// The Cloud API pushes the organization's user and group changes here; they apply to the
+        /// members this server holds until the next Refresh reads them from the service again.
+        /// The password comes hashed, as the members service gives it.
+        /// </summary>
+        public void CreateUser(string user, string password)
+        {
+            lock (mLock)
+            {
+                OrganizationMembers members = GetMembersToChange();
+                if (FindUser(members, user) != null)
+                    throw new CmException("UP_USER_ALREADY_EXISTS", user);
+
+                members.Users.Add(new OrganizationMembers.UserInfo
+                {
+                    Email = user,
+                    HashedPassword = password
+                });
+            }
+        }
+
+        public void UpdatePassword(string user, string password)
+        {
+            lock (mLock)
+                GetExistingUser(GetMembersToChange(), user).HashedPassword = password;
+        }
+
+        public void DeleteUser(string user)
+        {
+            lock (mLock)
+            {
+                OrganizationMembers members = GetMembersToChange();
+                members.Users.Remove(GetExistingUser(members, user));
+
+                foreach (OrganizationMembers.GroupInfo group in members.Groups)
+                {
+                    if (group.Users != null)
+                        group.Users.RemoveAll(n => SameName(n, user));
+                }
+            }
+        }
+
+        public void CreateGroup(string group)
+        {
+            lock (mLock)
+            {
+                OrganizationMembers members = GetMembersToChange();
+                if (FindGroup(members, group) != null)
+                    throw new CmException("UP_GROUP_ALREADY_EXISTS", group);
+
+                members.Groups.Add(new OrganizationMembers.GroupInfo
+                {
+                    Name = group,
+                    Users = new List<string>(),
+                    Groups = new List<string>()
+                });
+            }
+        }
+
+        public void DeleteGroup(string group)
+        {
+            lock (mLock)
+            {
+                OrganizationMembers members = GetMembersToChange();
+                members.Groups.Remove(GetExistingGroup(members, group));
+
+                foreach (OrganizationMembers.GroupInfo parent in members.Groups)
+                {
+                    if (parent.Groups != null)
+                        parent.Groups.RemoveAll(n => SameName(n, group));
+                }
+            }
+        }
+
+        public void RenameGroup(string oldName, string newName)
+        {
+            lock (mLock)
+            {
+                OrganizationMembers members = GetMembersToChange();
+                OrganizationMembers.GroupInfo renamed = GetExistingGroup(members, oldName);
+
+                if (FindGroup(members, newName) != null)
+                    throw new CmException("UP_GROUP_ALREADY_EXISTS", newName);
+
+                renamed.Name = newName;
+
+                foreach (OrganizationMembers.GroupInfo parent in members.Groups)
+                {
+                    if (parent.Groups == null)
+                        continue;
+
+                    int idx = parent.Groups.FindIndex(n => SameName(n, oldName));
+                    if (idx != -1)
+                        parent.Groups[idx] = newName;
+                }
+            }
+        }
+
+        public void AddUserToGroup(string group, string userToAdd)
+        {
+            lock (mLock)
+            {
+                OrganizationMembers members = GetMembersToChange();
+                GetExistingUser(members, userToAdd);
+                OrganizationMembers.GroupInfo target = GetExistingGroup(members, group);
+
+                if (target.Users == null)
+                    target.Users = new List<string>();
+
+                if (target.Users.Exists(n => SameName(n, userToAdd)))
+                    throw new CmException("UP_GROUP_ALREADY_CONTAINS_USER", group, userToAdd);
+
+                target.Users.Add(userToAdd);
+            }
+        }
+
+        public void RemoveUserFromGroup(string group, string userToRemove)
+        {
+            lock (mLock)
+            {
+                OrganizationMembers.GroupInfo target = GetExistingGroup(GetMembersToChange(), group);
+
+                if (target.Users == null || target.Users.RemoveAll(n => SameName(n, userToRemove)) == 0)
+                    throw new CmException("UP_GROUP_DOESNT_CONTAINS_USER", group, userToRemove);
+            }
+        }
+
+        public void AddGroupToGroup(string group, string groupToAdd)
+        {
+            lock (mLock)
+            {
+                OrganizationMembers members = GetMembersToChange();
+                GetExistingGroup(members, groupToAdd);
+                OrganizationMembers.GroupInfo target = GetExistingGroup(members, group);
+
+                if (SameName(group, groupToAdd))
+                    throw new CmException("UP_CANT_ADD_GROUP_TO_ITSELF");
+
+                if (target.Groups == null)
+                    target.Groups = new List<string>();
+
+                if (target.Groups.Exists(n => SameName(n, groupToAdd)))
+                    throw new CmException("UP_GROUP_ALREADY_CONTAINS_GROUP", group, groupToAdd);
+
+                target.Groups.Add(groupToAdd);
+            }
+        }
+
+        public void RemoveGroupFromGroup(string group, string groupToRemove)
+        {
+            lock (mLock)
+            {
+                OrganizationMembers.GroupInfo target = GetExistingGroup(GetMembersToChange(), group);
+
+                if (target.Groups == null || target.Groups.RemoveAll(n => SameName(n, groupToRemove)) == 0)
+                    throw new CmException("UP_GROUP_DOESNT_CONTAINS_GROUP", group, groupToRemove);
+            }
+        }
+
         OrganizationMembers GetMembers()
         {
             lock (mLock)
@@ -163,6 +322,46 @@ namespace Codice.CM.Server.CloudProvider
 
             lock (mLock)
                 return mMembers;
+        }
+
+        /// <summary>
+        /// Called under mLock. The lists are copied, so a members object that the client shares
+        /// (its empty answer on a failure) is never changed.
+        /// </summary>
+        OrganizationMembers GetMembersToChange()
+        {
+            if (mMembers == null)
+                mMembers = mMembersClient.Get(mOrganization) ?? new OrganizationMembers();
+
+            mMembers = new OrganizationMembers
+            {
+                Users = mMembers.Users == null ?
+                    new List<OrganizationMembers.UserInfo>() :
+                    new List<OrganizationMembers.UserInfo>(mMembers.Users),
+                Groups = mMembers.Groups == null ?
+                    new List<OrganizationMembers.GroupInfo>() :
+                    new List<OrganizationMembers.GroupInfo>(mMembers.Groups)
+            };
+
+            return mMembers;
+        }
+
+        static OrganizationMembers.UserInfo GetExistingUser(OrganizationMembers members, string name)
+        {
+            OrganizationMembers.UserInfo result = FindUser(members, name);
+            if (result == null)
+                throw new CmException("UP_USER_NOT_EXISTS", name);
+
+            return result;
+        }
+
+        static OrganizationMembers.GroupInfo GetExistingGroup(OrganizationMembers members, string name)
+        {
+            OrganizationMembers.GroupInfo result = FindGroup(members, name);
+            if (result == null)
+                throw new CmException("UP_GROUP_NOT_EXISTS", name);
+
+            return result;
         }
 
         static void CollectGroups(
