@@ -1,15 +1,22 @@
+using System.IO;
 using System.IO.Compression;
 
 namespace Codice.Utils
 {
     /// <summary>
-    /// Packs the content of a folder into a zip file.
+    /// Zip archive helpers.
     /// </summary>
     public static class ZipUtils
     {
-        public static void Zip(string zipFile, string folder)
+        /// <summary>
+        /// Writes the contents of folderPath to a new zip at zipFilePath, replacing it if it exists.
+        /// </summary>
+        public static void Zip(string zipFilePath, string folderPath)
         {
-            ZipFile.CreateFromDirectory(folder, zipFile);
+            if (File.Exists(zipFilePath))
+                File.Delete(zipFilePath);
+
+            ZipFile.CreateFromDirectory(folderPath, zipFilePath);
         }
     }
 }
