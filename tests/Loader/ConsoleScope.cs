@@ -1,4 +1,3 @@
-#if LOADER_IN_BUILD
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -95,4 +94,3 @@ namespace Tests.Loader
         readonly TextReader mPreviousIn;
     }
 }
-#endif

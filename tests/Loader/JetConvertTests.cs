@@ -1,4 +1,3 @@
-#if LOADER_IN_BUILD
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -75,4 +74,3 @@ namespace Tests.Loader
         }
     }
 }
-#endif

@@ -1,4 +1,3 @@
-#if LOADER_IN_BUILD
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -47,4 +46,3 @@ namespace Tests.Loader
             "users.conf", "groups.conf", "webadmin.conf", "plasticd.lic", "plasticd.token.lic" };
     }
 }
-#endif

@@ -1,4 +1,3 @@
-#if LOADER_IN_BUILD
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -102,4 +101,3 @@ namespace Tests.Loader
         }
     }
 }
-#endif

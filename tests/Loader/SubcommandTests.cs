@@ -1,4 +1,3 @@
-#if LOADER_IN_BUILD
 using System.IO;
 
 using Codice.CM.Loader;
@@ -85,4 +84,3 @@ namespace Tests.Loader
         }
     }
 }
-#endif

@@ -1,4 +1,3 @@
-#if LOADER_IN_BUILD
 using System;
 using System.Net;
 using System.Net.Sockets;
@@ -86,4 +85,3 @@ namespace Tests.Loader
         }
     }
 }
-#endif
