@@ -49,7 +49,6 @@ namespace Tests.Server
             data.Language = "en";
             data.WorkingMode = SEIDWorkingMode.UPWorkingMode.ToString();
             data.EnableDevOps = false;
-            data.TmpPath = Path.Combine(mDir, "tmp");
             ServerConfigDataFile.Save(files.ServerConfigFile, data);
 
             File.WriteAllText(files.FsConfFile,
