@@ -1,15 +1,11 @@
-using System;
-using System.Collections.Generic;
-
 using Antlr.Runtime;
 
 namespace Codice.Client.BaseCommands
 {
     /// <summary>
-    /// Splits a find query into the tokens QueryParser reads. Keywords are matched without case;
-    /// other words are ID. Strings are quoted with ' or " (the parser strips the quotes), numbers
-    /// are LONG, operators are = != <> < <= > >=. Blanks and new lines go to the hidden channel.
-    /// A character no rule takes becomes an invalid token, so the parser reports the error.
+    /// Splits a find query into the tokens QueryParser reads: keywords (in any case), names,
+    /// quoted strings, numbers, comparison operators, parentheses and colons. Blanks and new
+    /// lines go to the hidden channel.
     /// </summary>
     public class QueryLexer : Lexer
     {
@@ -29,100 +25,122 @@ namespace Codice.Client.BaseCommands
 
             if (c == ' ' || c == '\t')
             {
-                while (input.LA(1) == ' ' || input.LA(1) == '\t')
-                    input.Consume();
-                SetToken(QueryParser.WS, TokenChannels.Hidden);
+                ConsumeWhile(IsBlank);
+                SetHidden(QueryParser.WS);
                 return;
             }
 
             if (c == '\r' || c == '\n')
             {
-                while (input.LA(1) == '\r' || input.LA(1) == '\n')
-                    input.Consume();
-                SetToken(QueryParser.NL, TokenChannels.Hidden);
+                ConsumeWhile(IsNewLine);
+                SetHidden(QueryParser.NL);
                 return;
             }
-
-            if (c == '\'' || c == '"')
-            {
-                input.Consume();
-                while (input.LA(1) != c && input.LA(1) != CharStreamConstants.EndOfFile)
-                    input.Consume();
-
-                if (input.LA(1) == CharStreamConstants.EndOfFile)
-                {
-                    SetToken(TokenTypes.Invalid, TokenChannels.Default);
-                    return;
-                }
-
-                input.Consume();
-                SetToken(QueryParser.STRING, TokenChannels.Default);
-                return;
-            }
-
-            if (IsDigit(c) || (c == '-' && IsDigit(input.LA(2))))
-            {
-                input.Consume();
-                while (IsDigit(input.LA(1)))
-                    input.Consume();
-                SetToken(QueryParser.LONG, TokenChannels.Default);
-                return;
-            }
-
-            if (IsWordChar(c))
-            {
-                int start = input.Index;
-                while (IsWordChar(input.LA(1)))
-                    input.Consume();
-
-                string word = input.Substring(start, input.Index - start).ToLowerInvariant();
-
-                int keyword;
-                SetToken(
-                    mKeywords.TryGetValue(word, out keyword) ? keyword : QueryParser.ID,
-                    TokenChannels.Default);
-                return;
-            }
-
-            input.Consume();
 
             switch (c)
             {
                 case '(':
-                    SetToken(QueryParser.LPAREN, TokenChannels.Default);
+                    ConsumeAs(QueryParser.LPAREN);
                     return;
                 case ')':
-                    SetToken(QueryParser.RPAREN, TokenChannels.Default);
+                    ConsumeAs(QueryParser.RPAREN);
                     return;
                 case ':':
-                    SetToken(QueryParser.COLON, TokenChannels.Default);
+                    ConsumeAs(QueryParser.COLON);
                     return;
                 case '=':
-                    SetToken(QueryParser.OPERATOR, TokenChannels.Default);
+                    ConsumeAs(QueryParser.OPERATOR);
                     return;
-                case '!':
-                    if (input.LA(1) == '=')
-                    {
-                        input.Consume();
-                        SetToken(QueryParser.OPERATOR, TokenChannels.Default);
-                        return;
-                    }
-                    break;
                 case '<':
                 case '>':
-                    if (input.LA(1) == '=' || (c == '<' && input.LA(1) == '>'))
+                    input.Consume();
+                    if (input.LA(1) == '=')
                         input.Consume();
-                    SetToken(QueryParser.OPERATOR, TokenChannels.Default);
+                    state.type = QueryParser.OPERATOR;
+                    return;
+                case '!':
+                    input.Consume();
+                    Match('=');
+                    state.type = QueryParser.OPERATOR;
+                    return;
+                case '\'':
+                case '"':
+                    mSTRING(c);
                     return;
             }
 
-            SetToken(TokenTypes.Invalid, TokenChannels.Default);
+            if (IsDigit(c))
+            {
+                ConsumeWhile(IsDigit);
+                state.type = QueryParser.LONG;
+                return;
+            }
+
+            if (IsIdStart(c))
+            {
+                ConsumeWhile(IsIdPart);
+                state.type = GetKeywordOrId(Text);
+                return;
+            }
+
+            throw new NoViableAltException(string.Empty, 0, 0, input);
         }
 
-        void SetToken(int type, int channel)
+        void mSTRING(int quote)
+        {
+            input.Consume();
+
+            while (input.LA(1) != quote && input.LA(1) != CharStreamConstants.EndOfFile)
+                input.Consume();
+
+            Match(quote);
+            state.type = QueryParser.STRING;
+        }
+
+        void ConsumeAs(int type)
+        {
+            input.Consume();
+            state.type = type;
+        }
+
+        void SetHidden(int type)
         {
             state.type = type;
-            state.channel = channel;
+            state.channel = Hidden;
+        }
+
+        void ConsumeWhile(System.Func<int, bool> accepts)
+        {
+            while (accepts(input.LA(1)))
+                input.Consume();
+        }
+
+        static int GetKeywordOrId(string text)
+        {
+            switch (text.ToLowerInvariant())
+            {
+                case "and": return QueryParser.AND;
+                case "between": return QueryParser.BETWEEN;
+                case "find": return QueryParser.FIND;
+                case "like": return QueryParser.LIKE;
+                case "not": return QueryParser.NOT;
+                case "on": return QueryParser.ON;
+                case "or": return QueryParser.OR;
+                case "repositories": return QueryParser.REPOSITORIES;
+                case "repository": return QueryParser.REPOSITORY;
+                case "where": return QueryParser.WHERE;
+                default: return QueryParser.ID;
+            }
+        }
+
+        static bool IsBlank(int c)
+        {
+            return c == ' ' || c == '\t';
+        }
+
+        static bool IsNewLine(int c)
+        {
+            return c == '\r' || c == '\n';
         }
 
         static bool IsDigit(int c)
@@ -130,23 +148,14 @@ namespace Codice.Client.BaseCommands
             return c >= '0' && c <= '9';
         }
 
-        static bool IsWordChar(int c)
+        static bool IsIdStart(int c)
         {
-            return c == '_' || (c > 0 && c < char.MaxValue && char.IsLetterOrDigit((char)c));
+            return c == '_' || (c > 0 && char.IsLetter((char)c));
         }
 
-        static readonly Dictionary<string, int> mKeywords = new Dictionary<string, int>()
+        static bool IsIdPart(int c)
         {
-            { "find", QueryParser.FIND },
-            { "where", QueryParser.WHERE },
-            { "on", QueryParser.ON },
-            { "repository", QueryParser.REPOSITORY },
-            { "repositories", QueryParser.REPOSITORIES },
-            { "and", QueryParser.AND },
-            { "or", QueryParser.OR },
-            { "not", QueryParser.NOT },
-            { "like", QueryParser.LIKE },
-            { "between", QueryParser.BETWEEN },
-        };
+            return IsIdStart(c) || IsDigit(c);
+        }
     }
 }

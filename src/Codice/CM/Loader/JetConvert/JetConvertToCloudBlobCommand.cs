@@ -19,7 +19,7 @@ using DatalayerFs.Serializers;
 using DatalayerFs.Cloud.Azure;
 using DatalayerFs.Cloud.S3;
 using DatalayerFs.Cloud.Google;
-using DatalayerFs.Cloud.UploadWriteCacheToCloud;
+using static DatalayerFs.Cloud.UploadWriteCacheToCloud;
 
 namespace Codice.CM.Loader.JetConvert
 {

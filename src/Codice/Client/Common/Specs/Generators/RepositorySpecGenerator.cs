@@ -5,8 +5,9 @@ namespace Codice.Client.Common.Specs.Generators
     internal static class RepositorySpecGenerator
     {
         /// <summary>
-        /// Reads "rep:name@server"; the prefix may be left out unless forced. With no server the
-        /// default one is taken. An empty name gives null.
+        /// Reads "rep:name@server". The server is everything after the first '@', so
+        /// "repo@org@cloud" names the server "org@cloud"; without one the default server is used.
+        /// An empty name makes the spec invalid.
         /// </summary>
         internal static RepositorySpec Gen(
             bool bForcePreffix,
@@ -15,20 +16,20 @@ namespace Codice.Client.Common.Specs.Generators
         {
             if (!SpecPreffixChecker.Check(
                     bForcePreffix,
-                    "rep:",
+                    SpecPreffix.REP,
                     ref spec))
                 return null;
 
+            string body = spec.Substring(SpecPreffix.REP.Length);
+
+            int i = body.IndexOf("@");
+
             RepositorySpec result = new RepositorySpec();
+            result.Name = i < 0 ? body : body.Substring(0, i);
+            result.Server = i < 0 ? defaultServer : body.Substring(i + 1);
 
-            result.Name = ExtractSpecString.Extract(spec, "rep:");
-
-            if (result.Name == null)
+            if (string.IsNullOrEmpty(result.Name))
                 return null;
-
-            int i = spec.IndexOf("@");
-
-            result.Server = i < 0 ? defaultServer : spec.Substring(i + 1);
 
             return result;
         }
