@@ -1,7 +1,12 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
+using Antlr.Runtime;
+
+using Codice.Client.BaseCommands;
+using Codice.Client.Common;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Interfaces;
@@ -119,6 +124,39 @@ namespace Tests.Server
         }
 
         [Fact]
+        public void FindBranchesByAttribute()
+        {
+            using (TestServer server = new TestServer())
+            {
+                RepositoryInfo rep = server.CreateRepository("find");
+                IBranchHandler branches = server.Get<IBranchHandler>("BranchHandler");
+                IAttributeHandler attributes = server.Get<IAttributeHandler>("AttributeHandler");
+                long mainId = branches.GetMainBranch(rep.Id).Id;
+                BranchInfo open = branches.CreateBranch(NewBranch(rep, mainId, "open"));
+                BranchInfo closed = branches.CreateBranch(NewBranch(rep, mainId, "closed"));
+
+                AttributeInfo info = new AttributeInfo();
+                info.Name = "status";
+                long statusId = attributes.CreateAttribute(rep.Id, info).Id;
+                attributes.AddAttributesToObjects(rep.Id, statusId,
+                    new LongArray(new long[] { open.Id, closed.Id }), new string[] { "open", "closed" });
+
+                // Read as the find command reads a query, then run by the server.
+                string text = "find branch where attribute = 'status' and attrvalue = 'open'";
+                QueryParser parser = new QueryParser(new CommonTokenStream(
+                    new QueryLexer(new ANTLRStringStream(text))));
+                Query query = parser.query();
+                QuerySemanticManager.DoSemanticAnalysis(query, text, null, null);
+                QuerySemanticManager.DoResolutionBasedInRepositoryInfo(
+                    query, text, new AttributeNames(rep.Id, attributes), new AttributeNames(rep.Id, attributes));
+
+                IList found = (IList)server.Get<IItemHandler>("ItemHandler").ExecuteSimpleQuery(rep.Id, query);
+
+                Assert.Equal(open.Id, Assert.Single(found.Cast<BranchInfo>()).Id);
+            }
+        }
+
+        [Fact]
         public void CreateReviewWithComment()
         {
             using (TestServer server = new TestServer())
@@ -178,6 +216,41 @@ namespace Tests.Server
                     () => branches.CreateBranch(NewBranch(rep, mainId, "denied")));
                 Assert.Equal("SECURITY_NO_PERM_FOR_REPO_OPERATION", error.KeyMessage);
             }
+        }
+
+        /// <summary>
+        /// Resolves the attribute names of a find query to their ids through the server, as the
+        /// find command does before it sends the query.
+        /// </summary>
+        class AttributeNames : AttributeChecker.ISpecGenerator, AttributeChecker.IObjectSpecResolver
+        {
+            internal AttributeNames(RepId repId, IAttributeHandler attributes)
+            {
+                mRepId = repId;
+                mAttributes = attributes;
+            }
+
+            AttributeSpec AttributeChecker.ISpecGenerator.GenAttributeSpec(string spec)
+            {
+                AttributeSpec result = new AttributeSpec();
+                result.Name = spec;
+                return result;
+            }
+
+            long AttributeChecker.IObjectSpecResolver.GetObjectId(ObjectSpec spec)
+            {
+                AttributeInfo info = mAttributes.GetAttributeInfoByName(mRepId, ((AttributeSpec)spec).Name);
+                return info == null ? -1 : info.Id;
+            }
+
+            BranchSpec AttributeChecker.ISpecGenerator.GenBranchSpec(string spec) { throw new NotSupportedException(); }
+            LinkEntitySpec AttributeChecker.ISpecGenerator.GenLinkEntitySpec(string spec) { throw new NotSupportedException(); }
+            ObjectSpec AttributeChecker.ISpecGenerator.GetObjectSpec(string spec) { throw new NotSupportedException(); }
+            BaseRevSpec AttributeChecker.ISpecGenerator.GenRevSpec(string spec) { throw new NotSupportedException(); }
+            ItemSpec AttributeChecker.ISpecGenerator.GenItemSpec(string spec) { throw new NotSupportedException(); }
+
+            readonly RepId mRepId;
+            readonly IAttributeHandler mAttributes;
         }
 
         static BranchInfo NewBranch(RepositoryInfo rep, long parentId, string name)
