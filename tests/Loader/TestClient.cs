@@ -9,6 +9,7 @@ using Codice.CM.Common;
 using PlasticPipe;
 using PlasticPipe.Client;
 using PlasticPipe.PlasticProtocol.Client;
+using PlasticPipe.PlasticProtocol.Client.Proxies;
 using PlasticPipe.PlasticProtocol.Messages;
 
 namespace Tests.Loader
