@@ -1,7 +1,3 @@
-// Waits for the server core in the build (WebServer, Startup and the account and network
-// controllers need SecurityManager, the data layer and the licence reader): define
-// WEBADMIN_IN_BUILD in tests/Tests.csproj once notbuilt.py lists none of them.
-#if WEBADMIN_IN_BUILD
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -168,4 +164,3 @@ namespace Tests.WebAdmin
         readonly WebAdminHost mHost;
     }
 }
-#endif

@@ -133,7 +133,7 @@ namespace WebAdmin.Controllers
 
             return this.RedirectToAction(nameof(NetworkController.Index),
                 "Network",
-                new { section = NavigationSections.Configuration });
+                new { area = NavigationSections.Configuration });
         }
 
         /// <summary>

@@ -1,8 +1,8 @@
 namespace WebAdmin.Shared
 {
     /// <summary>
-    /// Names of the top sections of the admin site, passed as the "section" route value so the
-    /// layout marks the one shown.
+    /// Names of the top sections of the admin site: the area a redirect to one of their pages
+    /// names.
     /// </summary>
     public static class NavigationSections
     {
