@@ -9,6 +9,7 @@ using Codice.CM.Interfaces;
 using Codice.CM.Loader;
 using Codice.CM.Server;
 
+using PlasticPipe.Certificates;
 using PlasticPipe.PlasticProtocol.Server.Stubs;
 using PlasticPipe.Server;
 
@@ -29,6 +30,8 @@ namespace Tests.Loader
         public void ProxyAsksTheUpstreamServerAndRefusesATeamEditionLicence()
         {
             ServerConf.UnitTesting = true;
+            // The proxy start registers its certificate checker for the whole process.
+            bool bHadCertificateUi = CertificateUi.IsInitialized;
             string cachePath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
             using (new ServerFolder())
@@ -78,6 +81,8 @@ namespace Tests.Loader
                     File.Delete(ServerFolder.PathOf("plasticcached.network.conf"));
                     File.Delete(upstreamNetworkConf);
                     ServerConf.UnitTesting = false;
+                    if (!bHadCertificateUi)
+                        CertificateUi.RegisterHandler(null);
                 }
 
                 Assert.Equal(0, exitCode);
