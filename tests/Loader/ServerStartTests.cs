@@ -79,7 +79,7 @@ namespace Tests.Loader
                         output => output.Contains(serverName + ">") || listed.IsMatch(output), 30000), console.Output);
                     if (listed.IsMatch(console.Output))
                         console.Feed(shell, listed.Match(console.Output).Groups[1].Value);
-                    console.Feed(shell, "ping");
+                    console.Feed(shell, "gcinfo");
                     console.Feed(shell, "exit");
 
                     Assert.True(shell.Join(30000), console.Output);
