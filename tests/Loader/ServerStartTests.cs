@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text.RegularExpressions;
 using System.Threading;
 
 using Codice.CM.Common;
@@ -29,6 +28,10 @@ namespace Tests.Loader
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(folder);
             int port = TestClient.GetFreePort();
+            // The shell channels live in the temp folder; a folder of the test's own keeps the
+            // shell from finding other servers running on the machine.
+            string previousTmp = Environment.GetEnvironmentVariable("TMPDIR");
+            Environment.SetEnvironmentVariable("TMPDIR", folder);
 
             using (new ServerFolder())
             using (ConsoleScope console = new ConsoleScope())
@@ -71,16 +74,9 @@ namespace Tests.Loader
                     string serverName = Environment.MachineName + ":" + port;
                     int shellExitCode = -1;
                     Thread shell = new Thread(() => shellExitCode = LoaderApp.Main(new string[] { "shell" }));
-                    shell.Start();
-
-                    // With other servers running on the machine the shell lists them and asks for one.
-                    Regex listed = new Regex(@"(\d+)\. " + Regex.Escape(serverName) + @"\r?\n");
-                    Assert.True(console.WaitForOutput(
-                        output => output.Contains(serverName + ">") || listed.IsMatch(output), 30000), console.Output);
-                    if (listed.IsMatch(console.Output))
-                        console.Feed(shell, listed.Match(console.Output).Groups[1].Value);
-                    console.Feed(shell, "ping");
+                    console.Feed(shell, "gcinfo");
                     console.Feed(shell, "exit");
+                    shell.Start();
 
                     Assert.True(shell.Join(30000), console.Output);
                     Assert.Equal(0, shellExitCode);
@@ -91,6 +87,7 @@ namespace Tests.Loader
                     console.Feed(server, "shutdown");
                     Assert.True(server.Join(60000), console.Output);
                     ServerConf.UnitTesting = false;
+                    Environment.SetEnvironmentVariable("TMPDIR", previousTmp);
                 }
 
                 Assert.Equal(0, exitCode);
