@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 
@@ -92,6 +93,49 @@ namespace Tests.Loader
 
                 Assert.Equal(0, exitCode);
                 Assert.Contains("No more requests in process, closing", console.Output);
+            }
+
+            Directory.Delete(folder, true);
+        }
+
+        /// <summary>
+        /// The start of the README, as its own process with no licence file and no testing mode:
+        /// the licence check stops the server with its own message and exit code 1.
+        /// </summary>
+        [Fact]
+        public void StartWithoutALicenceFileStopsAtTheLicenceCheck()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+
+            using (new ServerFolder())
+            {
+                ServerConfigData config = new ServerConfigData();
+                config.Language = "en";
+                config.WorkingMode = SEIDWorkingMode.UPWorkingMode.ToString();
+                ServerConfigDataFile.Save(Path.Combine(folder, "server.conf"), config);
+                File.WriteAllText(Path.Combine(folder, "jet.conf"),
+                    "basepath=" + Path.Combine(folder, "jet") + Environment.NewLine);
+
+                ProcessStartInfo start = new ProcessStartInfo("dotnet");
+                start.ArgumentList.Add(typeof(LoaderApp).Assembly.Location);
+                start.ArgumentList.Add("--console");
+                foreach (string option in new string[] { "configfile=server.conf",
+                    "fsconffile=jet.conf", "dbconffile=db.conf", "remotingfile=remoting.conf" })
+                    start.ArgumentList.Add("--" + option.Replace("=", "=" + folder + "/"));
+                start.RedirectStandardOutput = true;
+                start.RedirectStandardInput = true;
+
+                using (Process server = Process.Start(start))
+                {
+                    bool exited = server.WaitForExit(60000);
+                    if (!exited)
+                        server.Kill(true);
+                    string output = server.StandardOutput.ReadToEnd();
+                    Assert.True(exited, output);
+                    Assert.Equal(1, server.ExitCode);
+                    Assert.Contains("can't work without a license file", output);
+                }
             }
 
             Directory.Delete(folder, true);

@@ -195,7 +195,7 @@ namespace Tests.Server
         }
 
         [Fact]
-        public void UserDeniedByTheAclIsRefused()
+        public void AclDeniesAUserAndAllowsAnother()
         {
             using (TestServer server = new TestServer())
             {
@@ -215,6 +215,9 @@ namespace Tests.Server
                 CmException error = Assert.ThrowsAny<CmException>(
                     () => branches.CreateBranch(NewBranch(rep, mainId, "denied")));
                 Assert.Equal("SECURITY_NO_PERM_FOR_REPO_OPERATION", error.KeyMessage);
+
+                server.SetUser(TestServer.OWNER);
+                branches.CreateBranch(NewBranch(rep, mainId, "owner"));
             }
         }
 
