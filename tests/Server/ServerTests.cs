@@ -10,6 +10,7 @@ using Codice.Client.Common;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Interfaces;
+using Codice.CM.Server;
 
 using Xunit;
 
@@ -98,6 +99,41 @@ namespace Tests.Server
                 MarkerInfo renamed = Assert.Single(markers.GetMarkerList(rep.Id));
                 Assert.Equal("BL002", renamed.Name);
                 Assert.Equal(0, renamed.Changeset);
+            }
+        }
+
+        /// <summary>
+        /// The audit log LoaderApp starts: a deletion is written as a signed entry whose hash
+        /// chain passes the tamper check.
+        /// </summary>
+        [Fact]
+        public void LabelDeletionIsWrittenToTheAuditLog()
+        {
+            using (TestServer server = new TestServer())
+            {
+                string auditFile = System.IO.Path.GetTempFileName();
+                ServerConf.Get().GetServerConfigData().AuditLogFile = auditFile;
+                Codice.Audit.Log.Initialize();
+
+                RepositoryInfo rep = server.CreateRepository("audited");
+                IMarkerHandler markers = server.Get<IMarkerHandler>("MarkerHandler");
+                MarkerInfo info = new MarkerInfo();
+                info.Name = "BL001";
+                markers.DeleteMarker(rep.Id, markers.CreateMarker(rep.Id, info).Id);
+
+                Func<string> read = () =>
+                {
+                    using (System.IO.StreamReader reader = new System.IO.StreamReader(new System.IO.FileStream(
+                        auditFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite)))
+                        return reader.ReadToEnd();
+                };
+                int start = Environment.TickCount;
+                while (!read().Contains("Label deleted: 'BL001'") && Environment.TickCount - start < 10000)
+                    System.Threading.Thread.Sleep(100);
+
+                Codice.Audit.Log.Stop();
+                Assert.Contains("Label deleted: 'BL001'", read());
+                Codice.Audit.Log.ValidateLogFile(auditFile);
             }
         }
 

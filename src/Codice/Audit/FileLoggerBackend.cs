@@ -18,10 +18,10 @@ namespace Codice.Audit
 
                 // Allow other apps to read the file.
                 mWriter = new FileStream(
-                    logFile, FileMode.Append, FileAccess.ReadWrite, FileShare.Read);
+                    logFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
 
-                // Reading the tail through the append stream gives the chain its starting hash
-                // before anything is written.
+                // Reading the tail through the stream gives the chain its starting hash before
+                // anything is written, and leaves it at the end for the appends.
                 return GetLastHash();
             }
         }
