@@ -9,32 +9,24 @@ using System.Threading;
 
 using Codice.CM.Server;
 using Codice.CM.Server.WebAdmin;
+using Tests.Server;
 using Xunit;
 
 namespace Tests.WebAdmin
 {
     /// <summary>
-    /// The web host the server starts, on 127.0.0.1 and a free port, over a server.conf in a temp
-    /// folder. One host per process: WebServer keeps a single static instance.
+    /// The web host the server starts, on 127.0.0.1 and a free port, beside a test server (temp
+    /// config, users.conf users, Jet store) whose handlers the Web API calls. One host per process:
+    /// WebServer keeps a single static instance, so the test classes share this fixture.
     /// </summary>
-    public class WebAdminHost
+    public class WebAdminHost : IDisposable
     {
         public readonly string BaseUrl;
-        public readonly string ConfigFolder;
+        internal readonly TestServer Server;
 
         public WebAdminHost()
         {
-            ServerConf.UnitTesting = true;
-
-            ConfigFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(ConfigFolder);
-
-            ConfigFiles files = new ConfigFiles();
-            files.ServerConfigFile = Path.Combine(ConfigFolder, "server.conf");
-            files.RemotingConfigFile = Path.Combine(ConfigFolder, "remoting.conf");
-            files.NetworkConfigFile = Path.Combine(ConfigFolder, "network.conf");
-            ServerConfigDataFile.Save(files.ServerConfigFile, new ServerConfigData());
-            ServerConf.Initialize(files);
+            Server = new TestServer();
 
             File.Delete(Path.Combine(ServerPath.Get(), "webadmin.conf"));
 
@@ -42,6 +34,11 @@ namespace Tests.WebAdmin
             BaseUrl = "http://127.0.0.1:" + port;
             WebServer.Start(port, true, false);
             WaitUntilListening(port);
+        }
+
+        public void Dispose()
+        {
+            Server.Dispose();
         }
 
         public HttpClient NewClient()
@@ -54,7 +51,7 @@ namespace Tests.WebAdmin
             return new HttpClient(handler) { BaseAddress = new Uri(BaseUrl) };
         }
 
-        static int GetFreePort()
+        internal static int GetFreePort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -63,7 +60,7 @@ namespace Tests.WebAdmin
             return port;
         }
 
-        static void WaitUntilListening(int port)
+        internal static void WaitUntilListening(int port)
         {
             for (int i = 0; i < 100; i++)
             {
@@ -80,7 +77,13 @@ namespace Tests.WebAdmin
         }
     }
 
-    public class WebAdminSiteTests : IClassFixture<WebAdminHost>
+    [CollectionDefinition("WebHost")]
+    public class WebHostCollection : ICollectionFixture<WebAdminHost>
+    {
+    }
+
+    [Collection("WebHost")]
+    public class WebAdminSiteTests
     {
         public WebAdminSiteTests(WebAdminHost host)
         {

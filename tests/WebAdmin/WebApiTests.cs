@@ -1,0 +1,83 @@
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json;
+
+using Codice.CM.Common;
+using Codice.CM.Interfaces;
+using Tests.Server;
+using Xunit;
+
+namespace Tests.WebAdmin
+{
+    /// <summary>
+    /// The JSON Web API under /api/v1, called over HTTP as the web UI and the mergebots call it:
+    /// a users.conf user logs in for a token that every other call carries.
+    /// </summary>
+    [Collection("WebHost")]
+    public class WebApiTests
+    {
+        public WebApiTests(WebAdminHost host)
+        {
+            mHost = host;
+        }
+
+        [Fact]
+        public void AUserLogsInAndBrowsesLabelsAndDiffsARepository()
+        {
+            mHost.Server.SetUser(TestServer.OWNER);
+            RepositoryInfo rep = mHost.Server.CreateRepository("webapi");
+            long mainId = mHost.Server.Get<IBranchHandler>("BranchHandler").GetMainBranch(rep.Id).Id;
+            long cset = new ChangesetBuilder(mHost.Server.Get<IItemHandler>("ItemHandler"), rep.Id, 0)
+                .Add("readme.txt", "hello web\n").CheckIn(mainId, "first").CreatedChangesetId;
+
+            HttpClient client = mHost.NewClient();
+            Assert.Equal(HttpStatusCode.Unauthorized, client.GetAsync("/api/v1/repos").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized,
+                Send(client, HttpMethod.Post, "/api/v1/login", "{'user':'owner','password':'bad'}").StatusCode);
+
+            string token = Json(Send(client, HttpMethod.Post, "/api/v1/login",
+                "{'user':'owner','password':'secret'}")).GetProperty("accessToken").GetString();
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+
+            Assert.Contains("\"webapi\"", Text(client, "/api/v1/repos"));
+            Assert.Contains("\"/main\"", Text(client, "/api/v1/repos/webapi/branches"));
+
+            int revision = Json(client.GetAsync("/api/v1/repos/webapi/branch/main/items/readme.txt").Result)
+                .GetProperty("revision").GetInt32();
+            Assert.Equal("hello web\n", Text(client, "/api/v1/repos/webapi/revisions/" + revision + "/data"));
+
+            Assert.Equal(HttpStatusCode.OK, Send(client, HttpMethod.Post, "/api/v1/repos/webapi/labels",
+                "{'name':'BL001','changeset':" + cset + "}").StatusCode);
+            Assert.Equal(cset, Json(client.GetAsync("/api/v1/repos/webapi/labels/BL001").Result)
+                .GetProperty("changeset").GetInt64());
+
+            Assert.Contains("readme.txt", Text(client, "/api/v1/repos/webapi/diff/changeset/" + cset));
+        }
+
+        static HttpResponseMessage Send(HttpClient client, HttpMethod method, string url, string json)
+        {
+            HttpRequestMessage request = new HttpRequestMessage(method, url);
+            request.Content = new StringContent(json.Replace('\'', '"'), Encoding.UTF8, "application/json");
+            return client.SendAsync(request).Result;
+        }
+
+        static string Text(HttpClient client, string url)
+        {
+            HttpResponseMessage response = client.GetAsync(url).Result;
+            string body = response.Content.ReadAsStringAsync().Result;
+            Assert.True(response.IsSuccessStatusCode, url + ": " + body);
+            return body;
+        }
+
+        static JsonElement Json(HttpResponseMessage response)
+        {
+            string body = response.Content.ReadAsStringAsync().Result;
+            Assert.True(response.IsSuccessStatusCode, body);
+            return JsonDocument.Parse(body).RootElement;
+        }
+
+        readonly WebAdminHost mHost;
+    }
+}
