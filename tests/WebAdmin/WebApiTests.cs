@@ -1,11 +1,17 @@
+using System;
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
 
 using Codice.CM.Common;
 using Codice.CM.Interfaces;
+using Codice.CM.Server;
+using Codice.CM.Server.WebAdmin;
 using Tests.Server;
 using Xunit;
 
@@ -54,6 +60,56 @@ namespace Tests.WebAdmin
                 .GetProperty("changeset").GetInt64());
 
             Assert.Contains("readme.txt", Text(client, "/api/v1/repos/webapi/diff/changeset/" + cset));
+
+            Assert.Contains("data-version=", Text(mHost.NewClient(), "/webui/repos/webapi"));
+        }
+
+        /// <summary>
+        /// The Cloud API runs on a Cloud2 server: its host needs organizations.conf, and callers
+        /// carry the token of server.conf's SecurityConfig in the cloud key header. It gets a host of
+        /// its own (the static one serves the admin site), and the organizations are read afresh.
+        /// </summary>
+        [Fact]
+        public void TheCloudApiAnswersOnlyRequestsThatCarryTheCloudKey()
+        {
+            string organizationsFile = Path.Combine(ServerPath.Get(), "organizations.conf");
+            File.WriteAllText(organizationsFile, "acme:7:enabled\n");
+            ReadOrganizationsAgain();
+            ServerConf.Get().SetSecurityConfigForTesting("cloud-key");
+            CancellationTokenSource stop = new CancellationTokenSource();
+            try
+            {
+                int port = WebAdminHost.GetFreePort();
+                Task host = WebServerStart.RunAsync<Startup>(
+                    port, Path.Combine(AppContext.BaseDirectory, "webadmin"), false, true, stop.Token);
+                WebAdminHost.WaitUntilListening(port);
+                Assert.False(host.IsFaulted, host.Exception?.ToString());
+
+                HttpClient client = new HttpClient() { BaseAddress = new Uri("http://127.0.0.1:" + port) };
+                Assert.Contains("\"Unauthorized\"", client.GetStringAsync("/cloudapi/v1/organizations/acme").Result);
+
+                client.DefaultRequestHeaders.Add("PlasticSCM-Cloud-Key", "cloud-key");
+                Assert.Equal("{\"name\":\"acme\",\"id\":7}",
+                    client.GetStringAsync("/cloudapi/v1/organizations/acme").Result);
+            }
+            finally
+            {
+                stop.Cancel();
+                File.Delete(organizationsFile);
+                ReadOrganizationsAgain();
+                OrganizationContext.SetOrganizationsProvider(null);
+                ServerConf.Get().SetSecurityConfigForTesting(null);
+            }
+        }
+
+        /// <summary>
+        /// The registry is read once per process; the test servers before this one found no file.
+        /// </summary>
+        static void ReadOrganizationsAgain()
+        {
+            typeof(Organizations).GetField("mbIsInitialized",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .SetValue(null, false);
         }
 
         static HttpResponseMessage Send(HttpClient client, HttpMethod method, string url, string json)
