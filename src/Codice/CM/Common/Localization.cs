@@ -105,6 +105,8 @@ namespace Codice.CM.Common
             { "BISYNC_TREE_NOT_RETRIEVED", "The tree of changeset {0} could not be retrieved." },
             { "BISYNC_WRONG_BRANCH_NAME", "Wrong branch name." },
             { "BISYNC_WRONG_FILE_FORMAT", "Wrong format in file {0}: line '{1}'." },
+            { "BEFORE_TRIGGER_FAILED", "The operation was stopped by a before-trigger. {1}" },
+            { "AFTER_TRIGGER_FAILED", "After-triggers failed: {0}" },
         };
 
         static readonly Dictionary<string, Dictionary<string, string>> mTables =

@@ -144,17 +144,18 @@ namespace Codice.CM.Server.Triggers
         }
 
         /// <summary>
-        /// Input lines are "path#spec" or, for check-ins, "ST path[ DIR][ XLINK]"
-        /// (PathWithStatusUtils).
+        /// Input lines are "path" (add), or for check-ins "ST path[ DIR][ XLINK]#spec"
+        /// (PathWithStatusUtils, then FillRevInfoBlock).
         /// </summary>
         static string GetInputPath(string line)
         {
             int idx = line.IndexOf('#');
             if (idx >= 0)
-                return line.Substring(0, idx);
+                line = line.Substring(0, idx);
 
-            if (line.Length > 3 && line[2] == ' ')
-                line = line.Substring(3);
+            idx = line.IndexOf(" /");
+            if (!line.StartsWith("/") && idx >= 0)
+                line = line.Substring(idx + 1);
 
             if (line.EndsWith(" XLINK"))
                 line = line.Substring(0, line.Length - " XLINK".Length);
