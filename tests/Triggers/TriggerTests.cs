@@ -30,7 +30,7 @@ namespace Tests.Triggers
                 long mainId = server.Get<IBranchHandler>("BranchHandler").GetMainBranch(rep.Id).Id;
 
                 Create(server, EnumTriggerType.checkin, EnumTriggerEventType.before,
-                    "echo no check-ins of a today; exit 3", 0, "/a.*");
+                    "cat; exit 3", 0, "/a.*");
 
                 // The filter does not match b.txt, so this check-in passes.
                 long cset = new ChangesetBuilder(items, rep.Id, 0)
@@ -38,7 +38,8 @@ namespace Tests.Triggers
 
                 CmBeforeTriggerException error = Assert.Throws<CmBeforeTriggerException>(() =>
                     new ChangesetBuilder(items, rep.Id, cset).Add("a.txt", "a\n").CheckIn(mainId, "a"));
-                Assert.Contains("no check-ins of a today", error.Message);
+                // The output of the script is its standard input: the items of the check-in.
+                Assert.Contains("AD /a.txt#br:/main", error.Message);
             }
         }
 
