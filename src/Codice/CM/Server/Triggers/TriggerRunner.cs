@@ -144,7 +144,7 @@ namespace Codice.CM.Server.Triggers
         }
 
         /// <summary>
-        /// Input lines are "path" (add), or for check-ins "ST path[ DIR][ XLINK]#spec"
+        /// Input lines are "path" or "path#spec" (add), or for check-ins "ST path[ DIR][ XLINK]#spec"
         /// (PathWithStatusUtils, then FillRevInfoBlock).
         /// </summary>
         static string GetInputPath(string line)
