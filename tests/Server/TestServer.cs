@@ -29,7 +29,7 @@ namespace Tests.Server
         internal const string OTHER = "other";
         const string PASSWORD = "secret";
 
-        internal TestServer()
+        internal TestServer(Action<ServerConfigData> configure = null)
         {
             ServerConf.UnitTesting = true;
 
@@ -49,6 +49,7 @@ namespace Tests.Server
             data.Language = "en";
             data.WorkingMode = SEIDWorkingMode.UPWorkingMode.ToString();
             data.EnableDevOps = false;
+            configure?.Invoke(data);
             ServerConfigDataFile.Save(files.ServerConfigFile, data);
 
             File.WriteAllText(files.FsConfFile,
