@@ -50,18 +50,33 @@ namespace Tests.DevOps
         {
             int port = TestClient.GetFreePort();
             using (TestServer server = new TestServer(data => TurnDevOpsOn(data, port)))
-            using (WebSocket client = new WebSocket("ws://127.0.0.1:" + port + "/plug"))
             {
                 new ApiKeyStorage(ApiKeyStorageDisk.GetDefaultStoragePath()).Conn.Write("key-1");
                 BlockingCollection<string> received = new BlockingCollection<string>();
-                client.OnMessage += (sender, e) => received.Add(e.Data);
-                client.Connect();
-                client.Send("{\"action\": \"login\", \"key\": \"key-1\"}");
-                client.Send("{\"action\": \"register\", \"type\": \"trigger\", \"name\": \"bot\", " +
-                    "\"eventlist\": [\"branchAttributeChanged\"]}");
-
                 IWebSocketTriggerService triggers = ServiceGarage.Get().GetWebSocketTriggerService();
-                Assert.True(SpinWait.SpinUntil(triggers.NeedNotifyBranchAttributeChanged, 10000));
+                WebSocket client = null;
+
+                // websocket-sharp on .NET drops a session whose first message comes before the
+                // server has opened it (README); the client then connects again and waits a bit.
+                for (int i = 0; i < 5 && !triggers.NeedNotifyBranchAttributeChanged(); i++)
+                {
+                    client = new WebSocket("ws://127.0.0.1:" + port + "/plug");
+                    client.OnMessage += (sender, e) => received.Add(e.Data);
+                    client.Connect();
+                    Thread.Sleep(200 * i);
+                    try
+                    {
+                        client.Send("{\"action\": \"login\", \"key\": \"key-1\"}");
+                        client.Send("{\"action\": \"register\", \"type\": \"trigger\", " +
+                            "\"name\": \"bot\", \"eventlist\": [\"branchAttributeChanged\"]}");
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
+                    SpinWait.SpinUntil(() => triggers.NeedNotifyBranchAttributeChanged()
+                        || client.ReadyState != WebSocketState.Open, 10000);
+                }
+                Assert.True(triggers.NeedNotifyBranchAttributeChanged());
 
                 RepositoryInfo rep = server.CreateRepository("devops");
                 IAttributeHandler attributes = server.Get<IAttributeHandler>("AttributeHandler");
@@ -77,6 +92,7 @@ namespace Tests.DevOps
                 Assert.Equal("branchAttributeChanged", json.Value<string>("event"));
                 Assert.Equal("merged", json["properties"].Value<string>("attributeValue"));
                 Assert.Equal("devops", json["properties"].Value<string>("repository"));
+                client.Close();
             }
         }
 
