@@ -15,6 +15,7 @@ namespace Tests.Loader
     {
         internal ServerFolder()
         {
+            Tests.Server.TestServer.ResetAuditLog();
             foreach (string name in FILES)
             {
                 string path = PathOf(name);

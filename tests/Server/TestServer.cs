@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 
 using Codice.CM.Common;
 using Codice.CM.Data;
@@ -32,6 +33,7 @@ namespace Tests.Server
         internal TestServer(Action<ServerConfigData> configure = null)
         {
             ServerConf.UnitTesting = true;
+            ResetAuditLog();
 
             mDir = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(mDir);
@@ -127,6 +129,17 @@ namespace Tests.Server
             catch (IOException)
             {
             }
+        }
+
+        /// <summary>
+        /// The audit log is one per process, and LoaderApp stops it for good at shutdown; a server
+        /// started by a test begins with none, as a new process does.
+        /// </summary>
+        internal static void ResetAuditLog()
+        {
+            BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static;
+            typeof(Codice.Audit.Log).GetField("mLogEntries", flags).SetValue(null, null);
+            typeof(Codice.Audit.Log).GetField("mFinished", flags).SetValue(null, false);
         }
 
         static int GetFreePort()
