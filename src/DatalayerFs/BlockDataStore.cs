@@ -40,6 +40,8 @@ namespace DatalayerFs
             foreach(ItemInfo itemInfo in items)
                 itemInfoList.Add(itemInfo);
 
+            AssignMissingGuids(itemInfoList);
+
             // Owners are resolved before writing because the writers persist FIdOwner, which this
             // call fills in.
             ResolveAndCreateMissingOwners(organizationId, repId, itemInfoList);
@@ -78,6 +80,8 @@ namespace DatalayerFs
 
             ResolveAndCreateMissingOwners(organizationId, repId, revInfos);
 
+            AssignMissingGuids(revInfos);
+
             if (mTransactions.IsExplicitTransactionOnRep(repId))
             {
                 TransactionWriter.WriteRevisions(revInfos, mTransactions.Files);
@@ -102,6 +106,19 @@ namespace DatalayerFs
                 OrganizationContext.GetCurrentOrganization(),
                 repId,
                 revInfos.Where(r => r.Size > 100 * 1024 * 1024).Count());
+        }
+
+        /// <summary>
+        /// New objects come with an empty GUID; each gets a new one, as the SQL store does, so
+        /// replication can tell them apart.
+        /// </summary>
+        static void AssignMissingGuids<T>(List<T> objs) where T : RepObjectInfo
+        {
+            foreach (T obj in objs)
+            {
+                if (obj.GUID == System.Guid.Empty)
+                    obj.GUID = System.Guid.NewGuid();
+            }
         }
 
         void IBlockDataStore.SaveChildItems(
