@@ -1,10 +1,12 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Replication;
 using Codice.CM.Common.Serialization;
+using Codice.CM.Common.Serialization.Replication;
 using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
 
@@ -39,7 +41,93 @@ namespace Tests.Replication
                 siteB.Pull(siteA, "/main");
 
                 Assert.Equal(new[] { "a.txt", "b.txt" }, siteB.GetTreeNames(second));
+                Assert.Equal("two\n", siteB.ReadContent(second, "b.txt"));
             }
+        }
+
+        [Fact]
+        public void PushANewChangesetBack()
+        {
+            using (ServerProcess b = new ServerProcess())
+            using (TestServer a = new TestServer())
+            {
+                Site siteA = new Site(a.Port, "repa");
+                long second = siteA.CheckInTwoChangesets();
+                Site siteB = new Site(b.Port, "repb");
+                siteB.Pull(siteA, "/main");
+
+                long third = new ChangesetBuilder(siteB.Items, siteB.Rep.Id, second)
+                    .Change("a.txt", "changed on b\n")
+                    .CheckIn(siteB.GetBranch("/main").Id, "third").CreatedChangesetId;
+
+                Guid tr = siteB.Replication.StartPush(siteB.Rep.Id, siteB.GetBranch("/main"),
+                    siteA.Rep, Credentials(), false, true,
+                    EnumReplicationSEIDTranslationMode.estmCopy, null);
+                siteB.Wait(tr, EnumReplicationStatus.DataWritten);
+
+                Assert.Equal(third, siteA.GetBranch("/main").Changeset);
+                Assert.Equal("changed on b\n", siteA.ReadContent(third, "a.txt"));
+            }
+        }
+
+        [Fact]
+        public void ReplicateToAPackageFileAndImportIt()
+        {
+            using (ServerProcess b = new ServerProcess())
+            using (TestServer a = new TestServer())
+            {
+                Site siteA = new Site(a.Port, "repa");
+                long second = siteA.CheckInTwoChangesets();
+                Site siteB = new Site(b.Port, "repb");
+                string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pack");
+
+                try
+                {
+                    ReplicationParameters parameters = new ReplicationParameters();
+                    parameters.CreatePackage = true;
+                    Guid tr = siteA.Replication.StartGetPackage(
+                        siteA.Rep, siteA.GetBranch("/main").GUID, parameters);
+                    siteA.Wait(tr, EnumReplicationStatus.FetchingFinished, false);
+                    PackageIO.DownloadRemotePackage(tr, siteA.Replication, file, null);
+
+                    tr = siteB.Replication.StartImportPackage(siteB.Rep.Id);
+                    CmCallContext.Current.SetCurrentTransaction(tr);
+                    PackageIO.UploadRemotePackage(tr, siteB.Replication, file, -1, false, null);
+                    siteB.Replication.ImportPackage(siteB.Rep.Id,
+                        EnumReplicationSEIDTranslationMode.estmCopy, null, 0);
+                    siteB.Wait(tr, EnumReplicationStatus.PushingFinished);
+                }
+                finally
+                {
+                    CmCallContext.Current.CleanCurrentTransaction();
+                    File.Delete(file);
+                }
+
+                Assert.Equal(new[] { "a.txt", "b.txt" }, siteB.GetTreeNames(second));
+            }
+        }
+
+        [Fact]
+        public void PullOfABranchThatDoesNotExistFails()
+        {
+            using (ServerProcess b = new ServerProcess())
+            using (TestServer a = new TestServer())
+            {
+                Site siteA = new Site(a.Port, "repa");
+                Site siteB = new Site(b.Port, "repb");
+
+                BranchInfo missing = siteA.GetBranch("/main");
+                missing.GUID = Guid.NewGuid();
+                missing.Name = "/main/missing";
+
+                CmException error = Assert.ThrowsAny<CmException>(() => siteB.Pull(siteA, missing));
+                Assert.Equal("BR_NOT_FOUND", error.KeyMessage);
+            }
+        }
+
+        static SerializedCredentials Credentials()
+        {
+            return new SerializedCredentials(CmCallContext.Current.GetCredentials());
         }
 
         /// <summary>
@@ -76,24 +164,33 @@ namespace Tests.Replication
                     .Children.Cast<TreeNode>().Select(n => n.Name).OrderBy(n => n).ToArray();
             }
 
-            /// <summary>
-            /// Fetches a branch of the source into this repository and waits for the data.
-            /// </summary>
-            internal void Pull(Site src, string branchName)
+            internal string ReadContent(long csetId, string name)
             {
-                BranchInfo branch = new BranchInfo();
-                branch.Name = branchName;
-                BranchInfo found = src.GetBranch(branchName);
-                if (found != null)
-                    branch = found;
-
-                Guid tr = Replication.StartFetch(src.Rep, branch, Rep.Id,
-                    new SerializedCredentials(CmCallContext.Current.GetCredentials()),
-                    FetchOptions.None, EnumReplicationSEIDTranslationMode.estmCopy, null);
-                Wait(tr);
+                return ChangesetBuilder.ReadContent(Items, Rep.Id,
+                    Items.GetChangesetTree(Rep.Id, csetId, "/", TreeOptions.Recursive).Data
+                        .Children.Cast<TreeNode>().Single(n => n.Name == name).RevInfo);
             }
 
-            void Wait(Guid tr)
+            internal void Pull(Site src, string branchName)
+            {
+                Pull(src, src.GetBranch(branchName));
+            }
+
+            /// <summary>
+            /// Fetches a branch of the source into this repository and waits for its data.
+            /// </summary>
+            internal void Pull(Site src, BranchInfo branch)
+            {
+                Guid tr = Replication.StartFetch(src.Rep, branch, Rep.Id, Credentials(),
+                    FetchOptions.None, EnumReplicationSEIDTranslationMode.estmCopy, null);
+                Wait(tr, EnumReplicationStatus.DataWritten);
+            }
+
+            /// <summary>
+            /// Polls the operation of a transaction until it reaches the given status, then
+            /// finishes it; a failed operation throws the server's error.
+            /// </summary>
+            internal void Wait(Guid tr, EnumReplicationStatus end, bool bFinish = true)
             {
                 ReplicationStatus status;
                 do
@@ -101,13 +198,16 @@ namespace Tests.Replication
                     Thread.Sleep(100);
                     status = Replication.GetStatus(tr, ReplicationStatus.RequestSource.Client);
                 }
-                while (status.Status != EnumReplicationStatus.DataWritten
-                    && status.Status != EnumReplicationStatus.Error);
-
-                Replication.Finish(tr);
+                while (status.Status != end && status.Status != EnumReplicationStatus.Error);
 
                 if (status.Status == EnumReplicationStatus.Error)
+                {
+                    Replication.Cancel(tr);
                     throw status.ErrorException;
+                }
+
+                if (bFinish)
+                    Replication.Finish(tr);
             }
 
             T Get<T>(string handlerName)
