@@ -61,7 +61,7 @@ namespace Tests.Replication
                     .CheckIn(siteB.GetBranch("/main").Id, "third").CreatedChangesetId;
 
                 Guid tr = siteB.Replication.StartPush(siteB.Rep.Id, siteB.GetBranch("/main"),
-                    siteA.Rep, Credentials(), false, true,
+                    siteA.Rep, Credentials(), true, true,
                     EnumReplicationSEIDTranslationMode.estmCopy, null);
                 siteB.Wait(tr, EnumReplicationStatus.DataWritten);
 
@@ -182,7 +182,7 @@ namespace Tests.Replication
             internal void Pull(Site src, BranchInfo branch)
             {
                 Guid tr = Replication.StartFetch(src.Rep, branch, Rep.Id, Credentials(),
-                    FetchOptions.None, EnumReplicationSEIDTranslationMode.estmCopy, null);
+                    FetchOptions.FetchAcls, EnumReplicationSEIDTranslationMode.estmCopy, null);
                 Wait(tr, EnumReplicationStatus.DataWritten);
             }
 
