@@ -29,7 +29,7 @@ namespace Tests.Server
         internal const string OTHER = "other";
         const string PASSWORD = "secret";
 
-        internal TestServer()
+        internal TestServer(string jetConfLines = "")
         {
             ServerConf.UnitTesting = true;
 
@@ -52,7 +52,7 @@ namespace Tests.Server
             ServerConfigDataFile.Save(files.ServerConfigFile, data);
 
             File.WriteAllText(files.FsConfFile,
-                "basepath=" + Path.Combine(mDir, "jet") + Environment.NewLine);
+                "basepath=" + Path.Combine(mDir, "jet") + Environment.NewLine + jetConfLines);
             File.WriteAllText(files.NetworkConfigFile, string.Format(
                 "[{{\"Port\": {0}, \"BindTo\": \"127.0.0.1\"}}]", Port));
 
@@ -81,6 +81,7 @@ namespace Tests.Server
         }
 
         internal readonly int Port;
+        internal string Dir { get { return mDir; } }
 
         /// <summary>
         /// The client proxy the program builds for a server URL and a handler name.

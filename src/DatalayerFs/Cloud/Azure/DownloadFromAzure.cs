@@ -135,9 +135,9 @@ namespace DatalayerFs.Cloud.Azure
                         }
                         finally
                         {
-                            // Closing the writer might also close fileStream; the content copy
+                            // Closing the writer would also close fileStream; the content copy
                             // below depends on the stream still being open.
-                            writer.Close();
+                            writer.Flush();
                         }
 
                         // Empty segments produce a file holding only the 25-byte header.

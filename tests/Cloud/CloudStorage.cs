@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+
+using Amazon.S3;
+using Amazon.S3.Model;
+using Azure.Storage.Blobs;
+
+using Codice.CM.Common;
+using Codice.CM.Common.Tree;
+using Codice.CM.Interfaces;
+
+using Tests.Server;
+
+namespace Tests.Cloud
+{
+    /// <summary>
+    /// The storage stand-ins .ci/run starts on 127.0.0.1: azurite (the Azure blob service, reached
+    /// through its development connection string) and s3rver (S3, reached through the endpoint
+    /// setting of the AWS SDK itself).
+    /// </summary>
+    internal static class CloudStorage
+    {
+        internal const string AZURE = "UseDevelopmentStorage=true";
+        internal const string S3_URL = "http://127.0.0.1:4568";
+        internal const string S3_KEY = "S3RVER";
+
+        internal static string NewServerId()
+        {
+            return "test-" + Guid.NewGuid().ToString("N").Substring(0, 12);
+        }
+
+        internal static string NewTempDir()
+        {
+            string result = Path.Combine(Path.GetTempPath(), "cloud-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(result);
+            return result;
+        }
+
+        /// <summary>
+        /// The names stored under a prefix of the container the code uses for organization 0.
+        /// </summary>
+        internal static List<string> ListAzure(string serverId, string prefix)
+        {
+            BlobContainerClient container = new BlobServiceClient(AZURE).GetBlobContainerClient(serverId);
+            if (!container.Exists().Value)
+                return new List<string>();
+
+            return container.GetBlobs(prefix: prefix).Select(b => b.Name).ToList();
+        }
+
+        internal static AmazonS3Client NewS3Client()
+        {
+            return new AmazonS3Client(S3_KEY, S3_KEY, new AmazonS3Config()
+            {
+                ServiceURL = S3_URL,
+                ForcePathStyle = true
+            });
+        }
+
+        internal static List<string> ListS3(string bucket, string prefix)
+        {
+            using (AmazonS3Client client = NewS3Client())
+            {
+                return client.ListObjectsV2Async(new ListObjectsV2Request()
+                {
+                    BucketName = bucket,
+                    Prefix = prefix
+                }).Result.S3Objects.Select(o => o.Key).ToList();
+            }
+        }
+
+        internal static List<string> WaitFor(Func<List<string>> list)
+        {
+            List<string> result = list();
+            for (int i = 0; i < 300 && result.Count == 0; i++)
+            {
+                Thread.Sleep(100);
+                result = list();
+            }
+            return result;
+        }
+
+        internal static bool WaitUntilEmpty(string dir)
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                if (Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Length == 0)
+                    return true;
+                Thread.Sleep(100);
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Checks a file in on a new repository; returns the file revision.
+        /// </summary>
+        internal static RevisionInfo CheckInFile(
+            TestServer server, string repName, string content, out IItemHandler items, out RepId repId)
+        {
+            RepositoryInfo rep = server.CreateRepository(repName);
+            items = server.Get<IItemHandler>("ItemHandler");
+            repId = rep.Id;
+
+            long csetId = new ChangesetBuilder(items, rep.Id, 0)
+                .Add("file.txt", content)
+                .CheckIn(server.Get<IBranchHandler>("BranchHandler").GetMainBranch(rep.Id).Id, "cloud")
+                .CreatedChangesetId;
+
+            TreeNode tree = items.GetChangesetTree(rep.Id, csetId, "/", TreeOptions.Recursive).Data;
+            return tree.Children.Cast<TreeNode>().Single(n => n.Name == "file.txt").RevInfo;
+        }
+    }
+}
