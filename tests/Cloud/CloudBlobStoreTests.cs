@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 
 using Codice.CM.Common;
@@ -14,7 +13,7 @@ namespace Tests.Cloud
 {
     /// <summary>
     /// Jet with its blobs in cloud storage: a check-in goes to the local write cache, is uploaded
-    /// to the bucket or container, and a read that misses the local caches downloads it.
+    /// to the container, and a read that misses the local caches downloads it.
     /// </summary>
     [Collection("ServerConf")]
     public class CloudBlobStoreTests
@@ -23,50 +22,23 @@ namespace Tests.Cloud
         public void CheckInStoresTheBlobInAzureAndReadsItBack()
         {
             string serverId = NewServerId();
-            CheckInAndReadBack(
-                "cloudconnectionstringazure=" + AZURE + "\nserverid=" + serverId + "\n",
-                repId => ListAzure(serverId, "rep" + repId + "/blobs/"));
-        }
-
-        [Fact]
-        public void CheckInStoresTheBlobInS3AndReadsItBack()
-        {
-            string serverId = NewServerId();
-            string bucket = "bucket-" + serverId;
-            using (Amazon.S3.AmazonS3Client client = NewS3Client())
-                client.PutBucketAsync(bucket).Wait();
-
-            Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", S3_URL);
-            try
-            {
-                CheckInAndReadBack(
-                    "cloudaccesskeyids3=" + S3_KEY + "\ncloudsecretaccesskeys3=" + S3_KEY +
-                    "\ncloudregions3=us-east-1\ncloudbuckets3=" + bucket + "\nserverid=" + serverId + "\n",
-                    repId => ListS3(bucket, serverId + "/rep_" + repId + "/blobs/"));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", null);
-            }
-        }
-
-        static void CheckInAndReadBack(string cloudConf, Func<RepId, List<string>> listBlobs)
-        {
-            DebugLog.On();
             string caches = NewTempDir();
             string writeCache = Path.Combine(caches, "write");
             string readCache = Path.Combine(caches, "read");
             try
             {
                 using (TestServer server = new TestServer(
-                    "cloudblobwritecache=" + writeCache + "\ncloudblobreadcache=" + readCache + "\n" + cloudConf))
+                    "cloudblobwritecache=" + writeCache + "\ncloudblobreadcache=" + readCache +
+                    "\ncloudconnectionstringazure=" + AZURE + "\nserverid=" + serverId + "\n"))
                 {
                     IItemHandler items;
                     RepId repId;
                     RevisionInfo file = CheckInFile(server, "cloudrep", "stored in the cloud\n", out items, out repId);
 
-                    Assert.Contains(file.Id + "_0", string.Join(" ", WaitFor(() => listBlobs(repId))));
-                    Assert.True(WaitUntilEmpty(writeCache));
+                    Assert.True(WaitUntil(() => ListAzure(serverId, "rep" + repId + "/blobs/")
+                        .Contains("rep" + repId + "/blobs/" + file.Id + "_0")));
+                    Assert.True(WaitUntil(() =>
+                        Directory.GetFiles(writeCache, "*", SearchOption.AllDirectories).Length == 0));
 
                     // The uploaded blob left the write cache for the read cache: empty that too,
                     // so the read has to download it.

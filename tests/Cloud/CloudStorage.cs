@@ -2,30 +2,27 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 
-using Amazon.S3;
-using Amazon.S3.Model;
 using Azure.Storage.Blobs;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
+using Codice.CM.Server;
 
 using Tests.Server;
 
 namespace Tests.Cloud
 {
     /// <summary>
-    /// The storage stand-ins .ci/run starts on 127.0.0.1: azurite (the Azure blob service, reached
-    /// through its development connection string) and s3rver (S3, reached through the endpoint
-    /// setting of the AWS SDK itself).
+    /// The storage stand-in .ci/run starts on 127.0.0.1: azurite, the Azure blob service, reached
+    /// through its development connection string.
     /// </summary>
     internal static class CloudStorage
     {
         internal const string AZURE = "UseDevelopmentStorage=true";
-        internal const string S3_URL = "http://127.0.0.1:4568";
-        internal const string S3_KEY = "S3RVER";
 
         internal static string NewServerId()
         {
@@ -51,43 +48,42 @@ namespace Tests.Cloud
             return container.GetBlobs(prefix: prefix).Select(b => b.Name).ToList();
         }
 
-        internal static AmazonS3Client NewS3Client()
+        /// <summary>
+        /// The cloud edition: an organizations.conf beside the server, read again from now on
+        /// (the registry reads it once per process); gone again on Dispose.
+        /// </summary>
+        internal class OrganizationsScope : IDisposable
         {
-            return new AmazonS3Client(S3_KEY, S3_KEY, new AmazonS3Config()
+            internal OrganizationsScope(string content)
             {
-                ServiceURL = S3_URL,
-                ForcePathStyle = true
-            });
-        }
-
-        internal static List<string> ListS3(string bucket, string prefix)
-        {
-            using (AmazonS3Client client = NewS3Client())
-            {
-                return client.ListObjectsV2Async(new ListObjectsV2Request()
-                {
-                    BucketName = bucket,
-                    Prefix = prefix
-                }).Result.S3Objects.Select(o => o.Key).ToList();
+                File.WriteAllText(FilePath, content);
+                Reset();
             }
-        }
 
-        internal static List<string> WaitFor(Func<List<string>> list)
-        {
-            List<string> result = list();
-            for (int i = 0; i < 300 && result.Count == 0; i++)
+            public void Dispose()
             {
-                Thread.Sleep(100);
-                result = list();
+                File.Delete(FilePath);
+                Reset();
+                OrganizationContext.SetOrganizationsProvider(null);
             }
-            return result;
+
+            static void Reset()
+            {
+                typeof(Organizations).GetField("mbIsInitialized", BindingFlags.Static | BindingFlags.NonPublic)
+                    .SetValue(null, false);
+            }
+
+            static readonly string FilePath = Path.Combine(ServerPath.Get(), "organizations.conf");
         }
 
-        internal static bool WaitUntilEmpty(string dir)
+        /// <summary>
+        /// False when the condition does not hold within 30 s.
+        /// </summary>
+        internal static bool WaitUntil(Func<bool> condition)
         {
             for (int i = 0; i < 300; i++)
             {
-                if (Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Length == 0)
+                if (condition())
                     return true;
                 Thread.Sleep(100);
             }

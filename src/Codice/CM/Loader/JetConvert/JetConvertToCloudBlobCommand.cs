@@ -329,7 +329,7 @@ namespace Codice.CM.Loader.JetConvert
 
                 AmazonS3Client s3Client = BuildS3Client.BuildClient(
                     amazonAccessKey,
-                    config.GetString("cloudaccesskeyids3"),
+                    config.GetString("cloudsecretaccesskeys3"),
                     config.GetString("cloudregions3"));
 
                 cloudClientApi = s3Client;
