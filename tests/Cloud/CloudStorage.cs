@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 using Azure.Storage.Blobs;
@@ -56,6 +57,8 @@ namespace Tests.Cloud
         {
             internal OrganizationsScope(string content)
             {
+                // As in a run of the whole suite: the handlers' statics were set outside it.
+                RuntimeHelpers.RunClassConstructor(typeof(TransactionInterceptor).TypeHandle);
                 File.WriteAllText(FilePath, content);
                 Reset();
             }

@@ -27,9 +27,9 @@ namespace Tests.Server
     {
         internal const string OWNER = "owner";
         internal const string OTHER = "other";
-        const string PASSWORD = "secret";
+        internal const string PASSWORD = "secret";
 
-        internal TestServer(string jetConfLines = "")
+        internal TestServer(string jetConfLines = "", Action<ServerConfigData> cloudConfig = null)
         {
             ServerConf.UnitTesting = true;
 
@@ -49,6 +49,8 @@ namespace Tests.Server
             data.Language = "en";
             data.WorkingMode = SEIDWorkingMode.UPWorkingMode.ToString();
             data.EnableDevOps = false;
+            if (cloudConfig != null)
+                cloudConfig(data);
             ServerConfigDataFile.Save(files.ServerConfigFile, data);
 
             File.WriteAllText(files.FsConfFile,
@@ -77,7 +79,8 @@ namespace Tests.Server
                 ldapAuthPerCall, null, null);
             mRunner.Init(false, null, null);
 
-            SetUser(OWNER);
+            if (cloudConfig == null)
+                SetUser(OWNER);
         }
 
         internal readonly int Port;

@@ -12,7 +12,17 @@ void INewOrganization.CreateNew(
             string organizationName,
             string owner)
 {
-    CreateOrganization.WithId(id, organizationName, owner);
+    // Authenticated by the cloud token, as web UI calls are by the web layer, so the owner's
+    // rights are set without a login check of the owner.
+    PlasticPipe.Server.CallLog.StartWebUiMethod("127.0.0.1");
+    try
+    {
+        CreateOrganization.WithId(id, organizationName, owner);
+    }
+    finally
+    {
+        PlasticPipe.Server.CallLog.EndMethod(0, "local", 0, 0, 0, 0, 0, 0);
+    }
 }
 void INewOrganization.RegisterExisting(
             uint id,
