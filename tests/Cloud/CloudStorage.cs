@@ -6,24 +6,30 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 
+using Amazon.S3;
+using Amazon.S3.Model;
 using Azure.Storage.Blobs;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
+using Codice.CM.Server.Lock;
+using Codice.CM.Server.MergeRules;
 
 using Tests.Server;
 
 namespace Tests.Cloud
 {
     /// <summary>
-    /// The storage stand-in .ci/run starts on 127.0.0.1: azurite, the Azure blob service, reached
-    /// through its development connection string.
+    /// The storage stand-ins .ci/run starts on 127.0.0.1: azurite (Azure blobs, reached through
+    /// its development connection string) and s3rver (S3).
     /// </summary>
     internal static class CloudStorage
     {
         internal const string AZURE = "UseDevelopmentStorage=true";
+        internal const string S3_URL = "http://127.0.0.1:4568";
+        internal const string S3_KEY = "S3RVER";
 
         internal static string NewServerId()
         {
@@ -49,6 +55,16 @@ namespace Tests.Cloud
             return container.GetBlobs(prefix: prefix).Select(b => b.Name).ToList();
         }
 
+        internal static List<string> ListS3(string bucket, string prefix)
+        {
+            AmazonS3Config config = new AmazonS3Config() { ServiceURL = S3_URL, ForcePathStyle = true };
+            using (AmazonS3Client client = new AmazonS3Client(S3_KEY, S3_KEY, config))
+            {
+                return client.ListObjectsV2Async(new ListObjectsV2Request() { BucketName = bucket, Prefix = prefix })
+                    .Result.S3Objects.Select(o => o.Key).ToList();
+            }
+        }
+
         /// <summary>
         /// The cloud edition: an organizations.conf beside the server, read again from now on
         /// (the registry reads it once per process); gone again on Dispose.
@@ -57,8 +73,11 @@ namespace Tests.Cloud
         {
             internal OrganizationsScope(string content)
             {
-                // As in a run of the whole suite: the handlers' statics were set outside it.
+                // The process-wide stores stay those of a server without organizations, as the
+                // first server of the process sets them, so the servers of later tests find them.
                 RuntimeHelpers.RunClassConstructor(typeof(TransactionInterceptor).TypeHandle);
+                StoreMergeRulesService.Initialize(null);
+                StoreLockRulesService.Initialize(null);
                 File.WriteAllText(FilePath, content);
                 Reset();
             }

@@ -105,7 +105,9 @@ namespace DatalayerFs.Cloud.S3
                         // auto-reset keeps the SDK from rewinding to offset 0 and uploading the
                         // header too.
                         request.AutoResetStreamPosition = false;
-                        request.InputStream = dataStream;
+                        // The SDK takes the whole stream length as the content length, so the
+                        // stream starts at the payload, as the Azure and Google uploads do.
+                        request.InputStream = InitialOffsetStream.Build(dataStream, dataStream.Position, false);
                         await s3Client.PutObjectAsync(request);
                     }
                 }
