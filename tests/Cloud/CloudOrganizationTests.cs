@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Codice.CM.Common;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
+using Codice.CM.Server.CloudProvider;
 using Codice.CM.Server.UpProvider;
 using Codice.CM.Server.WebAdmin;
 using Codice.Utils;
@@ -23,9 +24,10 @@ using static Tests.Cloud.CloudStorage;
 namespace Tests.Cloud
 {
     /// <summary>
-    /// The cloud edition (Cloud2): an organization created through the Cloud API, and its usage.
-    /// The testing licence is a Team Edition one, which refuses the LDAP mode the cloud members
-    /// provider needs, so the users here are those of users.conf. The API runs on a web host of
+    /// The cloud edition (Cloud2): an organization created through the Cloud API, its usage, and
+    /// the sign-in of its members. The testing licence is a Team Edition one, which refuses the
+    /// LDAP mode the members provider needs in a server, so the server's users are those of
+    /// users.conf. The API runs on a web host of
     /// the test's own, built by the program's WebServerStart, apart from the static web admin host.
     /// </summary>
     [Collection("ServerConf")]
@@ -87,6 +89,28 @@ namespace Tests.Cloud
                     host.Wait();
                 }
             }
+        }
+
+        /// <summary>
+        /// Cloud2 sign-in: the members and their hashed passwords come from the members service,
+        /// and a user the Cloud API pushes signs in until the next refresh.
+        /// </summary>
+        [Fact]
+        public void CloudMembersSignInWithTheirOwnPasswordOnly()
+        {
+            CloudProvider provider = new CloudProvider("testorg", (CloudProvider.IOrganizationMembers)
+                Activator.CreateInstance(typeof(CloudProvider).Assembly.GetType(
+                    "Codice.CM.Server.CloudProvider.TestOrganizationMembersClient"), "testorg", 2));
+
+            string password = CryptoServices.GetOneWayCipherPassword("secureP@ssW14d_testorg_user_1", false);
+            Assert.Equal("testorg_user_1", provider.GetSEID("testorg_user_1", password).Data);
+            Assert.Throws<CmException>(() => provider.GetSEID("testorg_user_0", password));
+
+            provider.CreateUser("pushed", password);
+            Assert.Equal("pushed", provider.GetSEID("pushed", password).Data);
+
+            provider.Refresh();
+            Assert.Throws<CmException>(() => provider.GetSEID("pushed", password));
         }
 
         static JObject Send(HttpClient client, HttpMethod method, string path, string json)
