@@ -28,9 +28,10 @@ namespace Tests.Server
     {
         internal const string OWNER = "owner";
         internal const string OTHER = "other";
-        const string PASSWORD = "secret";
+        internal const string PASSWORD = "secret";
 
-        internal TestServer(Action<ServerConfigData> configure = null)
+        internal TestServer(
+            Action<ServerConfigData> configure = null, string jetConfLines = "", bool login = true)
         {
             ServerConf.UnitTesting = true;
             ResetAuditLog();
@@ -55,7 +56,7 @@ namespace Tests.Server
             ServerConfigDataFile.Save(files.ServerConfigFile, data);
 
             File.WriteAllText(files.FsConfFile,
-                "basepath=" + Path.Combine(mDir, "jet") + Environment.NewLine);
+                "basepath=" + Path.Combine(mDir, "jet") + Environment.NewLine + jetConfLines);
             File.WriteAllText(files.NetworkConfigFile, string.Format(
                 "[{{\"Port\": {0}, \"BindTo\": \"127.0.0.1\"}}]", Port));
 
@@ -80,10 +81,12 @@ namespace Tests.Server
                 ldapAuthPerCall, null, null);
             mRunner.Init(false, null, null);
 
-            SetUser(OWNER);
+            if (login)
+                SetUser(OWNER);
         }
 
         internal readonly int Port;
+        internal string Dir { get { return mDir; } }
 
         /// <summary>
         /// The client proxy the program builds for a server URL and a handler name.
