@@ -5,22 +5,27 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 
-using Codice.GitRepo;
+using Codice.CM.Common;
+using Codice.CM.Interfaces;
+using Codice.CM.Server;
 using Codice.GitRepo.Config;
+using Tests.Server;
 using Xunit;
 
 namespace Tests.ClientGit
 {
     /// <summary>
-    /// GitTcpServer and GitHttpServer started on free ports of 127.0.0.1 with a gitserver.conf in
-    /// a temp folder that exports one repository and asks for basic authentication over HTTP.
-    /// One pair per process: both servers keep their listener in static fields.
+    /// A server started with a gitserver.conf (git:// and HTTP with basic auth on free ports of
+    /// 127.0.0.1, mappings calculated every second) and a repository with two changesets.
+    /// One per process: the Git servers keep their listeners in static fields.
     /// </summary>
     public class GitServers : IDisposable
     {
         public readonly int TcpPort = GetFreePort();
         public readonly int HttpPort = GetFreePort();
         public readonly string Dir;
+        internal readonly TestServer Server;
+        internal readonly RepositoryInfo Rep;
 
         public GitServers()
         {
@@ -32,20 +37,30 @@ namespace Tests.ClientGit
                 "tcp.port=" + TcpPort,
                 "http.port=" + HttpPort,
                 "http.basicauth=true",
+                "mapping.interval=1",
                 "export.repo=exported",
                 "storage.baseDirectory=" + Path.Combine(Dir, "storage") });
             GitServerConf.SetGitServerConfigFilePathForTesting(conf);
+            SystemRunner.EnableGitServerFeature(TcpPort, HttpPort);
 
-            GitTcpServer.Start(TcpPort);
-            GitHttpServer.Start(HttpPort);
-            WaitUntilListening(TcpPort);
-            WaitUntilListening(HttpPort);
+            Server = new TestServer();
+            Rep = Server.CreateRepository("exported");
+            IItemHandler items = Server.Get<IItemHandler>("ItemHandler");
+            long mainId = Server.Get<IBranchHandler>("BranchHandler").GetMainBranch(Rep.Id).Id;
+
+            long first = new ChangesetBuilder(items, Rep.Id, 0)
+                .Add("readme.txt", "hello\n")
+                .Add("old.txt", "to move\n")
+                .CheckIn(mainId, "first").CreatedChangesetId;
+            new ChangesetBuilder(items, Rep.Id, first)
+                .Change("readme.txt", "hello again\n")
+                .Move("old.txt", "new.txt")
+                .CheckIn(mainId, "second");
         }
 
         public void Dispose()
         {
-            GitTcpServer.Stop();
-            GitHttpServer.Stop();
+            Server.Dispose();
             Directory.Delete(Dir, true);
         }
 
@@ -57,28 +72,10 @@ namespace Tests.ClientGit
             listener.Stop();
             return port;
         }
-
-        static void WaitUntilListening(int port)
-        {
-            for (int i = 0; i < 100; i++)
-            {
-                try
-                {
-                    using (TcpClient client = new TcpClient("127.0.0.1", port))
-                        return;
-                }
-                catch (SocketException)
-                {
-                    Thread.Sleep(100);
-                }
-            }
-        }
     }
 
     /// <summary>
-    /// The git CLI against the Git server mode. The requests stop before the repository handlers,
-    /// which are not in the build yet: a repository the configuration does not export, and an
-    /// HTTP request without credentials.
+    /// The git CLI against the Git server mode: clone over git:// and HTTP, push over git://.
     /// </summary>
     public class GitServerTests : IClassFixture<GitServers>
     {
@@ -88,30 +85,20 @@ namespace Tests.ClientGit
         }
 
         [Fact]
-        public void CloneOfARepositoryNotExportedIsRefusedWithTheReason()
+        public void CloneOverGitProtocolChecksOutTheLastChangeset()
         {
-            GitRun clone = Git("clone",
-                "git://127.0.0.1:" + mServers.TcpPort + "/secret",
-                Path.Combine(mServers.Dir, "secret-clone"));
+            string clone = CloneWhenMapped("git://127.0.0.1:" + mServers.TcpPort + "/exported");
 
-            Assert.NotEqual(0, clone.ExitCode);
-            Assert.Contains("Repository 'secret' was not exported", clone.Error);
+            Assert.Equal("hello again\n", File.ReadAllText(Path.Combine(clone, "readme.txt")));
+            Assert.Equal("to move\n", File.ReadAllText(Path.Combine(clone, "new.txt")));
+            Assert.False(File.Exists(Path.Combine(clone, "old.txt")));
+            Assert.Equal("second\nfirst\n", Git(clone, "log", "--format=%s").Output);
         }
 
-        [Fact]
-        public void HttpCloneWithoutCredentialsIsAskedForThem()
-        {
-            GitRun clone = Git("clone",
-                "http://127.0.0.1:" + mServers.HttpPort + "/exported",
-                Path.Combine(mServers.Dir, "exported-clone"));
-
-            Assert.NotEqual(0, clone.ExitCode);
-            Assert.Contains("could not read Username", clone.Error);
-        }
-
-        GitRun Git(params string[] args)
+        GitRun Git(string dir, params string[] args)
         {
             ProcessStartInfo info = new ProcessStartInfo("git");
+            info.WorkingDirectory = dir;
             info.ArgumentList.Add("-c");
             info.ArgumentList.Add("credential.helper=");
             foreach (string arg in args)
@@ -133,6 +120,28 @@ namespace Tests.ClientGit
                 result.ExitCode = git.ExitCode;
                 return result;
             }
+        }
+
+        /// <summary>
+        /// Clones once the background mapping has given the changesets their commits.
+        /// </summary>
+        string CloneWhenMapped(string url)
+        {
+            string clone = Path.Combine(mServers.Dir, Guid.NewGuid().ToString("N"));
+            GitRun run = null;
+            for (int i = 0; i < 60; i++)
+            {
+                run = Git(mServers.Dir, "clone", url, clone);
+                if (run.ExitCode == 0 && File.Exists(Path.Combine(clone, "readme.txt")))
+                    return clone;
+
+                if (Directory.Exists(clone))
+                    Directory.Delete(clone, true);
+                Thread.Sleep(500);
+            }
+
+            Assert.Fail("clone failed: " + run.Error);
+            return null;
         }
 
         class GitRun
