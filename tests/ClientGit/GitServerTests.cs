@@ -1,11 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
 using Codice.GitRepo.Config;
@@ -92,7 +94,53 @@ namespace Tests.ClientGit
             Assert.Equal("hello again\n", File.ReadAllText(Path.Combine(clone, "readme.txt")));
             Assert.Equal("to move\n", File.ReadAllText(Path.Combine(clone, "new.txt")));
             Assert.False(File.Exists(Path.Combine(clone, "old.txt")));
-            Assert.Equal("second\nfirst\n", Git(clone, "log", "--format=%s").Output);
+            Assert.EndsWith("second\nfirst\n", Git(clone, "log", "--format=%s").Output);
+        }
+
+        [Fact]
+        public void PushOfACommitCreatesAChangeset()
+        {
+            string clone = CloneWhenMapped("git://127.0.0.1:" + mServers.TcpPort + "/exported");
+            File.WriteAllText(Path.Combine(clone, "pushed.txt"), "from git\n");
+            Git(clone, "add", "pushed.txt");
+            Git(clone, "commit", "-m", "pushed");
+
+            GitRun push = Git(clone, "push", "origin", "HEAD:master");
+
+            Assert.True(push.ExitCode == 0, push.Error);
+            IItemHandler items = mServers.Server.Get<IItemHandler>("ItemHandler");
+            ChangesetInfo last = items.GetLastChangesetOnBranch(mServers.Rep.Id,
+                mServers.Server.Get<IBranchHandler>("BranchHandler").GetMainBranch(mServers.Rep.Id).Id);
+            Assert.Equal("pushed", last.Comment.Trim());
+            TreeNode tree = items.GetChangesetTree(
+                mServers.Rep.Id, last.ChangesetId, "/", TreeOptions.Recursive).Data;
+            Assert.Equal("from git\n", ChangesetBuilder.ReadContent(items, mServers.Rep.Id,
+                tree.Children.Cast<TreeNode>().Single(n => n.Name == "pushed.txt").RevInfo));
+        }
+
+        [Fact]
+        public void HttpCloneWithAUserOfTheServerAndRefusedWithAWrongPassword()
+        {
+            string url = "http://{0}@127.0.0.1:" + mServers.HttpPort + "/exported";
+
+            string clone = CloneWhenMapped(string.Format(url, TestServer.OWNER + ":secret"));
+            Assert.Equal("hello again\n", File.ReadAllText(Path.Combine(clone, "readme.txt")));
+
+            GitRun refused = Git(mServers.Dir, "clone", string.Format(url, TestServer.OWNER + ":wrong"),
+                Path.Combine(mServers.Dir, "refused"));
+            Assert.NotEqual(0, refused.ExitCode);
+            Assert.Contains("Authentication failed", refused.Error);
+        }
+
+        [Fact]
+        public void CloneOfARepositoryNotExportedIsRefusedWithTheReason()
+        {
+            GitRun clone = Git(mServers.Dir, "clone",
+                "git://127.0.0.1:" + mServers.TcpPort + "/secret",
+                Path.Combine(mServers.Dir, "secret-clone"));
+
+            Assert.NotEqual(0, clone.ExitCode);
+            Assert.Contains("Repository 'secret' was not exported", clone.Error);
         }
 
         GitRun Git(string dir, params string[] args)
@@ -109,6 +157,8 @@ namespace Tests.ClientGit
             info.Environment["HOME"] = mServers.Dir;
             info.Environment["GIT_CONFIG_NOSYSTEM"] = "1";
             info.Environment["GIT_TERMINAL_PROMPT"] = "0";
+            info.Environment["GIT_AUTHOR_NAME"] = info.Environment["GIT_COMMITTER_NAME"] = "tester";
+            info.Environment["GIT_AUTHOR_EMAIL"] = info.Environment["GIT_COMMITTER_EMAIL"] = "t@example.com";
 
             using (Process git = Process.Start(info))
             {

@@ -47,6 +47,10 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Data
 
         public void DownloadAll()
         {
+            // No file was asked for since the last stop: no download thread runs to wait for.
+            if (!mbIsRunning)
+                return;
+
             DownloadPendingSmallFiles();
 
             // Clearing the running flag and waking every waiter lets idle threads exit once both
