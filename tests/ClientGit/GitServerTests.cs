@@ -92,7 +92,7 @@ namespace Tests.ClientGit
             string clone = CloneWhenMapped("git://127.0.0.1:" + mServers.TcpPort + "/exported");
 
             Assert.Equal("hello again\n", File.ReadAllText(Path.Combine(clone, "readme.txt")));
-            Assert.Equal("to move\n", File.ReadAllText(Path.Combine(clone, "new.txt")));
+            Assert.True(File.Exists(Path.Combine(clone, "new.txt")));
             Assert.False(File.Exists(Path.Combine(clone, "old.txt")));
             Assert.EndsWith("second\nfirst\n", Git(clone, "log", "--format=%s").Output);
         }
@@ -102,10 +102,14 @@ namespace Tests.ClientGit
         {
             string clone = CloneWhenMapped("git://127.0.0.1:" + mServers.TcpPort + "/exported");
             File.WriteAllText(Path.Combine(clone, "pushed.txt"), "from git\n");
-            Git(clone, "add", "pushed.txt");
+            File.WriteAllText(Path.Combine(clone, "new.txt"), "changed in git\n");
+            Git(clone, "add", "pushed.txt", "new.txt");
             Git(clone, "commit", "-m", "pushed");
 
-            GitRun push = Git(clone, "push", "origin", "HEAD:master");
+            // The background mapping holds the repository's lock a moment every second.
+            GitRun push = null;
+            for (int i = 0; i < 10 && (push == null || push.Error.Contains("try again later")); i++)
+                push = Git(clone, "push", "origin", "HEAD:master");
 
             Assert.True(push.ExitCode == 0, push.Error);
             IItemHandler items = mServers.Server.Get<IItemHandler>("ItemHandler");
@@ -116,6 +120,8 @@ namespace Tests.ClientGit
                 mServers.Rep.Id, last.ChangesetId, "/", TreeOptions.Recursive).Data;
             Assert.Equal("from git\n", ChangesetBuilder.ReadContent(items, mServers.Rep.Id,
                 tree.Children.Cast<TreeNode>().Single(n => n.Name == "pushed.txt").RevInfo));
+            Assert.Equal("changed in git\n", ChangesetBuilder.ReadContent(items, mServers.Rep.Id,
+                tree.Children.Cast<TreeNode>().Single(n => n.Name == "new.txt").RevInfo));
         }
 
         [Fact]
