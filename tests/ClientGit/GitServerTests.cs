@@ -113,8 +113,8 @@ namespace Tests.ClientGit
 
             Assert.True(push.ExitCode == 0, push.Error);
             IItemHandler items = mServers.Server.Get<IItemHandler>("ItemHandler");
-            ChangesetInfo last = items.GetLastChangesetOnBranch(mServers.Rep.Id,
-                mServers.Server.Get<IBranchHandler>("BranchHandler").GetMainBranch(mServers.Rep.Id).Id);
+            long mainId = mServers.Server.Get<IBranchHandler>("BranchHandler").GetMainBranch(mServers.Rep.Id).Id;
+            ChangesetInfo last = items.GetLastChangesetOnBranch(mServers.Rep.Id, mainId);
             Assert.Equal("pushed", last.Comment.Trim());
             TreeNode tree = items.GetChangesetTree(
                 mServers.Rep.Id, last.ChangesetId, "/", TreeOptions.Recursive).Data;
@@ -122,6 +122,17 @@ namespace Tests.ClientGit
                 tree.Children.Cast<TreeNode>().Single(n => n.Name == "pushed.txt").RevInfo));
             Assert.Equal("changed in git\n", ChangesetBuilder.ReadContent(items, mServers.Rep.Id,
                 tree.Children.Cast<TreeNode>().Single(n => n.Name == "new.txt").RevInfo));
+
+            // A pull of a changeset made on top: the clone's commits are the common ones.
+            new ChangesetBuilder(items, mServers.Rep.Id, last.ChangesetId)
+                .Change("pushed.txt", "from the server\n").CheckIn(mainId, "after push");
+            string pulled = Path.Combine(clone, "pushed.txt");
+            for (int i = 0; i < 60 && File.ReadAllText(pulled) != "from the server\n"; i++)
+            {
+                Thread.Sleep(500);
+                Git(clone, "pull", "origin", "master");
+            }
+            Assert.Equal("from the server\n", File.ReadAllText(pulled));
         }
 
         [Fact]
