@@ -162,7 +162,9 @@ namespace Tests.ClientGit
 
         GitRun Git(string dir, params string[] args)
         {
-            ProcessStartInfo info = new ProcessStartInfo("git");
+            ProcessStartInfo info = new ProcessStartInfo("timeout");
+            info.ArgumentList.Add("120");
+            info.ArgumentList.Add("git");
             info.WorkingDirectory = dir;
             info.ArgumentList.Add("-c");
             info.ArgumentList.Add("credential.helper=");
