@@ -265,6 +265,10 @@ namespace LibGit2Sharp
                 return;
             }
 
+            // The references are read again, as git-receive-pack does in a stateless request: the
+            // repository checks the push against them.
+            proxy.ListReferences();
+
             ReceivePack(reader, readstream, writer, writestream, proxy);
         }
 

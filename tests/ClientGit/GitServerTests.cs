@@ -77,7 +77,7 @@ namespace Tests.ClientGit
     }
 
     /// <summary>
-    /// The git CLI against the Git server mode: clone over git:// and HTTP, push over git://.
+    /// The git CLI against the Git server mode: clone, push and pull over git:// and HTTP.
     /// </summary>
     public class GitServerTests : IClassFixture<GitServers>
     {
@@ -106,12 +106,8 @@ namespace Tests.ClientGit
             Git(clone, "add", "pushed.txt", "new.txt");
             Git(clone, "commit", "-m", "pushed");
 
-            // The background mapping holds the repository's lock a moment every second.
-            GitRun push = null;
-            for (int i = 0; i < 10 && (push == null || push.Error.Contains("try again later")); i++)
-                push = Git(clone, "push", "origin", "HEAD:master");
+            Push(clone, "master");
 
-            Assert.True(push.ExitCode == 0, push.Error);
             IItemHandler items = mServers.Server.Get<IItemHandler>("ItemHandler");
             long mainId = mServers.Server.Get<IBranchHandler>("BranchHandler").GetMainBranch(mServers.Rep.Id).Id;
             ChangesetInfo last = items.GetLastChangesetOnBranch(mServers.Rep.Id, mainId);
@@ -136,12 +132,16 @@ namespace Tests.ClientGit
         }
 
         [Fact]
-        public void HttpCloneWithAUserOfTheServerAndRefusedWithAWrongPassword()
+        public void HttpCloneAndPushWithAUserOfTheServerAndRefusedWithAWrongPassword()
         {
             string url = "http://{0}@127.0.0.1:" + mServers.HttpPort + "/exported";
 
             string clone = CloneWhenMapped(string.Format(url, TestServer.OWNER + ":secret"));
             Assert.Equal("hello again\n", File.ReadAllText(Path.Combine(clone, "readme.txt")));
+            File.WriteAllText(Path.Combine(clone, "http.txt"), "over http\n");
+            Git(clone, "add", "http.txt");
+            Git(clone, "commit", "-m", "http");
+            Push(clone, "from-http");
 
             GitRun refused = Git(mServers.Dir, "clone", string.Format(url, TestServer.OWNER + ":wrong"),
                 Path.Combine(mServers.Dir, "refused"));
@@ -189,6 +189,18 @@ namespace Tests.ClientGit
                 result.ExitCode = git.ExitCode;
                 return result;
             }
+        }
+
+        /// <summary>
+        /// Pushes HEAD to the branch, again while the background mapping holds the repository's lock.
+        /// </summary>
+        void Push(string clone, string branch)
+        {
+            GitRun push = null;
+            for (int i = 0; i < 10 && (push == null || push.Error.Contains("try again later")); i++)
+                push = Git(clone, "push", "origin", "HEAD:" + branch);
+
+            Assert.True(push.ExitCode == 0, push.Error);
         }
 
         /// <summary>
