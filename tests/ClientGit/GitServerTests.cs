@@ -1,26 +1,33 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 
-using Codice.GitRepo;
+using Codice.CM.Common;
+using Codice.CM.Common.Tree;
+using Codice.CM.Interfaces;
+using Codice.CM.Server;
 using Codice.GitRepo.Config;
+using Tests.Server;
 using Xunit;
 
 namespace Tests.ClientGit
 {
     /// <summary>
-    /// GitTcpServer and GitHttpServer started on free ports of 127.0.0.1 with a gitserver.conf in
-    /// a temp folder that exports one repository and asks for basic authentication over HTTP.
-    /// One pair per process: both servers keep their listener in static fields.
+    /// A server started with a gitserver.conf (git:// and HTTP with basic auth on free ports of
+    /// 127.0.0.1, mappings calculated every second) and a repository with two changesets.
+    /// One per process: the Git servers keep their listeners in static fields.
     /// </summary>
     public class GitServers : IDisposable
     {
         public readonly int TcpPort = GetFreePort();
         public readonly int HttpPort = GetFreePort();
         public readonly string Dir;
+        internal readonly TestServer Server;
+        internal readonly RepositoryInfo Rep;
 
         public GitServers()
         {
@@ -32,20 +39,30 @@ namespace Tests.ClientGit
                 "tcp.port=" + TcpPort,
                 "http.port=" + HttpPort,
                 "http.basicauth=true",
+                "mapping.interval=1",
                 "export.repo=exported",
                 "storage.baseDirectory=" + Path.Combine(Dir, "storage") });
             GitServerConf.SetGitServerConfigFilePathForTesting(conf);
+            SystemRunner.EnableGitServerFeature(TcpPort, HttpPort);
 
-            GitTcpServer.Start(TcpPort);
-            GitHttpServer.Start(HttpPort);
-            WaitUntilListening(TcpPort);
-            WaitUntilListening(HttpPort);
+            Server = new TestServer();
+            Rep = Server.CreateRepository("exported");
+            IItemHandler items = Server.Get<IItemHandler>("ItemHandler");
+            long mainId = Server.Get<IBranchHandler>("BranchHandler").GetMainBranch(Rep.Id).Id;
+
+            long first = new ChangesetBuilder(items, Rep.Id, 0)
+                .Add("readme.txt", "hello\n")
+                .Add("old.txt", "to move\n")
+                .CheckIn(mainId, "first").CreatedChangesetId;
+            new ChangesetBuilder(items, Rep.Id, first)
+                .Change("readme.txt", "hello again\n")
+                .Move("old.txt", "new.txt")
+                .CheckIn(mainId, "second");
         }
 
         public void Dispose()
         {
-            GitTcpServer.Stop();
-            GitHttpServer.Stop();
+            Server.Dispose();
             Directory.Delete(Dir, true);
         }
 
@@ -57,28 +74,10 @@ namespace Tests.ClientGit
             listener.Stop();
             return port;
         }
-
-        static void WaitUntilListening(int port)
-        {
-            for (int i = 0; i < 100; i++)
-            {
-                try
-                {
-                    using (TcpClient client = new TcpClient("127.0.0.1", port))
-                        return;
-                }
-                catch (SocketException)
-                {
-                    Thread.Sleep(100);
-                }
-            }
-        }
     }
 
     /// <summary>
-    /// The git CLI against the Git server mode. The requests stop before the repository handlers,
-    /// which are not in the build yet: a repository the configuration does not export, and an
-    /// HTTP request without credentials.
+    /// The git CLI against the Git server mode: clone, push and pull over git:// and HTTP.
     /// </summary>
     public class GitServerTests : IClassFixture<GitServers>
     {
@@ -88,9 +87,72 @@ namespace Tests.ClientGit
         }
 
         [Fact]
+        public void CloneOverGitProtocolChecksOutTheLastChangeset()
+        {
+            string clone = CloneWhenMapped("git://127.0.0.1:" + mServers.TcpPort + "/exported");
+
+            Assert.Equal("hello again\n", File.ReadAllText(Path.Combine(clone, "readme.txt")));
+            Assert.True(File.Exists(Path.Combine(clone, "new.txt")));
+            Assert.False(File.Exists(Path.Combine(clone, "old.txt")));
+            Assert.EndsWith("second\nfirst\n", Git(clone, "log", "--format=%s").Output);
+        }
+
+        [Fact]
+        public void PushOfACommitCreatesAChangeset()
+        {
+            string clone = CloneWhenMapped("git://127.0.0.1:" + mServers.TcpPort + "/exported");
+            File.WriteAllText(Path.Combine(clone, "pushed.txt"), "from git\n");
+            File.WriteAllText(Path.Combine(clone, "new.txt"), "changed in git\n");
+            Git(clone, "add", "pushed.txt", "new.txt");
+            Git(clone, "commit", "-m", "pushed");
+
+            Push(clone, "master");
+
+            IItemHandler items = mServers.Server.Get<IItemHandler>("ItemHandler");
+            long mainId = mServers.Server.Get<IBranchHandler>("BranchHandler").GetMainBranch(mServers.Rep.Id).Id;
+            ChangesetInfo last = items.GetLastChangesetOnBranch(mServers.Rep.Id, mainId);
+            Assert.Equal("pushed", last.Comment.Trim());
+            TreeNode tree = items.GetChangesetTree(
+                mServers.Rep.Id, last.ChangesetId, "/", TreeOptions.Recursive).Data;
+            Assert.Equal("from git\n", ChangesetBuilder.ReadContent(items, mServers.Rep.Id,
+                tree.Children.Cast<TreeNode>().Single(n => n.Name == "pushed.txt").RevInfo));
+            Assert.Equal("changed in git\n", ChangesetBuilder.ReadContent(items, mServers.Rep.Id,
+                tree.Children.Cast<TreeNode>().Single(n => n.Name == "new.txt").RevInfo));
+
+            // A pull of a changeset made on top: the clone's commits are the common ones.
+            new ChangesetBuilder(items, mServers.Rep.Id, last.ChangesetId)
+                .Change("pushed.txt", "from the server\n").CheckIn(mainId, "after push");
+            string pulled = Path.Combine(clone, "pushed.txt");
+            for (int i = 0; i < 60 && File.ReadAllText(pulled) != "from the server\n"; i++)
+            {
+                Thread.Sleep(500);
+                Git(clone, "pull", "origin", "master");
+            }
+            Assert.Equal("from the server\n", File.ReadAllText(pulled));
+        }
+
+        [Fact]
+        public void HttpCloneAndPushWithAUserOfTheServerAndRefusedWithAWrongPassword()
+        {
+            string url = "http://{0}@127.0.0.1:" + mServers.HttpPort + "/exported";
+
+            string clone = CloneWhenMapped(string.Format(url, TestServer.OWNER + ":secret"));
+            Assert.Equal("hello again\n", File.ReadAllText(Path.Combine(clone, "readme.txt")));
+            File.WriteAllText(Path.Combine(clone, "http.txt"), "over http\n");
+            Git(clone, "add", "http.txt");
+            Git(clone, "commit", "-m", "http");
+            Push(clone, "from-http");
+
+            GitRun refused = Git(mServers.Dir, "clone", string.Format(url, TestServer.OWNER + ":wrong"),
+                Path.Combine(mServers.Dir, "refused"));
+            Assert.NotEqual(0, refused.ExitCode);
+            Assert.Contains("Authentication failed", refused.Error);
+        }
+
+        [Fact]
         public void CloneOfARepositoryNotExportedIsRefusedWithTheReason()
         {
-            GitRun clone = Git("clone",
+            GitRun clone = Git(mServers.Dir, "clone",
                 "git://127.0.0.1:" + mServers.TcpPort + "/secret",
                 Path.Combine(mServers.Dir, "secret-clone"));
 
@@ -98,20 +160,12 @@ namespace Tests.ClientGit
             Assert.Contains("Repository 'secret' was not exported", clone.Error);
         }
 
-        [Fact]
-        public void HttpCloneWithoutCredentialsIsAskedForThem()
+        GitRun Git(string dir, params string[] args)
         {
-            GitRun clone = Git("clone",
-                "http://127.0.0.1:" + mServers.HttpPort + "/exported",
-                Path.Combine(mServers.Dir, "exported-clone"));
-
-            Assert.NotEqual(0, clone.ExitCode);
-            Assert.Contains("could not read Username", clone.Error);
-        }
-
-        GitRun Git(params string[] args)
-        {
-            ProcessStartInfo info = new ProcessStartInfo("git");
+            ProcessStartInfo info = new ProcessStartInfo("timeout");
+            info.ArgumentList.Add("120");
+            info.ArgumentList.Add("git");
+            info.WorkingDirectory = dir;
             info.ArgumentList.Add("-c");
             info.ArgumentList.Add("credential.helper=");
             foreach (string arg in args)
@@ -122,6 +176,8 @@ namespace Tests.ClientGit
             info.Environment["HOME"] = mServers.Dir;
             info.Environment["GIT_CONFIG_NOSYSTEM"] = "1";
             info.Environment["GIT_TERMINAL_PROMPT"] = "0";
+            info.Environment["GIT_AUTHOR_NAME"] = info.Environment["GIT_COMMITTER_NAME"] = "tester";
+            info.Environment["GIT_AUTHOR_EMAIL"] = info.Environment["GIT_COMMITTER_EMAIL"] = "t@example.com";
 
             using (Process git = Process.Start(info))
             {
@@ -133,6 +189,40 @@ namespace Tests.ClientGit
                 result.ExitCode = git.ExitCode;
                 return result;
             }
+        }
+
+        /// <summary>
+        /// Pushes HEAD to the branch, again while the background mapping holds the repository's lock.
+        /// </summary>
+        void Push(string clone, string branch)
+        {
+            GitRun push = null;
+            for (int i = 0; i < 10 && (push == null || push.Error.Contains("try again later")); i++)
+                push = Git(clone, "push", "origin", "HEAD:" + branch);
+
+            Assert.True(push.ExitCode == 0, push.Error);
+        }
+
+        /// <summary>
+        /// Clones once the background mapping has given the changesets their commits.
+        /// </summary>
+        string CloneWhenMapped(string url)
+        {
+            string clone = Path.Combine(mServers.Dir, Guid.NewGuid().ToString("N"));
+            GitRun run = null;
+            for (int i = 0; i < 60; i++)
+            {
+                run = Git(mServers.Dir, "clone", url, clone);
+                if (run.ExitCode == 0 && File.Exists(Path.Combine(clone, "readme.txt")))
+                    return clone;
+
+                if (Directory.Exists(clone))
+                    Directory.Delete(clone, true);
+                Thread.Sleep(500);
+            }
+
+            Assert.Fail("clone failed: " + run.Error);
+            return null;
         }
 
         class GitRun
