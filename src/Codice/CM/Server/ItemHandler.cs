@@ -432,22 +432,18 @@ namespace Codice.CM.Server
             if (result != null || changedTree.Data == null)
                 return result;
 
-            // The copy goes through the type's own ISerializable members (BinaryFormatter is gone
-            // from the runtime).
-            System.Runtime.Serialization.SerializationInfo info =
-                new System.Runtime.Serialization.SerializationInfo(
-                    typeof(SerializedTreeChangedNode), new System.Runtime.Serialization.FormatterConverter());
-            System.Runtime.Serialization.StreamingContext context =
-                new System.Runtime.Serialization.StreamingContext();
-            changedTree.InitializeForMemorySerialization();
-            changedTree.GetObjectData(info, context);
+            using (MemoryStream mem = new MemoryStream())
+            {
+                BinaryFormatter formatter = new BinaryFormatter();
+                changedTree.InitializeForMemorySerialization();
+                formatter.Serialize(mem, changedTree);
+                mem.Position = 0;
 
-            SerializedTreeChangedNode.SetNodeCreator(new ServerTreeNodeCreator());
-            SerializedTreeChangedNode tmpChangedTree = (SerializedTreeChangedNode)Activator.CreateInstance(
-                typeof(SerializedTreeChangedNode),
-                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic,
-                null, new object[] { info, context }, null);
-            return tmpChangedTree.Data as TreeChangedNode;
+                formatter = new BinaryFormatter();
+                SerializedTreeChangedNode.SetNodeCreator(new ServerTreeNodeCreator());
+                SerializedTreeChangedNode tmpChangedTree = (SerializedTreeChangedNode)formatter.Deserialize(mem);
+                return tmpChangedTree.Data as TreeChangedNode;
+            }
         }
 
         public CheckInResult CheckIn(RepId repId, long brId, long rootRevId, CheckinSource ciSource)
