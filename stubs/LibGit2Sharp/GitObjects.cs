@@ -105,7 +105,9 @@ namespace LibGit2Sharp
         {
             get
             {
-                stock::LibGit2Sharp.Tree tree = mCommit.Tree;
+                // The stock lazy commit reads a missing object through a null handle, which
+                // crashes the process instead of throwing: the database is asked first.
+                stock::LibGit2Sharp.Tree tree = mDatabase.Contains(Id) ? mCommit.Tree : null;
                 if (tree == null)
                     throw new InvalidOperationException(
                         string.Format("The commit {0} is not in the database", Sha));
