@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
 using System.Threading;
 
 using Codice.CM.Common;
@@ -72,16 +73,40 @@ namespace Tests.Loader
                     console.Feed(server, "stats");
                     Assert.True(console.WaitForOutput("USER STATS", 10000), console.Output);
 
+                    // The groups are read once and again on reloadusers; a paused network refuses
+                    // calls until it restarts, as cleanjet does after cleaning.
+                    ISecurityHandler security = (ISecurityHandler)TestClient.CreateProxy("SecurityHandler", port);
+                    Assert.Empty(security.GetGroups("devs"));
+                    UserGroupManagement.CreateGroup(new Group("devs"), ProviderConfiguration.GetGroupsFile());
+                    foreach (string command in new string[] { "help", "gcinfo", "procinfo", "gc", "collect",
+                        "showcaches", "perfcounters", "perf none", "showmethodlist", "conns", "reloadusers", "netpause" })
+                        console.Feed(server, command);
+                    console.Feed(server, "gcinfo");
+                    Assert.True(console.WaitForOutput(o => o.Split("GC-Gen0").Length == 3, 10000), console.Output);
+                    using (TcpClient refused = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 5000 })
+                        Assert.Equal(0, refused.GetStream().Read(new byte[1], 0, 1));
+                    console.Feed(server, "cleanjet");
+                    Assert.True(console.WaitForOutput("Done", 10000), console.Output);
+                    Assert.Single(security.GetGroups("devs"));
+                    foreach (string text in new string[] { "'createorganization <org_name> <org_id> <org_owner>'",
+                        "PROCESS INFO", "Garbage collecting... ", "Cache name", "Available performance counters:",
+                        "You entered a wrong perf counter", "NO ACTIVE METHOD CALLS", "NETWORK CONNECTIONS",
+                        "127.0.0.1:" + port, "Cleaning: triggers.dat" })
+                        Assert.Contains(text, console.Output);
+
                     string serverName = Environment.MachineName + ":" + port;
                     int shellExitCode = -1;
                     Thread shell = new Thread(() => shellExitCode = LoaderApp.Main(new string[] { "shell" }));
-                    console.Feed(shell, "gcinfo");
-                    console.Feed(shell, "exit");
+                    UserGroupManagement.CreateGroup(new Group("testers"), ProviderConfiguration.GetGroupsFile());
+                    foreach (string command in new string[] { "gcinfo", "help", "reloadusers", "exit" })
+                        console.Feed(shell, command);
                     shell.Start();
 
                     Assert.True(shell.Join(30000), console.Output);
                     Assert.Equal(0, shellExitCode);
                     Assert.Contains(serverName + ">", console.Output);
+                    Assert.Contains("'backup organization rep'", console.Output);
+                    Assert.Single(security.GetGroups("testers"));
                 }
                 finally
                 {

@@ -18,7 +18,7 @@ namespace PlasticPipe.PlasticProtocol.Server
     /// its own ConnectionFromClient. Start, Stop and the setters are only reachable through
     /// IPlasticProtocolServer.
     /// </summary>
-    public class ServerBasedOnTcpSocket : IPlasticProtocolServer
+    public class ServerBasedOnTcpSocket : IPlasticProtocolServer, INetworkControl
     {
         /// <summary>
         /// Builds an instance that never listens. Port, bind address and socket settings stay
@@ -66,6 +66,28 @@ namespace PlasticPipe.PlasticProtocol.Server
             // after Start returns. A Stop called in that window returns early and never joins the
             // thread.
             mThread = StartBackgroundThread(ThreadProc);
+            NetworkControl.Register(this);
+        }
+
+        /// <summary>
+        /// While paused the listener stays open and each connection it accepts is closed at once.
+        /// </summary>
+        void INetworkControl.PauseAccept()
+        {
+            mbIsAcceptPaused = true;
+        }
+
+        void INetworkControl.RestartAccept()
+        {
+            mbIsAcceptPaused = false;
+        }
+
+        /// <summary>
+        /// Only marks the stop; the listener is closed by IPlasticProtocolServer.Stop.
+        /// </summary>
+        void INetworkControl.Stop()
+        {
+            StopServer();
         }
 
         void IPlasticProtocolServer.UpdateSocketSettings(SocketSettings socketSettings)
@@ -202,6 +224,12 @@ namespace PlasticPipe.PlasticProtocol.Server
 
                     Socket socket = AcceptConnection(listener);
 
+                    if (mbIsAcceptPaused)
+                    {
+                        socket.Close();
+                        continue;
+                    }
+
                     if (mSocketSettings != null)
                         SocketSettings.ApplyToSocket(socket, mSocketSettings);
 
@@ -321,6 +349,7 @@ namespace PlasticPipe.PlasticProtocol.Server
         IPAddress mBindTo;
 
         bool mbIsServerStopped = false;
+        volatile bool mbIsAcceptPaused;
 
         int mPort = 7070;
         Thread mThread;
