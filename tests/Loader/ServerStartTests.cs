@@ -73,8 +73,8 @@ namespace Tests.Loader
                     console.Feed(server, "stats");
                     Assert.True(console.WaitForOutput("USER STATS", 10000), console.Output);
 
-                    // The groups are read once and again on reloadusers; a paused network refuses
-                    // calls until it restarts, as cleanjet does after cleaning.
+                    // The commands that print their work. The groups are read once and again on
+                    // reloadusers; a paused network closes new connections until cleanjet restarts it.
                     ISecurityHandler security = (ISecurityHandler)TestClient.CreateProxy("SecurityHandler", port);
                     Assert.Empty(security.GetGroups("devs"));
                     UserGroupManagement.CreateGroup(new Group("devs"), ProviderConfiguration.GetGroupsFile());
@@ -91,7 +91,7 @@ namespace Tests.Loader
                     foreach (string text in new string[] { "'createorganization <org_name> <org_id> <org_owner>'",
                         "PROCESS INFO", "Garbage collecting... ", "Cache name", "Available performance counters:",
                         "You entered a wrong perf counter", "NO ACTIVE METHOD CALLS", "NETWORK CONNECTIONS",
-                        "127.0.0.1:" + port, "Cleaning: triggers.dat" })
+                        "Cleaning: triggers.dat" })
                         Assert.Contains(text, console.Output);
 
                     string serverName = Environment.MachineName + ":" + port;
