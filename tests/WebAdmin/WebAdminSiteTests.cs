@@ -8,6 +8,8 @@ using System.Text.RegularExpressions;
 using System.Threading;
 
 using Codice.CM.Server;
+using Codice.CM.Server.Devops;
+using Codice.CM.Server.UpProvider;
 using Codice.CM.Server.WebAdmin;
 using Tests.Server;
 using Xunit;
@@ -93,8 +95,7 @@ namespace Tests.WebAdmin
         [Fact]
         public void RegisterLogInAndSaveANetworkPortChange()
         {
-            HttpClient admin = mHost.NewClient();
-            Register(admin, "s3cret");
+            HttpClient admin = SignIn();
 
             HttpResponseMessage page = admin.GetAsync("/configuration/network").Result;
             Assert.Equal(HttpStatusCode.OK, page.StatusCode);
@@ -128,6 +129,90 @@ namespace Tests.WebAdmin
 
             Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
             Assert.StartsWith("/account/login", response.Headers.Location.PathAndQuery);
+        }
+
+        [Fact]
+        public void EveryAdminPageRenders()
+        {
+            HttpClient admin = SignIn();
+            UserGroupManagement.CreateGroup(
+                new Codice.CM.Server.UpProvider.Group("devs"), ProviderConfiguration.GetGroupsFile());
+
+            // A mergebot type, a plug type and a plug, with a template of every field kind.
+            string devops = Path.Combine(ServerPath.Get(), "devops");
+            MergebotDefinitionStorage.SaveMergebot(new PlugDefinition() { Name = "trunkbot",
+                Type = PlugType.Mergebot, Template = Path.Combine(devops, "bot.json") },
+                MergebotDefinitionStorage.GetDefinitionFilePath(devops, "trunkbot"));
+            PlugDefinitionStorage.SavePlug(new PlugDefinition() { Name = "slack",
+                Type = PlugType.Notifier, Template = Path.Combine(devops, "plug.json") },
+                PlugDefinitionStorage.GetDefinitionFilePath(devops, "slack"));
+            PlugConfigStorage.SavePlug(devops, new PlugConfig() { Name = "chat",
+                Type = PlugType.Notifier, Plug = "slack", Configuration = "{}" });
+            string inputs = "{'name':'url','type':'string'},{'name':'pwd','type':'password'}," +
+                "{'name':'on','type':'bool'},{'name':'n','type':'int'},{'name':'to','type':'email'}";
+            File.WriteAllText(Path.Combine(devops, "plug.json"), "[" + inputs + "]");
+            File.WriteAllText(Path.Combine(devops, "bot.json"), "[{'name':'s','type':'plastic_server'}," +
+                "{'name':'k','type':'user_api_key'},{'name':'c','type':'notifier_plug'}," +
+                "{'name':'p','type':'profile_field'},{'name':'e','type':'string','items':[" + inputs +
+                "]},{'name':'g','type':'group','items':[" + inputs + "]}]");
+
+            try
+            {
+                foreach (string path in new string[] { "/account", "/configuration",
+                    "/configuration/network/renderport?type=ssl-port&id=1",
+                    "/configuration/authentication", "/configuration/authentication/change-mode",
+                    "/configuration/authentication/add-user", "/configuration/authentication/user/owner",
+                    "/configuration/authentication/add-group", "/configuration/authentication/group/devs",
+                    "/configuration/authentication/group/devs/add-user",
+                    "/configuration/authentication/group/devs/add-group",
+                    "/configuration/storage", "/configuration/storage/migration",
+                    "/configuration/advanced", "/configuration/advanced/trigger-variable?id=1",
+                    "/configuration/audit", "/configuration/security",
+                    "/configuration/lock-rules", "/configuration/lock-rules/render-rule?id=1",
+                    "/configuration/merge-rules", "/configuration/merge-rules/render-rule",
+                    "/configuration/merge-rules/render-atribute-matching?matchingPrefix=m",
+                    "/support", "/license", "/monitor", "/monitor/active-method-calls",
+                    "/monitor/performance-counters", "/devops/intro", "/devops/dashboard",
+                    "/devops/dashboard/daily-report/bot/1", "/devops/mergebots",
+                    "/devops/mergebots/new/trunkbot", "/devops/mergebottypes/custom/new",
+                    "/devops/mergebottypes/custom/edit/trunkbot", "/devops/mergebots/types/trunkbot/info",
+                    "/devops/plugs", "/devops/plugs/new/slack", "/devops/plugs/chat/edit",
+                    "/devops/plugs/types/custom/new", "/devops/plugs/types/custom/slack/edit",
+                    "/devops/plugs/types/slack/info", "/devops/api-keys", "/devops/keys/user/new" })
+                {
+                    HttpStatusCode status = admin.GetAsync(path).Result.StatusCode;
+                    Assert.True(status == HttpStatusCode.OK, path + " answers " + status);
+                }
+            }
+            finally
+            {
+                Directory.Delete(devops, true);
+            }
+        }
+
+        [Fact]
+        public void SaveTheAuditLevel()
+        {
+            HttpClient admin = SignIn();
+            string logFile = Path.Combine(mHost.Server.Dir, "audit.log");
+
+            HttpResponseMessage saved = Post(admin, "/configuration/audit/save",
+                admin.GetAsync("/configuration/audit").Result.Content.ReadAsStringAsync().Result,
+                new Dictionary<string, string>() { { "Level", "Level2" }, { "LogFile", logFile } });
+            Assert.Equal(HttpStatusCode.Redirect, saved.StatusCode);
+
+            string page = admin.GetAsync(saved.Headers.Location).Result
+                .Content.ReadAsStringAsync().Result;
+            Assert.Contains("selected=\"selected\" value=\"Level2\"", page);
+            Assert.Contains("value=\"" + logFile + "\"", page);
+        }
+
+        HttpClient SignIn()
+        {
+            HttpClient admin = mHost.NewClient();
+            Register(admin, "s3cret");
+            LogIn(admin, "s3cret");
+            return admin;
         }
 
         void Register(HttpClient client, string password)
