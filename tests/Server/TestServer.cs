@@ -31,7 +31,8 @@ namespace Tests.Server
         internal const string PASSWORD = "secret";
 
         internal TestServer(
-            Action<ServerConfigData> configure = null, string jetConfLines = "", bool login = true)
+            Action<ServerConfigData> configure = null, string jetConfLines = "", bool login = true,
+            DbConfig dbConfig = null)
         {
             ServerConf.UnitTesting = true;
             ResetAuditLog();
@@ -55,8 +56,12 @@ namespace Tests.Server
             configure?.Invoke(data);
             ServerConfigDataFile.Save(files.ServerConfigFile, data);
 
-            File.WriteAllText(files.FsConfFile,
-                "basepath=" + Path.Combine(mDir, "jet") + Environment.NewLine + jetConfLines);
+            // A db.conf alone makes the server store its data in SQL; otherwise a jet.conf.
+            if (dbConfig != null)
+                DbConfigStore.Save(files.DbConfFile, dbConfig);
+            else
+                File.WriteAllText(files.FsConfFile,
+                    "basepath=" + Path.Combine(mDir, "jet") + Environment.NewLine + jetConfLines);
             File.WriteAllText(files.NetworkConfigFile, string.Format(
                 "[{{\"Port\": {0}, \"BindTo\": \"127.0.0.1\"}}]", Port));
 
@@ -66,7 +71,11 @@ namespace Tests.Server
             UserGroupManagement.CreateUser(new User(OTHER, PASSWORD), ProviderConfiguration.GetUsersFile());
 
             ServerConf.Initialize(files);
-            Datalayer.Initialize();
+            // Reload, as a Jet backend another test started in this process would win Initialize.
+            if (dbConfig != null)
+                Datalayer.Reload();
+            else
+                Datalayer.Initialize();
             LicenseFeaturesChecker.CheckTeamEditionConfig(ServerConf.Get());
             ServerConf.Get().InitPortsWithoutRemoting(Port, GetFreePort());
 

@@ -36,9 +36,11 @@ namespace Tests.Sql
                 dbConfPath, Path.Combine(mConfDir, "jet.conf"));
             // Reload builds the backend the config files name, whichever one another test left.
             Datalayer.Reload();
-            SecurityManager.License.LicenseManagerFactory.Get().GetLicense();
 
             RepositoryStoreFactory.Get().CreateRepositoriesData();
+            // As the server's start does: the licence sets the user limit, which a server that
+            // another test stopped in this process has dropped.
+            SecurityManager.License.LicenseManagerFactory.Get().Reload();
 
             ExecuteServerTransactedCall.Run(() =>
             {

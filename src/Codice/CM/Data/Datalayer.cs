@@ -121,7 +121,11 @@ namespace Codice.CM.Data
 
                 // clear all if there is a datalayer type shift or the connection is going to change.
                 if (bDatalayerTypeChange || bConnectionChange)
+                {
                     CacheManager.ClearAll();
+                    // The shared user activator holds the old connection; the new backend builds its own.
+                    CacheManager.UnregisterSingleCacheForAllOrganizations(SqlSeidActivator.CACHE_ID);
+                }
 
                 if (bWillBeFsDatalayer)
                 {
