@@ -23,19 +23,8 @@ namespace Tests.Sql
             mConfDir = Path.Combine(Path.GetTempPath(), "sqltest" + mSuffix);
             Directory.CreateDirectory(mConfDir);
 
-            DbConfig dbConfig = new DbConfig();
-            dbConfig.ProviderName = ProviderName.mysql;
-            dbConfig.ConnectionString = SERVER_CONNECTION + "Database={0};Pooling=true";
-            dbConfig.DatabasePrefix = DATABASE_PREFIX;
-            dbConfig.DatabaseSuffix = mSuffix;
-            string dbConfPath = Path.Combine(mConfDir, "db.conf");
-            DbConfigStore.Save(dbConfPath, dbConfig);
-
             ServerConf.UnitTesting = true;
-            ServerConf.InitializeForDatalayerTesting(
-                dbConfPath, Path.Combine(mConfDir, "jet.conf"));
-            // Reload builds the backend the config files name, whichever one another test left.
-            Datalayer.Reload();
+            UseDatabases(mSuffix);
 
             RepositoryStoreFactory.Get().CreateRepositoriesData();
             // As the server's start does: the licence sets the user limit, which a server that
@@ -49,6 +38,25 @@ namespace Tests.Sql
                 RepositoryStoreFactory.Get().RegisterNewRepository(repInfo, null, RepId.Invalid);
                 RepId = repInfo.Id;
             });
+        }
+
+        /// <summary>
+        /// Points db.conf at the databases of the given suffix and reloads the backend from it.
+        /// </summary>
+        public void UseDatabases(string suffix)
+        {
+            DbConfig dbConfig = new DbConfig();
+            dbConfig.ProviderName = ProviderName.mysql;
+            dbConfig.ConnectionString = SERVER_CONNECTION + "Database={0};Pooling=true";
+            dbConfig.DatabasePrefix = DATABASE_PREFIX;
+            dbConfig.DatabaseSuffix = suffix;
+            string dbConfPath = Path.Combine(mConfDir, "db.conf");
+            DbConfigStore.Save(dbConfPath, dbConfig);
+
+            ServerConf.InitializeForDatalayerTesting(
+                dbConfPath, Path.Combine(mConfDir, "jet.conf"));
+            // Reload builds the backend the config files name, whichever one another test left.
+            Datalayer.Reload();
         }
 
         public RepId RepId;
@@ -77,17 +85,20 @@ namespace Tests.Sql
             {
                 conn.Open();
                 foreach (string database in new string[] {
-                    "repositories", "rep_" + RepId.Id })
+                    "repositories" + mSuffix, "rep_" + RepId.Id + mSuffix, "repositories" + OtherSuffix })
                 {
                     MySqlCommand cmd = conn.CreateCommand();
                     cmd.CommandText = "DROP DATABASE IF EXISTS `" +
-                        DATABASE_PREFIX + database + mSuffix + "`";
+                        DATABASE_PREFIX + database + "`";
                     cmd.ExecuteNonQuery();
                 }
             }
 
             Directory.Delete(mConfDir, true);
         }
+
+        public string Suffix { get { return mSuffix; } }
+        public string OtherSuffix { get { return mSuffix + "b"; } }
 
         readonly string mSuffix;
         readonly string mConfDir;
@@ -215,6 +226,25 @@ namespace Tests.Sql
                 Assert.Equal(mOwner,
                     DataQueryFactory.Get().GetReviewInfo(mRepId, reviewId).Assignee);
             });
+        }
+
+        [Fact]
+        public void AfterAReloadOntoOtherDatabasesTheUsersAreCountedFromThem()
+        {
+            ExecuteServerTransactedCall.Run(() =>
+                Assert.Contains(mOwner, SeidActivatorFactory.Get().GetAllActiveUsers()));
+            try
+            {
+                mServer.UseDatabases(mServer.OtherSuffix);
+                RepositoryStoreFactory.Get().CreateRepositoriesData();
+
+                ExecuteServerTransactedCall.Run(() =>
+                    Assert.DoesNotContain(mOwner, SeidActivatorFactory.Get().GetAllActiveUsers()));
+            }
+            finally
+            {
+                mServer.UseDatabases(mServer.Suffix);
+            }
         }
 
         readonly MySqlServer mServer;
