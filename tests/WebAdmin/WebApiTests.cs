@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
 using Codice.CM.Server.WebAdmin;
@@ -62,6 +63,81 @@ namespace Tests.WebAdmin
             Assert.Contains("readme.txt", Text(client, "/api/v1/repos/webapi/diff/changeset/" + cset));
 
             Assert.Contains("data-version=", Text(mHost.NewClient(), "/webui/repos/webapi"));
+        }
+
+        /// <summary>
+        /// Every reading route answers 200 with JSON naming what was set up; a merge-to of the task
+        /// branch lands on main.
+        /// </summary>
+        [Fact]
+        public void TheReadingRoutesAnswerWithWhatWasSetUpAndAMergeToLands()
+        {
+            mHost.Server.SetUser(TestServer.OWNER);
+            RepositoryInfo rep = mHost.Server.CreateRepository("webread");
+            IBranchHandler branches = mHost.Server.Get<IBranchHandler>("BranchHandler");
+            IItemHandler items = mHost.Server.Get<IItemHandler>("ItemHandler");
+            long mainId = branches.GetMainBranch(rep.Id).Id;
+            long first = new ChangesetBuilder(items, rep.Id, 0)
+                .Add("readme.txt", "one\n").CheckIn(mainId, "first").CreatedChangesetId;
+            BranchInfo task = new BranchInfo("task");
+            task.RepId = rep.Id;
+            task.ParentBranch = mainId;
+            task.Changeset = first;
+            long taskId = branches.CreateBranch(task).Id;
+            long second = new ChangesetBuilder(items, rep.Id, first)
+                .Change("readme.txt", "one\ntwo\n").CheckIn(taskId, "second").CreatedChangesetId;
+            IAttributeHandler attributes = mHost.Server.Get<IAttributeHandler>("AttributeHandler");
+            AttributeInfo status = new AttributeInfo();
+            status.Name = "status";
+            attributes.AddAttributesToObjects(rep.Id, attributes.CreateAttribute(rep.Id, status).Id,
+                new LongArray(new long[] { taskId }), new string[] { "open" });
+            ReviewInfo review = new ReviewInfo();
+            review.Title = "review task";
+            review.TargetId = taskId;
+            review.TargetType = ObjectType.Branch;
+            long reviewId = mHost.Server.Get<IReviewHandler>("ReviewHandler").CreateReview(rep.Id, review).Id;
+
+            HttpClient client = mHost.NewClient();
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Json(Send(client,
+                HttpMethod.Post, "/api/v1/login", "{'user':'owner','password':'secret'}")).GetProperty("accessToken").GetString());
+            Assert.Equal(HttpStatusCode.OK, Send(client, HttpMethod.Post, "/api/v1/repos/webread/labels",
+                "{'name':'BL1','changeset':" + first + "}").StatusCode);
+            int revision = Json(client.GetAsync("/api/v1/repos/webread/changeset/" + second + "/items/readme.txt").Result)
+                .GetProperty("revision").GetInt32();
+
+            string[][] expected = {
+                new[] { "repos/webread/branch/main/history/readme.txt", "first" },
+                new[] { "repos/webread/changeset/" + second + "/history/readme.txt", "second" },
+                new[] { "repos/webread/label/BL1/history/readme.txt", "first" },
+                new[] { "repos/webread/revisions/" + revision + "/annotate", "second" },
+                new[] { "repos/webread/changesets", "second" },
+                new[] { "repos/webread/changesets/" + second, "second" },
+                new[] { "repos/webread/labels", "BL1" },
+                new[] { "repos/webread/attributes/status/branch/main/task", "open" },
+                new[] { "repos/webread/codereviews?filter=All", "review task" },
+                new[] { "repos/webread/codereview/" + reviewId, "review task" },
+                new[] { "repos/webread/find?query=find+branch+where+name%3D%27task%27", "/main/task" },
+                new[] { "repos/webread/findbrancheswithreviews?reviewConditions=&branchConditions=", "review task" },
+                new[] { "repos/webread/mergeto/allowed/main/task?to=main", "{" },
+                new[] { "repos/webread/mergeto/main%2Ftask/main", "{" },
+                new[] { "users/owner/profile", "{" },
+                new[] { "users/profiletemplate", "[" },
+                new[] { "user", "owner" },
+            };
+            string failures = "";
+            foreach (string[] pair in expected)
+            {
+                HttpResponseMessage response = client.GetAsync("/api/v1/" + pair[0]).Result;
+                string body = response.Content.ReadAsStringAsync().Result;
+                if (response.StatusCode != HttpStatusCode.OK || !body.Contains(pair[1]))
+                    failures += pair[0] + " " + (int)response.StatusCode + ": " + body + "\n";
+            }
+            Assert.True(failures == "", failures);
+
+            JsonElement merged = Json(Send(client, HttpMethod.Post, "/api/v1/repos/webread/mergeto",
+                "{'sourceType':'Branch','source':'/main/task','destination':'/main','comment':'merged'}"));
+            Assert.True(merged.GetProperty("changesetNumber").GetInt32() > second, merged.ToString());
+            Assert.Equal(merged.GetProperty("changesetNumber").GetInt32(), branches.GetMainBranch(rep.Id).Changeset);
         }
 
         /// <summary>

@@ -175,7 +175,7 @@ namespace WebAdmin.Routing
             // Each branch name here matches a single segment, so names containing "/" do not reach
             // this route.
             routes.MapWebApiRoute("merge-can-take-place",
-                                  "repos/{repoName}/mergeto/{srcBranchName}/{dstBranchName}",
+                                  "repos/{repoName}/mergeto/{srcBranchName}/{to}",
                                   "MergeTo", "IsAllowed");
 
             // The catch-all takes nested branch names. The "changesets" route below is a different

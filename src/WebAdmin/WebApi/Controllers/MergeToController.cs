@@ -21,7 +21,7 @@ namespace WebAdmin.WebApi.Controllers
         public IActionResult IsAllowed(
             [FromRoute]string repoName,
             [FromRoute]string srcBranchName,
-            [FromQuery(Name = "to")]string dstBranchName)
+            [ModelBinder(Name = "to")]string dstBranchName)
         {
             try
             {

@@ -193,7 +193,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
         static GenericCondition BuildAssignedToMeCondition(string currentUserSeid)
         {
             Predicate assignedToMe = new Predicate(
-                "assignee", "=", currentUserSeid);
+                "assignee", "=", currentUserSeid, null);
             assignedToMe.FieldType = EnumQueryAttributeType.ReviewAssignee;
             return BuildAndCondition(assignedToMe, BuildPendingCondition());
         }
@@ -201,7 +201,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
         static GenericCondition BuildCreatedByMeCondition(string currentUserSeid)
         {
             Predicate createdByMe = new Predicate(
-                "owner", "=", currentUserSeid);
+                "owner", "=", currentUserSeid, null);
             createdByMe.FieldType = EnumQueryAttributeType.Owner;
             return createdByMe;
         }
@@ -210,7 +210,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
         {
             // Status 0 is what this filter treats as pending.
             Predicate isPending = new Predicate(
-                "status", "=", 0);
+                "status", "=", 0, null);
             isPending.FieldType = EnumQueryAttributeType.ReviewStatus;
             return isPending;
         }
@@ -218,7 +218,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
         static Predicate BuildPredicate(
             string name, string op, EnumQueryAttributeType type, object value)
         {
-            Predicate result = new Predicate(name, op, value);
+            Predicate result = new Predicate(name, op, value, null);
             result.FieldType = type;
             return result;
         }
