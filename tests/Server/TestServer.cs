@@ -67,6 +67,8 @@ namespace Tests.Server
 
             File.Delete(ProviderConfiguration.GetUsersFilePathForTesting());
             File.Delete(ProviderConfiguration.GetGroupsFilePathForTesting());
+            // An empty groups file, as the provider leaves when it is built.
+            ProviderConfiguration.GetGroupsFile();
             UserGroupManagement.CreateUser(new User(OWNER, PASSWORD), ProviderConfiguration.GetUsersFile());
             UserGroupManagement.CreateUser(new User(OTHER, PASSWORD), ProviderConfiguration.GetUsersFile());
 
