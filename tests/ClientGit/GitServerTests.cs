@@ -23,8 +23,8 @@ namespace Tests.ClientGit
     /// </summary>
     public class GitServers : IDisposable
     {
-        public readonly int TcpPort = GetFreePort();
-        public readonly int HttpPort = GetFreePort();
+        public readonly int TcpPort = Tests.Loader.TestClient.GetFreePort();
+        public readonly int HttpPort = Tests.Loader.TestClient.GetFreePort();
         public readonly string Dir;
         internal readonly TestServer Server;
         internal readonly RepositoryInfo Rep;
@@ -64,15 +64,6 @@ namespace Tests.ClientGit
         {
             Server.Dispose();
             Directory.Delete(Dir, true);
-        }
-
-        static int GetFreePort()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 

@@ -50,16 +50,13 @@ namespace Tests.Cloud
                 UserGroupManagement.CreateGroup(new Group("Administrators"), ProviderConfiguration.GetGroupsFile());
                 UserGroupManagement.CreateGroup(new Group("Developers"), ProviderConfiguration.GetGroupsFile());
 
-                TcpListener free = new TcpListener(System.Net.IPAddress.Loopback, 0);
-                free.Start();
-                int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-                free.Stop();
+                int port = Tests.Loader.TestClient.GetFreePort();
                 Task host = WebServerStart.RunAsync<Startup>(port, Path.Combine(
                     Path.GetDirectoryName(typeof(WebServer).Assembly.Location), "webadmin"),
                     false, true, stop.Token);
                 try
                 {
-                    WaitUntil(() => IsListening(port));
+                    Tests.Loader.TestClient.WaitUntilListening(port);
 
                     HttpClient client = new HttpClient() { BaseAddress = new Uri("http://127.0.0.1:" + port) };
                     string create = "{\"id\": 7, \"name\": \"testorg\", \"owner\": \"" + TestServer.OWNER + "\"}";
@@ -120,19 +117,6 @@ namespace Tests.Cloud
                 request.Content = new StringContent(json, Encoding.UTF8, "application/json");
 
             return JObject.Parse(client.SendAsync(request).Result.Content.ReadAsStringAsync().Result);
-        }
-
-        static bool IsListening(int port)
-        {
-            try
-            {
-                using (new TcpClient("127.0.0.1", port))
-                    return true;
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
         }
     }
 }

@@ -34,8 +34,8 @@ namespace Tests.Protocol
             AuthPerCall.DisableAuthPerCall();
             CmCallContext.Current.Set(CmCallContext.Create());
 
-            mTcpPort = GetFreePort();
-            mSslPort = GetFreePort();
+            mTcpPort = Tests.Loader.TestClient.GetFreePort();
+            mSslPort = Tests.Loader.TestClient.GetFreePort();
 
             mConfDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(mConfDir);
@@ -125,15 +125,6 @@ namespace Tests.Protocol
         {
             TimeSpan difference = DateTime.UtcNow - new DateTime(utcTimestamp, DateTimeKind.Utc);
             Assert.True(Math.Abs(difference.TotalMinutes) < 1, difference.ToString());
-        }
-
-        static int GetFreePort()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         /// <summary>

@@ -40,7 +40,7 @@ namespace Tests.Server
             mDir = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(mDir);
 
-            Port = GetFreePort();
+            Port = Tests.Loader.TestClient.GetFreePort();
 
             ConfigFiles files = new ConfigFiles();
             files.ServerConfigFile = Path.Combine(mDir, "server.conf");
@@ -79,7 +79,7 @@ namespace Tests.Server
             else
                 Datalayer.Initialize();
             LicenseFeaturesChecker.CheckTeamEditionConfig(ServerConf.Get());
-            ServerConf.Get().InitPortsWithoutRemoting(Port, GetFreePort());
+            ServerConf.Get().InitPortsWithoutRemoting(Port, Tests.Loader.TestClient.GetFreePort());
 
             LdapAuthPerCall ldapAuthPerCall = new LdapAuthPerCall();
             SecurityManager.AuthPerCall authPerCall = new SecurityManager.AuthPerCall(
@@ -154,15 +154,6 @@ namespace Tests.Server
             BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static;
             typeof(Codice.Audit.Log).GetField("mLogEntries", flags).SetValue(null, null);
             typeof(Codice.Audit.Log).GetField("mFinished", flags).SetValue(null, false);
-        }
-
-        static int GetFreePort()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         readonly SystemRunner mRunner;

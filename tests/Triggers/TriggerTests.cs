@@ -94,10 +94,7 @@ namespace Tests.Triggers
             using (TestServer server = new TestServer())
             using (HttpListener listener = new HttpListener())
             {
-                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/hook/";
-                probe.Stop();
+                string url = "http://127.0.0.1:" + Tests.Loader.TestClient.GetFreePort() + "/hook/";
 
                 listener.Prefixes.Add(url);
                 listener.Start();

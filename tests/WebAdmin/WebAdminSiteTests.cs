@@ -32,10 +32,10 @@ namespace Tests.WebAdmin
 
             File.Delete(Path.Combine(ServerPath.Get(), "webadmin.conf"));
 
-            int port = GetFreePort();
+            int port = Tests.Loader.TestClient.GetFreePort();
             BaseUrl = "http://127.0.0.1:" + port;
             WebServer.Start(port, true, false);
-            WaitUntilListening(port);
+            Tests.Loader.TestClient.WaitUntilListening(port);
         }
 
         public void Dispose()
@@ -51,31 +51,6 @@ namespace Tests.WebAdmin
                 AllowAutoRedirect = false
             };
             return new HttpClient(handler) { BaseAddress = new Uri(BaseUrl) };
-        }
-
-        internal static int GetFreePort()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        internal static void WaitUntilListening(int port)
-        {
-            for (int i = 0; i < 100; i++)
-            {
-                try
-                {
-                    using (TcpClient client = new TcpClient("127.0.0.1", port))
-                        return;
-                }
-                catch (SocketException)
-                {
-                    Thread.Sleep(100);
-                }
-            }
         }
     }
 

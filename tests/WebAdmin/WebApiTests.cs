@@ -155,10 +155,10 @@ namespace Tests.WebAdmin
             CancellationTokenSource stop = new CancellationTokenSource();
             try
             {
-                int port = WebAdminHost.GetFreePort();
+                int port = Tests.Loader.TestClient.GetFreePort();
                 Task host = WebServerStart.RunAsync<Startup>(
                     port, Path.Combine(AppContext.BaseDirectory, "webadmin"), false, true, stop.Token);
-                WebAdminHost.WaitUntilListening(port);
+                Tests.Loader.TestClient.WaitUntilListening(port);
                 Assert.False(host.IsFaulted, host.Exception?.ToString());
 
                 HttpClient client = new HttpClient() { BaseAddress = new Uri("http://127.0.0.1:" + port) };
