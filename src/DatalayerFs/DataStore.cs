@@ -896,6 +896,18 @@ namespace DatalayerFs
                 mStorageFiles.GetRepositoryAttributeNamesFile(organizationId, repId));
         }
 
+        void IDataStore.RenameLink(RepId repId, long linkId, string newName)
+        {
+            uint organizationId = Organizations.GetOrganizationId(mGetOrganizationId);
+
+            RegisterWritingActivity(organizationId, repId);
+
+            LinkWriter.UpdateLinkName(
+                (int)linkId, newName,
+                mStorageFiles.GetRepositoryLinksFile(organizationId, repId),
+                mStorageFiles.GetRepositoryLinkNamesFile(organizationId, repId));
+        }
+
         bool IDataStore.UpdateBranchHead(RepId repId, long brId, long changesetId)
         {
             uint organizationId = Organizations.GetOrganizationId(mGetOrganizationId);
@@ -926,6 +938,15 @@ namespace DatalayerFs
 
             AttributeRealizationWriter.DeleteAttributeRealization(
                 (int)id, mStorageFiles.GetRepositoryAttributeRealizationsFile(organizationId, repId));
+        }
+
+        void IDataStore.RemoveLinkRealization(RepId repId, long id)
+        {
+            uint organizationId = Organizations.GetOrganizationId(mGetOrganizationId);
+
+            RegisterWritingActivity(organizationId, repId);
+
+            DeleteLinkRealizations(organizationId, repId, new List<int> { (int)id });
         }
 
         void IDataStore.DeleteMarkerFull(RepId repId, long mkId)
@@ -998,6 +1019,47 @@ namespace DatalayerFs
                 mBlobIndexCache.GetRepositoryCacheToUpdate(organizationId, repId));
 
             mAclIdCache.ClearRepositoryCache(organizationId, repId);
+        }
+
+        void IDataStore.DeleteLinkFull(RepId repId, long linkId)
+        {
+            uint organizationId = Organizations.GetOrganizationId(mGetOrganizationId);
+
+            RegisterWritingActivity(organizationId, repId);
+
+            // The realizations of the link go first, as the attribute delete does.
+            List<LinkRealizationRow> linkReals = Serializers.LinkRealizationReader.Read(
+                new FindByLinkRealizationLinkIds(new HashSet<int> { (int)linkId }),
+                mStorageFiles.GetRepositoryLinkRealizationsFile(organizationId, repId));
+
+            DeleteLinkRealizations(organizationId, repId, linkReals.ConvertAll(lr => lr.Id));
+
+            LinkWriter.DeleteLink(
+                (int)linkId, mStorageFiles.GetRepositoryLinksFile(organizationId, repId));
+
+            CommentWriter.DeleteComment(
+                (int)linkId,
+                mStorageFiles.GetRepositoryBlobIndexFile(organizationId, repId),
+                mBlobIndexCache.GetRepositoryCacheToUpdate(organizationId, repId));
+
+            mAclIdCache.ClearRepositoryCache(organizationId, repId);
+        }
+
+        /// <summary>
+        /// Removes the link realizations and the revision merges that point to them.
+        /// </summary>
+        void DeleteLinkRealizations(uint organizationId, RepId repId, List<int> linkRealIds)
+        {
+            IMemoryMappedStorageFile linkRealsFile =
+                mStorageFiles.GetRepositoryLinkRealizationsFile(organizationId, repId);
+            IMemoryMappedStorageFile revMergesFile =
+                mStorageFiles.GetRepositoryRevisionMergesFile(organizationId, repId);
+
+            ObjectRemover.DeleteMany(
+                Serializers.LinkRealizationReader.ReadOffsets(linkRealIds, linkRealsFile), linkRealsFile);
+
+            ObjectRemover.DeleteMany(Serializers.RevisionMergeReader.ReadOffsets(
+                new FindByRevisionMergeLinkRealizationIds(linkRealIds), revMergesFile), revMergesFile);
         }
 
         void IDataStore.DeleteItemFull(RepId repId, long itemId)

@@ -257,6 +257,45 @@ namespace Tests.Server
             }
         }
 
+        [Fact]
+        public void RenameUnlinkAndDeleteLink()
+        {
+            using (TestServer server = new TestServer())
+            {
+                RepositoryInfo rep = server.CreateRepository("links");
+                IBranchHandler branches = server.Get<IBranchHandler>("BranchHandler");
+                long mainId = branches.GetMainBranch(rep.Id).Id;
+
+                CheckLinkJobs(server, rep.Id, mainId, branches.CreateBranch(NewBranch(rep, mainId, "task")).Id);
+            }
+        }
+
+        /// <summary>
+        /// Rename, unlink and delete of a link type between two objects; MySqlServerTests runs it too.
+        /// </summary>
+        internal static void CheckLinkJobs(TestServer server, RepId repId, long srcId, long dstId)
+        {
+            ILinkHandler links = server.Get<ILinkHandler>("LinkHandler");
+            LinkInfo info = new LinkInfo();
+            info.Name = "blocks";
+            links.CreateLink(repId, info);
+            info.Name = "relates";
+            LinkInfo link = links.CreateLink(repId, info);
+
+            links.RenameLink(repId, link.Id, "related");
+            Assert.Equal("related", links.GetLinkInfo(repId, link.Id).Name);
+            CmException error = Assert.ThrowsAny<CmException>(() => links.RenameLink(repId, link.Id, "blocks"));
+            Assert.Equal("LK_ALREADY_EXISTS", error.KeyMessage);
+
+            links.LinkObjects(repId, "related", srcId, dstId);
+            Assert.True(links.LinkExists(repId, "related", srcId, dstId));
+            links.UnlinkObjects(repId, "related", srcId, dstId);
+            Assert.False(links.LinkExists(repId, "related", srcId, dstId));
+
+            links.DeleteLink(repId, link.Id);
+            Assert.DoesNotContain(links.GetLinkList(repId), l => l.Id == link.Id);
+        }
+
         /// <summary>
         /// Resolves the attribute names of a find query to their ids through the server, as the
         /// find command does before it sends the query.

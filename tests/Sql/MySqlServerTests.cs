@@ -66,6 +66,8 @@ namespace Tests.Sql
                     label.Changeset = second;
                     markers.CreateMarker(rep.Id, label);
                     Assert.Equal(second, markers.GetMarkerInfoByName(rep.Id, "BL001").Changeset);
+
+                    ServerTests.CheckLinkJobs(server, rep.Id, mainId, task.Id);
                 }
             }
             finally

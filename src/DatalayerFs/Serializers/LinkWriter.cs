@@ -1,4 +1,5 @@
 using Codice.CM.Common;
+using DatalayerFs.FindConditions;
 
 namespace DatalayerFs.Serializers
 {
@@ -16,6 +17,26 @@ namespace DatalayerFs.Serializers
             row.NameOffset = nameOffset;
 
             FixedRowFile<LinkRow>.Write(ref row, file);
+        }
+
+        /// <summary>
+        /// Appends the new name and points the row at it; the old name bytes stay.
+        /// </summary>
+        internal static void UpdateLinkName(
+            int linkId, string newName, IMemoryMappedStorageFile linksFile, LockedStorageFile namesFile)
+        {
+            long linkOffset = FixedRowFile<LinkRow>.FindOffset(new FindByLinkId(linkId), linksFile);
+
+            if (linkOffset == -1)
+                return;
+
+            FixedRowFile<LinkRow>.UpdateField(linkOffset, LinkRow.NameFieldOffset,
+                Names.NameWriter.Write(newName, namesFile), linksFile);
+        }
+
+        internal static void DeleteLink(int linkId, IMemoryMappedStorageFile file)
+        {
+            ObjectRemover.Delete(FixedRowFile<LinkRow>.FindOffset(new FindByLinkId(linkId), file), file);
         }
     }
 }

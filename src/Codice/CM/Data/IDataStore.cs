@@ -182,6 +182,8 @@ namespace Codice.CM.Data
 
         void RenameAttribute(RepId repId, long attributeId, string newName);
 
+        void RenameLink(RepId repId, long linkId, string newName);
+
         void RenameMarker(
             RepId repId,
             long markerId,
@@ -206,6 +208,10 @@ namespace Codice.CM.Data
             string newName);
 
         void RemoveAttributeRealization(
+            RepId repId,
+            long id);
+
+        void RemoveLinkRealization(
             RepId repId,
             long id);
 
@@ -242,6 +248,13 @@ namespace Codice.CM.Data
         void DeleteAttributeFull(
             RepId repId,
             long attId);
+
+        /// <summary>
+        /// Removes the link type together with all its realizations.
+        /// </summary>
+        void DeleteLinkFull(
+            RepId repId,
+            long linkId);
 
         /// <summary>
         /// Moves the given changesets to dstBranchId; srcBranchHead is the head the source branch

@@ -970,7 +970,7 @@ namespace Codice.CM.Data
             }
             else
             {
-                query = string.Format("UPDATE Link SET sname = '{1}' " +
+                query = string.Format("UPDATE link SET sname = '{1}' " +
                     "WHERE iobjid = {0}",
                     target.ObjId, mDataConn.GetStringEscaped(target.Name));
             }
@@ -1640,6 +1640,63 @@ namespace Codice.CM.Data
             string msg = string.Format("Deleted attribute id:{0}", attId);
             RepositorySequenceSnapshotStorer.TakeRepositorySequenceSnapshot(
                 repId, msg, mDataConn, mSeidStore);
+        }
+
+        public void DeleteLinkFull(RepId repId, long linkId)
+        {
+            CmConnection conn = mDataConn.GetRepositoryConnection(repId);
+            try
+            {
+                // The realizations of the link go with it, as in DeleteAttributeFull.
+                List<long> ids = ReadLinkRealizationIds(conn, linkId);
+
+                DeleteObjectsFromTable(conn, ids, "linkrealization");
+
+                DeleteRevisionMergesForLinkRealizations(conn, ids);
+
+                DeleteObjectsFromTable(conn, new long[] { linkId }, "link");
+            }
+            finally
+            {
+                mDataConn.ReleaseConnection(conn);
+            }
+
+            RepositorySequenceSnapshotStorer.TakeRepositorySequenceSnapshot(
+                repId, "Deleted link id:" + linkId.ToString(), mDataConn, mSeidStore);
+        }
+
+        List<long> ReadLinkRealizationIds(CmConnection conn, long linkId)
+        {
+            CmCommand command = mDataConn.CreateCommand(conn, EnumCommandType.cmdNormal);
+            try
+            {
+                string param_linkid = mDataConn.GetParametersNamePrefix() + "linkid";
+
+                command.CommandText =
+                    "SELECT iobjid FROM linkrealization WHERE fidlink=" + param_linkid;
+
+                command.Parameters.Clear();
+                command.AddNewParameter(param_linkid).Value = linkId;
+
+                CmDataReader reader = mDataConn.ExecuteReader(conn, command);
+                try
+                {
+                    List<long> ids = new List<long>();
+                    while (reader.Read())
+                        ids.Add(Convert.ToInt64(reader.Reader["iobjid"]));
+
+                    return ids;
+                }
+                finally
+                {
+                    mDataConn.ReleaseReader(reader);
+                }
+            }
+            finally
+            {
+                command.Parameters.Clear();
+                mDataConn.ReleaseCommand(conn, command);
+            }
         }
 
         public void DeleteBranchFull(RepId repId, long brId)
@@ -2359,6 +2416,15 @@ namespace Codice.CM.Data
             UpdateObject(repId, attribute, false);
         }
 
+        public void RenameLink(RepId repId, long linkId, string newName)
+        {
+            Link link = mDataQuery.DoGetObject(repId, ObjectType.Link, linkId) as Link;
+
+            link.Name = newName;
+
+            UpdateObject(repId, link, false);
+        }
+
         public void RenameMarker(RepId repId, long markerId, string newName)
         {
             Marker marker = mDataQuery.DoGetObject(
@@ -2384,6 +2450,24 @@ namespace Codice.CM.Data
             RepositorySequenceSnapshotStorer.TakeRepositorySequenceSnapshot(
                 repId, "Deleted attributerealization id:" + id.ToString(),
                 mDataConn, mSeidStore);
+        }
+
+        public void RemoveLinkRealization(RepId repId, long id)
+        {
+            CmConnection conn = mDataConn.GetRepositoryConnection(repId);
+            try
+            {
+                DeleteObjectsFromTable(conn, new long[] { id }, "linkrealization");
+
+                DeleteRevisionMergesForLinkRealizations(conn, new List<long> { id });
+            }
+            finally
+            {
+                mDataConn.ReleaseConnection(conn);
+            }
+
+            RepositorySequenceSnapshotStorer.TakeRepositorySequenceSnapshot(
+                repId, "Deleted linkrealization id:" + id.ToString(), mDataConn, mSeidStore);
         }
 
         public virtual void SaveReferences(RepId repId,

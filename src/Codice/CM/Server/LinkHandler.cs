@@ -61,10 +61,21 @@ namespace Codice.CM.Server
 
         public void DeleteLink(RepId repId, long linkId)
         {
+            if (DataQueryFactory.Get().FindLinkById(repId, linkId) == null)
+                throw new CmException("LK_NOT_FOUND", linkId);
+
+            DataStoreFactory.Get().DeleteLinkFull(repId, linkId);
         }
 
         public void RenameLink(RepId repId, long linkId, string newName)
         {
+            if (DataQueryFactory.Get().FindLinkById(repId, linkId) == null)
+                throw new CmException("LK_NOT_FOUND", linkId);
+
+            if (DataQueryFactory.Get().FindLinkByName(repId, newName) != null)
+                throw new CmException("LK_ALREADY_EXISTS", newName);
+
+            DataStoreFactory.Get().RenameLink(repId, linkId, newName);
         }
 
         public long LinkObjects(RepId repId, String linkName,
@@ -195,6 +206,14 @@ namespace Codice.CM.Server
         public void UnlinkObjects(RepId repId, String linkName,
             long srcObjId, long dstObjId)
         {
+            LinkRealizationInfo realizationInfo =
+                DataQueryFactory.Get().FindLinkRealization(
+                    repId, srcObjId, dstObjId, linkName);
+
+            if (realizationInfo == null)
+                throw new CmException("LK_NOT_FOUND", linkName);
+
+            DataStoreFactory.Get().RemoveLinkRealization(repId, realizationInfo.Id);
         }
 
         public LinkInfo GetLinkInfo(RepId repId, long linkId)
