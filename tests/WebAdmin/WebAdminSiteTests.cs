@@ -113,14 +113,19 @@ namespace Tests.WebAdmin
             UserGroupManagement.CreateGroup(
                 new Codice.CM.Server.UpProvider.Group("devs"), ProviderConfiguration.GetGroupsFile());
 
-            // A mergebot type, a plug type and a plug, with a template of every field kind.
+            // The first mergebot type and plug type, added on their pages to an empty devops
+            // folder, and a plug, with a template of every field kind.
             string devops = Path.Combine(ServerPath.Get(), "devops");
-            MergebotDefinitionStorage.SaveMergebot(new PlugDefinition() { Name = "trunkbot",
-                Type = PlugType.Mergebot, Template = Path.Combine(devops, "bot.json") },
-                MergebotDefinitionStorage.GetDefinitionFilePath(devops, "trunkbot"));
-            PlugDefinitionStorage.SavePlug(new PlugDefinition() { Name = "slack",
-                Type = PlugType.Notifier, Template = Path.Combine(devops, "plug.json") },
-                PlugDefinitionStorage.GetDefinitionFilePath(devops, "slack"));
+            Directory.CreateDirectory(devops);
+            foreach (string[] type in new string[][] {
+                new[] { "/devops/mergebottypes/custom/new", "trunkbot", "bot.json" },
+                new[] { "/devops/plugs/types/custom/new", "slack", "plug.json" } })
+            {
+                HttpResponseMessage added = Post(admin, type[0], admin.GetAsync(type[0]).Result.Content
+                    .ReadAsStringAsync().Result, new Dictionary<string, string>() { { "DisplayName", type[1] },
+                    { "Type", "Notifier" }, { "CommandLine", "/bin/true" }, { "TemplateFile", Path.Combine(devops, type[2]) } });
+                Assert.Equal(HttpStatusCode.Redirect, added.StatusCode);
+            }
             PlugConfigStorage.SavePlug(devops, new PlugConfig() { Name = "chat",
                 Type = PlugType.Notifier, Plug = "slack", Configuration = "{}" });
             string inputs = "{'name':'url','type':'string'},{'name':'pwd','type':'password'}," +

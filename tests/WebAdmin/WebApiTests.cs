@@ -66,8 +66,8 @@ namespace Tests.WebAdmin
         }
 
         /// <summary>
-        /// Every reading route answers 200 with JSON naming what was set up; a merge-to of the task
-        /// branch lands on main.
+        /// Every reading route answers 200 with JSON naming what was set up, a changeset that does not
+        /// exist answers 404; a merge-to of the task branch lands on main.
         /// </summary>
         [Fact]
         public void TheReadingRoutesAnswerWithWhatWasSetUpAndAMergeToLands()
@@ -133,6 +133,9 @@ namespace Tests.WebAdmin
                     failures += pair[0] + " " + (int)response.StatusCode + ": " + body + "\n";
             }
             Assert.True(failures == "", failures);
+            HttpResponseMessage missing = client.GetAsync("/api/v1/repos/webread/changesets/999").Result;
+            Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
+            Assert.Contains("The changeset 999 was not found.", missing.Content.ReadAsStringAsync().Result);
 
             JsonElement merged = Json(Send(client, HttpMethod.Post, "/api/v1/repos/webread/mergeto",
                 "{'sourceType':'Branch','source':'/main/task','destination':'/main','comment':'merged'}"));

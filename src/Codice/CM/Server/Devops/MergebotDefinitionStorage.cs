@@ -126,11 +126,14 @@ namespace Codice.CM.Server.Devops
             string devopsStoragePath,
             string mergebotName)
         {
-            // Throws if the available folder does not exist, unlike LoadAllMergebots. The name is
-            // matched ordinally and case-sensitively.
-            string[] definitionFiles = Directory.GetFiles(
-                DevopsStoragePath.GetConfigMergebotsAvailableFolder(
-                    devopsStoragePath));
+            // The name is matched ordinally and case-sensitively.
+            string availableFolder = DevopsStoragePath.GetConfigMergebotsAvailableFolder(
+                devopsStoragePath);
+
+            if (!Directory.Exists(availableFolder))
+                return null;
+
+            string[] definitionFiles = Directory.GetFiles(availableFolder);
 
             foreach (string definitionFile in definitionFiles)
             {

@@ -98,11 +98,14 @@ namespace Codice.CM.Server.Devops
 
         /// <summary>
         /// Finds the file by the Name stored inside it, because file names need not match it.
-        /// Matching is exact and case-sensitive. Throws if the folder is missing.
+        /// Matching is exact and case-sensitive. Null if the folder is missing.
         /// </summary>
         public static string FindDefinitionFilePath(string devopsStoragePath, string plugName)
         {
             string definitionsDir = DevopsStoragePath.GetConfigPlugsAvailableFolder(devopsStoragePath);
+            if (!Directory.Exists(definitionsDir))
+                return null;
+
             string[] definitionFiles = Directory.GetFiles(definitionsDir);
 
             foreach (string definitionFile in definitionFiles)

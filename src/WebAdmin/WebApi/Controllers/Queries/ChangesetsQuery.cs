@@ -30,14 +30,13 @@ namespace WebAdmin.WebApi.Controllers.Queries
         }
 
         /// <summary>
-        /// First() throws when no changeset has this id; callers that need a not-found result
-        /// should check Exists first.
+        /// Null when no changeset has this id.
         /// </summary>
         ChangesetModel IChangesetsQuery.GetChangeset(RepId repId, int changesetId, SEID seid)
         {
             Query query = QueryBuilder.BuildChangesetIdQuery(changesetId);
             return ObjectFinder.FindModelObjects<ChangesetExtendedInfo, ChangesetModel>(
-                repId, query, mSeidNameResolver, BuildChangesetModel, seid).First();
+                repId, query, mSeidNameResolver, BuildChangesetModel, seid).FirstOrDefault();
         }
 
         /// <summary>
