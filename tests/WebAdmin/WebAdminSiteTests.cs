@@ -182,6 +182,26 @@ namespace Tests.WebAdmin
             Assert.Contains("value=\"" + logFile + "\"", page);
         }
 
+        /// <summary>
+        /// Needs the slapd that .ci/run starts with tests/Security/slapd/directory.ldif.
+        /// </summary>
+        [Fact]
+        public void LdapTestConnectionBindsWithTheGivenPassword()
+        {
+            HttpClient admin = SignIn();
+            string page = admin.GetAsync("/configuration/authentication").Result
+                .Content.ReadAsStringAsync().Result;
+
+            foreach (string password in new string[] { "alicepwd", "other" })
+            {
+                string answer = Post(admin, "/configuration/authentication/test-connection", page,
+                    new Dictionary<string, string>() { { "Server", "127.0.0.1" }, { "Port", "3890" },
+                    { "Domain", "example.com" }, { "ServerType", "LDAP" }, { "UserName", "alice" },
+                    { "Password", password } }).Content.ReadAsStringAsync().Result;
+                Assert.Contains(password == "alicepwd" ? "\"success\":true" : "INVALID_CREDENTIALS", answer);
+            }
+        }
+
         HttpClient SignIn()
         {
             HttpClient admin = mHost.NewClient();

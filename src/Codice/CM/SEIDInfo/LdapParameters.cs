@@ -7,7 +7,8 @@ namespace Codice.CM.SEIDInfo
     /// <summary>
     /// The LDAP connection settings kept in the SecurityConfig string as
     /// "typeOfServer:server:port:username:password:domain" (the default "::389:::"). The string
-    /// holds the password as it was given (ciphered for the server); FromString deciphers it.
+    /// holds the password as it was given (ciphered for the server); the password field holds it
+    /// in clear.
     /// </summary>
     public class LdapParameters
     {
@@ -26,15 +27,18 @@ namespace Codice.CM.SEIDInfo
             this.server = server;
             this.port = ParsePort(port);
             this.username = username;
-            this.password = password;
+            this.password = GetClearLdapPassword(password);
+            mGivenPassword = password;
             this.domain = domain;
         }
 
         public static LdapParameters CreateLdapParametersWithClearPassword(
             string username, string password)
         {
-            return new LdapParameters(
-                string.Empty, string.Empty, string.Empty, username, password, string.Empty);
+            LdapParameters result = new LdapParameters(
+                string.Empty, string.Empty, string.Empty, username, null, string.Empty);
+            result.password = result.mGivenPassword = password;
+            return result;
         }
 
         /// <summary>
@@ -52,7 +56,7 @@ namespace Codice.CM.SEIDInfo
 
             return new LdapParameters(
                 fields[0], fields[1], fields[2], fields[3],
-                GetClearLdapPassword(fields[4]), fields[5]);
+                fields[4], fields[5]);
         }
 
         public static string GetClearLdapPassword(string encryptedPassword)
@@ -66,7 +70,7 @@ namespace Codice.CM.SEIDInfo
         public override string ToString()
         {
             return string.Join(SEPARATOR.ToString(),
-                typeOfServer, server, port.ToString(), username, password, domain);
+                typeOfServer, server, port.ToString(), username, mGivenPassword, domain);
         }
 
         static int ParsePort(string port)
@@ -77,6 +81,8 @@ namespace Codice.CM.SEIDInfo
 
             return DEFAULT_PORT;
         }
+
+        string mGivenPassword;
 
         const char SEPARATOR = ':';
         const int FIELDS = 6;
