@@ -30,6 +30,7 @@ namespace Tests.Loader
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(folder);
             int port = TestClient.GetFreePort();
+            int webPort = TestClient.GetFreePort();
             // The shell channels live in the temp folder; a folder of the test's own keeps the
             // shell from finding other servers running on the machine.
             string previousTmp = Environment.GetEnvironmentVariable("TMPDIR");
@@ -41,8 +42,7 @@ namespace Tests.Loader
                 ServerConfigData config = new ServerConfigData();
                 config.Language = "en";
                 config.WorkingMode = SEIDWorkingMode.UPWorkingMode.ToString();
-                // The web admin host is one per process; the web admin tests own it.
-                config.StartWebAdminTool = false;
+                config.WebAdminToolPort = webPort;
                 ServerConfigDataFile.Save(Path.Combine(folder, "server.conf"), config);
                 File.WriteAllText(Path.Combine(folder, "jet.conf"),
                     "basepath=" + Path.Combine(folder, "jet") + Environment.NewLine);
@@ -69,6 +69,13 @@ namespace Tests.Loader
                     IInfoHandler info = (IInfoHandler)TestClient.CreateProxy("InfoHandler", port);
                     TimeSpan difference = DateTime.UtcNow - new DateTime(info.GetUtcTimestamp(), DateTimeKind.Utc);
                     Assert.True(Math.Abs(difference.TotalMinutes) < 1, difference.ToString());
+
+                    // The web admin stops and serves again.
+                    TestClient.WaitUntilListening(webPort);
+                    console.Feed(server, "stopwebadmin");
+                    Assert.True(StopsListening(webPort), console.Output);
+                    console.Feed(server, "startwebadmin");
+                    TestClient.WaitUntilListening(webPort);
 
                     console.Feed(server, "stats");
                     Assert.True(console.WaitForOutput("USER STATS", 10000), console.Output);
@@ -121,6 +128,26 @@ namespace Tests.Loader
             }
 
             Directory.Delete(folder, true);
+        }
+
+        /// <summary>
+        /// True once nothing answers on the port, within 30 s.
+        /// </summary>
+        static bool StopsListening(int port)
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                try
+                {
+                    using (new TcpClient("127.0.0.1", port))
+                        Thread.Sleep(100);
+                }
+                catch (SocketException)
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         /// <summary>

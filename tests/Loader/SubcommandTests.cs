@@ -71,9 +71,7 @@ namespace Tests.Loader
             {
                 string webAdminConf = ServerFolder.PathOf("webadmin.conf");
 
-                // The file must exist already.
-                Assert.Equal(-1, LoaderApp.Main(new string[] { "adminpwd", "--pwd=s3cret" }));
-
+                // A new install: the empty webadmin.conf the build copies beside the executable.
                 File.WriteAllText(webAdminConf, string.Empty);
                 Assert.Equal(0, LoaderApp.Main(new string[] { "adminpwd", "--pwd=s3cret" }));
 

@@ -122,8 +122,8 @@ namespace Codice.CM.Loader.JetConvert
             Console.WriteLine("                                                  A valid 'serverid' parameter to identify this server ");
             Console.WriteLine("                                                  in the remote storage is required");
             Console.WriteLine("                                                  Keys required per provider:");
-            Console.WriteLine("                                                  Amazon : 's3accesskeyid, s3secretaccesskey, s3bucket, s3region, serverid' ");
-            Console.WriteLine("                                                  Azure  : 'azurestorageconnection, serverid' ");
+            Console.WriteLine("                                                  Amazon : 'cloudaccesskeyids3, cloudsecretaccesskeys3, cloudbuckets3, cloudregions3, serverid' ");
+            Console.WriteLine("                                                  Azure  : 'cloudconnectionstringazure, serverid' ");
             Console.WriteLine("                                                  Google : 'googlecloudbucket, googlecloudprivatekeyfile, serverid' ");
             Console.WriteLine("");
             Console.WriteLine("");

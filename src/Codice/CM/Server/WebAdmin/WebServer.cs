@@ -7,8 +7,9 @@ using Codice.LogWrapper;
 namespace Codice.CM.Server.WebAdmin
 {
     /// <summary>
-    /// Hosts the embedded web admin on its own foreground thread. Start and Shutdown share one
-    /// static cancellation source, and mbIsStarted is set only while that thread runs the host.
+    /// Hosts the embedded web admin on its own foreground thread. Each Start makes the static
+    /// cancellation source that Shutdown cancels, and mbIsStarted is set only while that thread
+    /// runs the host.
     /// </summary>
     public static class WebServer
     {
@@ -21,6 +22,8 @@ namespace Codice.CM.Server.WebAdmin
                 mLog.Debug(STARTED_UP_LOG);
                 return;
             }
+
+            mCancelTokenSource = new CancellationTokenSource();
 
             StartWebAdminThreadParams arguments =
                  new StartWebAdminThreadParams()
@@ -59,9 +62,8 @@ namespace Codice.CM.Server.WebAdmin
             }
 
             mLog.Debug(ABOUT_TO_STOP);
-            // This only signals the token; the host thread ends once Run returns. The source is
-            // never recreated, so after one cancel every later host run gets a token that is
-            // already cancelled.
+            // This only signals the token; the host thread ends once Run returns. The next Start
+            // makes a new source.
             mCancelTokenSource.Cancel();
         }
 

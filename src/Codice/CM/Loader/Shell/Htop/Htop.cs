@@ -65,8 +65,10 @@ namespace Codice.CM.Loader.Shell.Htop
             // server responses.
             Application.MainLoop.AddTimeout(TimeSpan.FromMilliseconds(1000), mUpdater.OnTimer);
 
-            // Blocks until top.Running is set to false by a quit action.
+            // Blocks until top.Running is set to false by a quit action; Shutdown then restores
+            // the terminal, which Run leaves as it drew it.
             Application.Run();
+            Application.Shutdown();
         }
 
         static HtopInfo GetInfo(Codice.CM.Server.WatchDog.ProcessChannel channel)
