@@ -41,13 +41,17 @@ namespace ClangSharp
 
         public static bool operator ==(File first, File second)
         {
-            // Reads Native from both operands, so neither may be null.
+            // A null operand is equal only to another null; otherwise the native handles are compared.
+            if (ReferenceEquals(first, null) || ReferenceEquals(second, null))
+            {
+                return ReferenceEquals(first, second);
+            }
             return first.Native == second.Native;
         }
 
         public static bool operator !=(File first, File second)
         {
-            return first.Native != second.Native;
+            return !(first == second);
         }
 
         public override int GetHashCode()
