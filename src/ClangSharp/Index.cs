@@ -79,10 +79,10 @@ namespace ClangSharp
             CXTranslationUnit_Incomplete = 0x02,
             CXTranslationUnit_PrecompiledPreamble = 0x04,
             CXTranslationUnit_CacheCompletionResults = 0x08,
-            CXTranslationUnit_ForSerialization = 10,
-            CXTranslationUnit_CXXChainedPCH = 20,
-            CXTranslationUnit_SkipFunctionBodies = 40,
-            CXTranslationUnit_IncludeBriefCommentsInCodeCompletion = 80
+            CXTranslationUnit_ForSerialization = 0x10,
+            CXTranslationUnit_CXXChainedPCH = 0x20,
+            CXTranslationUnit_SkipFunctionBodies = 0x40,
+            CXTranslationUnit_IncludeBriefCommentsInCodeCompletion = 0x80
         }
     }
 }
