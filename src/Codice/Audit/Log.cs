@@ -170,7 +170,10 @@ namespace Codice.Audit
                     lock (mLogEntries)
                     {
                         if (mLogEntries.Count == 0)
+                        {
                             logEntry = null;
+                            mSignal.Reset();
+                        }
                         else
                             logEntry = mLogEntries.Dequeue();
                     }
@@ -181,9 +184,8 @@ namespace Codice.Audit
                         // reopens it.
                         mLogBackend.CloseLog();
 
-                        // Reset comes after the dequeue under the lock, so a Set from Write after
-                        // the check can be lost until the next Write.
-                        mSignal.Reset();
+                        // Reset happened with the empty check under the lock, so a Set from Write
+                        // after the check is kept.
                         mSignal.WaitOne();
                     }
                     else
