@@ -70,11 +70,16 @@ namespace Codice.Audit
         /// </summary>
         public static string GetHashForString(string target)
         {
-            if (mHasher == null)
-                mHasher = GetHashAlgorithm();
-
             byte[] data = Encoding.UTF8.GetBytes(target);
-            byte[] hash = mHasher.ComputeHash(data);
+            byte[] hash;
+
+            lock (mHasherLock)
+            {
+                if (mHasher == null)
+                    mHasher = GetHashAlgorithm();
+
+                hash = mHasher.ComputeHash(data);
+            }
 
             return Convert.ToBase64String(hash);
         }
@@ -93,6 +98,7 @@ namespace Codice.Audit
 
         static CultureInfo mFormatter;
         static HashAlgorithm mHasher;
+        static readonly object mHasherLock = new object();
 
         public int Level;
         string Repository;
