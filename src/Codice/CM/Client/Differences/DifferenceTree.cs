@@ -141,9 +141,10 @@ namespace Codice.CM.Client.Differences
             int parentOffset = parentNode.BaseIndex - parentNode.CompareIndex;
             int currentOffset = currentNode.BaseIndex - currentNode.CompareIndex;
 
-            // An offset rising by one is a step along base only, so it is a removal; any other
-            // change is an addition.
-            if (currentOffset == parentOffset + 1)
+            // An offset rising by one (falling by one in reverse sense) is a step along base only,
+            // so it is a removal; any other change is an addition.
+            int removalOffset = (mSense == DIRECT) ? parentOffset + 1 : parentOffset - 1;
+            if (currentOffset == removalOffset)
                 return false;
 
             return true;
