@@ -16,7 +16,7 @@ namespace Codice.CM.Client.Differences.Graphic
         /// </summary>
         public static void SetWritable(string file)
         {
-            if (!IsReadOnly(file))
+            if (!File.Exists(file) || !IsReadOnly(file))
                 return;
 
             File.SetAttributes(file, FileAttributes.Normal);
