@@ -849,17 +849,22 @@ namespace Codice.CM.Client.Differences.Merge
                 }
             }
 
-            // The remaining source differences are taken up to the end of the current block's base
-            // range, not the end of the block list. Only the current source block is added here.
-            if (srcBlockIndex < conflict.SrcDifferencesBlocks.Count)
+            // The remaining source differences are taken block by block, each up to the end of its
+            // own base range, until the end of the block list.
+            while (srcBlockIndex < conflict.SrcDifferencesBlocks.Count)
             {
 				// A source-only remainder after a destination-only piece breaks the rule that the
 				// sides may not take turns.
 				if(furtherPositions)
 					return null;				
 					
-                // If the remaining block was never loaded, srcDifferencesBlock still points at the
-                // previous block, and the index is still -1.
+                // A remaining block that was never loaded is loaded here first.
+                if (srcDifferenceIndex == -1)
+                {
+                    srcDifferencesBlock =
+                        conflict.SrcDifferencesBlocks[srcBlockIndex] as DifferencesBlock;
+                    srcDifferenceIndex = 0;
+                }
                 newConflict = ObtainConflictResolution(
                     srcDifferencesBlock.EndBasePosition,
                     ref srcDifferenceIndex,
@@ -867,18 +872,28 @@ namespace Codice.CM.Client.Differences.Merge
                     true);
                 // The remainder is added as an automatic piece for the source.
                 conflicts.Add(newConflict);
+                // The next pass loads the next source block.
+                srcDifferenceIndex = -1;
+                ++srcBlockIndex;
             }
 
             // This mirrors the source remainder above.
-            if (dstBlockIndex < conflict.DstDifferencesBlocks.Count)
+            while (dstBlockIndex < conflict.DstDifferencesBlocks.Count)
             {
                 // A destination-only remainder after a source-only piece leaves the conflict
                 // unresolved.
                 if(furtherDifferences)
 				    return null;					
 					
-                // The destination differences are taken up to the end of the current block's base
-                // range.
+                // A remaining block that was never loaded is loaded here first.
+                if (dstDifferenceIndex == -1)
+                {
+                    dstDifferencesBlock =
+                        conflict.DstDifferencesBlocks[dstBlockIndex] as DifferencesBlock;
+                    dstDifferenceIndex = 0;
+                }
+                // The destination differences are taken block by block, each up to the end of its
+                // own base range.
                 newConflict = ObtainConflictResolution(
                     dstDifferencesBlock.EndBasePosition,
                     ref dstDifferenceIndex,
@@ -886,6 +901,9 @@ namespace Codice.CM.Client.Differences.Merge
                     false);
                 // The remainder is added as an automatic piece for the destination.
                 conflicts.Add(newConflict);
+                // The next pass loads the next destination block.
+                dstDifferenceIndex = -1;
+                ++dstBlockIndex;
             }
             // The list holds at least one piece whenever the loop ran.
             return conflicts;
@@ -1103,8 +1121,8 @@ namespace Codice.CM.Client.Differences.Merge
                         AddedLinesOrigins(LineOriginTypes.FromSource, added.Count, ref lineOrigins);
                     }
                     else if(comparisonDifference.DiffType == DifferenceType.Added &&
-                        referencedDifference.BasePosition + 1 ==
-                        comparisonDifference.BasePosition)
+                        comparisonDifference.BasePosition + 1 ==
+                        referencedDifference.BasePosition)
                     {
                         // The destination adds lines just before a source change on the next base
                         // line. These destination lines are taken as they are.
