@@ -220,9 +220,8 @@ namespace Codice.CM.Client.Differences
                 }
                 for (; i < size; i++)
                 {
-                    // initialPosition moves forward after each RemoveAt, so this removes every
-                    // other line rather than the next consecutive ones.
-                    mLines.RemoveAt(initialPosition++);
+                    // initialPosition stays put, so each RemoveAt takes the next consecutive line.
+                    mLines.RemoveAt(initialPosition);
                 }
             }
         }
