@@ -649,11 +649,17 @@ namespace Codice.CM.Common.Blobs
                 using (Stream reader = response.GetResponseStream())
                 {
                     // Read may return fewer bytes than asked, so it loops until Content-Length
-                    // bytes arrive; a stream that ends early returns 0 and never finishes.
+                    // bytes arrive; a stream that ends early returns 0 and fails the read.
                     while (transmitedBytes < data.Data.Length)
                     {
-                        transmitedBytes += reader.Read(
+                        int read = reader.Read(
                             data.Data, transmitedBytes, data.Data.Length - transmitedBytes);
+
+                        if (read == 0)
+                            throw new IOException(
+                                "The response stream ended before the expected content length.");
+
+                        transmitedBytes += read;
                     }
                 }
             }

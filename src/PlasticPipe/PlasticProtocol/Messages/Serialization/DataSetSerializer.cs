@@ -59,7 +59,12 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 int offset = 0;
                 while (offset < dataSetSize)
                 {
-                    offset += reader.Read(dataSetBytes, offset, dataSetSize - offset);
+                    int read = reader.Read(dataSetBytes, offset, dataSetSize - offset);
+
+                    if (read == 0)
+                        throw new EndOfStreamException();
+
+                    offset += read;
                 }
 
                 StreamingContext context = new StreamingContext(StreamingContextStates.Remoting);
