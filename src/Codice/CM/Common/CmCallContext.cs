@@ -34,7 +34,7 @@ namespace Codice.CM.Common
         string mImportAuthor = null;
         /// <summary>
         /// SEID built lazily from mImportAuthor. It is reset whenever the author changes through
-        /// SetFromNetwork.
+        /// SetFromNetwork, SetAuthor or CleanAuthor.
         /// </summary>
         SEID mImportAuthorSeid = null;
         /// <summary>
@@ -251,8 +251,8 @@ namespace Codice.CM.Common
                 if (Get().mImportAuthor == null)
                     return GetUser();
 
-                // Cached so later calls return the same SEID instance. Changing mImportAuthor
-                // through SetAuthor does not clear this cache.
+                // Cached so later calls return the same SEID instance. SetAuthor and CleanAuthor
+                // clear this cache.
                 Get().mImportAuthorSeid = new SEID(Get().mImportAuthor, false);
                 return Get().mImportAuthorSeid;
             }
@@ -263,6 +263,7 @@ namespace Codice.CM.Common
                     return;
 
                 Get().mImportAuthor = author;
+                Get().mImportAuthorSeid = null;
             }
 
             public static void CleanAuthor()
@@ -271,6 +272,7 @@ namespace Codice.CM.Common
                     return;
 
                 Get().mImportAuthor = null;
+                Get().mImportAuthorSeid = null;
             }
 
             /// <summary>
