@@ -57,7 +57,7 @@ namespace Codice.CM.Common
     public class RepositoryServerInfo : ObjectInfo
     {
         /// <summary>
-        /// Returns false when both names resolve to the same server, whatever the owner comparison
+        /// Returns true when both names resolve to the same server, whatever the owner comparison
         /// would give.
         /// </summary>
         public override bool Equals(object obj)
@@ -69,9 +69,9 @@ namespace Codice.CM.Common
 
             // Avoid Remote/Local duplicity when non uniqe enough
             if (ServerLocator.Get().AreSameServer(ServerName, objRepServerInfo.ServerName))
-                return false;
+                return true;
 
-            return base.Equals(obj);
+            return false;
         }
 
         public override int GetHashCode()
