@@ -271,22 +271,35 @@ namespace Codice.CM.Common.Encryption
             byte[] salt = new byte[SALT_SIZE];
             // The salt must be read before the IV, matching the order in which Encrypt writes
             // them.
-            reader.Read(salt, 0, salt.Length);
+            ReadFully(reader, salt, salt.Length);
 
             byte[] iv = new byte[IV_SIZE];
-            reader.Read(iv, 0, iv.Length);
+            ReadFully(reader, iv, iv.Length);
 
             // The key is derived again from the salt stored in the packet, so packets written with
             // any earlier salt can still be read.
             aesAlg.Key = GetDecryptionKey(aesAlg.KeySize, salt);
             aesAlg.IV = iv;
 
-            // Returns the number of bytes actually read, which can fall short of the requested
-            // count.
-            return reader.Read(
+            // Returns the number of bytes read, which falls short of the requested count only
+            // when the stream ends early.
+            return ReadFully(
+                reader,
                 encryptedDataBuffer,
-                0,
                 encryptedDataBufferSize);
+        }
+
+        static int ReadFully(Stream reader, byte[] buffer, int count)
+        {
+            int read = 0;
+            while (read < count)
+            {
+                int n = reader.Read(buffer, read, count - read);
+                if (n == 0)
+                    break;
+                read += n;
+            }
+            return read;
         }
 
         /// <summary>
