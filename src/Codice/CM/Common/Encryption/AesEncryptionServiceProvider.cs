@@ -210,9 +210,10 @@ namespace Codice.CM.Common.Encryption
 
             using (StreamWriter writer = new StreamWriter(keyFile))
             {
-                // The key file holds one line, "type password", with the same space separator that
-                // the reader splits on.
-                writer.WriteLine(encryptionKey + CRIPTO_FILE_SEPARATOR + password);
+                // The key file holds one line, "type encryptedpassword", with the same space
+                // separator that the reader splits on.
+                writer.WriteLine(encryptionKey + CRIPTO_FILE_SEPARATOR +
+                    CryptoServices.GetEncryptedPassword(password));
             }
 
             return Path.GetFileName(keyFile);
