@@ -327,10 +327,10 @@ namespace Codice.CM.Common.Merge
           move.RevInfo,
           move.ItemFSProtection);
 
-      // After the insert, the move to the real destination sits at moveIndex and the move to the
-      // temporary name at moveIndex + 1.
-      mMoved[moveIndex] = moveToSource;
-      mMoved.Insert(moveIndex, tmpMoveToDestination);
+      // After the insert, the move to the temporary name sits at moveIndex and the move to the
+      // real destination at moveIndex + 1.
+      mMoved[moveIndex] = tmpMoveToDestination;
+      mMoved.Insert(moveIndex, moveToSource);
 
       mOpsCache.UpdateMoveWithTmps(move, moveToSource, tmpMoveToDestination);
     }
