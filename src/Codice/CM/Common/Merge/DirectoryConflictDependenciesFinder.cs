@@ -151,9 +151,37 @@ namespace Codice.CM.Common.Merge
                 candiates.Enqueue(missingParent);
             }
 
-            // Parents are found child first (inner to outer). Reversing the list puts the
-            // outermost directory first, so directories are created before their contents.
-            dependencies.Added.Reverse();
+            // Parents are found in breadth-first order, which does not match depth. Ordering
+            // each add after its own parent add puts directories before their contents.
+            SortParentsFirst(dependencies.Added);
+        }
+
+        static void SortParentsFirst(IList added)
+        {
+            List<Difference> ordered = new List<Difference>();
+            foreach (Difference add in added)
+                AddParentsFirst(add, added, ordered);
+
+            added.Clear();
+            foreach (Difference add in ordered)
+                added.Add(add);
+        }
+
+        static void AddParentsFirst(Difference add, IList added, List<Difference> ordered)
+        {
+            if (ordered.Contains(add))
+                return;
+
+            foreach (Difference parent in added)
+            {
+                if (parent == add || !parent.ItemId.Equals(add.ParentItemId))
+                    continue;
+
+                AddParentsFirst(parent, added, ordered);
+                break;
+            }
+
+            ordered.Add(add);
         }
 
         /// <summary>
