@@ -133,6 +133,9 @@ namespace Codice.CM.Common.Merge
         static Difference MergeDeleteChangeOperations(
             Difference changeToUndo, Difference delToApply)
         {
+            if (!changeToUndo.ItemId.Equals(delToApply.ItemId))
+                return null;
+
             // if we apply the delete and we undo the change, we keep the delete
             return delToApply;
         }
