@@ -35,7 +35,7 @@ namespace Codice.CM.Common.Merge
             {
                 // Interval links also carry the base changeset; {3} and {4} are reused so base and
                 // source name the same repository and server.
-                return string.Format("mergetype:{0},base:{1}@rep:{3}@{4},source:{2}@rep:{3}@repserver:{4}",
+                return string.Format("mergetype:{0},base:{1}@rep:{3}@repserver:{4},source:{2}@rep:{3}@repserver:{4}",
                     GetMergeTypeString(mergeLink.MergeType),
                     mergeLink.BaseChangesetId,
                     mergeLink.SourceChangesetId,
