@@ -155,9 +155,8 @@ namespace Codice.CM.Common
         /// </summary>
         public ChildItem[] Items
         {
-            // Replacing the items does not reset the sorted flag; AddItem and RemoveItem reset it
-            // themselves.
-            set { mItems = value; }
+            // Replacing the items resets the sorted flag, so the next hash sorts again.
+            set { mItems = value; mAreSorted = false; }
         }
 
         // CalcHashCode
