@@ -82,10 +82,8 @@ namespace Codice.CM.Common
         /// <returns>hash code</returns>
         public override int GetHashCode()
         {
-            // The hash uses the raw server string, while Equals may match different server
-            // strings. Two specs that are equal could then have different hash codes and be missed
-            // in hash-based collections.
-            return (Name + Server).GetHashCode();
+            // The hash uses only the name, since Equals may match different server strings.
+            return (Name ?? string.Empty).GetHashCode();
         }
 
         bool IsSameServer(string server)
