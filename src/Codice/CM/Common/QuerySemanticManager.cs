@@ -135,13 +135,13 @@ namespace Codice.CM.Common
         }
 
         /// <summary>
-        /// True only for a single-operand "=" on a field whose type is not Guid, with a string
-        /// value starting with "list" in any case. For example, Branch = 'List1' matches, but GUID
+        /// True only for a single-operand "=" on a field whose type is Guid, with a string
+        /// value starting with "list" in any case. For example, GUID = 'List1' matches, but Branch
         /// = 'list...' never does.
         /// </summary>
         static bool IsGuidListPredicate(Predicate p)
         {
-            if (p.FieldType == EnumQueryAttributeType.Guid)
+            if (p.FieldType != EnumQueryAttributeType.Guid)
                 return false;
 
             if (p.Operator != "=")
