@@ -110,9 +110,11 @@ namespace Codice.CM.Common.Serialization
                         else
                         {
                             log.ErrorFormat(
-                                "Error {0} while uncompressing, continuing.",
+                                "Error {0} while uncompressing.",
                                 zlError);
-                            return true;
+                            FlexibleBufferPool.Shared.ReturnBuffer(outData);
+                            throw new InvalidDataException(
+                                string.Format("Error {0} while uncompressing.", zlError));
                         }
                     }
                 } while (zlError != ZLibError.Z_OK);
