@@ -91,7 +91,7 @@ namespace Codice.CM.Common.Serialization
             bw.WriteInt64(revMerge.SrcRevId);
             bw.WriteInt64(revMerge.DstRevId);
             bw.WriteInt16((short)revMerge.Type);
-            bw.WriteInt64(revMerge.Link.Id);
+            bw.WriteInt64(revMerge.Link != null ? revMerge.Link.Id : -5);
         }
 
         void Write(MergeLinkRealizationInfo link, PlasticBinaryWriter bw)
@@ -162,6 +162,9 @@ namespace Codice.CM.Common.Serialization
             {
                 // Links with no name and no source or destination are skipped and therefore not
                 // written.
+                if (revision.Link == null)
+                    continue;
+
                 if (string.IsNullOrEmpty(revision.Link.LinkName) &&
                     revision.Link.SourceObject == null &&
                     revision.Link.DestinationObject == null)
