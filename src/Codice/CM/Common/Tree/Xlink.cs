@@ -132,9 +132,12 @@ namespace Codice.CM.Common.Tree
             if (bCheckRules &&  AreExpansionRulesChanged(oldXlink.ExpansionRules, newXlink.ExpansionRules))
                 return true;
 
-            // Reads newXlink.RepSpec without a null check once oldXlink.RepSpec is set.
+            // Exactly one null RepSpec counts as changed.
             if (oldXlink.RepSpec == null)
                 return newXlink.RepSpec != null;
+
+            if (newXlink.RepSpec == null)
+                return true;
 
             // A relative repository or server ignores differences in name or server.
             if (!oldXlink.RelativeRepository &&
