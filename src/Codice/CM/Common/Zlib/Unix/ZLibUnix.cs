@@ -12,6 +12,9 @@ namespace Codice.CM.Common.Zlib.Unix
         [DllImport(LibName, EntryPoint = "zlibVersion")]
         private static extern string zlibVersion();
 
+        [DllImport(LibName, EntryPoint = "zlibVersion")]
+        private static extern IntPtr zlibVersionPtr();
+
         [DllImport(LibName, EntryPoint = "compress")]
         private static extern ZLibError compress(byte[] dest, ref int destLength, byte[] source, int sourceLength);
 
@@ -29,13 +32,33 @@ namespace Codice.CM.Common.Zlib.Unix
         [DllImport(LibName, EntryPoint = "uncompress")]
         private static extern ZLibError uncompress32(byte[] dest, ref int destLen, byte[] source, int sourceLen);
 
+        [DllImport(LibName, EntryPoint = "compress")]
+        private static extern ZLibError compress64(byte[] dest, ref Int64 destLength, byte[] source, Int64 sourceLength);
+
+        [DllImport(LibName, EntryPoint = "compress2")]
+        private static extern ZLibError compress2_64(
+            byte[] dest,
+            ref Int64 destLength,
+            byte[] source,
+            Int64 sourceLength,
+            ZLibCompressionLevel level);
+
         public string ZlibVersion()
         {
-            return zlibVersion();
+            return Marshal.PtrToStringAnsi(zlibVersionPtr());
         }
 
         public ZLibError Compress(byte[] dest, ref int destLength, byte[] source, int sourceLength)
         {
+            if (use_64bit_signature)
+            {
+                Int64 resultLength64 = destLength;
+                ZLibError retval64 = compress64(dest, ref resultLength64, source, sourceLength);
+                destLength = (int)resultLength64;
+
+                return retval64;
+            }
+
             int resultLength = destLength;
             ZLibError retval = compress(dest, ref resultLength, source, sourceLength);
             destLength = resultLength;
@@ -50,6 +73,15 @@ namespace Codice.CM.Common.Zlib.Unix
             int sourceLength,
             ZLibCompressionLevel level)
         {
+            if (use_64bit_signature)
+            {
+                Int64 resultLength64 = destLength;
+                ZLibError retval64 = compress2_64(dest, ref resultLength64, source, sourceLength, level);
+                destLength = (int)resultLength64;
+
+                return retval64;
+            }
+
             int resultLength = destLength;
             ZLibError retval = compress2(dest, ref resultLength, source, sourceLength, level);
             destLength = resultLength;
