@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 
 using Codice.CM.Common.Zlib.Types;
@@ -12,6 +13,9 @@ namespace Codice.CM.Common.Zlib.Win
     {
         [DllImport("zlib", EntryPoint = "zlibVersion")]
         static extern string zlibVersion();
+
+        [DllImport("zlib", EntryPoint = "zlibVersion")]
+        static extern IntPtr zlibVersionPtr();
 
         [DllImport("zlib", EntryPoint = "compress")]
         static extern ZLibError compress(
@@ -40,7 +44,7 @@ namespace Codice.CM.Common.Zlib.Win
 
         public string ZlibVersion()
         {
-            return zlibVersion();
+            return Marshal.PtrToStringAnsi(zlibVersionPtr());
         }
 
         public ZLibError Compress(
@@ -77,6 +81,9 @@ namespace Codice.CM.Common.Zlib.Win
         [DllImport("zlib64", EntryPoint = "zlibVersion")]
         static extern string zlibVersion();
 
+        [DllImport("zlib64", EntryPoint = "zlibVersion")]
+        static extern IntPtr zlibVersionPtr();
+
         [DllImport("zlib64", EntryPoint = "compress")]
         static extern ZLibError compress(
             byte[] dest,
@@ -104,7 +111,7 @@ namespace Codice.CM.Common.Zlib.Win
 
         public string ZlibVersion()
         {
-            return zlibVersion();
+            return Marshal.PtrToStringAnsi(zlibVersionPtr());
         }
 
         public ZLibError Compress(
