@@ -57,7 +57,8 @@ namespace Codice.CM.Data
 
             foreach (IBranchNameResolverData branch in branches)
             {
-                ResolveBranchName(branch, branchesById, fullNamesByIdCache);
+                if (branch != null)
+                    ResolveBranchName(branch, branchesById, fullNamesByIdCache);
             }
 
             // The cache holds the requested branches and all their ancestors, so the result can
@@ -143,7 +144,7 @@ namespace Codice.CM.Data
 
             foreach (IBranchNameResolverData branch in branches)
             {
-                if (branch.ParentBranchId == -1)
+                if (branch == null || branch.ParentBranchId == -1)
                     continue;
 
                 if (branchesById.ContainsKey(branch.ParentBranchId))
