@@ -136,7 +136,7 @@ namespace Codice.CM.Data
             try
             {
                 // The decompressed size is bounded by the 5242880-byte pooled buffer. A zlib error
-                // is only logged, and the buffer is parsed anyway.
+                // is logged and thrown, so the buffer is not parsed.
                 Uncompress(compressedData, dataLen, uncompressedData);
                 // The result is fully materialized before the finally block returns the buffer to
                 // the pool.
@@ -196,8 +196,8 @@ namespace Codice.CM.Data
 
                 bIsCompressed = false;
 
-                // On this path dstLen still holds whatever value zlib left in it, not dataLen,
-                // unlike the size-check path below.
+                // On this path dstLen is reset to dataLen, as in the size-check path below.
+                dstLen = (int)dataLen;
                 Array.Copy(data, outbuffer, dataLen);
                 return outbuffer;
             }
@@ -233,6 +233,8 @@ namespace Codice.CM.Data
             if (err != ZLibError.Z_OK)
             {
                 mLog.DebugFormat("Error uncompressing data. Error {0}", err.ToString());
+                throw new InvalidDataException(
+                    string.Format("Error uncompressing data. Error {0}", err.ToString()));
             }
 
             mLog.DebugFormat("Uncompressed {0} bytes in {1} bytes. Time: {2} ms.",
