@@ -1919,10 +1919,10 @@ namespace Codice.CM.Data
 
         private void CheckAclObject(CmConnection conn, IList errors)
         {
-            // The first selected column is fidcreator and the second is -1, so in the message {0}
-            // shows the creator id and {1} shows -1.
+            // The first selected column is the ACL id and the second is fidcreator, so in the
+            // message {0} shows the ACL id and {1} shows the missing creator id.
             string select =
-                "SELECT a.fidcreator, -1" +
+                "SELECT a.iaclid, a.fidcreator" +
                 " FROM acl a " +
                 "          LEFT JOIN object o" +
                 "                 ON a.fidcreator = o.iobjid" +
