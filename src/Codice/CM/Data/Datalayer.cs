@@ -72,7 +72,7 @@ namespace Codice.CM.Data
                 SqlDatalayer previousSqlDatalayer = mSqlDatalayer;
                 // Both fields are cleared before the new backend is built, so if parsing or
                 // building throws, the server is left with no datalayer rather than the old one.
-                // The per-thread SQL holder is not touched here.
+                // An existing per-thread SQL holder is not touched here.
                 mFsDatalayer = null;
                 mSqlDatalayer = null;
 
@@ -130,6 +130,19 @@ namespace Codice.CM.Data
                 if (bWillBeFsDatalayer)
                 {
                     mFsDatalayer = FsDatalayer.Build(newFsConfig);
+                    return;
+                }
+
+                if (ServerConf.Get().UseNewDatalayerPerCall())
+                {
+                    if (mSqlDatalayerAzure == null)
+                    {
+                        mSqlDatalayerAzure = new SqlDatalayerAzure(newConnConfig);
+                        ExecuteServerTransactedCall.SetBeginRunDelegate(
+                            mSqlDatalayerAzure.CreateSqlDatalayerForThisThread);
+                        ExecuteServerTransactedCall.SetEndRunDelegate(
+                            mSqlDatalayerAzure.CleanSqlDatalayerForThisThread);
+                    }
                     return;
                 }
 
