@@ -175,14 +175,15 @@ namespace Codice.CM.Data {
     }
 
     /// <summary>
-    /// Commits each database in turn. A failure in one is logged and swallowed, so the others are
-    /// still committed and the whole transaction is marked finished anyway.
+    /// Commits each database in turn. A failure in one is logged, the others are still committed
+    /// and the whole transaction is marked finished, and then the first failure is thrown.
     /// </summary>
     public void CommitExplicitTransaction(Guid trId) {
       ExplicitTransaction transaction = mTransactions.GetTransaction(
           trId, TransactionNotFoundAction.Fail);
 
       TransactionArea transactionArea = transaction.GetTransactionArea();
+      Exception commitError = null;
       lock (transactionArea) {
         if (!transaction.IsAvalilable()) {
           mLog.ErrorFormat("Trying to commit a not valid transaction {0} ({1})",
@@ -203,6 +204,9 @@ namespace Codice.CM.Data {
           } catch (Exception e) {
             mLog.ErrorFormat("Error commiting explicit transaction {0}. {1}",
                                      trId.ToString(), e.Message);
+            // Only the first failure is kept and thrown once all databases are handled.
+            if (commitError == null)
+              commitError = e;
           } finally {
             // The commands and connection are released even when the commit fails, so no database
             // stays locked by this transaction.
@@ -221,6 +225,9 @@ namespace Codice.CM.Data {
         transactionArea.Clear();
         transaction.SetAsFinished();
       }
+
+      if (commitError != null)
+        throw commitError;
 
       // Logged outside the lock to keep it short.
       mLog.InfoFormat("Commit transaction {0}. Transaction time {1} ms",
