@@ -159,12 +159,14 @@ namespace Codice.CM.Data
 
         /// <summary>
         /// Commits every open transaction of this thread. A failure on one database is logged and
-        /// the loop moves on. The finally still disposes commands, closes the connection and clears
-        /// the data, so the counter also counts failed commits.
+        /// the loop moves on; the first failure is thrown once the loop ends. The finally still
+        /// disposes commands, closes the connection and clears the data, so the counter also
+        /// counts failed commits.
         /// </summary>
         public void Commit()
         {
             TransactionArea area = GetTransactionArea();
+            Exception commitError = null;
 
             if (area == null)
                 return;
@@ -191,6 +193,8 @@ namespace Codice.CM.Data
                     mLog.ErrorFormat(
                         "Error commiting implicit transaction {0}.",
                         ex.Message);
+                    if (commitError == null)
+                        commitError = ex;
                     continue;
                 }
                 finally
@@ -210,6 +214,9 @@ namespace Codice.CM.Data
             }
 
             SetTransactionArea(area);
+
+            if (commitError != null)
+                throw commitError;
         }
 
         /// <summary>
