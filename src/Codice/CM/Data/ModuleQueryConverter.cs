@@ -50,9 +50,9 @@ namespace Codice.CM.Data
 
                 finalQuery += splited.First + convertedTable;
 
-                // If a section has no known table, the loop stops and the remaining text is kept
-                // as is. This also stops a repeat on a section that was already handled.
-                if (convertedTable == splited.TablePart)
+                // If the last section has no known table, the loop stops and the remaining text is
+                // kept as is. Other sections without a known table are passed and the loop goes on.
+                if (convertedTable == splited.TablePart && splited.End == null)
                 {
                     finalQuery += splited.End;
                     tempQuery = string.Empty;
@@ -157,7 +157,7 @@ namespace Codice.CM.Data
                 if (trimmedQuery.StartsWith("update", System.StringComparison.CurrentCultureIgnoreCase))
                     return SelectQuery(query, "UPDATE", " SET");
 
-                if (trimmedQuery.StartsWith("insert", System.StringComparison.CurrentCultureIgnoreCase))
+                if (trimmedQuery.StartsWith("insert", System.StringComparison.OrdinalIgnoreCase))
                     return SelectQuery(query, "INTO", "(");
 
                 if (trimmedQuery.StartsWith("delete", System.StringComparison.CurrentCultureIgnoreCase))
