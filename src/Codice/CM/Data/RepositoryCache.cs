@@ -224,8 +224,8 @@ namespace Codice.CM.Data
                 mRepsById.Add(repId, rep);
 
                 // The parent's node must already be in the tree, which is why AddAllRepositories
-                // sorts parents before children. Unlike AddRepository, this also throws on a
-                // duplicate id.
+                // adds a module only once its parent is there. Unlike AddRepository, this also
+                // throws on a duplicate id.
                 RepoTreeNode root = FindByName(mRepoTreeRoot, module.GetParentRepo());
 
                 if (root.Modules == null)
@@ -276,16 +276,9 @@ namespace Codice.CM.Data
                     return 0;
 
                 // Orders by ObjId first, so every repository is grouped with its modules. Within a
-                // group, a parent comes before its direct child, and other records fall back to
-                // ModuleId order.
+                // group, records follow ModuleId order.
                 if (x.ObjId != y.ObjId)
                     return x.ObjId.CompareTo(y.ObjId);
-
-                if (x.ModuleId == y.ParentModuleId)
-                    return -1;
-
-                if (x.ParentModuleId == y.ModuleId)
-                    return 1;
 
                 return x.ModuleId.CompareTo(y.ModuleId);
             }
@@ -303,6 +296,8 @@ namespace Codice.CM.Data
                 // The list passed in is sorted in place.
                 all.Sort(new RepoComparer());
 
+                List<Repository> pending = new List<Repository>();
+
                 foreach(Repository rep in all)
                 {
                     if (rep == null)
@@ -318,10 +313,35 @@ namespace Codice.CM.Data
                     }
 
                     // The full name is solved through the id index, so the parent must have been
-                    // added earlier in this same pass.
-                    AddModule(repId, rep,
-                        Module.FromString(GetFullRepoName(rep)));
+                    // added earlier; modules whose parent is not there yet are added afterwards.
+                    string fullName = GetFullRepoName(rep);
+                    if (fullName == null)
+                    {
+                        pending.Add(rep);
+                        continue;
+                    }
+
+                    AddModule(repId, rep, Module.FromString(fullName));
                 }
+
+                int added;
+                do
+                {
+                    added = 0;
+                    for (int i = 0; i < pending.Count; i++)
+                    {
+                        Repository rep = pending[i];
+                        string fullName = GetFullRepoName(rep);
+                        if (fullName == null)
+                            continue;
+
+                        AddModule(new RepId((uint)rep.ObjId, rep.ModuleId), rep,
+                            Module.FromString(fullName));
+                        pending.RemoveAt(i);
+                        i--;
+                        added++;
+                    }
+                } while (added > 0);
             }
         }
 
