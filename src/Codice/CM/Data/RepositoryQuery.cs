@@ -126,16 +126,15 @@ namespace Codice.CM.Data
 
                 try
                 {
-                    // Reads the GUID from the object row whose type is Revision. The loop returns
-                    // on the first row, so with several matches the row chosen depends on the
-                    // database order.
+                    // Reads the GUID from the repository's own object row, whose type is
+                    // Repository.
                     string sQuery = string.Format(
                         "SELECT " +
                         "  o.iguidhigh as iguidhigh, " +
                         "  o.iguidlow as iguidlow " +
                         "FROM object o " +
                         "WHERE o.itype = {0}",
-                        (short)ObjectType.Revision);
+                        (short)ObjectType.Repository);
 
                     dataReader = mDataConn.ExecuteReader(conn, sQuery);
 
