@@ -82,7 +82,6 @@ namespace Codice.CM.Data.Security
 
                 mDataConn.ExecuteNonQuery(conn, query);
 
-                mRepositoriesSeidCache.SetSeid(seidId, owner);
                 // On cloud servers the local tree cache is not updated with the new owner.
                 if (ServerConf.Get().IsCloud1()) return seidId;
                 Codice.CM.Data.TreeReader.Cache.Local.TreeLocalCache.Get(
