@@ -194,7 +194,10 @@ namespace Codice.CM.Data.Security
         {
             Clear();
 
-            Empty = true;
+            lock (mLock)
+            {
+                mbEmpty = true;
+            }
         }
 
         #endregion
