@@ -1681,7 +1681,7 @@ namespace Codice.CM.Data
             ChangesetExtendedInfo cInfo;
             // On a hit the shared extended info replaces the placeholder, so several merges can
             // point to the same changeset object.
-            if (indexedCsetIds.TryGetValue(cset.Id, out cInfo))
+            if (indexedCsetIds.TryGetValue(cset.Id, out cInfo) && cInfo != null)
             {
                 cset = cInfo;
                 return true;
@@ -1964,7 +1964,8 @@ namespace Codice.CM.Data
 
             foreach (ChangesetExtendedInfo csetInfo in csets)
             {
-                brIds.Add(csetInfo.BranchId);
+                if (csetInfo != null)
+                    brIds.Add(csetInfo.BranchId);
             }
 
             Dictionary<long, string> brNamesById = BranchNameResolver.GetFullBranchNamesByBrId(
@@ -1972,7 +1973,8 @@ namespace Codice.CM.Data
 
             foreach (ChangesetExtendedInfo csetInfo in csets)
             {
-                brNamesById.TryGetValue(csetInfo.BranchId, out csetInfo.BranchName);
+                if (csetInfo != null)
+                    brNamesById.TryGetValue(csetInfo.BranchId, out csetInfo.BranchName);
             }
         }
 
