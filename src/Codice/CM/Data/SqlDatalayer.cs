@@ -714,6 +714,9 @@ namespace Codice.CM.Data
                 case ProviderName.sqlserver:
                     result = new SqlServerDataManager();
                     break;
+                case ProviderName.sqlserverazure:
+                    result = new SqlServerAzureDataManager();
+                    break;
             }
 
             result.Initialize(conn);
