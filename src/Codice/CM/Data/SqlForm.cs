@@ -1172,8 +1172,8 @@ namespace Codice.CM.Data
       string strAlias1 = "r" + lId;
       string strAlias2 = "mvr" + lId;
       string strCol = IsSource ? sourcedirrev : destinationdirrev;
-      // When negated, the NOT IN compares the opposite direction column of the move row, collected
-      // from moves whose strCol revision matches.
+      // When negated, the NOT IN compares the move row id, collected from moves whose strCol
+      // revision matches.
       string strOtherCol = IsSource ? destinationdirrev : sourcedirrev;
       if ( !pred.IsNegated )
       {
@@ -1188,7 +1188,7 @@ namespace Codice.CM.Data
         string strSql = GetOperatorForm( pred,
           string.Format( "{0}.{1}", strAlias1, field ) );
         strRes =
-          string.Format( "mvr.{0} NOT IN (SELECT {1}.{0} FROM revision {2}, moverealization {1}" +
+          string.Format( "mvr.iobjid NOT IN (SELECT {1}.iobjid FROM revision {2}, moverealization {1}" +
           " WHERE {1}.{3} = {2}.iobjid AND {4} )",
           strOtherCol, strAlias2, strAlias1, strCol, strSql );
       }
@@ -1380,7 +1380,7 @@ namespace Codice.CM.Data
       if ( pred.IsNegated )
       {
         string sql = GetOperatorForm( pred, seidAlias + ".scode" );
-        return string.Format( "{0}.iobjid NOT IN (SELECT {1}.iobjid FROM reviewuser {1} INNER JOIN seid {2} ON {1}.fiduser={2}.iseidid " +
+        return string.Format( "{0}.iobjid NOT IN (SELECT {1}.fidreview FROM reviewuser {1} INNER JOIN seid {2} ON {1}.fiduser={2}.iseidid " +
           "WHERE {1}.itype={3} AND {4})", reviewAlias, ruAlias, seidAlias, ( short )type, sql );
       }
       else // eq / like
