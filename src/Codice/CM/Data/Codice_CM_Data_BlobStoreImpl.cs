@@ -574,7 +574,8 @@ namespace Codice.CM.Data
                             RevisionDataType type = fdata.IsArchivedData() ?
                                 RevisionDataType.DataInExternalStorage : RevisionDataType.DataInDB;
 
-                            if (blobWriter.IsExternalData(type, fdata.Data.Length))
+                            if (blobWriter.IsExternalData(type,
+                                    (fdata.Data == null) ? 0 : fdata.Data.Length))
                             {
                                 storeParams.typeParam.Value = (short)RevisionDataType.DataInExternalStorage;
 

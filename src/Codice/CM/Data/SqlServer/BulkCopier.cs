@@ -852,7 +852,8 @@ namespace Codice.CM.Data.SqlServer
 
                 // When content goes to external storage, the row keeps an empty byte array and is
                 // marked DataInExternalStorage, so the bytes are not stored twice.
-                if (externalBlobWriter.IsExternalData(revisionDataType, fileData.Data.Length))
+                if (externalBlobWriter.IsExternalData(revisionDataType,
+                        (fileData.Data == null) ? 0 : fileData.Data.Length))
                 {
                     externalBlobWriter.SaveBlob(newObjId, fileData.Data, (long)fileData.segment);
 
