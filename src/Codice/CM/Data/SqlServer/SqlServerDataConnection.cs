@@ -135,7 +135,9 @@ namespace Codice.CM.Data.SqlServer
 
         internal void DropTmpTable(CmConnection conn, string tmpTableName)
         {
-            ExecuteNonQuery(conn, string.Format(DROP_TMP_TABLE_QUERY, tmpTableName));
+            // Only local temporary tables ("#...") live in tempdb; other names stay as given.
+            ExecuteNonQuery(conn, string.Format(DROP_TMP_TABLE_QUERY,
+                tmpTableName.StartsWith("#") ? "tempdb.." : string.Empty, tmpTableName));
         }
 
         const string CONNECTION_VALUES_SEPARATOR = ";";
@@ -146,7 +148,7 @@ namespace Codice.CM.Data.SqlServer
         /// Checking object_id first makes the drop harmless when table creation failed before the
         /// table existed.
         /// </summary>
-        const string DROP_TMP_TABLE_QUERY = "IF object_id('{0}') is not null DROP TABLE {0}";
+        const string DROP_TMP_TABLE_QUERY = "IF object_id('{0}{1}') is not null DROP TABLE {1}";
         const string LOCAL_TMP_TABLE_PREFIX = "#tmp";
         const string PLASTIC_TABLE_NAME = "plasticTable";
         const char SQL_PARAMETER_NAME_PREFIX = '@';
