@@ -112,17 +112,17 @@ namespace Codice.CM.Data.SqlServer
 
             var cmConn = new CmConnection(databaseName, connection);
 
-            // These ALTER statements go through CreateTables, so a SqlException from them is only
+            // These ALTER statements go through AlterDatabase, so a SqlException from them is only
             // logged and database creation still goes ahead.
-            CreateTables(cmConn, string.Format("ALTER DATABASE {0} SET RECOVERY SIMPLE", databaseName));
-            CreateTables(cmConn, string.Format("ALTER DATABASE {0} SET READ_COMMITTED_SNAPSHOT ON", databaseName));
-            CreateTables(cmConn, string.Format("ALTER DATABASE {0} SET ALLOW_SNAPSHOT_ISOLATION ON", databaseName));
+            AlterDatabase(cmConn, string.Format("ALTER DATABASE {0} SET RECOVERY SIMPLE", databaseName));
+            AlterDatabase(cmConn, string.Format("ALTER DATABASE {0} SET READ_COMMITTED_SNAPSHOT ON", databaseName));
+            AlterDatabase(cmConn, string.Format("ALTER DATABASE {0} SET ALLOW_SNAPSHOT_ISOLATION ON", databaseName));
             connection.Close();
         }
 
         /// <summary>
         /// Runs each batch separated by GO on its own, skipping blank ones. A SqlException stops
-        /// the rest of the batches and is logged, not thrown. Other exceptions are still thrown.
+        /// the rest of the batches and is logged, then thrown. Other exceptions are still thrown.
         /// </summary>
         private void CreateTables(CmConnection conn, string sql)
         {
@@ -152,6 +152,19 @@ namespace Codice.CM.Data.SqlServer
             {
                 mLog.ErrorFormat("Error in ExecuteScript. {0}", sqlEx.Message);
                 mLog.Debug(sqlEx.StackTrace);
+                throw;
+            }
+        }
+
+        private void AlterDatabase(CmConnection conn, string sql)
+        {
+            try
+            {
+                CreateTables(conn, sql);
+            }
+            catch (SqlException)
+            {
+                // Already logged by CreateTables; database creation goes ahead.
             }
         }
 
