@@ -47,11 +47,11 @@ namespace Codice.CM.Data.SqlServerAzure.Upgrade
                     @"ALTER TABLE new_repository ADD CONSTRAINT PK_new_repository
                       PRIMARY KEY (iobjid, imoduleid)");
 
-                // Existing rows get parent module 0; scomment is not copied and stays NULL.
+                // Existing rows get parent module 0; scomment is copied as is.
                 ExecuteRepositoriesCommand(
                     @"INSERT INTO new_repository
-                        (iobjid, imoduleid, fidparentmodule, sname, fidowner, iguidhigh, iguidlow)
-                      SELECT r.iobjid, imoduleid, 0, sname, fidowner, iguidhigh, iguidlow
+                        (iobjid, imoduleid, fidparentmodule, sname, fidowner, iguidhigh, iguidlow, scomment)
+                      SELECT r.iobjid, imoduleid, 0, sname, fidowner, iguidhigh, iguidlow, scomment
                       FROM repository r");
 
                 // Drop, then rename table and key, the same order as the 60 to 63 step.
