@@ -49,7 +49,7 @@ namespace Codice.CM.Data.TreeReader
         {
             mRepId = repId;
             mWasEnabled = IsEnabled(config);
-            mChangesets = new Dictionary<long, UsageInfo>(GetMaxCachedTrees(config));
+            mChangesets = new Dictionary<long, UsageInfo>(Math.Max(0, GetMaxCachedTrees(config)));
         }
 
         public string GetName()
