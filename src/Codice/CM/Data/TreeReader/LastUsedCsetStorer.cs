@@ -243,10 +243,10 @@ namespace Codice.CM.Data.TreeReader
 
                     foreach (long csetId in pair.Value)
                     {
-                        // The counter is per repository, but returning on the limit stops the
-                        // loading of every remaining repository too.
+                        // The counter is per repository, so reaching the limit only stops the
+                        // loading of this repository.
                         if (IsLastUsedCsetsLoadReached(mConfig, csetsLoaded++))
-                            return;
+                            break;
 
                         mLog.DebugFormat(
                             "Loading Repository {0}, Changeset {1} Tree",
