@@ -9,8 +9,7 @@ namespace Codice.CM.Data
 {
     /// <summary>
     /// Process-wide cache of triggers, indexed by id and by type and event type. Reads take the
-    /// reader lock and changes take the writer lock, except FindTriggerByTypeAndPosition, which
-    /// reads without a lock.
+    /// reader lock and changes take the writer lock.
     /// </summary>
     public class TriggerCache : IBaseCache
     {
@@ -103,17 +102,25 @@ namespace Codice.CM.Data
         }
 
         /// <summary>
-        /// This method takes no lock, unlike the other lookups.
+        /// This method takes the reader lock, like the other lookups.
         /// </summary>
         internal TriggerInfo FindTriggerByTypeAndPosition(
             EnumTriggerType type, EnumTriggerEventType subtype, int position)
         {
-            TriggerList list = GetInternalList(type, subtype, false);
+            mLock.AcquireReaderLock(Timeout.Infinite);
+            try
+            {
+                TriggerList list = GetInternalList(type, subtype, false);
 
-            if (list == null)
-                return null;
+                if (list == null)
+                    return null;
 
-            return list.GetTriggerBasedInPosition(position);
+                return list.GetTriggerBasedInPosition(position);
+            }
+            finally
+            {
+                mLock.ReleaseReaderLock();
+            }
         }
 
         internal TriggerInfo[] GetAllCachedTriggers()
