@@ -142,19 +142,27 @@ namespace Codice.CM.Data
         }
 
         /// <summary>
-        /// Two threads can both see the cache as uninitialized and both load. The check and the
-        /// load are not under one lock, so the triggers can be added twice.
+        /// Two threads can both see the cache as uninitialized. The check is repeated and the
+        /// load done under one lock, so only one of them loads the triggers.
         /// </summary>
         void InitializeCacheFromDbIfNeeded(SeidCache repositoriesSeidCache)
         {
             if (TriggerCache.Get().IsInitialized())
                 return;
 
-            TriggerInfo[] triggerInfos = GetTriggersFromDb(
-                SELECT_ALL_TRIGGERS, repositoriesSeidCache).ToArray();
+            lock (mInitializationLock)
+            {
+                if (TriggerCache.Get().IsInitialized())
+                    return;
 
-            TriggerCache.Get().AddInitializationTriggers(triggerInfos);
+                TriggerInfo[] triggerInfos = GetTriggersFromDb(
+                    SELECT_ALL_TRIGGERS, repositoriesSeidCache).ToArray();
+
+                TriggerCache.Get().AddInitializationTriggers(triggerInfos);
+            }
         }
+
+        static readonly object mInitializationLock = new object();
 
         DataConnection mDataConn;
         SeidCache mRepositoriesSeidCache;
