@@ -205,7 +205,7 @@ namespace Codice.CM.Data.Upgrade
                 if (mNotConnectedRepositories[repId] != null)
                 {
                     int countRetries = (int)mNotConnectedRepositories[repId];
-                    if (countRetries < RETRIES_IN_CONNECTION) needRetries = true;
+                    if (countRetries <= RETRIES_IN_CONNECTION) needRetries = true;
                 }
             }
             return needRetries;
