@@ -187,10 +187,10 @@ namespace Codice.CM.Data
                     {
                         paramId.Value = revisionObjectId;
                         object objId = command.ExecuteScalar();
-                        // A missing row gives a null scalar, and Convert.ToInt32 turns null into
-                        // 0, so it is skipped. The value is converted to Int32, so an id above
-                        // Int32 range throws here.
-                        if (Convert.ToInt32(objId) > 0)
+                        // A missing row gives a null scalar, and Convert.ToInt64 turns null into
+                        // 0, so it is skipped. The value is converted to Int64, so ids of any
+                        // stored size are accepted.
+                        if (Convert.ToInt64(objId) > 0)
                             result.Add(revisionObjectId);
                     }
                     return result;
