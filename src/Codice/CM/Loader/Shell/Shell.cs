@@ -52,14 +52,21 @@ namespace Codice.CM.Loader.Shell
 
                     Console.Write(string.Format("{0}> ", prompt));
 
-                    // Polls instead of blocking so it works with both an interactive console and
-                    // redirected input.
+                    // Polls an interactive console; redirected input that has nothing to peek is
+                    // read blocking instead.
                     while (!HasInput())
                     {
+                        // Redirected input is read blocking below, where its end gives null.
+                        if (Console.IsInputRedirected)
+                            break;
+
                         Thread.Sleep(100);
                     }
 
                     string userInput = Console.ReadLine();
+                    if (userInput == null)
+                        bExitLoop = true;
+
                     if (!string.IsNullOrEmpty(userInput))
                     {
                         userInput = userInput.Trim();
