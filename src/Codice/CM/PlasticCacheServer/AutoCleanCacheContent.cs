@@ -143,10 +143,12 @@ namespace Codice.CM.PlasticCacheServer
                     if (mMultiInstanceControlFile != null && mMultiInstanceControlFile.IsResetNeeded())
                         UpdateLruCache(mLruPath, mLru, mMultiInstanceControlFile);
 
-                    // The subtraction runs only when the total exceeds the limit, because ||
-                    // short-circuits, so it cannot wrap below zero.
-                    if (mLru.GetTotalSizeInBytes() <= mMaxCacheSizeInBytes ||
-                        availableFreeBytes > (mMaxCacheSizeInBytes - mLru.GetTotalSizeInBytes()))
+                    // The room the cache may still grow is clamped at zero, so the unsigned
+                    // subtraction cannot wrap below zero.
+                    ulong totalSizeInBytes = mLru.GetTotalSizeInBytes();
+                    ulong roomToGrowInBytes = totalSizeInBytes < mMaxCacheSizeInBytes ?
+                        mMaxCacheSizeInBytes - totalSizeInBytes : 0;
+                    if (availableFreeBytes > roomToGrowInBytes)
                     {
                         mLog.InfoFormat("Disk still has enough space: {0:f2} Gb available.",
                             cacheDrive.AvailableFreeSpace / KB / KB / KB);
