@@ -30,7 +30,7 @@ namespace Codice.CM.SEIDInfo
             {
                 try
                 {
-                    if (!domainToken.StartsWith(DC_TOKEN))
+                    if (!domainToken.TrimStart().StartsWith(DC_TOKEN))
                         continue;
 
                     // Only dc components are kept, so "CN=Users,DC=corp,DC=example" gives
