@@ -212,6 +212,10 @@ namespace Codice.CM.SemanticMerge
                 AreEmptyParameters(srcParametrizable.Parameters))
                 return true;
 
+            if (AreEmptyParameters(baseParametrizable.Parameters) ||
+                AreEmptyParameters(srcParametrizable.Parameters))
+                return false;
+
             if (baseParametrizable.Parameters.Count != srcParametrizable.Parameters.Count)
                 return false;
 
