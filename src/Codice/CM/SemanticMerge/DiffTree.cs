@@ -72,6 +72,8 @@ namespace Codice.CM.SemanticMerge
             // A manual match always reruns the text comparison, even when both trees started with
             // the same root id.
             RunDiffTextComparation();
+
+            AddFileDeclarationModified();
         }
 
         public void ManualUnmatch(Declaration srcDeclaration, Declaration dstDeclaration, long dstParentNodeId)
@@ -82,6 +84,8 @@ namespace Codice.CM.SemanticMerge
             CleanDifferences();
             
             RunDiffTextComparation();
+
+            AddFileDeclarationModified();
         }
 
         void RunDiff()
