@@ -166,7 +166,18 @@ namespace Codice.CM.SemanticMerge
                         return GetSuccessResult();
                     }
 
-                    return GetParserErrorResult(GetParserErrorMessage(process));
+                    string parserError = GetParserErrorMessage(process);
+                    try
+                    {
+                        if (!process.HasExited)
+                            process.Kill();
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // the process exited meanwhile
+                    }
+                    process.Close();
+                    return GetParserErrorResult(parserError);
                 }
             }
             catch (Exception e)
