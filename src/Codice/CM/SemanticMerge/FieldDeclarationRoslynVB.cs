@@ -91,12 +91,12 @@ namespace Codice.CM.SemanticMerge
 
             foreach (var fieldDeclaration in entity.Declarators)
             {
-                // Only the first name of each declarator is used, so in "Dim a, b As Integer" only
-                // "a" is recorded.
-                string variableName = fieldDeclaration.Names.First().Identifier.ValueText;
+                // Every name of each declarator is used, so in "Dim a, b As Integer" both
+                // "a" and "b" are recorded.
                 string variableValue = GetValue(fieldDeclaration.Initializer);
 
-                variables.Add(new VariableDeclaration(variableName, variableValue));
+                foreach (var name in fieldDeclaration.Names)
+                    variables.Add(new VariableDeclaration(name.Identifier.ValueText, variableValue));
             }
 
             return variables;
