@@ -213,6 +213,13 @@ namespace Codice.CM.SemanticMerge
                 GetNodeToApply(result, added),
                 added.Position);
 
+            // A restored container may bring back its children, so the cache is rebuilt.
+            if (Tree.ContainerDeclaration.IsContainer(node.Declaration))
+            {
+                mTreeNodeFinder.Invalidate();
+                return;
+            }
+
             mTreeNodeFinder.AddDeclaration(
                 node.Declaration.Id, added.ParentId, added.Position);
         }
@@ -356,9 +363,12 @@ namespace Codice.CM.SemanticMerge
             Tree.TreeNode parent = GetMoveSrcNodeToUndo(
                 result, moved.BaseParentId);
 
-            // Undoing checks the same diff fields as applying, so the parent-changed container
-            // case is rejected in the same way.
-            CheckMoveInsideItself(moved);
+            // Undoing checks the base parent, which is the target of the undo, so the
+            // parent-changed container case is rejected when it would create a cycle.
+            if (moved.MovedType == MovedType.ParentChanged
+                && moved.Declaration is Tree.ContainerDeclaration
+                && mTreeNodeFinder.IsNodeUnderFolder(moved.BaseParentId, moved.Declaration.Id))
+                throw new Exception("NODE_CANNOT_BE_MOVED_INSIDE_ITSELF");
 
             InvalidateMovedNodeFinder();
 

@@ -624,6 +624,16 @@ namespace Codice.CM.Server.Merge
                 added.ItemFSProtection,
                 GetTreeNodeToAdd(added),
                 result);
+
+            // A previously deleted directory comes back with all its children, so the finder is
+            // rebuilt instead of adding one item, as UndoDeleted does.
+            if (added.IsDirectory && mDeletedRestorer != null &&
+                mDeletedRestorer.IsPreviouslyDeletedItem(added.ItemId))
+            {
+                mTreeNodeFinder.Invalidate();
+                return;
+            }
+
             mTreeNodeFinder.AddItem(added.ItemId, added.ParentItemId);
         }
 
