@@ -145,10 +145,9 @@ namespace Codice.CM.SemanticMerge
                     continue;
                 }
 
-                // Stops the whole filter, not just this conflict: later conflicts in the list are
-                // left without filtering.
+                // Skips only this conflict: later conflicts in the list are still filtered.
                 if (conflict.Src.IsConflictedMoved(conflict.Dst))
-                    return;
+                    continue;
 
                 // "equal element moved to same position to different destiny"
                 if (MovedTypesOperator.AreEquals(conflict.Src.MovedType, MovedType.Renamed) ||
