@@ -80,8 +80,8 @@ namespace Codice.CM.SemanticMerge.Parse.CS.Roslyn
                 return enumMemberDeclarations;
 
             // SeparatorCount equals Count - 1, or Count when there is a trailing comma. With a
-            // trailing comma the final append repeats the last member; for example, "A, B," gives
-            // "A, B, B".
+            // trailing comma the loop already appends the last member; for example, "A, B," gives
+            // "A, B,".
             for (int i = 0; i < enumMembers.SeparatorCount; i++)
             {
                 enumMemberDeclarations +=
@@ -89,7 +89,8 @@ namespace Codice.CM.SemanticMerge.Parse.CS.Roslyn
                     + enumMembers.GetSeparator(i).ToFullString();
             }
 
-            enumMemberDeclarations += enumMembers.Last().ToFullString();
+            if (enumMembers.SeparatorCount < enumMembers.Count)
+                enumMemberDeclarations += enumMembers.Last().ToFullString();
 
             return enumMemberDeclarations;
         }
