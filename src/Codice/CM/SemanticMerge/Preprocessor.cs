@@ -35,7 +35,8 @@ namespace Codice.CM.SemanticMerge
                 // Takes the token right after "#"; a "#" as the last token gives null and
                 // IsPreprocessorDirective rejects it.
                 currentToken = GetNextToken(tokens);
-                currentToken.Spelling = GetSpellingDirectiveToken(currentToken);
+                if (currentToken != null)
+                    currentToken.Spelling = GetSpellingDirectiveToken(currentToken);
                 if (!IsPreprocessorDirective(currentToken))
                 {
                     continue;
@@ -84,7 +85,7 @@ namespace Codice.CM.SemanticMerge
                 }
             }
 
-            return mTranslationUnit.GetText(i, token.Spelling.Length);
+            return mTranslationUnit.GetText(i, spellingTrimmedLength);
         }
 
         Node SlurpDirective(
@@ -161,13 +162,14 @@ namespace Codice.CM.SemanticMerge
             includeBuilder.Append(nextToken.Spelling);
 
             // Joins the tokens of an angle-bracket include, such as "<", "stdio", ".", "h", ">",
-            // back into one name; this relies on a closing ">" coming before the input ends.
-            while ((nextToken = GetNextToken(tokens)).Spelling
-                != GREATER_THAN_SIGN)
+            // back into one name, stopping at the closing ">" or at the end of the input.
+            while ((nextToken = GetNextToken(tokens)) != null
+                && nextToken.Spelling != GREATER_THAN_SIGN)
             {
                 includeBuilder.Append(nextToken.Spelling);
             }
-            includeBuilder.Append(nextToken.Spelling);
+            if (nextToken != null)
+                includeBuilder.Append(nextToken.Spelling);
 
             return includeBuilder.ToString();
         }
