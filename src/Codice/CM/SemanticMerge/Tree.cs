@@ -100,6 +100,12 @@ namespace Codice.CM.SemanticMerge
 
         Cursor.ChildVisitResult ParseAst(Cursor cursor, Node parent)
         {
+            if (cursor.Kind == CursorKind.CxxAccessSpecifier)
+            {
+                CheckAccessibility(cursor);
+                return Cursor.ChildVisitResult.Continue;
+            }
+
             if (!IsValidCursor(cursor))
                 return Cursor.ChildVisitResult.Continue;
 
@@ -248,12 +254,14 @@ namespace Codice.CM.SemanticMerge
 
         void CheckAccessibility(Cursor cursor)
         {
-            // CxxAccessSpecifier is not in _parsed, so IsValidCursor filters it out before this
-            // check is reached.
+            // CxxAccessSpecifier is not in _parsed, so ParseAst passes it here before calling
+            // IsValidCursor.
             if (cursor.Kind == CursorKind.CxxAccessSpecifier)
             {
-                // Example: a spelling of "public:" becomes "public".
-                _accessibility = cursor.Spelling.Replace(":", "").Trim();
+                // libclang gives this cursor an empty spelling, so its text is read instead.
+                // Example: "public:" becomes "public".
+                _accessibility = _tu.GetText(cursor.Extent.Start.Offset,
+                    cursor.Extent.End.Offset - cursor.Extent.Start.Offset).Replace(":", "").Trim();
                 return;
             }
 
