@@ -171,18 +171,30 @@ namespace Codice.CM.SemanticMerge
 
         /// <summary>
         /// Finds the first single colon that is not part of "::" and takes the text between it and
-        /// the first '{'. The match index points at the character before the colon, so +2 skips
-        /// both.
+        /// the '{' that opens the body. The match index points at the character before the colon,
+        /// so +2 skips both.
         /// </summary>
         private static string RetrieveInitializerList(string code)
         {
             int splitPos = InitListMatch.Match(code).Index + 2;
-            int startBlock = code.IndexOf('{');
+            int startBlock = FindBodyStart(code);
             // A value of 2 means the regex had no match, because Index was 0. No brace, or a colon
             // after the brace, also gives an empty list.
             return (splitPos == 2 || startBlock == -1 || splitPos >= startBlock) ?
                    string.Empty :
                    code.Substring(splitPos, startBlock - splitPos).Trim();
+        }
+
+        private static int FindBodyStart(string code)
+        {
+            int end = code.LastIndexOf('}');
+            int depth = 0;
+            for (int i = end; i >= 0; i--)
+            {
+                if (code[i] == '}') depth++;
+                else if (code[i] == '{' && --depth == 0) return i;
+            }
+            return -1;
         }
 
         private ParameterDeclaration ProcessParameter(Cursor cursor)
@@ -198,9 +210,9 @@ namespace Codice.CM.SemanticMerge
                 string type;
                 if (source.Contains(name))
                 {
-                    // Assumes the name ends the text, so the type is the prefix. For "const int x"
+                    // The type is the text before the name's location. For "const int x"
                     // and name "x", the type is "const int".
-                    type = (source == "") ? "" : source.Substring(0, source.Length - name.Length).Trim();
+                    type = (source == "") ? "" : source.Substring(0, cursor.Location.Offset - cursor.Extent.Start.Offset).Trim();
                 }
                 else
                 {
