@@ -284,9 +284,12 @@ namespace Codice.CM.SemanticMerge
             if (baseDeclaration == null || declaration == null)
                 return double.PositiveInfinity;
 
-            // Unlike the other kinds, this one has no zero-total guard. A total of 0 makes the
-            // last line divide by zero and yields NaN or infinity instead of 0.
+            // A zero total would make the final division undefined, so nothing weighable means no
+            // change.
             WeightDeclaration optionTotalWeight = mTotalWeightCalculator.GetOptionTotalWeight(baseDeclaration, declaration);
+            if (optionTotalWeight.TotalWeight == 0)
+                return 0;
+
             double maxAllowedChangesWeight = maxAllowedChangesPerUnit * optionTotalWeight.TotalWeight;
             double currentChangesWeight =
                 GetAttributesChangesWeight(baseDeclaration, declaration, 0, maxAllowedChangesWeight, optionTotalWeight);
@@ -546,10 +549,10 @@ namespace Codice.CM.SemanticMerge
                     currentChangesWeight,
                     maxAllowedChangesWeight);
 
-            // Returning 1 here is a weight, not a ratio. The caller adds it to its running weight
+            // The weight found so far is returned here. The caller adds it to its running weight
             // and then compares the sum against the budget.
             if (leadingCommentsChangesWeight > maxAllowedChangesWeight)
-                return 1;
+                return leadingCommentsChangesWeight;
 
             double treailingCommentsChangesWeight = 
                 GetListFieldChangesWeight(baseDeclaration.TrailingComments,
@@ -561,7 +564,7 @@ namespace Codice.CM.SemanticMerge
             // Only this method's own sum is compared with the budget, without the weight brought
             // in from earlier parts.
             if (leadingCommentsChangesWeight + treailingCommentsChangesWeight > maxAllowedChangesWeight)
-                return 1;
+                return leadingCommentsChangesWeight + treailingCommentsChangesWeight;
 
             return leadingCommentsChangesWeight + treailingCommentsChangesWeight;
         }
