@@ -113,7 +113,10 @@ namespace Codice.CM.Server
 
             if (currentEntry == null)
             {
-                entries.Add(dstentry);
+                AclEntry newEntry = new AclEntry();
+                newEntry.Seid = (SEID)dstentry.Seid.Clone();
+                newEntry.Perm = (Permission)dstentry.Perm.Clone();
+                entries.Add(newEntry);
                 return;
             }
 
