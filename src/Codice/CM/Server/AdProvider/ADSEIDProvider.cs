@@ -172,7 +172,7 @@ namespace Codice.CM.Server.AdProvider
         private SEID GetSEIDInADMode(String user, String password)
         {
             string userSid = NetWorkAPI.GetSIDFromName(user, NetWorkAPI.Get().DomainController);
-            if (!String.IsNullOrEmpty(userSid) && userSid.Equals(password))
+            if (!String.IsNullOrEmpty(userSid) && userSid.Equals(GetSEIDInLDAPMode(user, password).Data))
             {
                 return new SEID(userSid, false);
             }
