@@ -37,14 +37,14 @@ namespace Codice.CM.Server
             lock (this)
             {
                 mbFinished = true;
-            }
 
-            if (mUdpSocket != null)
-            {
-                // Closing the socket breaks the blocking Receive with an exception; DoListen sees
-                // mbFinished and logs a stop rather than a warning.
-                mUdpSocket.Close();
-                mUdpSocket = null;
+                if (mUdpSocket != null)
+                {
+                    // Closing the socket breaks the blocking Receive with an exception; DoListen sees
+                    // mbFinished and logs a stop rather than a warning.
+                    mUdpSocket.Close();
+                    mUdpSocket = null;
+                }
             }
         }
 
@@ -80,7 +80,16 @@ namespace Codice.CM.Server
             {
                 IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Any, AUTODISCOVERY_PORT);
 
-                mUdpSocket = new UdpClient(localEndPoint);
+                lock (this)
+                {
+                    mUdpSocket = new UdpClient(localEndPoint);
+                    if (mbFinished)
+                    {
+                        mUdpSocket.Close();
+                        mUdpSocket = null;
+                        return;
+                    }
+                }
 
                 mLog.DebugFormat("AutoDiscovery::Service Listening {0}/UDP",
                     AUTODISCOVERY_PORT);
@@ -88,7 +97,16 @@ namespace Codice.CM.Server
                 while (true)
                 {
                     IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
-                    byte[] receivedData = mUdpSocket.Receive(ref remoteEndPoint);
+                    byte[] receivedData;
+                    try
+                    {
+                        receivedData = mUdpSocket.Receive(ref remoteEndPoint);
+                    }
+                    catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset)
+                    {
+                        // A reset reported for an earlier reply does not end the listener.
+                        continue;
+                    }
 
                     // A datagram that arrives after Stop is dropped unanswered.
                     lock (this)
@@ -116,6 +134,15 @@ namespace Codice.CM.Server
                 mLog.WarnFormat(
                     "Could not setup the discovery server: {0}",
                     ex.Message);
+
+                lock (this)
+                {
+                    if (mUdpSocket != null)
+                    {
+                        mUdpSocket.Close();
+                        mUdpSocket = null;
+                    }
+                }
             }
         }
 
@@ -202,20 +229,18 @@ namespace Codice.CM.Server
             System.Collections.Generic.IEnumerator<byte> e2 =
                 sequence2.GetEnumerator();
 
-            // After the last element Current is undefined, so a received packet longer than the
-            // command can be matched or rejected depending on the byte read; only the prefix is
-            // compared with certainty.
-            e2.MoveNext();
+            // The MoveNext results are tracked, so sequences of different length never match.
+            bool bHasNext2 = e2.MoveNext();
 
             foreach (byte b1 in sequence1)
             {
-                if (!b1.Equals(e2.Current))
+                if (!bHasNext2 || !b1.Equals(e2.Current))
                     return false;
 
-                e2.MoveNext();
+                bHasNext2 = e2.MoveNext();
             }
 
-            return true;
+            return !bHasNext2;
         }
 
         private const int AUTODISCOVERY_PORT = 20000;
