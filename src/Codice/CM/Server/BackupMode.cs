@@ -61,7 +61,9 @@ namespace Codice.CM.Server
             }
             catch (Exception e)
             {
-                LeaveBackupModeAfterException(orgId, repId, e);
+                mLog.ErrorFormat(
+                    "Error entering backup mode for rep_{0}@org_{1}. Error: {2}{3}{4}",
+                    repId, orgId, e.Message, Environment.NewLine, e.StackTrace);
                 throw;
             }
 
@@ -163,7 +165,15 @@ namespace Codice.CM.Server
                 if (Get().mStatus.IsBackupModeEnabled(orgId, repId))
                     return false;
 
-                Get().mStatus.SetEnteringBackupMode(orgId, repId);
+                try
+                {
+                    Get().mStatus.SetEnteringBackupMode(orgId, repId);
+                }
+                catch
+                {
+                    Get().mStatus.SetBackupModeInactive(orgId, repId);
+                    throw;
+                }
                 return true;
             }
             finally
