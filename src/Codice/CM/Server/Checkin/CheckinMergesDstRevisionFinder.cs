@@ -69,13 +69,6 @@ namespace Codice.CM.Server.Checkin
                 return true;
             }
 
-            // A merged item must have produced a new revision; falling back to the tree would pick
-            // an unchanged revision.
-            if (mergeChg.Type == MergeChangeType.Merged)
-            {
-                return false;
-            }
-
             // We are handling a changed item with a merge type that leaves the source untouched
             // (copy or add), we can assume the dest revision == src revision.
             if (IsMergeTypeLeavingSource(mergeChg.Type))
@@ -110,7 +103,6 @@ namespace Codice.CM.Server.Checkin
             {
                 case MergeChangeType.Copied:
                 case MergeChangeType.Added:
-                case MergeChangeType.Replaced:
                 return true;
             }
 
