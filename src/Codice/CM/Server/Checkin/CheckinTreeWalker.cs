@@ -414,7 +414,7 @@ namespace Codice.CM.Server.Checkin
                             }
 
                             movedChild.SetLoadedNode(
-                                serverChildrenMatcher.GetChildForChanged(chgNode));
+                                serverChildrenMatcher.GetChildForChanged(chgChild));
                         }
 
                         continue;
@@ -430,7 +430,7 @@ namespace Codice.CM.Server.Checkin
                     }
 
                     pendings.Enqueue(new DeletedPendingDirNodes(chgChild,
-                        serverChildrenMatcher.GetChildForChanged(chgNode)));
+                        serverChildrenMatcher.GetChildForChanged(chgChild)));
                 }
             }
         }
