@@ -85,7 +85,7 @@ namespace Codice.CM.Server.Checkin.Cloud
                     // changeset other than the result one.
                     if (initialNodesOnResult.TryGetValue(current.RevInfo.Id, out initialNode))
                     {
-                        copieds[current.RevInfo.Id] = (TreeNode)current;
+                        copieds[current.RevInfo.Id] = initialNode;
                     }
                 }
 
@@ -110,7 +110,7 @@ namespace Codice.CM.Server.Checkin.Cloud
                         {
                             // A node that is both copied and moved may be written twice under the
                             // same key; the value is the same node.
-                            copieds[current.RevInfo.Id] = (TreeNode)current;
+                            copieds[current.RevInfo.Id] = initialNode;
                         }
                     }
                 }
