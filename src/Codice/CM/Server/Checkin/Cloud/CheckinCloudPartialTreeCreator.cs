@@ -67,7 +67,7 @@ namespace Codice.CM.Server.Checkin.Cloud
             {
                 // Throws CmItemLoadedTwiceOnTreeException on a duplicate, so nothing is written
                 // for this changeset.
-                DuplicatedInPartialTreeChecker.CheckDuplicatedInPartialTree(parentTree);
+                DuplicatedInPartialTreeChecker.CheckDuplicatedInPartialTree(partialTree);
             }
 
             WriteCloudPartialTree(
