@@ -38,8 +38,7 @@ namespace Codice.CM.Server.Checkin
 
             long[] mergeCsets = GetMergeCsets(pendingMergeLinks);
 
-            // A head that is already a source of a pending link counts as merged, whatever that
-            // link's merge type is.
+            // A head that is already a source of a pending plain merge link counts as merged.
             if (IsMerged(mergeCsets, srcCset))
                 return ConnectionType.AlreadyMerge;
 
@@ -56,11 +55,14 @@ namespace Codice.CM.Server.Checkin
             if (pendingMergeLinks == null)
                 return null;
 
-            long[] result = new long[pendingMergeLinks.Length];
+            PendingMergeLink[] mergeLinks = System.Array.FindAll(
+                pendingMergeLinks, l => MergeType.Merge == l.MergeType);
+
+            long[] result = new long[mergeLinks.Length];
 
             for (int i = 0; i < result.Length; i++)
             {
-                PendingMergeLink link = pendingMergeLinks[i];
+                PendingMergeLink link = mergeLinks[i];
                 result[i] = link.SourceChangesetId;
             }
 
