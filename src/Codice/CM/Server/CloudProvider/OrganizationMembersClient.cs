@@ -109,7 +109,7 @@ namespace Codice.CM.Server.CloudProvider
 
             // The token from the security config is sent as the cloud key header.
             result.Headers.Add(HEADER_NAME, mToken);
-            result.Headers.Add("Accept", "application/json");
+            ((HttpWebRequest)result).Accept = "application/json";
 
             result.Method = "GET";
 
