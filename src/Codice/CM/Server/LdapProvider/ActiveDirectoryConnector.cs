@@ -280,8 +280,11 @@ namespace Codice.CM.Server.LdapProvider
 
                 foreach (string member in members)
                 {
-                    if (member != null && member.IndexOf(uid) >= 0)
+                    if (member != null && MemberMatchesUid(member, uid))
+                    {
                         groups.Add(currentEntry);
+                        break;
+                    }
                 }
             }
 
@@ -290,6 +293,17 @@ namespace Codice.CM.Server.LdapProvider
             mLog.InfoFormat("<- GetLDAPSEIDGroups in {0} ms", Environment.TickCount - initialTime);
 
             return seids;
+        }
+
+        private static bool MemberMatchesUid(string member, string uid)
+        {
+            if (string.Equals(member.Trim(), uid, StringComparison.Ordinal))
+                return true;
+
+            string firstRdn = member.Split(',')[0];
+            int eq = firstRdn.IndexOf('=');
+            return eq >= 0 && string.Equals(
+                firstRdn.Substring(eq + 1).Trim(), uid, StringComparison.Ordinal);
         }
 
         private LdapEntry GetLDAPEntryFromSEID(SEID seid)
