@@ -166,6 +166,11 @@ namespace Codice.CM.Server.LdapProvider
                             nameFilterOverride));
                 }
 
+                // An empty password is rejected here, because some servers accept an empty
+                // password as an unauthenticated bind that appears to succeed.
+                if (string.IsNullOrEmpty(connSettings.Password))
+                    throw new CmException("LDAP_EMPTY_PASSWORD");
+
                 conn.Bind(connSettings.UserDistinguishedName,
                         connSettings.Password,
                         timeoutConstraints);
