@@ -90,14 +90,14 @@ namespace Codice.CM.Server
         {
             try
             {
-                // The stream is never closed on either path, so the file handle stays open until
-                // the stream is finalized.
-                FileStream fs = new FileStream(file, FileMode.Open,
-                                               FileAccess.Read);
+                // The stream is closed on both paths when the using block exits.
+                using (FileStream fs = new FileStream(file, FileMode.Open,
+                                               FileAccess.Read))
+                {
+                    XmlSerializer serializer = new XmlSerializer(typeof(LoaderConfig));
 
-                XmlSerializer serializer = new XmlSerializer(typeof(LoaderConfig));
-
-                return (LoaderConfig)serializer.Deserialize(fs);
+                    return (LoaderConfig)serializer.Deserialize(fs);
+                }
             }
             catch (Exception e)
             {
