@@ -13,6 +13,8 @@ namespace Codice.CM.Server.Locator
         {
             lock (mSyncLock)
             {
+                organization = organization ?? string.Empty;
+
                 if (!mOrganizationsIds.TryGetValue(organization, out var organizationId))
                 {
                     organizationId = System.Guid.NewGuid();
