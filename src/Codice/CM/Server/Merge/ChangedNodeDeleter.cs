@@ -34,16 +34,20 @@ namespace Codice.CM.Server.Merge
             {
                 TreeChangedNode chgNode = pending.Dequeue();
 
-                // Iterates backwards because children may be removed at index i during the loop.
-                for (int i = chgNode.ChildrenCount - 1; i >= 0; i--)
+                // Iterates a copy of the children because more than one may be removed in one step.
+                TreeNode[] children = new TreeNode[chgNode.ChildrenCount];
+                for (int k = 0; k < children.Length; k++)
+                    children[k] = chgNode.GetChild(k);
+
+                for (int i = children.Length - 1; i >= 0; i--)
                 {
-                    TreeNode child = chgNode.GetChild(i);
+                    TreeNode child = children[i];
                     TreeChangedNode chgChild = child as TreeChangedNode;
 
                     // Unchanged children carry no change, so they are dropped directly.
                     if (chgChild == null)
                     {
-                        chgNode.RemoveChildAt(i);
+                        chgNode.RemoveChildAt(IndexOfChild(chgNode, child));
                         continue;
                     }
 
@@ -297,6 +301,17 @@ namespace Codice.CM.Server.Merge
             }
 
             return false;
+        }
+
+        static int IndexOfChild(TreeChangedNode parent, TreeNode child)
+        {
+            for (int i = 0; i < parent.ChildrenCount; i++)
+            {
+                if (parent.GetChild(i) == child)
+                    return i;
+            }
+
+            return -1;
         }
 
         static TreeMovedNode GetMovedSource(TreeMovedNode mvDst)
