@@ -147,7 +147,7 @@ internal abstract class MergeIntermediateTreeBuilder : TreeOperations.INodeCreat
 		// item id, so the other item can take the path.
 		if (IsValidPathCollisionDifference(tree, diff))
 		{
-			string differencePath = mPathResolver.GetDifferencePath(diff);
+			string differencePath = mPathResolver.GetDifferencePathToUndo(diff);
 			string virtualPath = MergeVirtualPath.GetVirtualPath(differencePath, diff.ItemId);
 			mTreeOperations.MoveNode(differencePath, virtualPath, diff.ItemId, tree);
 			// The parent stays the same: only the name changes, so the finder's parent index
