@@ -91,6 +91,9 @@ namespace Codice.CM.Server.Merge
                                 compressedBytes = AdjustBuffer(
                                     neededSize, compressedBytes, pool);
 
+                                if (outputLen > compressedBytes.Length)
+                                    outputLen = compressedBytes.Length;
+
                                 if (Compression.TryCompressWithZlib(
                                     bytesFromFile, bytesRead, compressedBytes, ref outputLen))
                                 {
