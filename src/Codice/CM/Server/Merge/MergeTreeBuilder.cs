@@ -79,7 +79,7 @@ namespace Codice.CM.Server.Merge
                 // the end of the array are the right ones in those cases (and of course in the
                 // normal ones as well)
                 if (solvedConflict == null)
-                    return;
+                    break;
 
                 // Xlink conflicts may come as part of the solved conflicts when the option
                 // to push the conflicts resolutions to the server is used. This Xlink solved conflicts
