@@ -94,6 +94,7 @@ namespace Codice.CM.Server.Merge
 
                 // The diff path is built from the original name, so the Added diff records the
                 // name the node had in its own tree.
+                string nodeParentPath = parentPath;
                 parentPath = MergePathOperations.CombineCmPath(parentPath, missingNode.Name);
                 currentParent = treeOperations.AddMissingNode(newName, missingNode, currentParent);
 
@@ -104,9 +105,9 @@ namespace Codice.CM.Server.Merge
 
                 if (bIsPathInConflict)
                 {
-                    // The warning path is the original-name path with the new name appended, and
-                    // the warning keeps only its last segment.
-                    parentPath = MergePathOperations.CombineCmPath(parentPath, newName);
+                    // The warning path is the parent path with the new name, and later children
+                    // hang from it.
+                    parentPath = MergePathOperations.CombineCmPath(nodeParentPath, newName);
                     result.PathInConflictWarnings.Add(diffAdd, parentPath, bOperationsToApply);
                 }
 
