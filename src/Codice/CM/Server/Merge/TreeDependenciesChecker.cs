@@ -452,9 +452,10 @@ namespace Codice.CM.Server.Merge
 
             mParentItemIdByItem.Remove(nodeToDelete.ItemId);
             mNodeByItem.Remove(nodeToDelete.ItemId);
+            mClonedNodeByItem.Remove(nodeToDelete.ItemId);
 
-            // Descendants are removed from the caches breadth-first. Cloned-node entries for them
-            // are kept.
+            // Descendants are removed from the caches breadth-first, including their cloned-node
+            // entries.
             if (!nodeToDelete.HasChildren)
                 return;
 
@@ -471,6 +472,7 @@ namespace Codice.CM.Server.Merge
                 {
                     mParentItemIdByItem.Remove(child.ItemId);
                     mNodeByItem.Remove(child.ItemId);
+                    mClonedNodeByItem.Remove(child.ItemId);
 
                     if (child.HasChildren)
                         subtree.Enqueue(child);
