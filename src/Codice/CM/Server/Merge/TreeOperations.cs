@@ -251,9 +251,10 @@ namespace Codice.CM.Server.Merge
 
         internal bool IsCheckedOut(TreeNode node)
         {
-            // Any changed node counts as checked out, whatever its CheckedOut flag says.
-            if (node is TreeChangedNode)
-                return true;
+            // A node counts as checked out only when it is a changed node with its CheckedOut flag set.
+            TreeChangedNode changed = node as TreeChangedNode;
+            if (changed != null)
+                return changed.CheckedOut;
             return false;
         }
 
