@@ -25,9 +25,9 @@ namespace Codice.CM.Server.Merge
             if (XlinkTreeNode.IsXlinkNode(node))
                 result.Xlink = XlinkTreeNode.GetXlink(node);
 
-            // The current protection is copied in, so a rebuilt node does not count as a
+            // -1 is used, so a rebuilt node does not count as a
             // protection change. Only -1 means no change.
-            FillCheckinData(result, node.ItemFSProtection);
+            FillCheckinData(result, -1);
 
             if (!node.HasChildren)
                 return result;
