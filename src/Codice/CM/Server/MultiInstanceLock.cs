@@ -81,6 +81,7 @@ namespace Codice.CM.Server
             }
             catch
             {
+                mNumLocks--;
                 Monitor.Exit(mMemLock);
 
                 throw;
