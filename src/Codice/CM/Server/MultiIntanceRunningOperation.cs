@@ -54,7 +54,7 @@ namespace Codice.CM.Server
                 if (mKnownSubOperations.Remove(trId))
                     return;
 
-                mKnownOperations[trId] = DateTime.UtcNow;
+                mKnownOperations.Remove(trId);
             }
         }
 
