@@ -169,7 +169,7 @@ namespace Codice.CM.Server
         /// </summary>
         void SaveAs(string fileName, bool createBackup)
         {
-            if (IsReadOnly(fileName))
+            if (File.Exists(fileName) && IsReadOnly(fileName))
                 SetNonReadOnlyAttributes(fileName);
 
             StreamWriter writer = null;
