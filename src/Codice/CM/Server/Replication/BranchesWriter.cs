@@ -437,8 +437,8 @@ namespace Codice.CM.Server.Replication
                 {
                     BranchName brName = new BranchName();
                     brName.Name = brInfo.Name;
-                    // The lookup uses ParentBranch here, while CheckNames uses ParentBranchId.
-                    brName.ParentBranchId = parentIdTranslator.GetTranslatedId(brInfo.ParentBranch);
+                    // The lookup uses ParentBranchId here, as CheckNames does.
+                    brName.ParentBranchId = parentIdTranslator.GetTranslatedId(brInfo.ParentBranchId);
                     result.Add(brName);
                 }
 
