@@ -124,8 +124,8 @@ namespace Codice.CM.Server.Replication.Cloud
                 if (node.RevInfo == null) //xlink
                     continue;
 
-                // Add throws if the same revision id appears twice in the tree.
-                result.Add(node.RevInfo.Id, null);
+                // The same revision id may appear more than once in the tree.
+                result[node.RevInfo.Id] = null;
 
                 if (!node.HasChildren)
                     continue;
