@@ -273,7 +273,11 @@ namespace Codice.CM.Server.Replication.Hydrate
 
                 for (int i = 0; i < sourceRevGuids.Count; i++)
                 {
-                    // Assumes remoteIds matches sourceRevGuids position by position.
+                    // Assumes remoteIds matches sourceRevGuids position by position. GUIDs the
+                    // remote does not hold come back with a non-positive id and are not mapped.
+                    if (remoteIds[i] <= 0)
+                        continue;
+
                     revIdByGuidAtRemote[sourceRevGuids[i]] = remoteIds[i];
                 }
 
