@@ -570,7 +570,7 @@ namespace Codice.CM.Server.Replication
             foreach (BranchInfo brInfo in remoteBranchesInfo)
             {
                 ReplicatedObjectInfoPusher oldObj = objectTranslator.GetSrcObj(brInfo.Id);
-                localBranchIds.Add(objectTranslator.GetDstObjectId(brInfo.BranchId, oldObj));
+                localBranchIds.Add(objectTranslator.GetDstObjectId(brInfo.Id, oldObj));
             }
 
             return DataQueryFactory.Get().GetBranchInfos(localRepId, localBranchIds);
@@ -1411,15 +1411,15 @@ namespace Codice.CM.Server.Replication
 
             foreach (ChangesetInfo csInfo in destChangesetInfos)
             {
-                // The lookup by destination number must run before the null check, because the
+                // The lookup by destination number must run after the null check, because the
                 // dictionary index is keyed by csInfo.ChangesetId.
-                long objId = translatedIdCsets[csInfo.ChangesetId];
-
                 if (csInfo == null)
                 {
-                    mLog.ErrorFormat("Trying to complete a non existing changeset cs:{0}", objId);
+                    mLog.Error("Trying to complete a non existing changeset");
                     continue;
                 }
+
+                long objId = translatedIdCsets[csInfo.ChangesetId];
 
                 // A changeset that is already complete and has both a parent and a root revision
                 // is left untouched.
@@ -1679,9 +1679,9 @@ namespace Codice.CM.Server.Replication
                     AttributeRealizationInfo repAttReal =
                         DataQueryFactory.Get().GetAttributeRealizationInfo(mRepId, attReplInfo.ObjectId);
 
-                    // An existing realization is rewritten whenever the timestamps differ, in
-                    // either direction.
-                    if (repAttReal.UtcTimeStamp == attReal.UtcTimeStamp)
+                    // An existing realization is rewritten only when the package copy is
+                    // strictly newer.
+                    if (repAttReal.UtcTimeStamp >= attReal.UtcTimeStamp)
                         continue;
 
                     DataStoreFactory.Get().UpdateAttributeRealization(
