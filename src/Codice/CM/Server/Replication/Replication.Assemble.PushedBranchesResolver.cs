@@ -70,6 +70,9 @@ namespace Codice.CM.Server.Replication
             long parentId,
             List<BranchInfo> pushedBranches)
         {
+            if (name.StartsWith("/"))
+                return name;
+
             if (parentId == -1)
             {
                 return "/" + name;
