@@ -759,10 +759,10 @@ namespace Codice.CM.Server.Replication
                 // the destination reported missing are complete, the rest go as partial entries.
                 if (IsMissingChangeset(changeset.ChangesetId) || mReplicationParams.CreatePackage)
                     mChangesets.AddCompleteChangeset(changeset);
-
-                // Every loaded changeset is also recorded as read, so GetPartialChangesets can
-                // reuse it without querying it again.
-                mChangesets.AddReadChangeset(changeset);
+                else
+                    // Every other loaded changeset is recorded as read, so GetPartialChangesets can
+                    // reuse it without querying it again.
+                    mChangesets.AddReadChangeset(changeset);
             }
         }
 
