@@ -86,8 +86,7 @@ namespace Codice.CM.Server.Replication
         }
 
         /// <summary>
-        /// Reflects only the most recent GetPackage call on this shared instance, so concurrent
-        /// package reads can overwrite each other's value.
+        /// Reflects only the most recent GetPackage call made on the calling thread.
         /// </summary>
         public bool PackageIsLastSegment { get { return mbPackageIsLastSegment; } }
 
@@ -745,7 +744,8 @@ namespace Codice.CM.Server.Replication
                 new Dictionary<Guid, RepId>();
         }
 
-        bool mbPackageIsLastSegment;
+        [ThreadStatic]
+        static bool mbPackageIsLastSegment;
 
         TransactedRepIds mTransatedRepIds;
         RunningOperations mRunningOps;
