@@ -112,13 +112,13 @@ namespace Codice.CM.Server.Replication
         }
 
         /// <summary>
-        /// Prefers a destination SEID resolved from the source data, else copies the source SEID as
+        /// Prefers a destination SEID resolved from the source name, else copies the source SEID as
         /// is.
         /// </summary>
         static SEID TranslateCopy(ReplicatedSEID repseid)
         {
             SEID seid = new SEID(repseid.data, repseid.bIsGroup);
-            SEID translatedSeid = GetSeidFromName(repseid.data, repseid.bIsGroup);
+            SEID translatedSeid = GetSeidFromName(repseid.name, repseid.bIsGroup);
 
             if (translatedSeid != null)
             {
