@@ -128,6 +128,9 @@ namespace Codice.CM.Server.Replication.TransferData
 
             foreach (Chunk chunk in chunks)
             {
+                if (IsCancelledFunc())
+                    break;
+
                 TransferChunk(chunk, reader, writer, UpdateSaveDataStatusAction, SetErrorStatusAction, ref stats);
             }
 
