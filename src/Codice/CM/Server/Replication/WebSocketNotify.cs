@@ -183,8 +183,8 @@ namespace Codice.CM.Server.Replication
             foreach (BranchInfo branchInfo in sourceBranchInfos)
             {
                 long dstBranchId;
-                // Matched by BranchId, the id the map was keyed on.
-                if (!dstBranchesId2SrcId.TryGetValue(branchInfo.BranchId, out dstBranchId))
+                // Matched by Id, the object id the map was keyed on.
+                if (!dstBranchesId2SrcId.TryGetValue(branchInfo.Id, out dstBranchId))
                 {
                     continue;
                 }
