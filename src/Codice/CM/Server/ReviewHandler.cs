@@ -132,7 +132,8 @@ namespace Codice.CM.Server
             ReviewCommentInfo currentMetadata =
                 DataQueryFactory.Get().GetReviewCommentInfo(repId, editedComment.Id);
 
-            if (currentMetadata == null)
+            if (currentMetadata == null ||
+                currentMetadata.UtcTimeStamp != editedComment.UtcTimeStamp)
             {
                 throw new CmException("COMMENT_OUT_OF_DATE");
             }
@@ -146,7 +147,7 @@ namespace Codice.CM.Server
                 editedComment.RevisionId,
                 editedComment.LocationSpec,
                 editedComment.Comment,
-                SystemDateTime.GetDateTime());
+                editedComment.UtcTimeStamp);
 
             return editedComment;
         }
