@@ -27,9 +27,8 @@ namespace Codice.CM.Server
 
         public override int GetHashCode()
         {
-            // GetHashCode is not consistent with Equals here: equal instances can return different
-            // hash codes.
-            return base.GetHashCode();
+            // All instances are equal, so all return the same hash code.
+            return typeof(SOTRepositoryServer).GetHashCode();
         }
 
         public override object Clone()
