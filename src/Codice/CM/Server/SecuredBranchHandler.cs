@@ -49,6 +49,8 @@ namespace Codice.CM.Server
 
         public void DeleteBranch(RepId repId, long branchId)
         {
+            CheckPermission(repId, branchId, Permissions.rm, true);
+
             if (mChained == null)
                 return;
 
