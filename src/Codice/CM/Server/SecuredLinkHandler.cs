@@ -7,7 +7,7 @@ using SecurityManager;
 namespace Codice.CM.Server
 {
     /// <summary>
-    /// Forwards every call to the chained ILinkHandler. Only the lookups below check permissions.
+    /// Forwards every call to the chained ILinkHandler. Only the lookups, deletion and renaming below check permissions.
     /// Creation, linking and unlinking are forwarded without a check here.
     /// </summary>
     public class SecuredLinkHandler : MarshalByRefObject, IChain, ILinkHandler, ICmService
@@ -74,6 +74,7 @@ namespace Codice.CM.Server
 
         public void DeleteLink(RepId repId, long linkId)
         {
+            CheckPermission(repId, linkId, Permissions.rm);
             if (mChained == null)
                 return;
                 
@@ -82,6 +83,7 @@ namespace Codice.CM.Server
 
         public void RenameLink(RepId repId, long linkId, string newName)
         {
+            CheckPermission(repId, linkId, Permissions.rename);
             if (mChained == null)
                 return;
                 
