@@ -274,6 +274,8 @@ namespace Codice.CM.Server
             if (mChained == null)
                 return null;
 
+            CheckRepositoryServerPermission(Permissions.view);
+
             return mChained.CheckRepositoryServerDB();
         }
 
@@ -281,6 +283,8 @@ namespace Codice.CM.Server
         {
             if (mChained == null)
                 return null;
+
+            CheckRepositoryPermission(repId, Permissions.view);
 
             return mChained.CheckRepositoryDB(repId);
         }
