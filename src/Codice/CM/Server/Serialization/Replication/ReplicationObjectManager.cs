@@ -27,10 +27,10 @@ namespace Codice.CM.Server.Serialization.Replication
             SerializedObjectManager.SerializeGUID(replicObjInfo.GUID, writer);
             writer.WriteBool(replicObjInfo.bIsReference);
 
-            // Reference objects without ACL or SEID (both -1) omit the two ids. The reader below
-            // skips them for every reference, so a reference with a non -1 id would leave 16 bytes
-            // unread and misalign the stream.
-            if (replicObjInfo.bIsReference && replicObjInfo.aclId == -1 && replicObjInfo.seidId == -1)
+            // Reference objects omit the two ids. The reader below skips them for every
+            // reference, so writing them for a reference would leave 16 bytes unread and
+            // misalign the stream.
+            if (replicObjInfo.bIsReference)
                 return;
 
             writer.WriteInt64(replicObjInfo.aclId);
