@@ -62,9 +62,9 @@ namespace Codice.CM.Server
             ProtocolSelection.ProtocolType protocolType =
                 mProtocolControl.GetProtocol(server.Host);
 
-            // UDT endpoints are forced to Remoting whatever the per-host record says.
+            // UDT endpoints are forced to the Plastic protocol whatever the per-host record says.
             if (server.Protocol == PlasticProtocols.UdtProtocol)
-                protocolType = ProtocolSelection.ProtocolType.Remoting;
+                protocolType = ProtocolSelection.ProtocolType.Plastic;
 
             switch (protocolType)
             {
