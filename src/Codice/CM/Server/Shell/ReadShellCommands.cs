@@ -101,6 +101,8 @@ namespace Codice.CM.Server.Shell
                     }
 
                     // Command names are matched exactly and case-sensitively.
+                    try
+                    {
                     switch(line.Command)
                     {
                         case "help":
@@ -187,6 +189,13 @@ namespace Codice.CM.Server.Shell
                             HandleInvalidCommand(channel, line);
                             break;
                     }
+                    }
+                    catch (Exception ex)
+                    {
+                        mLog.ErrorFormat("Shell: error running command {0}: {1}",
+                            line.Command, ex.Message);
+                        mLog.Debug(ex.StackTrace);
+                    }
                 }
             }
             catch (Exception ex)
@@ -209,7 +218,7 @@ namespace Codice.CM.Server.Shell
             printer.Print(string.Format(
                 "'{0}' is not recognized as a server command. " +
                 "Type 'help' to see available commands.",
-                    line.Command));
+                    line.Command.Replace("{", "{{").Replace("}", "}}")));
 
             printer.WriteCommandResult(1);
         }
