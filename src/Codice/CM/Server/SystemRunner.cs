@@ -1110,7 +1110,8 @@ namespace Codice.CM.Server
                         WorkerThreadPool.Get().SetMaxThreads(ServerConf.Get().GetMaxWorkerThreads());
                     }
 
-                    if (mServerConfData.AbortRequestIfSocketCloses != serverConf.AbortRequestIfSocketCloses)
+                    if (mServerConfData.AbortRequestIfSocketCloses != serverConf.AbortRequestIfSocketCloses
+                        && !string.IsNullOrEmpty(ServerConf.Get().GetAbortRequestIfSocketCloses()))
                     {
                         mLog.InfoFormat(
                             "AbortRequestIfSocketCloses changed from [{0}] to [{1}]", mServerConfData.AbortRequestIfSocketCloses, serverConf.AbortRequestIfSocketCloses);
