@@ -345,10 +345,10 @@ namespace Codice.CM.Server
         {
             public void Create()
             {
-                TransactionControl.IncAndGetUsageCount();
+                int usageCount = TransactionControl.IncAndGetUsageCount();
                 Log4NetThreadContext.Init();
 
-                if (!mTransactionManager.IsImplicitTransaction())
+                if (!mTransactionManager.IsImplicitTransaction() || usageCount > 1)
                     return;
 
                 mTransactionManager.mTransactionComponent.BeginTransaction(
@@ -360,9 +360,10 @@ namespace Codice.CM.Server
                 int usageCount = TransactionControl.DecAndGetUsageCount();
 
                 // A negative count means Commit ran without a matching Create, for example after
-                // Rollback reset the count. Only the thread state is cleared.
+                // Rollback reset the count. Only the count and the thread state are cleared.
                 if (usageCount < 0)
                 {
+                    TransactionControl.ResetUsageCount();
                     TransactionStatus.Clean();
                     Log4NetThreadContext.Clean();
                     return;
@@ -407,7 +408,7 @@ namespace Codice.CM.Server
             public void Rollback()
             {
                 // Rolls back every nesting level at once. Later Commits then see a negative count
-                // and only clear thread state.
+                // and only reset the count and clear thread state.
                 TransactionControl.ResetUsageCount();
 
                 if (mTransactionManager.IsImplicitTransaction())
