@@ -5413,10 +5413,11 @@ namespace Codice.CM.Server
                     GetFullBranchNames(repId, new long[] { rwInfo.TargetId });
 
                 // GetFullBranchNames always returns one entry for one id, but that entry may be
-                // null, and the guard does not catch a null entry.
+                // null, and the guard also catches a null entry.
                 if (
                     fullBranchNames == null
                     || fullBranchNames.Length != 1
+                    || fullBranchNames[0] == null
                    )
                 {
                     mLog.WarnFormat(
