@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 
 using Codice.CM.Common;
 using Codice.LogWrapper;
@@ -112,16 +113,18 @@ namespace Codice.CM.Server.UpProvider
                 throw new CmException("UP_GROUP_NOT_EXISTS",
                     oldName);
 
-            // Replaces every "oldName:" in the line, so a member named oldName on that line is
-            // renamed as well.
-            string newLine = oldGroupLine.Replace(
-                oldName + ":",
-                newName + ":");
+            string cleanOldName =
+                ParseLine.GetGroupNameFromGroupLine(oldGroupLine);
+
+            // Only the name before the first ':' is replaced, so the members on the line stay
+            // as they are.
+            string newLine = newName +
+                oldGroupLine.Substring(cleanOldName.Length);
 
             FileOperations.ReplaceLineInFile(oldGroupLine, newLine, groupsFile);
 
             // Replace old group in the members lines.
-            string oldGroup = GROUP_PREFFIX + oldName + ":";
+            string oldGroup = GROUP_PREFFIX + cleanOldName + ":";
             string newGroup = GROUP_PREFFIX + newName + ":";
 
             // Member references are written as "@name:", so renaming "dev" to "qa" turns "@dev:"
@@ -203,7 +206,7 @@ namespace Codice.CM.Server.UpProvider
 
             // This runs after the containment check, so a group that already lists itself gets the
             // already-contains error instead.
-            if (groupName.Equals(groupToAdd))
+            if (string.Compare(groupName, groupToAdd, true) == 0)
                 throw new CmException("UP_CANT_ADD_GROUP_TO_ITSELF");
 
             string newLine = groupLine + GROUP_PREFFIX + groupToAdd + ":";
@@ -234,9 +237,11 @@ namespace Codice.CM.Server.UpProvider
                     groupName, groupToDelete);
             }
 
-            string newLine = groupLine.Replace(
-                GROUP_PREFFIX + groupToDelete + ":",
-                string.Empty);
+            string newLine = Regex.Replace(
+                groupLine,
+                Regex.Escape(GROUP_PREFFIX + groupToDelete + ":"),
+                string.Empty,
+                RegexOptions.IgnoreCase);
 
             FileOperations.ReplaceLineInFile(
                 groupLine, newLine, groupsFile);
