@@ -82,7 +82,13 @@ namespace Codice.Client.BaseCommands.Import
 
         public string PathCombine(string path1, string path2)
         {
-            return Path.Combine(path1, path2);
+            if (string.IsNullOrEmpty(path1) || path2.StartsWith("/"))
+                return path2;
+
+            if (string.IsNullOrEmpty(path2) || path1.EndsWith("/"))
+                return path1 + path2;
+
+            return path1 + "/" + path2;
         }
 
         public string GetFileName(string path)
