@@ -56,7 +56,7 @@ namespace Codice.Client.BaseCommands.Merge.MergeTo
                 conflict.Src.Path,
                 conflict.Src.ParentItemId,
                 DiffNodeStatus.Changed,
-                conflict.Src.Xlink,
+                conflict.Src.BaseXlink,
                 conflict.Src.BaseItemFSProtection);
         }
 
