@@ -21,7 +21,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees
 
             // The root node is returned as converted even when it is null; callers must handle
             // that.
-            if (!tree.HasChildren)
+            if (treeForeignNode == null || !tree.HasChildren)
                 return treeForeignNode;
 
             foreach (TreeNode child in tree.Children)
