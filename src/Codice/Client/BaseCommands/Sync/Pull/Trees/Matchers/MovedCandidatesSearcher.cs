@@ -50,6 +50,9 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees.Matchers
             if (addedCandidatesByLvl.Count == deletedCandidatesByLvl.Count)
                 return;
 
+            GetLvlCandidates(0, addedCandidatesByLvl);
+            GetLvlCandidates(0, deletedCandidatesByLvl);
+
             if (addedCandidatesByLvl.Count > deletedCandidatesByLvl.Count)
             {
                 SetCandidatesLastLvlTo(
