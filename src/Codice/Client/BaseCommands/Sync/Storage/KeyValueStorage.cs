@@ -47,6 +47,8 @@ namespace Codice.Client.BaseCommands.Sync.Storage
                 mCache = new Dictionary<TKey, TValue>(mOperations.GetComparer());
             else
                 mCache = new Dictionary<TKey, TValue>();
+
+            mEntriesToWrite = new Dictionary<TKey, TValue>(comparer);
         }
 
         internal bool Get(TKey key, out TValue value)
@@ -115,6 +117,9 @@ namespace Codice.Client.BaseCommands.Sync.Storage
                 {
                     TValue val;
                     TKey key = mOperations.Read(readerStream, out val);
+
+                    if (mEntriesToWrite.ContainsKey(key))
+                        continue;
 
                     mCache[key] = val;
                 }
@@ -196,7 +201,7 @@ namespace Codice.Client.BaseCommands.Sync.Storage
             IEqualityComparer<T2> GetComparer();
         }
 
-        Dictionary<TKey, TValue> mEntriesToWrite = new Dictionary<TKey, TValue>();
+        Dictionary<TKey, TValue> mEntriesToWrite;
 
         Dictionary<TKey, TValue> mCache;
         ITypeOperations<TKey, TValue> mOperations;
