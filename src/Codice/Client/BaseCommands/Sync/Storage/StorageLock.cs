@@ -136,7 +136,10 @@ namespace Codice.Client.BaseCommands.Sync.Storage
                 // Monitor is re-entrant, so the same thread can get past TryEnter twice; an open
                 // stream means this thread already holds the lock.
                 if (mStream != null)
+                {
+                    System.Threading.Monitor.Exit(mLock);
                     throw new Exception("The FileMutex is already acquired.");
+                }
 
                 try
                 {
