@@ -335,7 +335,7 @@ namespace Codice.Client.Commands.Matcher
          }
 
          // **/abc/
-         if ((rule.Length > 5) &&
+         if ((rule.Length > 5) && (rule[2] == DIR_SEPARATOR) &&
             (rule[rule.Length - 1] == DIR_SEPARATOR)
             && pathValidator.IsValidName(
                 rule, 3, rule.Length - 4))
