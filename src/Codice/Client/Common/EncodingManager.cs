@@ -385,7 +385,7 @@ namespace Codice.Client.Common
       /// </summary>
       static bool IsUtf7BOM(byte[] data)
       {
-         if (data[0] != 0x2B || data[1] != 0x2F || data[2] != 0x76)
+         if (data.Length < 4 || data[0] != 0x2B || data[1] != 0x2F || data[2] != 0x76)
             return false;
 
          return data[3] == 0x38 || data[3] == 0x39 ||
