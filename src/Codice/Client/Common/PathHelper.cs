@@ -254,7 +254,7 @@ namespace Codice.Client.Common
                 || rootpath.IndexOf(separator) < 0)
                 return null;
 
-            if (!File.Exists(rootpath) && !Directory.Exists(rootpath))
+            if (!Directory.Exists(rootpath))
                 rootpath = GetParentPath(rootpath);
 
             // Outside Windows a root must be absolute; this puts back the leading separator if it
