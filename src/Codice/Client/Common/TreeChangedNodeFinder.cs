@@ -67,6 +67,9 @@ namespace Codice.Client.Common
                 return result;
             }
 
+            if (pathsTree.IsPathEnd)
+                result.Add(chgTree);
+
             Queue<PathCandidate> openPaths = new Queue<PathCandidate>();
 
             openPaths.Enqueue(
@@ -99,11 +102,11 @@ namespace Codice.Client.Common
 
                 // we search node value-based (name), so we can find several conincidences
 
-                if (pathNode.IsLeaf)
-                {
+                if (pathNode.IsPathEnd)
                     result.Add(child);
+
+                if (pathNode.IsLeaf)
                     continue;
-                }
 
                 openPaths.Enqueue(new PathCandidate(child, pathNode));
             }
@@ -153,6 +156,8 @@ namespace Codice.Client.Common
                 // Shared leading parts reuse the same node, so "/a/b" and "/a/c" branch under a.
                 currentNode = currentNode.AddChild(element);
             }
+
+            currentNode.IsPathEnd = true;
         }
 
         /// <summary>
@@ -173,7 +178,7 @@ namespace Codice.Client.Common
         }
 
         /// <summary>
-        /// Trie of wanted path parts; a node with no children marks the end of a wanted path.
+        /// Trie of wanted path parts; a node flagged as a path end marks the end of a wanted path.
         /// </summary>
         class PathTreeNode
         {
@@ -215,6 +220,8 @@ namespace Codice.Client.Common
 
                 return mChildren.TryGetValue(name, out childPathNode);
             }
+
+            internal bool IsPathEnd;
 
             Dictionary<string, PathTreeNode> mChildren;
         }
