@@ -31,10 +31,10 @@ namespace Codice.Foreign
         public string Parent { get { return mParent; } }
         public string Comment { get { return mComment; } }
         /// <summary>
-        /// Uses the local DateTime of the offset and then converts it as machine-local time, so the
-        /// result depends on the machine's time zone.
+        /// Uses the timestamp's own offset to get UTC ticks, so the result does not depend on the
+        /// machine's time zone.
         /// </summary>
-        public long UtcTicks { get { return mAuthor.Timestamp.DateTime.ToUniversalTime().Ticks;} }
+        public long UtcTicks { get { return mAuthor.Timestamp.UtcTicks;} }
         public IEnumerable<string> Merges { get { return mMerges; } }
 
         public UserInfo AuthorInfo { get { return mAuthor; } }
