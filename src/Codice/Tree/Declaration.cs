@@ -159,13 +159,13 @@ namespace Codice.Tree
         }
 
         /// <summary>
-        /// oldStr is used as a regular expression pattern, not as literal text, so characters such
-        /// as "(" or "*" in it change what matches. Only the first match is replaced.
+        /// oldStr and newStr are used as literal text, so characters such as "(" or "*" match
+        /// themselves. Only the first match is replaced.
         /// </summary>
         protected static void ReplaceFirstOccurrenceInText(Declaration declaration, string oldStr, string newStr)
         {
-            Regex regEx = new Regex(oldStr);
-            declaration.Text = regEx.Replace(declaration.Text, newStr, 1);
+            Regex regEx = new Regex(Regex.Escape(oldStr));
+            declaration.Text = regEx.Replace(declaration.Text, m => newStr, 1);
         }
 
         /// <summary>
