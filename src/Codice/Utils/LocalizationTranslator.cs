@@ -59,7 +59,7 @@ namespace Codice.Utils
                                 currentValue.Length = 0;
                             }
 
-                            currentKey = GetKey(line);
+                            currentKey = GetKey(line.TrimStart());
                         }
 
                         // Flushes the last key, which has no following key line to trigger it.
