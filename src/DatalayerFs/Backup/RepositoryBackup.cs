@@ -106,6 +106,7 @@ namespace DatalayerFs.Backup
             if (cancellationToken.IsCancellationRequested)
             {
                 mLog.DebugFormat("Operation cancelled: {0}", repositoryBasePath);
+                mIsFinished = true;
                 return;
             }
 
