@@ -18,10 +18,10 @@ namespace DatalayerFs.Backup.Scheduler.Algorithm
         {
             Dictionary<int, uint> result = new Dictionary<int, uint>(rows.Count);
 
-            // A bucket size that does not divide 1440 leaves a tail (e.g. 1440/100 = 14 buckets,
-            // keys 0..1300), and a write after minute 1400 then maps to key 1400, which is
-            // missing, so the += throws.
-            int bucketCount = (int)TimeSpan.FromDays(1).TotalMinutes / timeFrameBucketSizeMinutes;
+            // A bucket size that does not divide 1440 leaves a tail (e.g. 1440/100 = 14 full
+            // buckets, keys 0..1300), so the count is rounded up to also seed the tail bucket
+            // at key 1400 that writes after minute 1400 map to.
+            int bucketCount = ((int)TimeSpan.FromDays(1).TotalMinutes + timeFrameBucketSizeMinutes - 1) / timeFrameBucketSizeMinutes;
             for (int i = 0; i < bucketCount; i++)
             {
                 // Every bucket is pre-seeded with zero so all days share the same key set, which
