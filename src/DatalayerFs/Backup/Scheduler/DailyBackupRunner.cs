@@ -129,6 +129,9 @@ namespace DatalayerFs.Backup.Scheduler
                 mLog.DebugFormat("Stacktrace: {0}{1}",
                     Environment.NewLine,
                     ex.StackTrace);
+
+                lock (mSyncLock)
+                    mbIsFinished = true;
             }
         }
 
