@@ -5,7 +5,7 @@ namespace DatalayerFs.Backup
     /// <summary>
     /// Backup storage target for Google Cloud Storage.
     /// </summary>
-    class UploadBackupToGoogle : IBackupStorage
+    partial class UploadBackupToGoogle : IBackupStorage
     {
     }
 }
