@@ -375,7 +375,7 @@ namespace DatalayerFs.Caches
                 orgIdsToRemove = containersByOrganization.Values.OrderBy(
                     container => container.LastUse).Where(
                         container => container.LastUse < lastDateToClean
-                        && IsOrganizationInUse(container.Key, containersByRepKeys)).Take(
+                        && !IsOrganizationInUse(container.Key, containersByRepKeys)).Take(
                             (containersByOrganization.Count * percentToClean) / 100).Select(
                                 container => container.Key).ToList();
 
