@@ -32,8 +32,12 @@ namespace DatalayerFs.Caches.Loaders
             if (mbIsInitialized && !mResetControlFile.IsResetNeeded())
                 return false;
 
-            // The cache is not cleared, so rows missing from the files keep their old entries.
-            UpdateCache(mOrgId, mRepId, mStorageFiles, cache);
+            // The cache is replaced whole, so rows missing from the files drop out.
+            Dictionary<int, int> freshCache = new Dictionary<int, int>();
+            UpdateCache(mOrgId, mRepId, mStorageFiles, freshCache);
+            cache.Clear();
+            foreach (KeyValuePair<int, int> entry in freshCache)
+                cache[entry.Key] = entry.Value;
             mbIsInitialized = true;
             // The local reset time advances only after the fill returned without throwing.
             mResetControlFile.UpdateLocalResetTime();
