@@ -62,7 +62,10 @@ namespace DatalayerFs.Cloud.Azure
                         mServerId, request.OrgId, mClient);
 
                 if (!repId.Equals(request.RepId))
+                {
+                    repId = request.RepId;
                     repBlobsPrefix = AzureBlobKey.GetRepositoryBlobsPrefix(request.RepId);
+                }
 
                 requestsTasks[i] = UploadBlobAsync(
                     request.RevId,
