@@ -275,14 +275,15 @@ namespace DatalayerFs.Cloud.Google
             Stream destinationStream,
             long dataIndex)
         {
-            // Credentials are applied to the shared HttpClient rather than the request, so they
-            // affect every request sent through that client.
-            await GoogleAuthorization.SetForHttpClientAsync(httpClient, credentials);
+            // Credentials are applied to the request rather than the shared HttpClient, so they
+            // affect only this request.
+            using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, uri);
+            await GoogleAuthorization.SetForHttpRequestAsync(request, credentials);
             // Seeking to dataIndex makes each retry restart writing right after the header.
             destinationStream.Seek(dataIndex, SeekOrigin.Begin);
 
-            using HttpResponseMessage response = await httpClient.GetAsync(
-                uri, HttpCompletionOption.ResponseHeadersRead);
+            using HttpResponseMessage response = await httpClient.SendAsync(
+                request, HttpCompletionOption.ResponseHeadersRead);
 
             if (!response.IsSuccessStatusCode)
                 return response.StatusCode;

@@ -188,11 +188,13 @@ namespace DatalayerFs.Cloud.Google
             {
                 httpContent.Headers.Add("Content-Type", "application/octet-stream");
 
-                // Authorization is set on the shared client before every request, right before
-                // sending.
-                await GoogleAuthorization.SetForHttpClientAsync(httpClient, credentials);
+                // Authorization is set on this request only, right before sending, so concurrent
+                // requests through the shared client do not change each other's headers.
+                using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, uri);
+                request.Content = httpContent;
+                await GoogleAuthorization.SetForHttpRequestAsync(request, credentials);
                 using (HttpResponseMessage response =
-                    await httpClient.PostAsync(uri, httpContent))
+                    await httpClient.SendAsync(request))
                 {
                     return response.StatusCode;
                 }
@@ -216,9 +218,11 @@ namespace DatalayerFs.Cloud.Google
             using (StringContent httpContent = new StringContent(
                 metadataJson, Encoding.UTF8, "application/json"))
             {
-                await GoogleAuthorization.SetForHttpClientAsync(httpClient, credentials);
+                using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Patch, uri);
+                request.Content = httpContent;
+                await GoogleAuthorization.SetForHttpRequestAsync(request, credentials);
                 using (HttpResponseMessage response =
-                    await httpClient.PatchAsync(uri, httpContent))
+                    await httpClient.SendAsync(request))
                 {
                     return response.StatusCode;
                 }
