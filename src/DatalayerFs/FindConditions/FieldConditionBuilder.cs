@@ -35,7 +35,7 @@ namespace DatalayerFs.FindConditions
                 case Operator.Between:
                     // Between compares an int row value against a long bound, so the bound is not
                     // truncated; both ends are inclusive.
-                    long maxValue = (long)predicate.Object2.SolvedValue;
+                    long maxValue = Convert.ToInt64(predicate.Object2.SolvedValue);
                     return (val) => expectedValue <= val && val <= maxValue;
             }
 
@@ -301,7 +301,7 @@ namespace DatalayerFs.FindConditions
             // For example "a_b[0-9]%" becomes "^a.b[0-9].*$".
             string normRegex = Regex.Replace(
                 likePattern,
-                @"[%_]|\[[^]]*\]|[^%_[]+",
+                @"[%_]|\[[^]]*\]|[^%_[]+|\[",
                 (match) =>
                 match.Value == "%" ? ".*"
                 : match.Value == "_" ? "."
