@@ -153,6 +153,48 @@ namespace Tests.DiffMerge
             Assert.Equal("New", renamed.Declaration.Identifier);
         }
 
+        [Fact]
+        public void SemanticMergeDropsEqualMoveAfterConflictedMove()
+        {
+            string b = "class B\n{\n    int K() { return 0; }\n";
+            string m1 = "    int M1() { return 1; }\n";
+            string m2 = "    int M2() { return 2; }\n";
+            string m3 = "    int M3() { return 3; }\n";
+            string m4 = "    int M4() { return 4; }\n";
+
+            // M1 is reordered on one side and moved to B on the other; both sides move M3 to B.
+            SemanticMergeSource mergeSource = new SemanticMergeSource(
+                AutomaticSemanticMerge.BuildContributors(
+                    Write("base.cs", "class A\n{\n" + m1 + m2 + m3 + m4 + "}\n" + b + "}\n"),
+                    Write("src.cs", "class A\n{\n" + m2 + m4 + m1 + "}\n" + b + m3 + "}\n"),
+                    Write("dst.cs", "class A\n{\n" + m2 + m4 + "}\n" + b + m3 + m1 + "}\n")),
+                SemanticParserCache.GetSemanticParser(new LanguageInfo(Language.CSharp, ".cs")));
+
+            SemanticMergeResult result = AutomaticSemanticMerge.CalculateMerge(
+                mergeSource, true, new TextComparer.Settings(4, true),
+                FormatterFactory.GetFormatter(Language.CSharp));
+
+            Conflict conflict = Assert.Single(result.DivergentMoved);
+            Assert.Equal("M1", conflict.SrcDiff.Declaration.Identifier);
+        }
+
+        [Fact]
+        public void SemanticDiffKeepsFileChangeAfterManualUnmatch()
+        {
+            IParser parser = SemanticParserCache.GetSemanticParser(new LanguageInfo(Language.CSharp, ".cs"));
+            DiffTree diffTree = new DiffTree(
+                parser.Parse("class C\n{\n    int Old() { return 1; }\n}\n"),
+                parser.Parse("class C\n{\n    int New() { return 1; }\n}\n// end\n"),
+                new TextComparer.Settings(4, true), FormatterFactory.GetFormatter(Language.CSharp));
+            diffTree.Diff();
+
+            DiffMoved renamed = Assert.IsType<DiffMoved>(Assert.Single(
+                diffTree.Differences.Differences, d => d is DiffMoved));
+            diffTree.ManualUnmatch(renamed.BaseDeclaration, renamed.Declaration, renamed.ParentId);
+
+            Assert.Single(diffTree.Differences.Modified, d => d.Declaration is FileDeclaration);
+        }
+
         void AssertTextMergeConflicts(string extension, string baseCode, string srcCode, string dstCode)
         {
             Assert.False(Automatic3WayMerge.Merge(

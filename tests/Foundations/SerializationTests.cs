@@ -1,6 +1,7 @@
 using System.IO;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Merge;
 using Codice.CM.Common.Serialization;
 using Xunit;
 
@@ -48,6 +49,37 @@ namespace Tests.Foundations
 
             Assert.Throws<PlasticBinaryReader.EofException>(
                 () => SerializedObjectManager.DeserializeChildItem(reader));
+        }
+
+        [Fact]
+        public void RevisionMergesWithAnEmptyLinkCanBeSentAgain()
+        {
+            RevisionMerge merge = new RevisionMerge();
+            merge.SrcRevId = 5;
+            merge.DstRevId = 6;
+            merge.Type = MergeChangeType.Merged;
+            merge.Link = new MergeLinkRealizationInfo();
+
+            SerializedRevisionMerges received =
+                SendRevisionMerges(new SerializedRevisionMerges(new RevisionMerge[] { merge }));
+            SerializedRevisionMerges forwarded = SendRevisionMerges(received);
+
+            RevisionMerge result = Assert.Single(forwarded.Data);
+            Assert.Equal(6, result.DstRevId);
+            Assert.Null(result.Link);
+        }
+
+        static SerializedRevisionMerges SendRevisionMerges(SerializedRevisionMerges merges)
+        {
+            MemoryStream stream = new MemoryStream();
+            PlasticBinaryWriter writer = new PlasticBinaryWriter(stream);
+            merges.Serialize(writer);
+            writer.Flush();
+
+            stream.Position = 0;
+            SerializedRevisionMerges result = new SerializedRevisionMerges(null);
+            result.Deserialize(new PlasticBinaryReader(stream));
+            return result;
         }
     }
 }

@@ -258,6 +258,27 @@ namespace Tests.Server
         }
 
         [Fact]
+        public void MergingAclsLeavesTheMergedAclsUnchanged()
+        {
+            SEID user = new SEID(TestServer.OTHER, false);
+            Acl readAcl = new Acl();
+            readAcl.Entries = new AclEntry[] { new AclEntry() };
+            readAcl.Entries[0].Seid = user;
+            readAcl.Entries[0].Perm.Grant(Permissions.read);
+            Acl changeAcl = new Acl();
+            changeAcl.Entries = new AclEntry[] { new AclEntry() };
+            changeAcl.Entries[0].Seid = user;
+            changeAcl.Entries[0].Perm.Grant(Permissions.change);
+
+            Acl result = new Acl();
+            result.Merge(readAcl);
+            result.Merge(changeAcl);
+
+            Assert.Equal(Permissions.read | Permissions.change, result.Entries[0].Perm.Granted);
+            Assert.Equal(Permissions.read, readAcl.Entries[0].Perm.Granted);
+        }
+
+        [Fact]
         public void RenameUnlinkAndDeleteLink()
         {
             using (TestServer server = new TestServer())
@@ -267,6 +288,37 @@ namespace Tests.Server
                 long mainId = branches.GetMainBranch(rep.Id).Id;
 
                 CheckLinkJobs(server, rep.Id, mainId, branches.CreateBranch(NewBranch(rep, mainId, "task")).Id);
+            }
+        }
+
+        /// <summary>
+        /// LIKE takes an opening bracket with no closing one as the character itself.
+        /// </summary>
+        [Fact]
+        public void FindBranchesByCommentLikeWithAnUnclosedBracket()
+        {
+            using (TestServer server = new TestServer())
+            {
+                RepositoryInfo rep = server.CreateRepository("findlike");
+                IBranchHandler branches = server.Get<IBranchHandler>("BranchHandler");
+                IAttributeHandler attributes = server.Get<IAttributeHandler>("AttributeHandler");
+                long mainId = branches.GetMainBranch(rep.Id).Id;
+                BranchInfo wip = NewBranch(rep, mainId, "wip");
+                wip.Comment = "[wip first";
+                wip = branches.CreateBranch(wip);
+                branches.CreateBranch(NewBranch(rep, mainId, "done"));
+
+                string text = "find branch where comment like '[wip%'";
+                QueryParser parser = new QueryParser(new CommonTokenStream(
+                    new QueryLexer(new ANTLRStringStream(text))));
+                Query query = parser.query();
+                QuerySemanticManager.DoSemanticAnalysis(query, text, null, null);
+                QuerySemanticManager.DoResolutionBasedInRepositoryInfo(
+                    query, text, new AttributeNames(rep.Id, attributes), new AttributeNames(rep.Id, attributes));
+
+                IList found = (IList)server.Get<IItemHandler>("ItemHandler").ExecuteSimpleQuery(rep.Id, query);
+
+                Assert.Equal(wip.Id, Assert.Single(found.Cast<BranchInfo>()).Id);
             }
         }
 
@@ -294,6 +346,29 @@ namespace Tests.Server
 
             links.DeleteLink(repId, link.Id);
             Assert.DoesNotContain(links.GetLinkList(repId), l => l.Id == link.Id);
+        }
+
+        [Fact]
+        public void FindBranchWhoseNameStartsWithListAmongTwoConditions()
+        {
+            using (TestServer server = new TestServer())
+            {
+                RepositoryInfo rep = server.CreateRepository("findlist");
+                IBranchHandler branches = server.Get<IBranchHandler>("BranchHandler");
+                long mainId = branches.GetMainBranch(rep.Id).Id;
+                BranchInfo listing = branches.CreateBranch(NewBranch(rep, mainId, "listing"));
+                branches.CreateBranch(NewBranch(rep, mainId, "other"));
+
+                string text = "find branch where name = 'listing' or name = 'none'";
+                QueryParser parser = new QueryParser(new CommonTokenStream(
+                    new QueryLexer(new ANTLRStringStream(text))));
+                Query query = parser.query();
+                QuerySemanticManager.DoSemanticAnalysis(query, text, null, null);
+
+                IList found = (IList)server.Get<IItemHandler>("ItemHandler").ExecuteSimpleQuery(rep.Id, query);
+
+                Assert.Equal(listing.Id, Assert.Single(found.Cast<BranchInfo>()).Id);
+            }
         }
 
         /// <summary>
@@ -337,6 +412,71 @@ namespace Tests.Server
             result.RepId = rep.Id;
             result.ParentBranch = parentId;
             return result;
+        }
+
+        [Fact]
+        public void DeleteBranchNeedsTheRmPermission()
+        {
+            using (TestServer server = new TestServer())
+            {
+                RepositoryInfo rep = server.CreateRepository("rmbranch");
+                IBranchHandler branches = server.Get<IBranchHandler>("BranchHandler");
+                long mainId = branches.GetMainBranch(rep.Id).Id;
+                BranchInfo task = branches.CreateBranch(NewBranch(rep, mainId, "task"));
+
+                server.Get<ISecurityHandler>("SecurityHandler").SetPermissions(
+                    rep, new SEID(TestServer.OTHER, false), Permissions.NO_PERMISSIONS,
+                    Permissions.rm, Permissions.NO_PERMISSIONS, Permissions.NO_PERMISSIONS);
+
+                server.SetUser(TestServer.OTHER);
+                Assert.ThrowsAny<CmException>(() => branches.DeleteBranch(rep.Id, task.Id));
+
+                server.SetUser(TestServer.OWNER);
+                branches.DeleteBranch(rep.Id, task.Id);
+            }
+        }
+
+        [Fact]
+        public void EditOfAnOutdatedReviewCommentIsRefused()
+        {
+            using (TestServer server = new TestServer())
+            {
+                RepositoryInfo rep = server.CreateRepository("comments");
+                IReviewHandler reviews = server.Get<IReviewHandler>("ReviewHandler");
+                BranchInfo main = server.Get<IBranchHandler>("BranchHandler").GetMainBranch(rep.Id);
+
+                ReviewInfo info = new ReviewInfo();
+                info.Title = "review main";
+                info.TargetId = main.Id;
+                info.TargetType = ObjectType.Branch;
+                ReviewInfo review = reviews.CreateReview(rep.Id, info);
+
+                ReviewCommentInfo comment = new ReviewCommentInfo();
+                comment.ReviewId = review.Id;
+                comment.Comment = "first";
+                long commentId = reviews.CreateComment(rep.Id, comment).Id;
+
+                // Read as the find command reads it, with the stored time stamp.
+                string text = "find reviewcomment where id = " + commentId;
+                QueryParser parser = new QueryParser(new CommonTokenStream(
+                    new QueryLexer(new ANTLRStringStream(text))));
+                Query query = parser.query();
+                QuerySemanticManager.DoSemanticAnalysis(query, text, null, null);
+                ReviewCommentInfo read = Assert.Single(((IList)server.Get<IItemHandler>("ItemHandler")
+                    .ExecuteSimpleQuery(rep.Id, query)).Cast<ReviewCommentInfo>());
+
+                // Stored times have whole-second precision, so the edit must come a second later.
+                System.Threading.Thread.Sleep(1100);
+                read.Comment = "second";
+                ReviewCommentInfo edited = reviews.EditComment(rep.Id, read);
+
+                read.Comment = "stale";
+                CmException error = Assert.ThrowsAny<CmException>(() => reviews.EditComment(rep.Id, read));
+                Assert.Equal("COMMENT_OUT_OF_DATE", error.KeyMessage);
+
+                edited.Comment = "third";
+                reviews.EditComment(rep.Id, edited);
+            }
         }
     }
 }

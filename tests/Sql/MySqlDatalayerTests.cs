@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 using Codice.CM.Common;
 using Codice.CM.Data;
@@ -244,6 +246,106 @@ namespace Tests.Sql
             finally
             {
                 mServer.UseDatabases(mServer.Suffix);
+            }
+        }
+
+        [Fact]
+        public void TheRepositoryGuidIsReadFromTheRepositoryDatabase()
+        {
+            ExecuteServerTransactedCall.Run(() =>
+            {
+                Assert.Equal(
+                    RepositoryQueryFactory.Get().GetRepositoryInfo(mRepId).GUID,
+                    RepositoryQueryFactory.Get().GetRepositoryGuid(mRepId));
+            });
+        }
+
+        [Fact]
+        public void AllModulesAreLoadedWhenOneWasMovedUnderAModuleCreatedLater()
+        {
+            // Module 1 was moved under module 3, and module 2 sits between them.
+            System.Collections.Generic.List<Repository> all =
+                new System.Collections.Generic.List<Repository>
+                {
+                    BuildRepository(0, 0, "sqltest"),
+                    BuildRepository(1, 3, "moved"),
+                    BuildRepository(2, 0, "other"),
+                    BuildRepository(3, 0, "later"),
+                };
+
+            RepositoryCache cache = RepositoryCache.CreateRepositoryCacheForTesting();
+            cache.AddAllRepositories(all);
+
+            Assert.NotNull(cache.FindRepositoryByName("sqltest/later/moved"));
+            Assert.NotNull(cache.FindRepositoryByName("sqltest/other"));
+        }
+
+        static Repository BuildRepository(uint moduleId, uint parentModuleId, string name)
+        {
+            Repository rep = new Repository();
+            rep.ObjId = 1;
+            rep.ModuleId = moduleId;
+            rep.ParentModuleId = parentModuleId;
+            rep.Name = name;
+            return rep;
+        }
+
+        [Fact]
+        public void AReviewQueryWithANegatedAssigneeLeavesOutTheReviewsOfThatAssignee()
+        {
+            long mine = 0;
+            long other = 0;
+            ExecuteServerTransactedCall.Run(() =>
+            {
+                mine = DataStoreFactory.Get().CreateReview(
+                    mRepId, -1, "mine", 1, 0, mOwner, (int)ObjectType.Branch,
+                    DateTime.Now, -1, Guid.Empty, mOwner);
+                other = DataStoreFactory.Get().CreateReview(
+                    mRepId, -1, "other", 1, 0, new SEID("other"), (int)ObjectType.Branch,
+                    DateTime.Now, -1, Guid.Empty, mOwner);
+            });
+
+            // As "find review where not assignee = 'tester'" reaches the datalayer.
+            Predicate assignee = new Predicate("assignee", "=", mOwner.Data, null);
+            assignee.FieldType = EnumQueryAttributeType.ReviewAssignee;
+            assignee.IsNegated = true;
+            Query query = new Query();
+            query.ObjectType = EnumQueryObjectType.Review;
+            query.ObjectName = "review";
+            query.Conditions = assignee;
+
+            ExecuteServerTransactedCall.Run(() =>
+            {
+                List<long> found = DataQueryFactory.Get().GetObjectsForRepositoryQuery(
+                    mRepId, query).Cast<ReviewInfo>().Select(r => r.Id).ToList();
+                Assert.Contains(other, found);
+                Assert.DoesNotContain(mine, found);
+            });
+        }
+
+        [Fact]
+        public void ARepositoryThatStaysUnreachableEndsUpAsNotUpgraded()
+        {
+            // A repository listed in the repositories database whose own database is missing.
+            RepId unreachable = new RepId { Id = 999, ModuleId = 0 };
+            mServer.Execute("repositories",
+                "INSERT INTO repository (iobjid, imoduleid, fidparentmodule, sname) " +
+                "VALUES (999, 0, 0, 'unreachable')");
+            try
+            {
+                Datalayer.Reload();
+
+                // As the server's start does, the passes are repeated while some are asked for.
+                int passes = 1;
+                while (!UpgradeManagerFactory.Get().UpgradeRepositories())
+                    Assert.True(++passes < 10);
+
+                Assert.False(UpgradeManagerFactory.Get().IsRepositoryUpgraded(unreachable));
+            }
+            finally
+            {
+                mServer.Execute("repositories", "DELETE FROM repository WHERE iobjid = 999");
+                Datalayer.Reload();
             }
         }
 
