@@ -10,10 +10,7 @@ namespace Codice.CM.Common.Zlib.Unix
             Marshal.SizeOf(Type.GetType("System.IntPtr")) == 8;
 
         [DllImport(LibName, EntryPoint = "zlibVersion")]
-        private static extern string zlibVersion();
-
-        [DllImport(LibName, EntryPoint = "zlibVersion")]
-        private static extern IntPtr zlibVersionPtr();
+        private static extern IntPtr zlibVersion();
 
         [DllImport(LibName, EntryPoint = "compress")]
         private static extern ZLibError compress64(byte[] dest, ref Int64 destLength, byte[] source, Int64 sourceLength);
@@ -45,7 +42,7 @@ namespace Codice.CM.Common.Zlib.Unix
 
         public string ZlibVersion()
         {
-            return Marshal.PtrToStringAnsi(zlibVersionPtr());
+            return Marshal.PtrToStringAnsi(zlibVersion());
         }
 
         public ZLibError Compress(byte[] dest, ref int destLength, byte[] source, int sourceLength)

@@ -12,10 +12,7 @@ namespace Codice.CM.Common.Zlib.Win
     public class ZLibWin32 : IZLibCompression
     {
         [DllImport("zlib", EntryPoint = "zlibVersion")]
-        static extern string zlibVersion();
-
-        [DllImport("zlib", EntryPoint = "zlibVersion")]
-        static extern IntPtr zlibVersionPtr();
+        static extern IntPtr zlibVersion();
 
         [DllImport("zlib", EntryPoint = "compress")]
         static extern ZLibError compress(
@@ -44,7 +41,7 @@ namespace Codice.CM.Common.Zlib.Win
 
         public string ZlibVersion()
         {
-            return Marshal.PtrToStringAnsi(zlibVersionPtr());
+            return Marshal.PtrToStringAnsi(zlibVersion());
         }
 
         public ZLibError Compress(
@@ -79,10 +76,7 @@ namespace Codice.CM.Common.Zlib.Win
     public class ZLibWin64 : IZLibCompression
     {
         [DllImport("zlib64", EntryPoint = "zlibVersion")]
-        static extern string zlibVersion();
-
-        [DllImport("zlib64", EntryPoint = "zlibVersion")]
-        static extern IntPtr zlibVersionPtr();
+        static extern IntPtr zlibVersion();
 
         [DllImport("zlib64", EntryPoint = "compress")]
         static extern ZLibError compress(
@@ -111,7 +105,7 @@ namespace Codice.CM.Common.Zlib.Win
 
         public string ZlibVersion()
         {
-            return Marshal.PtrToStringAnsi(zlibVersionPtr());
+            return Marshal.PtrToStringAnsi(zlibVersion());
         }
 
         public ZLibError Compress(
