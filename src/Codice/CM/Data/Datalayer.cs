@@ -46,16 +46,24 @@ namespace Codice.CM.Data
             // datalayer when it starts and releases it when it ends.
             if (ServerConf.Get().UseNewDatalayerPerCall())
             {
-                ConnectionConfig config = ConnectionConfig.InitializeFromDefaultFile();
-                mSqlDatalayerAzure = new SqlDatalayerAzure(config);
-                ExecuteServerTransactedCall.SetBeginRunDelegate(
-                    mSqlDatalayerAzure.CreateSqlDatalayerForThisThread);
-                ExecuteServerTransactedCall.SetEndRunDelegate(
-                    mSqlDatalayerAzure.CleanSqlDatalayerForThisThread);
+                InitializeSqlDatalayerPerCall(ConnectionConfig.InitializeFromDefaultFile());
                 return;
             }
 
             mSqlDatalayer = SqlDatalayer.InitializeFromDefaultDbConf();
+        }
+
+        /// <summary>
+        /// Each transacted server call creates the calling thread's datalayer when it starts and
+        /// releases it when it ends.
+        /// </summary>
+        static void InitializeSqlDatalayerPerCall(ConnectionConfig config)
+        {
+            mSqlDatalayerAzure = new SqlDatalayerAzure(config);
+            ExecuteServerTransactedCall.SetBeginRunDelegate(
+                mSqlDatalayerAzure.CreateSqlDatalayerForThisThread);
+            ExecuteServerTransactedCall.SetEndRunDelegate(
+                mSqlDatalayerAzure.CleanSqlDatalayerForThisThread);
         }
 
         /// <summary>
@@ -136,13 +144,7 @@ namespace Codice.CM.Data
                 if (ServerConf.Get().UseNewDatalayerPerCall())
                 {
                     if (mSqlDatalayerAzure == null)
-                    {
-                        mSqlDatalayerAzure = new SqlDatalayerAzure(newConnConfig);
-                        ExecuteServerTransactedCall.SetBeginRunDelegate(
-                            mSqlDatalayerAzure.CreateSqlDatalayerForThisThread);
-                        ExecuteServerTransactedCall.SetEndRunDelegate(
-                            mSqlDatalayerAzure.CleanSqlDatalayerForThisThread);
-                    }
+                        InitializeSqlDatalayerPerCall(newConnConfig);
                     return;
                 }
 
