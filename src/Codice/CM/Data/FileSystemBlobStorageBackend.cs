@@ -72,14 +72,7 @@ namespace Codice.CM.Data
                     fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
                 byte[] data = new byte[fs.Length];
                 // The length is cast to int, so files of 2 GB or more are not supported here.
-                int offset = 0;
-                while (offset < data.Length)
-                {
-                    int read = fs.Read(data, offset, data.Length - offset);
-                    if (read == 0)
-                        break;
-                    offset += read;
-                }
+                fs.ReadAtLeast(data, data.Length, false);
                 return data;
             }
             finally
