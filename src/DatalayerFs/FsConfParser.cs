@@ -633,10 +633,14 @@ namespace DatalayerFs
 
         /// <summary>
         /// Integer division drops partial gigabytes. For example, 1610612736 bytes (1.5 GB) gives
-        /// 1.
+        /// 1. The unlimited size, Int64.MaxValue, gives 0, which GetBlobDataSize reads back as
+        /// unlimited.
         /// </summary>
         public static int BytesToGigabytes(long byteSize)
         {
+            if (byteSize == Int64.MaxValue)
+                return 0;
+
             return Convert.ToInt32(byteSize / GIGABYTE_SIZE);
         }
 
