@@ -237,7 +237,8 @@ namespace DatalayerFs
                 UnixFileSystemInfo.GetFileSystemEntry(path).IsSymbolicLink)
             {
                 UnixSymbolicLinkInfo symlink = new UnixSymbolicLinkInfo(path);
-                return new FileInfo(symlink.ContentsPath).Length;
+                return new FileInfo(Path.Combine(
+                    Path.GetDirectoryName(path), symlink.ContentsPath)).Length;
             }
 
             return new FileInfo(path).Length;
