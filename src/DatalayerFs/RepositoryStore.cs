@@ -275,8 +275,8 @@ namespace DatalayerFs
 
         /// <summary>
         /// Skips any id from the sequence whose metadata directory already exists on disk, so a new
-        /// repository never reuses storage left behind on disk. The existence check always uses
-        /// organization 0, whatever organization the repository belongs to.
+        /// repository never reuses storage left behind on disk. The existence check uses the
+        /// organization the repository belongs to.
         /// </summary>
         Codice.CM.Common.RepId GetNewRepId()
         {
@@ -285,7 +285,8 @@ namespace DatalayerFs
             do
             {
                 newRepId = new Codice.CM.Common.RepId((uint)mSequences.GetNextRepositoriesObjectId());
-            } while (ExistsRepositoryStorage(0, newRepId));
+            } while (ExistsRepositoryStorage(
+                Organizations.GetOrganizationId(mGetOrganizationId), newRepId));
 
             return newRepId;
         }
@@ -685,6 +686,9 @@ namespace DatalayerFs
 
             RepositoryRow parentRepo = RepositoryQuery.GetRepositoryByName(
                 orgId, newRname.GetParentRepo(), mStorageFiles);
+
+            if (RepositoryRow.IsEmpty(ref parentRepo))
+                throw new CmException("PARENT_REPOSITORY_DOES_NOT_EXIST");
 
             RepositoryWriter.RenameModule(repId, parentRepo.ModuleId,
                 newRname.ModuleName, reposFile);
