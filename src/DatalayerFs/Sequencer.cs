@@ -186,8 +186,14 @@ namespace DatalayerFs
                 int cachedId;
 
                 // Keeps the sequence from going backwards: a cached next id above csetId stays.
-                // With nothing cached, the stored value is overwritten even if it is larger.
-                if (mChangesetIds.TryGetValue(key, out cachedId) && (cachedId > csetId))
+                // With nothing cached, the stored value is read and cached first.
+                if (!mChangesetIds.TryGetValue(key, out cachedId))
+                {
+                    cachedId = ReadId(mStorageFiles.GetRepositoryChangesetIdFile(orgId, repId));
+                    mChangesetIds.Add(key, cachedId);
+                }
+
+                if (cachedId > csetId)
                     return;
 
                 mChangesetIds[key] = csetId + 1;
