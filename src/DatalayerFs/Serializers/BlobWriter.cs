@@ -123,9 +123,10 @@ namespace DatalayerFs.Serializers
 
                     int itemSize = BlobRow.StructFixedSize + dataWriter.GetDataSize(ref item);
                     // An item that would cross the file-size limit starts a new numbered file. An
-                    // item larger than a whole file would make this loop keep opening new files
-                    // without end.
-                    while (writer.Position + itemSize > storageFiles.BlobDataFileSize)
+                    // item larger than a whole file is written on its own, right after the header
+                    // of an empty file.
+                    while (writer.Position > LockedStorageFile.DATA_OFFSET &&
+                        writer.Position + itemSize > storageFiles.BlobDataFileSize)
                     {
                         file.CommitForAppend(writer);
                         // Set to null so the catch does not roll back a writer that has already
