@@ -328,6 +328,7 @@ namespace DatalayerFs.Serializers.Cleaning
             {
                 srcReviews.Close();
                 dstReviews.Close();
+                srcUsers.Close();
                 dstUsers.Close();
             }
 
