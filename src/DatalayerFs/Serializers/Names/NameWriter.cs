@@ -49,17 +49,22 @@ namespace DatalayerFs.Serializers.Names
 
             try
             {
+                List<KeyValuePair<string, uint>> pending = new List<KeyValuePair<string, uint>>();
+
                 foreach (string name in names)
                 {
                     if (namesCache.ContainsDirectKey(name))
                         continue;
 
-                    // The cache is updated before the commit, so after a rollback it may hold
-                    // offsets that were never committed.
-                    namesCache.Set(name, (uint)WriteName(name, writer));
+                    // The cache is updated only after the commit, so after a rollback it holds
+                    // no offsets that were never committed.
+                    pending.Add(new KeyValuePair<string, uint>(name, (uint)WriteName(name, writer)));
                 }
 
                 file.CommitForAppend(writer);
+
+                foreach (KeyValuePair<string, uint> entry in pending)
+                    namesCache.Set(entry.Key, entry.Value);
             }
             catch
             {
