@@ -77,10 +77,9 @@ namespace DatalayerFs
             string fileName = string.Format(
                 BACKUP_SCHEDULE_FILE, utcDate);
 
-            // GetBackupScheduleFolder returns a path already rooted at mBasePath. Path.Combine
-            // discards earlier parts when a later one is rooted, so the result does not repeat the
-            // base path when mBasePath is absolute.
-            return Path.Combine(mBasePath, GetBackupScheduleFolder(), fileName);
+            // GetBackupScheduleFolder returns a path already rooted at mBasePath, so only the
+            // file name is appended and the base path is not repeated.
+            return Path.Combine(GetBackupScheduleFolder(), fileName);
         }
 
         internal string GetBackupScheduleFolder()
