@@ -113,11 +113,12 @@ namespace DatalayerFs.Upgrades
                 }
 
                 // The replace is committed only after every row was written. Any exception instead
-                // rolls the source back, and it is not rethrown.
+                // rolls the source back, and it is then rethrown.
                 srcFile.CommitForReplace(dstFile.FilePath, COMMENTS_OBSOLETE_EXTENSION);
             } catch
             {
                 srcFile.RollbackForReplace();
+                throw;
             }
         }
 
