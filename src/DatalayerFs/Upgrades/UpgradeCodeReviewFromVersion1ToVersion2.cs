@@ -88,7 +88,7 @@ namespace DatalayerFs.Upgrades
         /// <summary>
         /// Maps the source for replacement, writes every converted row, then swaps the upgraded
         /// file in and keeps the old one with a ".v1" suffix. Any exception rolls the replacement
-        /// back and is not rethrown here.
+        /// back and is then rethrown.
         /// </summary>
         unsafe static void UpgradeReviewFile(
             StandardPerfMemoryMappedFile srcReviewFile,
@@ -141,6 +141,7 @@ namespace DatalayerFs.Upgrades
             catch
             {
                 srcReviewFile.RollbackForReplace();
+                throw;
             }
         }
 
