@@ -134,10 +134,18 @@ namespace DatalayerFs.WritingActivity
                     // falls through to the periodic save.
                     if (Monitor.Wait(mSyncLock, DUMP_INTERVAL_MILLISECONDS))
                     {
-                        lock (mWriteLock)
+                        try
                         {
-                            DumpWritingActivityToStorage(
-                                mWritingActivity.GetWritingActivity(), mStorageFiles);
+                            lock (mWriteLock)
+                            {
+                                DumpWritingActivityToStorage(
+                                    mWritingActivity.GetWritingActivity(), mStorageFiles);
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            mLog.ErrorFormat("Error adding write activity: {0}", ex.Message);
+                            mLog.DebugFormat("Stacktrace: {0}{1}", Environment.NewLine, ex.StackTrace);
                         }
 
                         mLog.Info("Thread finishing");
