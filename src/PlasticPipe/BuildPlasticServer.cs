@@ -51,6 +51,17 @@ namespace PlasticPipe
                 }
             }
 
+            internal void Clear()
+            {
+                if (mCachedServers == null)
+                    return;
+
+                lock (mCachedServers)
+                {
+                    mCachedServers.Clear();
+                }
+            }
+
             public void DisableForTesting()
             {
                 mCachedServers = null;
@@ -72,6 +83,7 @@ namespace PlasticPipe
         public void SetAlternativeCloudServer(string alternativeCloudServerUrl)
         {
             mAlternativeCloudServer = FromString(alternativeCloudServerUrl);
+            mPlasticServerCache.Clear();
         }
 
         PlasticServerCache mPlasticServerCache = new PlasticServerCache();
@@ -179,7 +191,7 @@ namespace PlasticPipe
             bIsCloud = false;
             bIsLocalOnly = false;
 
-            if (serverPartWithoutOrg.StartsWith(TUBE_PREFIX))
+            if (serverPartWithoutOrg.StartsWith(TUBE_PREFIX + ":"))
             {
                 ParseTube(serverPartWithoutOrg, out host, out port, out bIsTube);
             }
