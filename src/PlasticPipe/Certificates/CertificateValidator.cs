@@ -226,6 +226,13 @@ namespace PlasticPipe.Certificates
 
                 return false;
             }
+            catch (System.Security.Cryptography.CryptographicException e)
+            {
+                ValidatorLogger.Log.DebugFormat(
+                    "IsCertificateInstalled. The store '{0}' at '{1}' cannot be open. Error: {2}",
+                    store.Name, store.Location, e.Message);
+                return false;
+            }
             finally
             {
                 store.Close();
