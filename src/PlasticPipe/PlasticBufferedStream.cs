@@ -720,6 +720,10 @@ namespace PlasticPipe
         /// </summary>
         void FillBufferForFastDeserialization(int required)
         {
+            // Pending writes are flushed first because the refill overwrites the shared buffer.
+            if (mWritePos > 0)
+                FlushWrite();
+
             mReadPos = mReadLen = 0;
 
             while (mReadLen < required)
