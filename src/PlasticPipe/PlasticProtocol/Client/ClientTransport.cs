@@ -463,7 +463,7 @@ namespace PlasticPipe.PlasticProtocol.Client
         mLog.ErrorFormat("Exception obtaining connection to {0}. {1}", plasticServer.OriginalUrl, e.Message);
 
         // conn is still null whenever GetConnection throws, because the out value is never
-        // assigned. This check therefore never cancels anything.
+        // assigned. GetConnection cancels a new connection whose setup failed.
         if (conn != null)
           conn.Cancel();
 
@@ -738,12 +738,20 @@ namespace PlasticPipe.PlasticProtocol.Client
         return conn;
       }
 
-      if (UseSsl(plasticServer))
-        StartSslConnection(plasticServer, bRetryWriteMethod,
-            lz4BufferPool, connTimeoutMillisec, resolveCloudServer, ref conn);
-      else
-        CapabilityNegotiation.Negotiate(
-            plasticServer, conn, bRetryWriteMethod, lz4BufferPool);
+      try
+      {
+        if (UseSsl(plasticServer))
+          StartSslConnection(plasticServer, bRetryWriteMethod,
+              lz4BufferPool, connTimeoutMillisec, resolveCloudServer, ref conn);
+        else
+          CapabilityNegotiation.Negotiate(
+              plasticServer, conn, bRetryWriteMethod, lz4BufferPool);
+      }
+      catch
+      {
+        conn.Cancel();
+        throw;
+      }
 
       bIsNewlyCreated = true;
       return conn;

@@ -349,6 +349,10 @@ namespace PlasticPipe.PlasticProtocol.Client
 
             void IClientConnection.Cancel()
             {
+                // A second Cancel must not count the connection out of the pool twice.
+                if (mCanceled)
+                    return;
+
                 // The pool is notified before the flag is set; Release called in between would
                 // still reach the pool.
                 mPool.CancelConnection(this);
