@@ -47,6 +47,18 @@ namespace PlasticPipe.PlasticProtocol.Lz4
 
         public override void Write(byte[] buffer, int offset, int count)
         {
+            if (count > MAX_CHUNK_SIZE)
+            {
+                while (count > 0)
+                {
+                    int chunkCount = Math.Min(count, MAX_CHUNK_SIZE);
+                    Write(buffer, offset, chunkCount);
+                    offset += chunkCount;
+                    count -= chunkCount;
+                }
+                return;
+            }
+
             byte[] writeBuffer = mBufferPool.TakeBuffer(
                 count, CHUNK_ALIGNMENT);
 
