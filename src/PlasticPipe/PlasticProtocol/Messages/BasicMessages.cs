@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 
 using Codice.CM.Common.Serialization;
 using Codice.Utils;
@@ -268,10 +269,12 @@ namespace PlasticPipe.PlasticProtocol.Messages
                     Array.Resize(ref ByteArray, newSize);
                 }
 
-                // Each chunk is read into the current offset. The return value of Read is not
-                // checked.
-                reader.Read(ByteArray, offset, chunk);
-                offset += chunk;
+                // Each chunk is read into the current offset. Read may return fewer bytes, so the
+                // offset advances by the count it returns.
+                int read = reader.Read(ByteArray, offset, chunk);
+                if (read <= 0)
+                    throw new EndOfStreamException();
+                offset += read;
             }
         }
 
