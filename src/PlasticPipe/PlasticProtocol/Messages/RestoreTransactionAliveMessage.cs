@@ -13,7 +13,8 @@ namespace PlasticPipe.PlasticProtocol.Messages
         public void Serialize(PlasticBinaryWriter writer)
         {
             MethodVersion.Serialize(writer, Version);
-            writer.WriteInt32(TimeOut);
+            if (Version == 1)
+                writer.WriteInt32(TimeOut);
         }
 
         public void Deserialize(PlasticBinaryReader reader)
