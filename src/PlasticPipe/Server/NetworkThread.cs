@@ -19,10 +19,18 @@ namespace PlasticPipe.Server
         /// </summary>
         internal static void Enqueue(IConnectionFromClient conn)
         {
-            lock(Get().mConns)
+            while (true)
             {
-                Get().mConns.Enqueue(conn);
-                Monitor.Pulse(Get().mConns);
+                NetworkThread instance = Get();
+                lock(instance.mConns)
+                {
+                    if (instance.mbExit)
+                        continue;
+
+                    instance.mConns.Enqueue(conn);
+                    Monitor.Pulse(instance.mConns);
+                    return;
+                }
             }
         }
 
