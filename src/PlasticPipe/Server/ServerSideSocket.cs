@@ -130,11 +130,16 @@ namespace PlasticPipe.Server
 
             mIsClosed = true;
 
-            //Calling Shutdown before Close is a recommended best practice. However in case of posix systems this throws off the locking mechanism and leaves sockets dangling.
-            if (!PlatformIdentifier.IsWindows())
-                mSocket.Shutdown(SocketShutdown.Both);
-
-            mSocket.Close();
+            try
+            {
+                // As in GitTcpServer, Shutdown runs only off Windows; Close runs even when it throws.
+                if (!PlatformIdentifier.IsWindows())
+                    mSocket.Shutdown(SocketShutdown.Both);
+            }
+            finally
+            {
+                mSocket.Close();
+            }
         }
 
         long IServerSideSocket.GetSocketId()
