@@ -176,7 +176,11 @@ namespace SecurityManager
                 return;
 
             if (!PlasticPipe.Server.CallLog.IsTubeCall())
+            {
+                if (credentials.Mode == SEIDWorkingMode.TubeWorkingMode)
+                    throw new Exception("The TubeWorkingMode is only valid through PlasticTube calls.");
                 return;
+            }
 
             // Over a tube call, only tube-mode credentials are accepted.
             if (credentials.Mode != SEIDWorkingMode.TubeWorkingMode)
