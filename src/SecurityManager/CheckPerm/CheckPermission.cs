@@ -204,6 +204,8 @@ namespace SecurityManager.CheckPerm
             if (IsGitServerCall())
                 return;
 
+            CheckUserCanLogin(seid);
+
             Acl spAcl = GetAclForPath(sot, bIgnoreCase);
 
             // if no spAcl, check permissions on repo level
