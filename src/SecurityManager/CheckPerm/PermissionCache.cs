@@ -5,8 +5,8 @@ using Codice.CM.Common;
 namespace SecurityManager.CheckPerm
 {
     /// <summary>
-    /// Caches effective permissions in three levels: repository, then object id, then the hash code
-    /// of the SEID. All reads and writes go through mSyncLock.
+    /// Caches effective permissions in three levels: repository, then object id, then the SEID.
+    /// All reads and writes go through mSyncLock.
     /// </summary>
     public class PermissionCache : Codice.CM.Server.IBaseCache
     {
@@ -14,7 +14,7 @@ namespace SecurityManager.CheckPerm
 
         private readonly object mSyncLock = new object();
 
-        private readonly Dictionary<RepId, Dictionary<long, Dictionary<int, Permission>>> mDatabasesCache;
+        private readonly Dictionary<RepId, Dictionary<long, Dictionary<SEID, Permission>>> mDatabasesCache;
 
         private static readonly int PERMISSION_CACHE_NAME = Codice.CM.Server.CacheManager.GetNextCacheId();
         /// <summary>
@@ -25,7 +25,7 @@ namespace SecurityManager.CheckPerm
 
         private PermissionCache(Codice.CM.Server.MultiInstanceResetControlFile controlFile)
         {
-            mDatabasesCache = new Dictionary<RepId, Dictionary<long, Dictionary<int, Permission>>>();
+            mDatabasesCache = new Dictionary<RepId, Dictionary<long, Dictionary<SEID, Permission>>>();
             mMultiInstanceControlFile = controlFile;
         }
 
@@ -119,7 +119,7 @@ namespace SecurityManager.CheckPerm
                 if (mMultiInstanceControlFile != null)
                     mMultiInstanceControlFile.NotifyReset();
 
-                Dictionary<long, Dictionary<int, Permission>> dbCache;
+                Dictionary<long, Dictionary<SEID, Permission>> dbCache;
                 // Only the per-object maps are emptied. The repository key stays in
                 // mDatabasesCache, which the submodule scan below relies on.
                 if (mDatabasesCache.TryGetValue(repId, out dbCache))
@@ -211,7 +211,7 @@ namespace SecurityManager.CheckPerm
 
             lock (mSyncLock)
             {
-                 foreach (Dictionary<long, Dictionary<int, Permission>> databaseCache
+                 foreach (Dictionary<long, Dictionary<SEID, Permission>> databaseCache
                      in mDatabasesCache.Values)
                  {
                      totalCount += databaseCache.Count;
@@ -266,7 +266,7 @@ namespace SecurityManager.CheckPerm
         /// </summary>
         void ClearAll()
         {
-            foreach (Dictionary<long, Dictionary<int, Permission>> dbCache in mDatabasesCache.Values)
+            foreach (Dictionary<long, Dictionary<SEID, Permission>> dbCache in mDatabasesCache.Values)
                 dbCache.Clear();
 
             if (mMultiInstanceControlFile == null)
@@ -276,56 +276,52 @@ namespace SecurityManager.CheckPerm
         }
 
         static Permission GetPermissionFromCache(
-            Dictionary<RepId, Dictionary<long, Dictionary<int, Permission>>> indexedCache,
+            Dictionary<RepId, Dictionary<long, Dictionary<SEID, Permission>>> indexedCache,
             RepId repId,
             long objId,
             SEID seid)
         {
-            Dictionary<long, Dictionary<int, Permission>> dbCache;
+            Dictionary<long, Dictionary<SEID, Permission>> dbCache;
 
             if (!indexedCache.TryGetValue(repId, out dbCache))
                 return null;
 
-            Dictionary<int, Permission> repCache;
+            Dictionary<SEID, Permission> repCache;
 
             if (!dbCache.TryGetValue(objId, out repCache))
                 return null;
 
-            // Entries are keyed by the SEID's hash code, not by the SEID itself. Two SEIDs with
-            // the same hash code share one slot.
-            int seidHashCode = seid.GetHashCode();
-
+            // Entries are keyed by the SEID itself, so two SEIDs with the same hash code keep
+            // separate slots.
             Permission permission;
 
-            if (repCache.TryGetValue(seidHashCode, out permission))
+            if (repCache.TryGetValue(seid, out permission))
                 return permission;
 
             return null;
         }
         static void AddPermissionToCache(
-            Dictionary<RepId, Dictionary<long, Dictionary<int, Permission>>> indexedCache,
+            Dictionary<RepId, Dictionary<long, Dictionary<SEID, Permission>>> indexedCache,
             RepId repId, long objId, SEID seid, Permission perm)
         {
-            Dictionary<long, Dictionary<int, Permission>> dbCache;
+            Dictionary<long, Dictionary<SEID, Permission>> dbCache;
 
             if (!indexedCache.TryGetValue(repId, out dbCache))
             {
-                dbCache = new Dictionary<long, Dictionary<int, Permission>>();
+                dbCache = new Dictionary<long, Dictionary<SEID, Permission>>();
                 indexedCache[repId] = dbCache;
             }
 
-            Dictionary<int, Permission> repCache;
+            Dictionary<SEID, Permission> repCache;
 
             if (!dbCache.TryGetValue(objId, out repCache))
             {
-                repCache = new Dictionary<int, Permission>();
+                repCache = new Dictionary<SEID, Permission>();
                 dbCache[objId] = repCache;
             }
 
-            int seidHashCode = seid.GetHashCode();
-
-            // Overwrites any earlier permission for the same SEID hash.
-            repCache[seidHashCode] = perm;
+            // Overwrites any earlier permission for the same SEID.
+            repCache[seid] = perm;
         }
 
         private static readonly Codice.LogWrapper.ILog mLog =
