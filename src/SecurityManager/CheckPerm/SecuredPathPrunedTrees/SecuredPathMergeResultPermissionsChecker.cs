@@ -208,11 +208,21 @@ namespace SecurityManager.CheckPerm.SecuredPathPrunedTrees
                 dstVisibilityChecker,
                 dstPrunedItemsIds);
 
-            // Dependencies are checked only against the destination checker, while the other apply
-            // lists use the source checker.
+            // Dependencies are checked against both the source and the destination checkers, while
+            // the other apply lists use the source checker.
+            CheckOperationsToApplyPermissions(
+                merges.AddDependencies,
+                srcVisibilityChecker,
+                dstPrunedItemsIds);
+
             CheckOperationsToApplyPermissions(
                 merges.AddDependencies,
                 dstVisibilityChecker,
+                dstPrunedItemsIds);
+
+            CheckOperationsToApplyPermissions(
+                merges.MoveDependencies,
+                srcVisibilityChecker,
                 dstPrunedItemsIds);
 
             CheckOperationsToApplyPermissions(
