@@ -58,9 +58,9 @@ namespace SecurityManager
 
                 AclInheritanceEntry[] inheritance = new AclInheritanceEntry[size + 1];
 
-                // When bClear is set, size is 0, so CopyTo into the one-slot array would throw if
-                // there were existing entries.
-                if (aclObj.Inheritance != null)
+                // When bClear is set, size is 0 and the existing entries are not copied into the
+                // one-slot array.
+                if (aclObj.Inheritance != null && !bClear)
                     aclObj.Inheritance.CopyTo(inheritance, 0);
 
                 inheritance[inheritance.Length - 1] = new AclInheritanceEntry();
