@@ -98,6 +98,8 @@ namespace SecurityManager
             Permissions overrideDenied,
             Acl parentAcl)
         {
+            mUser.CheckIsKnownSeid(seid);
+
             Acl acl = NewAcl(
                 sot,
                 seid,
