@@ -513,10 +513,13 @@ namespace SecurityManager
             if (securedPathInfo == null)
                 return;
 
-            // Deletion needs the same rights as editing: chgperm on every listed branch, or on the
-            // repository when none are listed.
-            if (!CheckSecuredPathEditionPermissions(repId, securedPathInfo.BrIds))
-                throw NewSecurityAclException(SotFromObjInfo.Get(securedPathInfo), "chgperm");
+            // Deletion needs the same rights as editing: chgperm on the secured path itself and on
+            // every listed branch, or on the repository when none are listed.
+            SOT sot = SotFromObjInfo.Get(securedPathInfo);
+
+            if (!CheckSecuredPathEditionPermissions(repId, securedPathInfo.BrIds)
+                || !CheckChgPermPermission(sot))
+                throw NewSecurityAclException(sot, "chgperm");
 
             DataStoreFactory.GetSecuredPathStore().DeleteSecuredPath(securedPathInfo);
         }
