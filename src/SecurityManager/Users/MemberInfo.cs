@@ -32,10 +32,12 @@ namespace SecurityManager.Users
 
     internal bool HasSameGroups(MemberInfo member)
     {
+      IList<SEID> groups;
       lock (this)
       {
-        return CheckSameGroups.AreSameGroups(mGroups, member);
+        groups = mGroups == null ? null : new List<SEID>(mGroups);
       }
+      return CheckSameGroups.AreSameGroups(groups, member);
     }
 
     internal SEID Seid
@@ -76,7 +78,7 @@ namespace SecurityManager.Users
 
         foreach (SEID group in groups)
         {
-          // Goes through ContainsGroup, which takes the other member's lock while this one's is
+          // Goes through ContainsGroup, which takes the other member's lock; this one's is not
           // held.
           if (!member.ContainsGroup(group))
             return false;
