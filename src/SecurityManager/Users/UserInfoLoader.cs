@@ -465,8 +465,11 @@ namespace SecurityManager.Users
 
                 MemberInfo result;
 
-                if (mCache.TryGetValue(seid, out result))
-                    return result;
+                lock (mCacheLock)
+                {
+                    if (mCache.TryGetValue(seid, out result))
+                        return result;
+                }
 
                 long tickCountBefore = Environment.TickCount;
                 mLog.DebugFormat("SEID {0} not found. Going to obtain it", seid.Data);
