@@ -31,9 +31,11 @@ namespace WebAdmin.Configuration.Controllers
         [ValidateAntiForgeryToken]
         public IActionResult Save(NetworkConfigurationModel model)
         {
-            // The model is cleaned before ModelState is checked, although binding has already
-            // produced the validation state.
+            // The model is cleaned and then validated again, so the validation state matches
+            // the rows that remain.
             NetworkConfiguration.CleanModel(model);
+            ModelState.Clear();
+            TryValidateModel(model);
 
             if (!ModelState.IsValid)
                 return View("Index", model);
