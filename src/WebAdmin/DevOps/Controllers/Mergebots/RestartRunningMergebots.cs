@@ -22,11 +22,12 @@ namespace WebAdmin.DevOps.Controllers.Mergebots
 
             foreach(var mergebot in configuredMergebots)
             {
-                // Stopped bots of this type are started too, not only the running ones.
+                // Only the running bots of this type are restarted.
                 if (runningMergebots.Contains(mergebot.Name))
+                {
                     Mergebot.Stop(mergebot.Name);
-
-                Mergebot.Start(mergebot.Name);
+                    Mergebot.Start(mergebot.Name);
+                }
             }
         }
     }
