@@ -33,9 +33,16 @@ namespace WebAdmin.DevOps.Controllers
 
         public IActionResult NewMergebotConfigSession()
         {
-            // Starts a new setup with the first stored mergebot type; when there are none the type
-            // name is empty.
-            return RedirectToAction("NewMergebot", new { mergebotTypeName = GetDefaultMergebotName() });
+            // Starts a new setup with the first stored mergebot type. When there is none, no type
+            // page can be redirected to, so the page is shown here without a form.
+            string mergebotTypeName = GetDefaultMergebotName();
+            if (string.IsNullOrEmpty(mergebotTypeName))
+            {
+                FillAvailableMergebotTypes(ViewData, mergebotTypeName);
+                return View("NewMergebot");
+            }
+
+            return RedirectToAction("NewMergebot", new { mergebotTypeName });
         }
 
         public IActionResult NewMergebot(string mergebotTypeName)
@@ -295,7 +302,7 @@ namespace WebAdmin.DevOps.Controllers
         {
             List<PlugDefinition> definitions = MergebotDefinitionStorage.LoadAllMergebots(DevopsStoragePath.Get());
 
-            // An empty name makes FillAvailableMergebotTypes fall back to the first type.
+            // An empty name means that no type is stored.
             if (definitions == null || definitions.Count == 0)
                 return string.Empty;
 
@@ -319,15 +326,15 @@ namespace WebAdmin.DevOps.Controllers
             }
 
             PlugDefinition selectedMergebotTypeDefinition = FindPlugDefinition.Find(selectedMergebotTypeName, definitions);
-            // An unknown or empty name selects the first type. This assumes at least one type
-            // exists; an empty list throws here.
-            if (selectedMergebotTypeDefinition == null)
+            // An unknown or empty name selects the first type. When no type exists, nothing is
+            // selected.
+            if (selectedMergebotTypeDefinition == null && definitions.Count > 0)
                 selectedMergebotTypeDefinition = definitions[0];
 
             viewData["AvailableMergebotTypeNames"] = mergebotTypeNames;
             viewData["AvailableMergebotTypeDisplayNames"] = mergebotTypeDisplayNames;
-            viewData["SelectedMergebotTypeName"] = selectedMergebotTypeDefinition.Name;
-            viewData["SelectedMergebotTypeDescription"] = selectedMergebotTypeDefinition.Description;
+            viewData["SelectedMergebotTypeName"] = selectedMergebotTypeDefinition?.Name ?? string.Empty;
+            viewData["SelectedMergebotTypeDescription"] = selectedMergebotTypeDefinition?.Description;
         }
 
         static string BuildMergebotAlreadyExistError(MergebotConfigModel model)
