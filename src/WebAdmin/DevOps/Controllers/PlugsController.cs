@@ -107,6 +107,7 @@ namespace WebAdmin.DevOps.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public IActionResult EditPlug(
             string plugName,
             PlugConfigModel model,
@@ -262,6 +263,7 @@ namespace WebAdmin.DevOps.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public IActionResult EditCustomPlugType(string plugTypeName, CustomPlugTypeModel model, EditCommand command)
         {
             // Keeping the current name is allowed; only a rename onto another existing plug type
@@ -287,6 +289,7 @@ namespace WebAdmin.DevOps.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public IActionResult DeleteCustomPlugType(string plugTypeName)
         {
             try
@@ -304,6 +307,7 @@ namespace WebAdmin.DevOps.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public IActionResult DeletePlug(string plugName)
         {
             try
