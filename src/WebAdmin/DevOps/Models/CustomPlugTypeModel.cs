@@ -12,8 +12,9 @@ namespace WebAdmin.DevOps.Models
         public string Name { get; set; }
 
         /// <summary>
-        /// Without Required here, an empty name passes validation, unlike on the mergebot form.
+        /// Required here, so an empty name fails validation, as on the mergebot form.
         /// </summary>
+        [Required]
         [Display(Name = "Give it a name (*)")]
         [BotName]
         public string DisplayName { get; set; }
