@@ -31,9 +31,9 @@ namespace WebAdmin.Routing
 
             routes.MapWebApiRoute("logout", "logout", "Login", "Logout");
 
-            // Each of these five placeholders matches exactly one segment. A path containing "/"
-            // therefore does not match this route.
-            routes.MapWebApiRoute("items", "repos/{repoName}/{type}/{name}/items/{path}", "Items", "Get");
+            // The first four placeholders each match exactly one segment. The catch-all {*path}
+            // takes the rest of the URL, so a path containing "/" matches this route.
+            routes.MapWebApiRoute("items", "repos/{repoName}/{type}/{name}/items/{*path}", "Items", "Get");
             // The catch-all {*path} takes the rest of the URL, including slashes. For example,
             // ".../history/src/a.cs" binds path "src/a.cs".
             routes.MapWebApiRoute("history-cset",
