@@ -111,8 +111,8 @@ namespace WebAdmin.WebApi.Controllers.Queries
             IEnumerable<RemovedRealizationInfo> deleted)
         {
             return revs.Select(rev => rev.Owner)
-                       .Concat(moved.Select(rev => rev.Owner))
-                       .Concat(deleted.Select(rev => rev.Owner))
+                       .Concat(moved.Select(rev => rev.DstDirRev.Owner))
+                       .Concat(deleted.Select(rev => rev.DirRev.Owner))
                        .Distinct();
         }
 
