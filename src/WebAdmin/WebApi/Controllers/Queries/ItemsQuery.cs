@@ -98,8 +98,15 @@ namespace WebAdmin.WebApi.Controllers.Queries
 
             ItemModel result = new ItemModel();
             result.Item = node.Name;
+            if (node.RevInfo == null)
+            {
+                result.Repository = repoName;
+                result.IsDirectory = node.IsDirectory();
+                result.IsXlink = false;
+                return result;
+            }
             // These indexers throw if a node's owner or branch was not collected by GetSeids or
-            // GetBranchIds; a node without RevInfo fails here too.
+            // GetBranchIds.
             result.Owner = owners[node.RevInfo.Owner];
             result.Date = node.RevInfo.UtcTimeStamp;
             result.Branch = branchNames[node.RevInfo.BranchId];
@@ -192,15 +199,15 @@ namespace WebAdmin.WebApi.Controllers.Queries
                 // A changeset name may be a GUID or a numeric id; anything else makes
                 // Convert.ToInt64 throw FormatException.
                 if (Guid.TryParse(name, out guid))
-                    return ObjectFinder.FindChangeset(repId, guid, seid).ChangesetId;
+                    return ObjectFinder.FindChangeset(repId, guid, seid)?.ChangesetId ?? -1L;
                 return Convert.ToInt64(name);
             }
 
             if (type == "branch")
-                return ObjectFinder.FindBranch(repId, name, seid).Changeset;
+                return ObjectFinder.FindBranch(repId, name, seid)?.Changeset ?? -1L;
 
             if (type == "label")
-                return ObjectFinder.FindLabel(repId, name, seid).Changeset;
+                return ObjectFinder.FindLabel(repId, name, seid)?.Changeset ?? -1L;
 
             return -1L;
         }
