@@ -132,7 +132,8 @@ namespace WebAdmin.WebApi.Controllers.Queries
             }
 
             // The caller owns the returned stream and must dispose of it.
-            return File.OpenRead(temporaryFile);
+            return new FileStream(temporaryFile, FileMode.Open, FileAccess.Read,
+                FileShare.Read, 4096, FileOptions.DeleteOnClose);
         }
 
         private static Stream BuildDirectoryStream(TreeNode node)
