@@ -37,7 +37,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
             // Two xlinks pointing to the same changeset give the same GUID twice, and Add would
             // throw.
             foreach (ChangesetInfo info in infos)
-                result.Add(info.GUID, info.ChangesetId);
+                result[info.GUID] = info.ChangesetId;
 
             return result;
         }
