@@ -35,15 +35,18 @@ namespace WebAdmin.WebApi.Controllers.Template
 
                 if (child.Items != null)
                 {
-                    // The out parameter is overwritten on each pass of the loop, so a match found
-                    // deeper in the tree is not kept once later siblings are scanned. The
-                    // top-level return therefore only reliably reports a match at the top level or
-                    // in the last subtree searched.
+                    // A match found deeper in the tree is returned at once, before a later sibling
+                    // can overwrite the out parameter.
                     FindEntryByName(
                         qualifiedName,
                         child.Items,
                         entryType,
                         out entryQualifiedName);
+
+                    if (entryQualifiedName != null)
+                    {
+                        return;
+                    }
                 }
             }
         }
