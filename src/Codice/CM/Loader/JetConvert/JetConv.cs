@@ -352,8 +352,10 @@ namespace Codice.CM.Loader.JetConvert
 
                 // Roll over to the next data file until the row (header plus payload) fits before
                 // blobDataFileSize, so a blob never straddles two files. The loop re-checks the
-                // new file's append position, which is not assumed to be zero.
-                while (writer.Position + remainingLen > blobDataFileSize)
+                // new file's append position, which is not assumed to be zero. A row larger than
+                // a whole file is written on its own, right after the header of an empty file.
+                while (writer.Position > LockedStorageFile.DATA_OFFSET &&
+                    writer.Position + remainingLen > blobDataFileSize)
                 {
                     dstBlobsInfo.CurrentDataFile.CommitForAppend(writer);
                     // Cleared after the commit so the catch block does not roll back a writer that
