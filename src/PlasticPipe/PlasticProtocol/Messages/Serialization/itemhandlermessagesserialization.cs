@@ -485,7 +485,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
         if (buffer != null)
         {
-          reader.Read(buffer, 0, dataLen);
+          reader.ReadBytes(buffer, 0, dataLen);
           objectDataInfo.mData = buffer;
         }
         else
