@@ -108,7 +108,7 @@ namespace Codice.CM.Common.Serialization
                     size, mBuffer.Length));
 
             mSize = size;
-            reader.Read(mBuffer, 0, (int)mSize);
+            reader.ReadBytes(mBuffer, 0, (int)mSize);
         }
 
         internal bool IsWriting()
