@@ -1,3 +1,5 @@
+using System.Linq;
+
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
@@ -26,8 +28,13 @@ namespace WebAdmin.Configuration.Controllers
         [ValidateAntiForgeryToken]
         public IActionResult Save(AdvancedConfigurationModel model)
         {
-            // Cleaning runs before the ModelState check, so rows removed here are not validated.
+            // The rows that cleaning removes drop their validation state, and the remaining rows
+            // are validated again under their new indexes.
             AdvancedConfiguration.CleanModel(model);
+            foreach (string key in ModelState.Keys
+                .Where(name => name.StartsWith(nameof(model.TriggerVariables))).ToList())
+                ModelState.Remove(key);
+            TryValidateModel(model.TriggerVariables, nameof(model.TriggerVariables));
 
             if (!ModelState.IsValid)
             {
