@@ -118,6 +118,7 @@ namespace WebAdmin.DevOps.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public IActionResult EditMergebot(string mergebotName, MergebotConfigModel model, string returnUrl)
         {
             model = MergebotConfigModelBuilder.BuildUpdatedModelForEdition(
@@ -236,6 +237,7 @@ namespace WebAdmin.DevOps.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public IActionResult EditCustomMergebotType(
             string mergebotTypeName, CustomMergebotTypeModel model, EditCommand command)
         {
@@ -264,6 +266,7 @@ namespace WebAdmin.DevOps.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public IActionResult DeleteCustomMergebotType(string mergebotTypeName)
         {
             DeleteMergebotTypeOperation.Delete(mergebotTypeName, DevopsStoragePath.Get());
@@ -271,6 +274,7 @@ namespace WebAdmin.DevOps.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public IActionResult DeleteMergebot(string mergebotName)
         {
             DeleteMergebotOperation.Delete(mergebotName, DevopsStoragePath.Get());
