@@ -338,8 +338,8 @@ namespace WebAdmin.DevOps.Controllers
         }
 
         /// <summary>
-        /// Precondition: at least one plug type must be loaded, because an unknown or missing
-        /// selection falls back to plugs[0]. An empty list throws.
+        /// An unknown or missing selection falls back to plugs[0]; with no plug type loaded,
+        /// nothing is selected.
         /// </summary>
         void FillAvailablePlugTypes(
             ViewDataDictionary viewData,
@@ -357,12 +357,12 @@ namespace WebAdmin.DevOps.Controllers
             }
 
             PlugDefinition foundPlug = FindPlugDefinition.Find(selectedPlugTypeName, plugs);
-            if (foundPlug == null)
+            if (foundPlug == null && plugs.Count > 0)
                 foundPlug = plugs[0];
 
             viewData[AVAILABLE_PLUG_TYPE_NAMES_KEY] = plugTypeNames;
             viewData[AVAILABLE_PLUG_TYPE_DISPLAY_NAMES_KEY] = plugTypeDisplayNames;
-            viewData[SELECTED_PLUG_TYPE_NAME_KEY] = foundPlug.Name;
+            viewData[SELECTED_PLUG_TYPE_NAME_KEY] = foundPlug?.Name ?? string.Empty;
             // This writes to the controller's ViewData rather than the viewData parameter; every
             // caller passes ViewData, so both refer to the same dictionary.
             ViewData[PLUG_TYPE_FILTER_KEY] = plugType;
