@@ -8,8 +8,7 @@ using WebAdmin.DevOps.Controllers.Dashboard;
 namespace WebAdmin.DevOps.Controllers.Plugs
 {
     /// <summary>
-    /// Restarts every configuration of a type, not only running ones: stopped configurations are
-    /// started as well.
+    /// Restarts the running configurations of a type; stopped ones stay stopped.
     /// </summary>
     internal static class RestartRunningPlugs
     {
@@ -28,8 +27,8 @@ namespace WebAdmin.DevOps.Controllers.Plugs
                 if (runningPlugs.Contains(plug.Name))
                 {
                     Plug.Stop(plug.Name);
+                    Plug.Start(plug.Name);
                 }
-                Plug.Start(plug.Name);
             }
         }
     }
