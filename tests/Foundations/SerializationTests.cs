@@ -3,6 +3,7 @@ using System.IO;
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Serialization;
+using PlasticPipe.PlasticProtocol.Messages;
 using Xunit;
 
 namespace Tests.Foundations
@@ -67,6 +68,42 @@ namespace Tests.Foundations
             RevisionMerge result = Assert.Single(forwarded.Data);
             Assert.Equal(6, result.DstRevId);
             Assert.Null(result.Link);
+        }
+
+        [Fact]
+        public void ByteArraysArrivingInShortReadsAreReadWhole()
+        {
+            byte[] data = new byte[100 * 1024];
+            new System.Random(7).NextBytes(data);
+
+            MemoryStream stream = new ShortReadStream();
+            PlasticBinaryWriter writer = new PlasticBinaryWriter(stream);
+            new ByteArrayMessage { ByteArray = data }.Serialize(writer);
+            new DataPacketMessage { DataPacket = DataPacket.FromBuffer(data) }.Serialize(writer);
+            writer.WriteInt32(42);
+            writer.Flush();
+
+            stream.Position = 0;
+            PlasticBinaryReader reader = new PlasticBinaryReader(stream);
+            ByteArrayMessage array = new ByteArrayMessage();
+            array.Deserialize(reader);
+            DataPacketMessage packet = new DataPacketMessage();
+            packet.Deserialize(reader);
+
+            Assert.Equal(data, array.ByteArray);
+            Assert.Equal(data, packet.DataPacket.GetBuffer()[..data.Length]);
+            Assert.Equal(42, reader.ReadInt32());
+        }
+
+        /// <summary>
+        /// Hands out at most 1000 bytes a read, as a network stream may.
+        /// </summary>
+        class ShortReadStream : MemoryStream
+        {
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                return base.Read(buffer, offset, System.Math.Min(count, 1000));
+            }
         }
 
         static SerializedRevisionMerges SendRevisionMerges(SerializedRevisionMerges merges)

@@ -138,6 +138,62 @@ namespace Tests.Jet
         }
 
         [Fact]
+        public void ChangesetIdsDoNotGoBackWhenAnOlderIdIsNotifiedAfterReopening()
+        {
+            using (JetStore jet = new JetStore())
+            {
+                RepositoryInfo rep = RepositoryStoreFactory.Get().CreateRepository(
+                    "seqrep", null, RepId.Invalid, jet.Owner);
+                RepositoryStoreFactory.Get().RegisterNewRepository(rep, null, RepId.Invalid);
+
+                IDataQuery query = DataQueryFactory.Get();
+                long first = query.GetNextChangesetId(rep.Id);
+                long last = query.GetNextChangesetId(rep.Id);
+
+                jet.Reopen();
+                query = DataQueryFactory.Get();
+                query.NotifyChangesetId(rep.Id, first);
+
+                Assert.Equal(last + 1, query.GetNextChangesetId(rep.Id));
+            }
+        }
+
+        [Fact]
+        public void RenamingAModuleUnderAMissingParentModuleFails()
+        {
+            using (JetStore jet = new JetStore())
+            {
+                IRepositoryStore repStore = RepositoryStoreFactory.Get();
+                RepositoryInfo rep = repStore.CreateRepository("modrep", null, RepId.Invalid, jet.Owner);
+                repStore.RegisterNewRepository(rep, null, RepId.Invalid);
+                RepositoryInfo module = repStore.CreateRepository(
+                    "modrep/mod", Module.FromString("modrep/mod"), rep.Id, jet.Owner);
+                repStore.RegisterNewRepository(module, Module.FromString("modrep/mod"), rep.Id);
+
+                Assert.Throws<CmException>(() => repStore.RenameRepository(module.Id, "modrep/missing/mod"));
+                Assert.Equal(module.Id, RepositoryQueryFactory.Get().GetRepositoryInfoByName("modrep/mod").Id);
+            }
+        }
+
+        [Fact]
+        public void ConfigWithUnlimitedDataFileSizeIsWrittenBack()
+        {
+            string confFile = Path.Combine(Path.GetTempPath(), "jet-" + Guid.NewGuid().ToString("N") + ".conf");
+            File.WriteAllLines(confFile, new string[] { "basepath=jet", "datafilesize=0" });
+
+            try
+            {
+                FsConfParser.WriteFile(confFile, FsConfParser.ParseFile(confFile, "jet"));
+
+                Assert.Equal(long.MaxValue, FsConfParser.ParseFile(confFile, "jet").BlobDataFileMaxSize);
+            }
+            finally
+            {
+                File.Delete(confFile);
+            }
+        }
+
+        [Fact]
         public void UpgradeMovesVersion1ReviewsToVersion2WithTheirAssignee()
         {
             using (JetStore jet = new JetStore())

@@ -15,6 +15,7 @@ using PlasticPipe.Certificates;
 using PlasticPipe.Client;
 using PlasticPipe.PlasticProtocol.Client;
 using PlasticPipe.PlasticProtocol.Client.Proxies;
+using PlasticPipe.PlasticProtocol.Lz4;
 using PlasticPipe.PlasticProtocol.Messages;
 using PlasticPipe.PlasticProtocol.Server.Stubs;
 using PlasticPipe.Server;
@@ -90,6 +91,37 @@ namespace Tests.Protocol
             DataPacket packet = info.NetworkBenchmarkDownload(1);
 
             Assert.Equal(1024 * 1024, packet.GetSize());
+        }
+
+        [Fact]
+        public void AWriteLargerThanOneLz4ChunkIsReadBack()
+        {
+            byte[] data = new byte[6 * 1024 * 1024];
+            new Random(7).NextBytes(data);
+
+            MemoryStream wire = new MemoryStream();
+            new PlasticLz4Stream(wire, FlexibleBufferPool.Shared).Write(data, 0, data.Length);
+
+            wire.Position = 0;
+            byte[] received = new byte[data.Length];
+            new PlasticLz4Stream(wire, FlexibleBufferPool.Shared).ReadExactly(received);
+
+            Assert.Equal(data, received);
+        }
+
+        [Fact]
+        public void ServerUrlsAreParsedByTheirWholeHostName()
+        {
+            BuildPlasticServer builder = new BuildPlasticServer();
+
+            PlasticServer server = builder.FromString("tuberose:8087");
+            Assert.Equal("tuberose", server.Host);
+            Assert.False(server.IsTube);
+
+            // An alternative cloud server set after its URL was looked up is cloud from then on.
+            Assert.False(builder.IsCloudUrl("ssl://mycloud.example:8088"));
+            builder.SetAlternativeCloudServer("ssl://mycloud.example:8088");
+            Assert.True(builder.IsCloudUrl("ssl://mycloud.example:8088"));
         }
 
         [Fact]

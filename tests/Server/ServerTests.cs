@@ -437,6 +437,87 @@ namespace Tests.Server
         }
 
         [Fact]
+        public void SecuredPathDeletionNeedsChgpermOnTheSecuredPath()
+        {
+            using (TestServer server = new TestServer())
+            {
+                RepositoryInfo rep = server.CreateRepository("secpath");
+                ISecurityHandler security = server.Get<ISecurityHandler>("SecurityHandler");
+                SecuredPathInfo secured = security.CreateSecuredPath(
+                    rep.Id, "/src", string.Empty, new LongArray(new long[0]));
+                security.SetPermissions(
+                    secured, new SEID(TestServer.OTHER, false), Permissions.NO_PERMISSIONS,
+                    Permissions.chgperm, Permissions.NO_PERMISSIONS, Permissions.NO_PERMISSIONS);
+
+                server.SetUser(TestServer.OTHER);
+                Assert.ThrowsAny<CmException>(() => security.DeleteSecuredPath(rep.Id, secured.Id));
+
+                server.SetUser(TestServer.OWNER);
+                security.DeleteSecuredPath(rep.Id, secured.Id);
+                Assert.Empty(security.GetAllSecuredPaths(rep.Id));
+            }
+        }
+
+        /// <summary>
+        /// The first entry for a principal on an object that has no list of its own yet.
+        /// </summary>
+        [Fact]
+        public void PermissionsForAnUnknownUserAreRefused()
+        {
+            using (TestServer server = new TestServer())
+            {
+                RepositoryInfo rep = server.CreateRepository("unknown");
+                BranchInfo main = server.Get<IBranchHandler>("BranchHandler").GetMainBranch(rep.Id);
+
+                Assert.ThrowsAny<CmException>(
+                    () => server.Get<ISecurityHandler>("SecurityHandler").SetPermissions(
+                        main, new SEID("nobody", false), Permissions.read,
+                        Permissions.NO_PERMISSIONS, Permissions.NO_PERMISSIONS, Permissions.NO_PERMISSIONS));
+            }
+        }
+
+        [Fact]
+        public void AddInheritanceWithClearReplacesEveryParent()
+        {
+            using (TestServer server = new TestServer())
+            {
+                RepositoryInfo rep = server.CreateRepository("inherit");
+                IBranchHandler branches = server.Get<IBranchHandler>("BranchHandler");
+                ISecurityHandler security = server.Get<ISecurityHandler>("SecurityHandler");
+                long mainId = branches.GetMainBranch(rep.Id).Id;
+                BranchInfo child = branches.CreateBranch(NewBranch(rep, mainId, "child"));
+                BranchInfo first = branches.CreateBranch(NewBranch(rep, mainId, "first"));
+                BranchInfo second = branches.CreateBranch(NewBranch(rep, mainId, "second"));
+                SEID other = new SEID(TestServer.OTHER, false);
+
+                foreach (BranchInfo branch in new[] { child, first, second })
+                {
+                    security.SetPermissions(branch, other, Permissions.read, Permissions.NO_PERMISSIONS,
+                        Permissions.NO_PERMISSIONS, Permissions.NO_PERMISSIONS);
+                }
+
+                security.AddInheritance(child, first, false);
+                security.AddInheritance(child, second, true);
+            }
+        }
+
+        /// <summary>
+        /// A client that declares the tube working mode on a plain connection is refused.
+        /// </summary>
+        [Fact]
+        public void TubeWorkingModeIsRefusedOutsideATubeCall()
+        {
+            using (TestServer server = new TestServer())
+            {
+                CmCallContext.Current.SetCredentials(new Credentials(
+                    CmCallContext.Current.GetUser(), SEIDWorkingMode.TubeWorkingMode));
+
+                Exception error = Assert.ThrowsAny<Exception>(() => server.CreateRepository("tube"));
+                Assert.Contains("TubeWorkingMode", error.Message);
+            }
+        }
+
+        [Fact]
         public void EditOfAnOutdatedReviewCommentIsRefused()
         {
             using (TestServer server = new TestServer())

@@ -98,6 +98,33 @@ namespace Tests.WebAdmin
         }
 
         [Fact]
+        public void APortRowRemovedWithAnInvalidNumberDoesNotBlockTheSave()
+        {
+            HttpClient admin = SignIn();
+
+            HttpResponseMessage saved = Post(admin, "/configuration/network/save",
+                admin.GetAsync("/configuration/network").Result.Content.ReadAsStringAsync().Result,
+                new Dictionary<string, string>()
+                {
+                    { "TcpPorts[0].PortNumber", "" },
+                    { "TcpPorts[0].IsDeleted", "true" },
+                    { "TcpPorts[1].PortNumber", "8099" },
+                    { "TcpPorts[1].BindTo", "any" },
+                });
+            Assert.Equal(HttpStatusCode.Redirect, saved.StatusCode);
+        }
+
+        [Fact]
+        public void TheNewMergebotAndPlugPagesOpenWithNoTypeStored()
+        {
+            HttpClient admin = SignIn();
+
+            foreach (string path in new string[] {
+                "/devops/mergebots/new/", "/devops/mergebots/new/trunkbot", "/devops/plugs/new" })
+                Assert.Equal(HttpStatusCode.OK, admin.GetAsync(path).Result.StatusCode);
+        }
+
+        [Fact]
         public void AdminPagesSendAnonymousVisitorsToTheLogin()
         {
             HttpResponseMessage response = mHost.NewClient().GetAsync("/configuration/network").Result;

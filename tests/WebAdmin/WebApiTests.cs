@@ -143,6 +143,21 @@ namespace Tests.WebAdmin
             Assert.Equal(merged.GetProperty("changesetNumber").GetInt32(), branches.GetMainBranch(rep.Id).Changeset);
         }
 
+        [Fact]
+        public void AnItemOfABranchLabelOrChangesetThatDoesNotExistIsNotFound()
+        {
+            mHost.Server.SetUser(TestServer.OWNER);
+            mHost.Server.CreateRepository("webmissing");
+
+            HttpClient client = mHost.NewClient();
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Json(Send(client,
+                HttpMethod.Post, "/api/v1/login", "{'user':'owner','password':'secret'}")).GetProperty("accessToken").GetString());
+
+            foreach (string spec in new string[] { "branch/nobranch", "label/nolabel", "changeset/" + Guid.NewGuid() })
+                Assert.Equal(HttpStatusCode.NotFound,
+                    client.GetAsync("/api/v1/repos/webmissing/" + spec + "/items/readme.txt").Result.StatusCode);
+        }
+
         /// <summary>
         /// The Cloud API runs on a Cloud2 server: its host needs organizations.conf, and callers
         /// carry the token of server.conf's SecurityConfig in the cloud key header. It gets a host of
