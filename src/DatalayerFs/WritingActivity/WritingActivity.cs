@@ -134,19 +134,7 @@ namespace DatalayerFs.WritingActivity
                     // falls through to the periodic save.
                     if (Monitor.Wait(mSyncLock, DUMP_INTERVAL_MILLISECONDS))
                     {
-                        try
-                        {
-                            lock (mWriteLock)
-                            {
-                                DumpWritingActivityToStorage(
-                                    mWritingActivity.GetWritingActivity(), mStorageFiles);
-                            }
-                        }
-                        catch (Exception ex)
-                        {
-                            mLog.ErrorFormat("Error adding write activity: {0}", ex.Message);
-                            mLog.DebugFormat("Stacktrace: {0}{1}", Environment.NewLine, ex.StackTrace);
-                        }
+                        SaveWritingActivity();
 
                         mLog.Info("Thread finishing");
                         break;
@@ -155,19 +143,27 @@ namespace DatalayerFs.WritingActivity
 
                 // Errors from the periodic save are logged and the loop keeps running. The counts
                 // taken by that call were already cleared and are not retried.
-                try
+                SaveWritingActivity();
+            }
+        }
+
+        /// <summary>
+        /// Saves the pending counts; an error is logged, so it never ends the thread.
+        /// </summary>
+        void SaveWritingActivity()
+        {
+            try
+            {
+                lock (mWriteLock)
                 {
-                    lock (mWriteLock)
-                    {
-                        DumpWritingActivityToStorage(
-                            mWritingActivity.GetWritingActivity(), mStorageFiles);
-                    }
+                    DumpWritingActivityToStorage(
+                        mWritingActivity.GetWritingActivity(), mStorageFiles);
                 }
-                catch (Exception ex)
-                {
-                    mLog.ErrorFormat("Error adding write activity: {0}", ex.Message);
-                    mLog.DebugFormat("Stacktrace: {0}{1}", Environment.NewLine, ex.StackTrace);
-                }
+            }
+            catch (Exception ex)
+            {
+                mLog.ErrorFormat("Error adding write activity: {0}", ex.Message);
+                mLog.DebugFormat("Stacktrace: {0}{1}", Environment.NewLine, ex.StackTrace);
             }
         }
 
