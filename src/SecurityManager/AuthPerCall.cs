@@ -175,15 +175,10 @@ namespace SecurityManager
             if (credentials == null)
                 return;
 
-            if (!PlasticPipe.Server.CallLog.IsTubeCall())
-            {
-                if (credentials.Mode == SEIDWorkingMode.TubeWorkingMode)
-                    throw new Exception("The TubeWorkingMode is only valid through PlasticTube calls.");
-                return;
-            }
-
-            // Over a tube call, only tube-mode credentials are accepted.
-            if (credentials.Mode != SEIDWorkingMode.TubeWorkingMode)
+            // Tube-mode credentials are accepted only over a tube call, and a tube call accepts
+            // only them.
+            if (PlasticPipe.Server.CallLog.IsTubeCall() !=
+                (credentials.Mode == SEIDWorkingMode.TubeWorkingMode))
                 throw new Exception("The TubeWorkingMode is only valid through PlasticTube calls.");
         }
 
