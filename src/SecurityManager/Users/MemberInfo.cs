@@ -32,12 +32,9 @@ namespace SecurityManager.Users
 
     internal bool HasSameGroups(MemberInfo member)
     {
-      IList<SEID> groups;
-      lock (this)
-      {
-        groups = mGroups == null ? null : new List<SEID>(mGroups);
-      }
-      return CheckSameGroups.AreSameGroups(groups, member);
+      // The copy is compared after this lock is released, so two members comparing each
+      // other never wait on each other's lock.
+      return CheckSameGroups.AreSameGroups(GetGroupsClone(), member);
     }
 
     internal SEID Seid
