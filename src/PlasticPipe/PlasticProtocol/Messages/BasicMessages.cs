@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 
 using Codice.CM.Common.Serialization;
 using Codice.Utils;
@@ -269,12 +268,9 @@ namespace PlasticPipe.PlasticProtocol.Messages
                     Array.Resize(ref ByteArray, newSize);
                 }
 
-                // Each chunk is read into the current offset. Read may return fewer bytes, so the
-                // offset advances by the count it returns.
-                int read = reader.Read(ByteArray, offset, chunk);
-                if (read <= 0)
-                    throw new EndOfStreamException();
-                offset += read;
+                // Each chunk is read whole into the current offset, or EofException is thrown.
+                reader.ReadBytes(ByteArray, offset, chunk);
+                offset += chunk;
             }
         }
 
