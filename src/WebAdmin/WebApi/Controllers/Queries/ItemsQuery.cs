@@ -98,13 +98,13 @@ namespace WebAdmin.WebApi.Controllers.Queries
 
             ItemModel result = new ItemModel();
             result.Item = node.Name;
+            result.Repository = repoName;
+            result.IsDirectory = node.IsDirectory();
+            result.IsXlink = false;
+            // A node without RevInfo has no revision details to show.
             if (node.RevInfo == null)
-            {
-                result.Repository = repoName;
-                result.IsDirectory = node.IsDirectory();
-                result.IsXlink = false;
                 return result;
-            }
+
             // These indexers throw if a node's owner or branch was not collected by GetSeids or
             // GetBranchIds.
             result.Owner = owners[node.RevInfo.Owner];
@@ -115,9 +115,6 @@ namespace WebAdmin.WebApi.Controllers.Queries
             result.Changeset = (int)node.RevInfo.Changeset;
             result.Size = (int)node.RevInfo.Size;
             result.Revision = (int)node.RevInfo.Id;
-            result.Repository = repoName;
-            result.IsDirectory = node.IsDirectory();
-            result.IsXlink = false;
             return result;
         }
 
