@@ -14,6 +14,9 @@ using Datadog.Trace;
 
 namespace DatalayerFs.Backup
 {
+    /// <summary>
+    /// Backup storage target for Google Cloud Storage.
+    /// </summary>
     internal partial class UploadBackupToGoogle : IBackupStorage
     {
         internal UploadBackupToGoogle(
