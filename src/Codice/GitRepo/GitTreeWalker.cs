@@ -55,7 +55,7 @@ namespace Codice.GitRepo
                     if (shasMapping.ContainsKey(sha) || shasAlreadyWalked.ContainsKey(sha))
                         continue;
 
-                    // Submodule entries point to commits and are skipped (GPS-3483)
+                    // Submodule entries point to commits and are skipped
                     if (dummyResult.Type == GitObjectType.Commit)
                         continue;
 

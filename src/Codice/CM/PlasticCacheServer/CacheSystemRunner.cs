@@ -153,7 +153,7 @@ namespace Codice.CM.PlasticCacheServer
             NetworkControl.StopNetwork();
 
             //Note. "Kill" or aborting this thread does not dispose remoting channels.
-            //Needed to call this in some situations (e.g GLOB-2536) although the daemon is probably being closed
+            //Needed to call this in some situations although the daemon is probably being closed
             //to avoid an exception in WorkerThreadPool when trying to exit application.
             RemotingServerControl.UnregisterChannels();
         }

@@ -160,7 +160,7 @@ namespace Codice.CM.Server
             bool bCheckDataExists)
         {
             //If we are retrying the request means
-            //we lost the connection with the client (Bug #282505)
+            //we lost the connection with the client
             if (PlasticPipe.Server.CallLog.IsMethodRetry()) {
                 bCheckDataExists = true;
             }

@@ -454,7 +454,6 @@ namespace Codice.CM.Data.Security
                 if (IsSqLite(dataConn))
                     return dataConn.GetRepositoryConnection(repId);
 
-                // Bug #16974
                 // Optimization. There is no need to open a transaction in this case
                 CmConnection conn = dataConn.GetNonTransactedRepositoryConnection(
                     repId);
@@ -468,7 +467,6 @@ namespace Codice.CM.Data.Security
                 if (IsSqLite(dataConn))
                     return dataConn.GetRepositoriesConnection();
 
-                // Bug #16974
                 // Optimization. There is no need to open a transaction in this case
                 CmConnection conn = dataConn.GetNonTransactedRepositoriesConnection();
                 dataConn.DoOpenConn(conn);
@@ -485,7 +483,6 @@ namespace Codice.CM.Data.Security
                     return;
                 }
 
-                // Bug #16974
                 // Optimization. There is no need to open a transaction in this case
                 if (conn != null)
                     dataConn.ForceClose(conn);

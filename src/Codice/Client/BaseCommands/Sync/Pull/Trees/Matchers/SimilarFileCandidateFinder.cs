@@ -68,7 +68,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees.Matchers
             TreeChangedNode deleted, int lvlsToMatch, AllowedCandidates allowed)
         {
             // This happens when sync with git and restoring a pull of a new tree
-            // in a normal workspace (issue #134402). In this case, deleting the
+            // in a normal workspace. In this case, deleting the
             // entire tree and matching with the new tree we can have found nodes
             // that lead to crash in FileSimilarityCalculator.
             if (deleted.RevInfo == null)
