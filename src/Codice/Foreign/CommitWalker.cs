@@ -12,7 +12,7 @@ namespace Codice.Foreign
     {
         internal CommitWalker(ObjectDatabase database)
         {
-            mAdapter = new LigGit2ObjectsAdapter(database);
+            mAdapter = new LibGit2ObjectsAdapter(database);
         }
 
         public CommitWalker(ILibGit2ObjectsAdapter adapter)

@@ -5,9 +5,9 @@ using LibGit2Sharp;
 namespace Codice.Foreign
 {
 
-    internal class LigGit2ObjectsAdapter : ILibGit2ObjectsAdapter
+    internal class LibGit2ObjectsAdapter : ILibGit2ObjectsAdapter
     {
-        internal LigGit2ObjectsAdapter(ObjectDatabase database)
+        internal LibGit2ObjectsAdapter(ObjectDatabase database)
         {
             mDatabase = database;
         }
