@@ -37,7 +37,7 @@ namespace Codice.GitRepo
                 !ignorer.IsIgnoredCset(currentCsetId))
                 return readonlyStorage.GetChangesetMapping(currentCsetId);
 
-            // Bug:1160607. This creates a Map<CsetId, ParentId> which we query later
+            // This creates a Map<CsetId, ParentId> which we query later
             // We do not use FullTreeBranchChangesetTableList because while client can return the whole 
             // tree for a branch, this stratey is much quicker.
             // No need to query all the types used in the tree when only sha and parents information is needed
