@@ -107,7 +107,7 @@ namespace Codice.Client.BaseCommands.Import
           {
             // TickCount wraps around, but the int subtraction still gives the right elapsed time
             // across a single wrap.
-            int iLoadTreeElapsed = (int)(Environment.TickCount - iLoadTreeStartTime);
+            int iLoadTreeElapsed = Environment.TickCount - iLoadTreeStartTime;
             mLog.DebugFormat("Retrieved cset:{0} in {1}ms", csId, iLoadTreeElapsed);
           }
         }
