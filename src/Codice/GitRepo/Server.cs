@@ -21,7 +21,7 @@ namespace Codice.GitRepo
     public class Server
     {
         static short mAssemblyVersion =
-            (short)typeof (Server).Assembly.GetName().Version.MinorRevision;
+            typeof (Server).Assembly.GetName().Version.MinorRevision;
 
         static SEIDWorkingMode mServerSEIDWorkingMode;
         static ISecurityHandler mSecurityHandler;
