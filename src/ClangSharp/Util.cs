@@ -40,7 +40,7 @@ namespace ClangSharp
         /// <summary>
         /// Offsets are taken as half-open: Start 4, End 9 gives five characters from index 4.
         /// </summary>
-        public static string Substring(this string source, SourceRange range) => source.Substring((int)range.Start.Offset, (int)(range.End.Offset - range.Start.Offset));
+        public static string Substring(this string source, SourceRange range) => source.Substring(range.Start.Offset, range.End.Offset - range.Start.Offset);
 
         /// <summary>
         /// An empty sequence yields true; evaluation stops at the first false.

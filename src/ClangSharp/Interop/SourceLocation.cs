@@ -18,6 +18,6 @@ namespace ClangSharp.Interop
         /// Locations are equal only when all three raw fields match exactly.
         /// </summary>
         public bool Equals(SourceLocation other) =>
-            (IntPtr)data0 == other.data0 && (IntPtr)data1 == other.data1 && data2 == other.data2;
+            data0 == other.data0 && data1 == other.data1 && data2 == other.data2;
     }
 }
