@@ -19,8 +19,8 @@ namespace Codice.CM.Data
                 Swap(bytes, 8, 15);
             }
 
-            high = (long)(BitConverter.ToInt64(bytes, 8));
-            low = (long)(BitConverter.ToInt64(bytes, 0));
+            high = BitConverter.ToInt64(bytes, 8);
+            low = BitConverter.ToInt64(bytes, 0);
         }
 
         //Used to save the GUIDs retrieved from localdb databases when they are
