@@ -629,7 +629,7 @@ namespace Codice.CM.Data
     {
       // The Branch mapper supplies the core fields. The remaining columns are read from the same
       // row, so the query must include both sets.
-      Branch branch = GetBranch( repId, cmreader ) as Branch;
+      Branch branch = GetBranch( repId, cmreader );
       if ( branch == null )
         return null;
 
@@ -676,7 +676,7 @@ namespace Codice.CM.Data
     {
       // Shares FillMarkerInfo with the extended variant so both map the common columns the same
       // way.
-      Marker mark = GetMarker( repId, cmreader ) as Marker;
+      Marker mark = GetMarker( repId, cmreader );
 
       if ( mark == null )
         return null;
@@ -688,7 +688,7 @@ namespace Codice.CM.Data
 
         internal static MarkerExtendedInfo GetMarkerExtendedInfo(RepId repId, CmDataReader cmreader)
         {
-			Marker mark = GetMarker(repId, cmreader) as Marker;
+			Marker mark = GetMarker(repId, cmreader);
 
 			if (mark == null)
 				return null;
@@ -758,7 +758,7 @@ namespace Codice.CM.Data
 
     internal static LinkInfo GetLinkInfo( RepId repId, CmDataReader cmreader )
     {
-      Link lnk = GetLink( repId, cmreader ) as Link;
+      Link lnk = GetLink( repId, cmreader );
       if ( lnk == null )
         return null;
 
