@@ -46,7 +46,7 @@ namespace Codice.CM.Data
 
             try
             {
-                dr = (CmDataReader)
+                dr =
                     dataConn.ExecuteReader(
                         cmConn, sQuery);
 

@@ -13,7 +13,7 @@ namespace Codice.CM.Data
             RepId repId, CmDataReader cmreader)
         {
             // build internal review info
-            Review objInfo = (Review)
+            Review objInfo =
                 ObjectManager.GetReview(repId, cmreader);
 
             ReviewInfo reviewInfo = new ReviewInfo();
