@@ -451,8 +451,8 @@ ORDER BY o.iobjid ASC",
                 while (cmreader.Read())
                 {
                     MergeLink merge = new MergeLink();
-                    merge.SrcCsetId = (long)cmreader.GetIntId(0);
-                    merge.DstCsetId = (long)cmreader.GetIntId(1);
+                    merge.SrcCsetId = cmreader.GetIntId(0);
+                    merge.DstCsetId = cmreader.GetIntId(1);
                     merges.Add(merge);
                 }
             }
@@ -481,7 +481,7 @@ ORDER BY o.iobjid ASC",
                 long ichangesetid = -1;
                 // A NULL or -1 value from the branch row leaves the id at -1, so the second query
                 // matches no changeset.
-                if ((obj != null) && ((long)Convert.ToInt64(obj) != -1))
+                if ((obj != null) && (Convert.ToInt64(obj) != -1))
                     ichangesetid = Convert.ToInt64(obj);
 
                 strSql =
