@@ -104,7 +104,7 @@ namespace Codice.CM.Data.SqlServerAzure
                         while (reader.Read())
                         {
                             deletedRevisions.WriteDeletedRevision(
-                                (int)reader.Reader.GetInt32(0),
+                                reader.Reader.GetInt32(0),
                                 reader.Reader.GetInt64(1));
                         }
                     }
