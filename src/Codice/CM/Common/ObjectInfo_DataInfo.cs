@@ -190,7 +190,7 @@ namespace Codice.CM.Common
             {
                 // Each child's bytes are placed end to end with no separator between children. For
                 // example "a,1,X" followed by "b,2,Y" hashes as "a,1,Xb,2,Y".
-                childData.CopyTo(allData, (int)iCopied);
+                childData.CopyTo(allData, iCopied);
                 iCopied +=childData.Length;
             }
             // Which hash algorithm is used depends on the FIPS flag, so the two modes give
