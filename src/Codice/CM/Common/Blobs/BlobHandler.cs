@@ -507,7 +507,7 @@ namespace Codice.CM.Common.Blobs
                 return 1;
 
             // Integer division truncates: 2.9 MB counts as 2.
-            return (int)(dataSize / bytesInMegaByte);
+            return dataSize / bytesInMegaByte;
         }
 
         HttpStatusCode DeleteBlob(string blobName)
