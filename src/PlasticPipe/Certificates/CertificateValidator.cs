@@ -209,7 +209,7 @@ namespace PlasticPipe.Certificates
 
                 while (e.MoveNext())
                 {
-                    X509Certificate2 installedCert = (X509Certificate2)e.Current;
+                    X509Certificate2 installedCert = e.Current;
 
                     // A match needs the same subject, the same SHA-1 and the same MD5.
                     if (installedCert.Subject != cert.Subject)
@@ -420,7 +420,7 @@ namespace PlasticPipe.Certificates
 
             while (e.MoveNext())
             {
-                X509Certificate installedCert = (X509Certificate2)e.Current;
+                X509Certificate installedCert = e.Current;
 
                 if (!HaveSameMd5Hash(installedCert, certificate))
                     continue;
