@@ -90,8 +90,8 @@ namespace SecurityManager.Tokens
             {
                 long expirationUnixTimeSecond = utcNow.Add(mExpiration).ToUnixTimeSeconds();
                 byte[] signature = Sign(mSecretKey, buffer, VERSION2, expirationUnixTimeSecond, user);
-                Array.Copy(signature, 0, buffer, 13, signature.Length);
-                return new SEID(user, false, Convert.ToBase64String(buffer, 0, 13 + signature.Length));
+                Array.Copy(signature, 0, buffer, HEADER_SIZE, signature.Length);
+                return new SEID(user, false, Convert.ToBase64String(buffer, 0, HEADER_SIZE + signature.Length));
             }
             finally
             {
@@ -221,10 +221,10 @@ namespace SecurityManager.Tokens
             buffer[12] = *(pExpiration + 7);
             // The user is added as raw UTF-16 code units, two bytes per char. This matches the
             // user.Length * 2 used for the buffer sizes.
-            FastGetBytes2(user, buffer, 13);
+            FastGetBytes2(user, buffer, HEADER_SIZE);
             using (HMACSHA1 sha1 = new HMACSHA1(secretKey))
             {
-                return sha1.ComputeHash(buffer, 0, 13 + user.Length * 2);
+                return sha1.ComputeHash(buffer, 0, HEADER_SIZE + user.Length * 2);
             }
         }
 
