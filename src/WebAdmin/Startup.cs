@@ -132,7 +132,7 @@ namespace WebAdmin
             // Both groups before "&changeset=" are greedy. In
             // "/r/ItemDetails/a&changeset=1&changeset=2" the path group takes "a&changeset=1" and
             // the changeset group is "2".
-            var match = mViewChangesRegex.Match(request.Path);
+            var match = mItemDetailsRegex.Match(request.Path);
 
             if (!match.Success)
                 return false;
@@ -143,7 +143,7 @@ namespace WebAdmin
             return true;
         }
 
-        static Regex mViewChangesRegex = new Regex(@"^/(.+)/ItemDetails/(.+)&changeset=(.+)$");
+        static Regex mItemDetailsRegex = new Regex(@"^/(.+)/ItemDetails/(.+)&changeset=(.+)$");
     }
 
     internal static class Services
