@@ -33,10 +33,10 @@ namespace SecurityManager.CheckPerm.SecuredPathPrunedTrees
           if (!mDstMovedByItemId.TryGetValue(itemId, out node))
               return null;
   
-          TreeMovedNode dstNode = node.GetSource();
+          TreeMovedNode srcNode = node.GetSource();
 
-          string path = dstNode.Name;
-          ChangedNode itemNode = dstNode;
+          string path = srcNode.Name;
+          ChangedNode itemNode = srcNode;
   
           // At each step the parent comes from the map that matches how the node entered the tree.
           // Moved sources and deleted nodes keep their own maps, so their parent is the one they
