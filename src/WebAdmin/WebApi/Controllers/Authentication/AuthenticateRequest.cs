@@ -34,12 +34,11 @@ namespace WebAdmin.WebApi.Controllers.Authentication
 
         string IAuthenticateRequest.RefreshToken(string refreshToken)
         {
-            IAuthenticatePlasticUser authPlasticUser = mAuthPlasticUser;
             return AuthenticateRequestFromTokens.Refresh(
                 refreshToken,
                 new TokenValidator(),
                 new TokenBuilder(),
-                authPlasticUser,
+                mAuthPlasticUser,
                 UserStorage.GetUsersFile(),
                 RefreshTokenStorage.GetTokensFilePath(),
                 SecretToken.Get());
