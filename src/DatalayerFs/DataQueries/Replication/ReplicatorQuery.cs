@@ -39,13 +39,13 @@ namespace DatalayerFs.DataQueries.Replication
         /// </summary>
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size=16)]
         [System.Runtime.CompilerServices.UnsafeValueType]
-        public struct ik
+        public struct GuidBuffer
         {
             public byte FixedElementField;
         }
 
         internal Int32 Id;
-        internal ik Guid;
+        internal GuidBuffer Guid;
     };
 
     /// <summary>
