@@ -248,7 +248,7 @@ namespace DatalayerFs.DataQueries
         {
 
             ChangesetRow csetRow = ChangesetReader.ReadFirst(
-                new FindByChangesetObjectId((int)csetObjId),
+                new FindByChangesetObjectId(csetObjId),
                 storageFiles.GetRepositoryChangesetsFile(orgId, repId));
 
             if (ChangesetRow.IsEmpty(ref csetRow))
@@ -268,7 +268,7 @@ namespace DatalayerFs.DataQueries
         {
 
             BranchRow branch = BranchReader.ReadFirst(
-                new FindByBranchId((int)brId),
+                new FindByBranchId(brId),
                 storageFiles.GetRepositoryBranchesFile(orgId, repId));
 
             if (BranchRow.IsEmpty(ref branch))
@@ -482,7 +482,7 @@ namespace DatalayerFs.DataQueries
             StorageFiles storageFiles)
         {
             return ChangesetReader.Read(
-                new FindByChangesetBranchId((int)brId, false),
+                new FindByChangesetBranchId(brId, false),
                 storageFiles.GetRepositoryChangesetsFile(orgId, repId));
         }
 
@@ -493,7 +493,7 @@ namespace DatalayerFs.DataQueries
             StorageFiles storageFiles)
         {
             return ChangesetReader.Read(
-                new FindByChangesetBranchId((int)brId, true),
+                new FindByChangesetBranchId(brId, true),
                 storageFiles.GetRepositoryChangesetsFile(orgId, repId));
         }
 
