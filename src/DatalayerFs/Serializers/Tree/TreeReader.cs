@@ -819,7 +819,7 @@ namespace DatalayerFs.Serializers.Tree
 
                 // Rows with a negative id are not indexed.
                 if (pRow->Id >= 0)
-                    mTransactionRevisionsIndex[(int)pRow->Id] = offset;
+                    mTransactionRevisionsIndex[pRow->Id] = offset;
 
                 offset += RevisionRow.StructSize;
             }
