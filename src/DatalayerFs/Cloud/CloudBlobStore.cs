@@ -149,7 +149,7 @@ namespace DatalayerFs.Cloud
                     string filePath = CacheFile.Write(
                         repPath,
                         fileData.objId,
-                        (short)fileData.compression,
+                        fileData.compression,
                         fileData.segment,
                         fileData.bLastSegment,
                         fileData.Data,
