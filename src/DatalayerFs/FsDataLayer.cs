@@ -962,7 +962,7 @@ namespace DatalayerFs
                     lruSavePath,
                     proxyLru,
                     fsConf.CloudBlobReadCacheLruAutoSavePeriod,
-                    mi_lock == null ? new StandardMemoryLock() : (ILock)mi_lock,
+                    mi_lock == null ? new StandardMemoryLock() : mi_lock,
                     mi_resetControl);
 
                 // The read-cache cap is given in GB and widened to ulong before multiplying, so 50
