@@ -39,7 +39,7 @@ namespace DatalayerFs.Serializers
 				attrReal.SourceObject = sourceObjectId;
 				attrReal.ValueOffset = valueOffset;
 
-				AttributeRealizationRow * attrRealAppend = (AttributeRealizationRow*)((byte*)attrRealPtr + position);
+				AttributeRealizationRow * attrRealAppend = (AttributeRealizationRow*)(attrRealPtr + position);
 				*attrRealAppend = attrReal;
 			}
 			catch
@@ -89,11 +89,11 @@ namespace DatalayerFs.Serializers
 				// Patches ValueOffset and Timestamp in place inside the mapped row without
 				// rewriting the whole record.
 				long fieldOffset = attrRealOffset + AttributeRealizationRow.ValueFieldOffset;
-				long* pValueOffset = (long*)((byte*)pStart + fieldOffset);
+				long* pValueOffset = (long*)(pStart + fieldOffset);
 				*pValueOffset = valueOffset;
 
 				fieldOffset = attrRealOffset + AttributeRealizationRow.TimestampFieldOffset;
-				long * pTimestamp = (long*)((byte*)pStart + fieldOffset);
+				long * pTimestamp = (long*)(pStart + fieldOffset);
 				*pTimestamp = utcTimeTicks;
 			}
 			finally

@@ -28,7 +28,7 @@ namespace DatalayerFs.Serializers
                 attrExt.Timestamp = attribute.UtcTimeStamp.Ticks;
                 attrExt.NameOffset = nameOffset;
 
-                AttributeRow * attributeAppend = (AttributeRow*)((byte*)attributesPtr + position);
+                AttributeRow * attributeAppend = (AttributeRow*)(attributesPtr + position);
                 *attributeAppend = attrExt;
             }
             catch
@@ -67,7 +67,7 @@ namespace DatalayerFs.Serializers
             try
             {
                 long fieldOffset = attrOffset + AttributeRow.NameFieldOffset;
-                long* pNameOffset = (long*)((byte*)pStart + fieldOffset);
+                long* pNameOffset = (long*)(pStart + fieldOffset);
                 *pNameOffset = newNameOffset;
             }
             finally

@@ -114,7 +114,7 @@ namespace DatalayerFs.Serializers
                 const long firstIndex = FileHeader.StructSize;
                 for (long index = firstIndex; index < fileSize; index += BlobIndex.StructSize)
                 {
-                    BlobIndex * scannedIndex = (BlobIndex*)((byte*)ptrFile + index);
+                    BlobIndex * scannedIndex = (BlobIndex*)(ptrFile + index);
                     if (objIds.Contains(scannedIndex->ObjectId))
                         result.Add(index);
                 }

@@ -175,7 +175,7 @@ namespace DatalayerFs.Serializers
 
             try
             {
-                BlobIndex * blobIndex = (BlobIndex*)((byte*)ptrIndexes + position);
+                BlobIndex * blobIndex = (BlobIndex*)(ptrIndexes + position);
 
                 BlobIndex index = new BlobIndex();
                 for (int i = 0; i < data.Count; i++)
@@ -211,7 +211,7 @@ namespace DatalayerFs.Serializers
 
             try
             {
-                BlobIndex * blobIndex = (BlobIndex*)((byte*)ptrIndexes + position);
+                BlobIndex * blobIndex = (BlobIndex*)(ptrIndexes + position);
 
                 BlobIndex index = new BlobIndex();
                 for (int i = 0; i < data.Count; i++)
@@ -244,7 +244,7 @@ namespace DatalayerFs.Serializers
             byte * ptr = indexFile.AcquireEditPointer();
             try
             {
-                long* pDataOffset = (long*)((byte*)ptr + indexFileOffset);
+                long* pDataOffset = (long*)(ptr + indexFileOffset);
                 *pDataOffset = newDataOffset;
             }
             finally

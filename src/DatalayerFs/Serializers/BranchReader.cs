@@ -22,7 +22,7 @@ namespace DatalayerFs.Serializers
                 const long firstIndex = FileHeader.StructSize;
                 for (long index = firstIndex; index < fileSize; index += BranchRow.StructSize)
                 {
-                    BranchRow * scanned = (BranchRow*)((byte*)ptrFile + index);
+                    BranchRow * scanned = (BranchRow*)(ptrFile + index);
                     // Negative ids mark deleted or empty slots, which are skipped.
                     if (scanned->Id < 0)
                         continue;
@@ -58,7 +58,7 @@ namespace DatalayerFs.Serializers
                 const long firstIndex = FileHeader.StructSize;
                 for (long index = firstIndex; index < fileSize; index += BranchRow.StructSize)
                 {
-                    BranchRow * scanned = (BranchRow*)((byte*)ptrFile + index);
+                    BranchRow * scanned = (BranchRow*)(ptrFile + index);
                     if (scanned->Id < 0)
                         continue;
 
@@ -84,7 +84,7 @@ namespace DatalayerFs.Serializers
                 const long firstIndex = FileHeader.StructSize;
                 for (long index = firstIndex; index < fileSize; index += BranchRow.StructSize)
                 {
-                    BranchRow * scanned = (BranchRow*)((byte*)ptrFile + index);
+                    BranchRow * scanned = (BranchRow*)(ptrFile + index);
                     if (scanned->Id < 0)
                         continue;
 
