@@ -9,12 +9,10 @@ namespace DatalayerFs.Cloud.S3
     {
         internal static AmazonS3Client BuildClient(string awsAccessKeyId, string awsSecretAccessKey, string region)
         {
-            string awsAccessKeyIdLocal = awsAccessKeyId;
-            string awsSecretAccessKeyLocal = awsSecretAccessKey;
             // Region must be a system name such as "us-east-1". The SDK retries a failed request
             // up to five times.
             AmazonS3Config conf = new AmazonS3Config { MaxErrorRetry = 5, RegionEndpoint = RegionEndpoint.GetBySystemName(region) };
-            return new AmazonS3Client(awsAccessKeyIdLocal, awsSecretAccessKeyLocal, conf);
+            return new AmazonS3Client(awsAccessKeyId, awsSecretAccessKey, conf);
         }
     }
 }
