@@ -143,7 +143,7 @@ namespace DatalayerFs.Backup.Scheduler
                     // once instead of waiting for their original slot.
                     ScheduleFile.SetTimeFrameForAllTargets(
                         mStorageFiles.GetBackupScheduleFile(schedule),
-                        0);
+                        FIRST_TIMEFRAME_OF_DAY);
 
                     DailyBackupRunner runner = new DailyBackupRunner(mStorageFiles, schedule);
                     lock (mSyncLock)
