@@ -83,22 +83,22 @@ public class RecursiveCommonAncestor<T> : ICommonAncestor<T>
 		}
 		// The first dictionary holds visited nodes and the second holds pending ones. Each node is
 		// in only one of them at a time.
-		Dictionary<T, GraphNode<T>> dictionary = new Dictionary<T, GraphNode<T>>();
-		Dictionary<T, GraphNode<T>> dictionary2 = new Dictionary<T, GraphNode<T>>();
-		dictionary2.Add(src, new GraphNode<T>(src, mProvider.GetDepthCriterion(src), NodePath.Source));
-		dictionary2.Add(dst, new GraphNode<T>(dst, mProvider.GetDepthCriterion(dst), NodePath.Destination));
+		Dictionary<T, GraphNode<T>> visited = new Dictionary<T, GraphNode<T>>();
+		Dictionary<T, GraphNode<T>> pendings = new Dictionary<T, GraphNode<T>>();
+		pendings.Add(src, new GraphNode<T>(src, mProvider.GetDepthCriterion(src), NodePath.Source));
+		pendings.Add(dst, new GraphNode<T>(dst, mProvider.GetDepthCriterion(dst), NodePath.Destination));
 		ulong depth = 0uL;
 		// Expanding the deepest node first means that when a node's ancestors are reached, both
 		// sides' marks have already joined on it.
-		while (HasOpenPaths(dictionary2, depth))
+		while (HasOpenPaths(pendings, depth))
 		{
-			GraphNode<T> deepest = GetDeepest(dictionary2);
+			GraphNode<T> deepest = GetDeepest(pendings);
 			depth = deepest.Depth;
-			AddParents(deepest, dictionary2, dictionary);
-			dictionary2.Remove(deepest.ChangesetId);
-			dictionary[deepest.ChangesetId] = deepest;
+			AddParents(deepest, pendings, visited);
+			pendings.Remove(deepest.ChangesetId);
+			visited[deepest.ChangesetId] = deepest;
 		}
-		List<T> commonAncestors = GetCommonAncestors(dictionary);
+		List<T> commonAncestors = GetCommonAncestors(visited);
 		FilterUnneededAncestors(commonAncestors);
 		return commonAncestors;
 	}
@@ -138,8 +138,8 @@ public class RecursiveCommonAncestor<T> : ICommonAncestor<T>
 		{
 			return false;
 		}
-		bool flag = false;
-		bool flag2 = false;
+		bool bHasSource = false;
+		bool bHasDestination = false;
 		foreach (GraphNode<T> value in pendings.Values)
 		{
 			if ((value.Paths & NodePath.Stale) != NodePath.Stale)
@@ -149,11 +149,11 @@ public class RecursiveCommonAncestor<T> : ICommonAncestor<T>
 				{
 					return true;
 				}
-				flag = flag || (value.Paths & NodePath.Source) == NodePath.Source;
-				flag2 = flag2 || (value.Paths & NodePath.Destination) == NodePath.Destination;
+				bHasSource = bHasSource || (value.Paths & NodePath.Source) == NodePath.Source;
+				bHasDestination = bHasDestination || (value.Paths & NodePath.Destination) == NodePath.Destination;
 				// Otherwise the walk goes on while live nodes still carry both sides, so a common
 				// ancestor can still be found.
-				if (flag && flag2)
+				if (bHasSource && bHasDestination)
 				{
 					return true;
 				}
@@ -293,11 +293,11 @@ public class RecursiveCommonAncestor<T> : ICommonAncestor<T>
 			return;
 		}
 		// Runs backwards so that RemoveAt does not shift entries that are still to be checked.
-		for (int num = ancestors.Count - 1; num >= 0; num--)
+		for (int i = ancestors.Count - 1; i >= 0; i--)
 		{
-			if (mProvider.IsNullId(ancestors[num]))
+			if (mProvider.IsNullId(ancestors[i]))
 			{
-				ancestors.RemoveAt(num);
+				ancestors.RemoveAt(i);
 			}
 		}
 	}
