@@ -253,22 +253,22 @@ internal abstract class MergeIntermediateTreeBuilder : TreeOperations.INodeCreat
 
 	private void UndoMove(TreeNode resultTree, DiffMoved moved)
 	{
-		string text = mPathResolver.GetMovedSrcPathToUndo(moved);
+		string srcPathToUndo = mPathResolver.GetMovedSrcPathToUndo(moved);
 		// If the source parent was removed, it is rebuilt from the ancestor first. The source path
 		// is resolved again because the parent's path may only exist after the rebuild.
-		if (!mTreeOperations.IsParentLoaded(text, resultTree))
+		if (!mTreeOperations.IsParentLoaded(srcPathToUndo, resultTree))
 		{
 			AddMissingNodes(resultTree, moved.SrcParentItemId);
-			text = mPathResolver.GetMovedSrcPathToUndo(moved);
+			srcPathToUndo = mPathResolver.GetMovedSrcPathToUndo(moved);
 		}
 		else
 		{
 			// A loaded parent may already hold another item on the source path, so that item is
 			// moved aside.
-			FreePath(text, moved.SrcParentItemId, resultTree);
+			FreePath(srcPathToUndo, moved.SrcParentItemId, resultTree);
 		}
 		string differencePathToUndo = mPathResolver.GetMovedDstPathToUndo(moved);
-		mTreeOperations.MoveNode(differencePathToUndo, text, moved.ItemId, resultTree);
+		mTreeOperations.MoveNode(differencePathToUndo, srcPathToUndo, moved.ItemId, resultTree);
 		mTreeNodeFinder.MoveItem(moved.ItemId, moved.DstParentItemId, moved.SrcParentItemId);
 	}
 
