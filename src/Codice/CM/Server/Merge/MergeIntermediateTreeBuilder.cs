@@ -66,12 +66,12 @@ internal abstract class MergeIntermediateTreeBuilder : TreeOperations.INodeCreat
 		treeChangedNode.ItemFSProtection = node.ItemFSProtection;
 		if (node is XlinkTreeNode)
 		{
-			treeChangedNode.Xlink = ((XlinkTreeNode)(object)node).Xlink;
+			treeChangedNode.Xlink = ((XlinkTreeNode)node).Xlink;
 			return treeChangedNode;
 		}
 		if (node is TreeChangedNode)
 		{
-			treeChangedNode.Xlink = ((TreeChangedNode)(object)node).Xlink;
+			treeChangedNode.Xlink = ((TreeChangedNode)node).Xlink;
 			return treeChangedNode;
 		}
 		return treeChangedNode;
