@@ -16,7 +16,7 @@ namespace Codice.CM.Server.CloudProvider
         internal static bool Login(string email, string passwd, out string error)
         {
             Uri uri = new Uri(UNITY_LOGIN_ENDPOINT);
-            HttpWebRequest request = (HttpWebRequest)WebRequest.CreateHttp(uri);
+            HttpWebRequest request = WebRequest.CreateHttp(uri);
             request.Method = "POST";
             request.ContentType = "application/json";
             // The body is the JSON LoginRequest, sent as UTF-8 with an exact content length.
