@@ -40,7 +40,7 @@ namespace Codice.CM.Server
         {
             for (int i = 0; i < mUnsolvedList.Count; i++)
             {
-                DataRequest request = (DataRequest)mUnsolvedList[i];
+                DataRequest request = mUnsolvedList[i];
                 if (request.objId == objId)
                 {
                     mUnsolvedList.RemoveAt(i);
