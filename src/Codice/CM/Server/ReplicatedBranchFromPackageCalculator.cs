@@ -13,7 +13,7 @@ namespace Codice.CM.Server
         {
             // A package with no branches cannot be replicated, so null tells the caller to reject
             // it.
-            IList branches = (IList)packReader.ReadObjects(ObjectIndex.Branches);
+            IList branches = packReader.ReadObjects(ObjectIndex.Branches);
             if (branches == null || branches.Count == 0)
                 return null; // invalid package to process
 
