@@ -70,7 +70,7 @@ namespace Codice.CM.Server.Replication.TransferData
             foreach (RevisionInfo rev in revs)
             {
                 // Example: a 9 MB revision gives ceil(9/4) = 3 segments, numbered 0 to 2.
-                ulong numBlocks = (ulong)Math.Ceiling(((double)rev.Size) / (double)SIZE);
+                ulong numBlocks = (ulong)Math.Ceiling(((double)rev.Size) / SIZE);
 
                 for (ulong i = 0; i < numBlocks; i++)
                     result.Add(new Transfer.Chunk(new Transfer.Chunk.RevSegment(rev.Id, i, rev.Size)));
