@@ -84,11 +84,10 @@ namespace Codice.CM.Server.Merge
                     "targetid", "=", branchId, null);
                 targetBranchPredicate.FieldType =
                     EnumQueryAttributeType.ReviewTargetId;
-                var condition = targetBranchPredicate;
                 var query = new Query(){
                     ObjectName = "review", 
                     ObjectType = EnumQueryObjectType.Review, 
-                    Conditions = condition };
+                    Conditions = targetBranchPredicate };
                 IList reviews = (IList)mItemHandler.ExecuteSimpleQuery(repId, query);
 
                 // A branch with no reviews at all counts as not reviewed.
