@@ -7,6 +7,10 @@ using System.Threading.Tasks;
 using Codice.CM.Common;
 using Codice.CM.Interfaces;
 
+using PlasticPipe;
+using PlasticPipe.PlasticProtocol.Client.Proxies;
+using PlasticPipe.PlasticProtocol.Messages;
+
 using Tests.Server;
 
 using Xunit;
@@ -85,6 +89,29 @@ namespace Tests.Triggers
                 triggers.DeleteTrigger(created);
                 Assert.Empty(triggers.GetTriggerList(
                     EnumTriggerType.mklabel, EnumTriggerEventType.before));
+            }
+        }
+
+        [Fact]
+        public void GetTriggerOfMessageVersionOneFindsTheTrigger()
+        {
+            using (TestServer server = new TestServer())
+            {
+                Create(server, EnumTriggerType.mklabel, EnumTriggerEventType.before, "true", 1, null);
+
+                GetTriggerMessage request = new GetTriggerMessage();
+                request.Version = 1;
+                request.TriggerType = EnumTriggerType.mklabel;
+                request.TriggerSubtype = EnumTriggerEventType.before;
+                request.Position = 1;
+                TriggerInfoResponseMessage response = new TriggerInfoResponseMessage();
+
+                IPlasticProtocolProxy proxy = (IPlasticProtocolProxy)server.Get<ITriggerHandler>("TriggerHandler");
+                proxy.GetInvokeMethod().Invoke(
+                    new BuildPlasticServer().FromString("plastic://127.0.0.1:" + server.Port),
+                    PlasticMethods.GetTrigger, request, response);
+
+                Assert.Equal("t1", response.Trigger.Name);
             }
         }
 

@@ -42,7 +42,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
         /// <param name="writer">Reader that contains the serialized message.</param>
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = MethodVersion.DeserializeCheckVersionZero(reader);
+            Version = MethodVersion.DeserializeCheckVersionZeroOrOne(reader);
 
             int triggerType = reader.ReadInt32();
             if (Version == 0)
