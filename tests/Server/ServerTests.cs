@@ -137,6 +137,34 @@ namespace Tests.Server
             }
         }
 
+        /// <summary>
+        /// The audit log reopened at a restart, as Log.Initialize does, on a file of one entry:
+        /// the next entry chains from that entry's hash.
+        /// </summary>
+        [Fact]
+        public void AuditLogReopenedAfterOneEntryKeepsTheChain()
+        {
+            string auditFile = System.IO.Path.GetTempFileName();
+            try
+            {
+                foreach (string text in new[] { "first", "second" })
+                {
+                    Codice.Audit.FileLoggerBackend backend = new Codice.Audit.FileLoggerBackend();
+                    Codice.Audit.LogEntry entry = new Codice.Audit.LogEntry(
+                        0, "rep", text, new SEID("user"), "machine");
+                    entry.Sign(backend.OpenLog(auditFile));
+                    backend.SaveEntry(entry);
+                    backend.CloseLog();
+                }
+
+                Codice.Audit.Log.ValidateLogFile(auditFile);
+            }
+            finally
+            {
+                System.IO.File.Delete(auditFile);
+            }
+        }
+
         [Fact]
         public void CreateAttributeAndSetItOnBranch()
         {

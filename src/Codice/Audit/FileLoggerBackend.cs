@@ -111,10 +111,10 @@ namespace Codice.Audit
 
             int iLastBreak = text.LastIndexOfAny(new[] { '\r', '\n' });
 
-            // With no break left in the tail, for example a file holding just one entry, the
-            // result is empty and no hash is recovered.
+            // With no break left in the tail, a tail that is the whole file holds just one entry,
+            // which is the last line; a cut tail yields empty and no hash is recovered.
             if (iLastBreak == -1)
-                return string.Empty;
+                return iLength == writer.Length ? text : string.Empty;
 
             return text.Substring(iLastBreak + 1);
         }
