@@ -144,6 +144,31 @@ namespace Tests.WebAdmin
         }
 
         [Fact]
+        public void AUserPatchesItsOwnProfileButNotAnotherUsersProfile()
+        {
+            string template = Path.Combine(ServerPath.GetStorageFolder(), "profiles", "profiletemplate.conf");
+            Directory.CreateDirectory(Path.GetDirectoryName(template));
+            File.WriteAllText(template, "[{'name':'email','displayName':'Email','type':'string'}]".Replace('\'', '"'));
+            try
+            {
+                HttpClient client = mHost.NewClient();
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Json(Send(client,
+                    HttpMethod.Post, "/api/v1/login", "{'user':'owner','password':'secret'}")).GetProperty("accessToken").GetString());
+
+                string email = Guid.NewGuid() + "@mail.example";
+                Assert.Contains(email, Json(Send(client, HttpMethod.Patch,
+                    "/api/v1/users/owner/profile", "{'email':'" + email + "'}")).ToString());
+                Assert.False(Send(client, HttpMethod.Patch,
+                    "/api/v1/users/other/profile", "{'email':'" + email + "'}").IsSuccessStatusCode);
+                Assert.DoesNotContain(email, Text(client, "/api/v1/users/other/profile"));
+            }
+            finally
+            {
+                File.Delete(template);
+            }
+        }
+
+        [Fact]
         public void AnItemOfABranchLabelOrChangesetThatDoesNotExistIsNotFound()
         {
             mHost.Server.SetUser(TestServer.OWNER);

@@ -97,6 +97,13 @@ namespace WebAdmin.WebApi.Controllers
                         userName);
                 }
 
+                if (seid.Data != userToken.Seid)
+                {
+                    return Errors.BuildResult(
+                        HttpStatusCode.Forbidden,
+                        string.Format("You cannot edit the profile of the user '{0}'.", userName));
+                }
+
                 var userProfilePatch = JsonConfig.ReadJsonObject(userProfilePatchJson);
                 if (!UsersControl.TryPatchUserProfile(seid.Data, userProfilePatch, out var resultUserProfile))
                 {
