@@ -81,6 +81,38 @@ namespace Tests.Server
             return this;
         }
 
+        /// <summary>
+        /// An xlink child at the root, as the client sends it: no revision, named by the xlink.
+        /// </summary>
+        internal ChangesetBuilder WithXlink(Xlink xlink, TreeNodeStatus status)
+        {
+            TreeChangedNode node = new TreeChangedNode(xlink.Name, null, status);
+            node.Xlink = xlink;
+            mRoot.AddChild(node);
+            return this;
+        }
+
+        internal ChangesetBuilder CheckOutRoot()
+        {
+            mRoot.CheckedOut = true;
+            return this;
+        }
+
+        /// <summary>
+        /// The check a client runs before a check-in, asking for items that would be checked in
+        /// with the data they already have.
+        /// </summary>
+        internal CheckinException[] TryCheckIn(long branchId)
+        {
+            TryCheckinSource source = new TryCheckinSource();
+            source.loadedChangesetId = mParentCsetId;
+            source.bCheckChanged = true;
+            source.pendingMergeLinks = new SerializedPendingMergeLinks(new Codice.CM.Common.Merge.PendingMergeLink[0]);
+
+            return mItems.TryCheckIn(
+                mRepId, branchId, new SerializedTreeChangedNode(mRepId, mRoot, true), source);
+        }
+
         internal CheckInResult CheckIn(long branchId, string comment)
         {
             CheckinSource source = new CheckinSource();

@@ -86,6 +86,41 @@ namespace Tests.Server
             }
         }
 
+        [Fact]
+        public void TryCheckInReportsACheckedOutDirectoryWhoseOnlyXlinkIsUnchanged()
+        {
+            using (TestServer server = new TestServer())
+            {
+                RepositoryInfo rep = server.CreateRepository("xlinks");
+                IItemHandler items = server.Get<IItemHandler>("ItemHandler");
+                long mainId = server.Get<IBranchHandler>("BranchHandler").GetMainBranch(rep.Id).Id;
+
+                Xlink xlink = new Xlink();
+                xlink.GUID = Guid.NewGuid();
+                xlink.Name = "lib";
+                xlink.Root = "/";
+                xlink.ChangesetGuid = Guid.NewGuid();
+                xlink.RepSpec = new RepositorySpec();
+                xlink.RepSpec.Name = "lib";
+                xlink.RelativeServer = true;
+
+                long cset = new ChangesetBuilder(items, rep.Id, 0)
+                    .WithXlink(xlink, TreeNodeStatus.Added)
+                    .CheckIn(mainId, "xlink").CreatedChangesetId;
+                long rootItemId = items.GetChangesetTree(
+                    rep.Id, cset, "/", TreeOptions.Recursive).Data.RevInfo.ItemId;
+
+                CheckinException[] exceptions = new ChangesetBuilder(items, rep.Id, cset)
+                    .CheckOutRoot()
+                    .WithXlink(xlink, TreeNodeStatus.Normal)
+                    .TryCheckIn(mainId);
+
+                Assert.Equal(
+                    new object[] { rootItemId, xlink.GUID },
+                    exceptions.Select(e => e.ItemId).OrderBy(id => id is Guid));
+            }
+        }
+
         /// <summary>
         /// A repository with two changesets on main: the first adds three files, the second
         /// changes one, moves one, deletes one and adds another.

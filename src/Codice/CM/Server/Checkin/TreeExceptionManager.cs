@@ -152,9 +152,8 @@ namespace Codice.CM.Server.Checkin
                     new CmException("CANT_CHECKIN_SAME_DATA", string.Empty)));
             }
 
-            // Always returns true, so an xlink child always marks its parent directory as changed,
-            // even when the same-data exception was recorded for it.
-            return true;
+            // An unchanged xlink, like an unchanged file, leaves its parent directory unchanged.
+            return false;
         }
 
         static bool IsXlinkChanged(TreeNode serverNode, TreeChangedNode child)
