@@ -346,13 +346,12 @@ namespace Codice.CM.Common.Merge
         }
 
         /// <summary>
-        /// Xlink conflicts are already part of GetAllDirectoryConflicts and are added again here,
-        /// so each xlink conflict counts twice. For example, 1 divergent move, 2 file conflicts and
-        /// 1 read-only xlink conflict give 2 + 2 + 1 = 5.
+        /// Each conflict counts once. For example, 1 divergent move, 2 file conflicts and 1
+        /// read-only xlink conflict give 1 + 2 + 1 = 4.
         /// </summary>
         public int Count()
         {
-            return GetAllDirectoryConflicts().Count
+            return GetAllDirectoryConflictsWithoutXlinkConflicts().Count
                 + mFileConflicts.Count
                 + mReadonlyXlinkConflicts.Count
                 + mWritableXlinkConflicts.Count;
