@@ -6,10 +6,12 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 
+using Codice.Client.BaseCommands.Sync.Storage;
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
+using Codice.Foreign;
 using Codice.GitRepo.Config;
 using Tests.Server;
 using Xunit;
@@ -149,6 +151,34 @@ namespace Tests.ClientGit
 
             Assert.NotEqual(0, clone.ExitCode);
             Assert.Contains("Repository 'secret' was not exported", clone.Error);
+        }
+
+        /// <summary>
+        /// A pulled commit mapped to a changeset id already mapped is refused, and the refused
+        /// mapping is not written by the close that follows.
+        /// </summary>
+        [Fact]
+        public void RefusedPulledMappingKeepsTheStorageLoadable()
+        {
+            Guid repGuid = Guid.NewGuid();
+            GitCommit first = new GitCommit("tester", "first", DateTime.UtcNow, "aaa", "000");
+            GitCommit second = new GitCommit("tester", "second", DateTime.UtcNow, "bbb", "aaa");
+            first.SetCommitterInfo("tester", "t@example.com", DateTimeOffset.UtcNow);
+            second.SetCommitterInfo("tester", "t@example.com", DateTimeOffset.UtcNow);
+
+            SyncStorage storage = SyncStorage.BuildSyncStorage("git", repGuid);
+            try
+            {
+                storage.SavePulledChangesetMapping(7, first);
+                Assert.Throws<ArgumentException>(() => storage.SavePulledChangesetMapping(7, second));
+            }
+            finally
+            {
+                storage.Close();
+            }
+
+            SyncStorage reloaded = SyncStorage.BuildSyncStorage("git", repGuid);
+            Assert.Equal("aaa", reloaded.GetChangesetStorage().GetForeignRevision(7));
         }
 
         GitRun Git(string dir, params string[] args)

@@ -199,8 +199,8 @@ namespace Codice.Client.BaseCommands.Sync.Storage
         /// </summary>
         public void SaveChangesetMapping(int csetId, string rev)
         {
-            mNewEntriesToWrite[csetId] = rev;
             CacheMapping(csetId, rev);
+            mNewEntriesToWrite[csetId] = rev;
         }
 
         public string GetGitExtendedCommit(long csetId)
