@@ -59,6 +59,42 @@ namespace Tests.Cloud
             }
         }
 
+        /// <summary>
+        /// The uploaded blob sits in the read cache; archiving it must drop that copy, so a read
+        /// gets the archive marker that replaced the content.
+        /// </summary>
+        [Fact]
+        public void ArchivedBlobIsNotReadFromTheReadCacheCopy()
+        {
+            string caches = NewTempDir();
+            string writeCache = Path.Combine(caches, "write");
+            try
+            {
+                using (TestServer server = new TestServer(jetConfLines:
+                    "cloudblobwritecache=" + writeCache + "\ncloudblobreadcache=" + Path.Combine(caches, "read") +
+                    "\ncloudconnectionstringazure=" + AZURE + "\nserverid=" + NewServerId() + "\n"))
+                {
+                    IItemHandler items;
+                    RepId repId;
+                    RevisionInfo file = CheckInFile(server, "archivedrep", "stored in the cloud\n", out items, out repId);
+                    Assert.True(WaitUntil(() =>
+                        Directory.GetFiles(writeCache, "*", SearchOption.AllDirectories).Length == 0));
+
+                    items.ArchiveData(repId,
+                        new ArchiveSegment[] { new ArchiveSegment() { RevId = file.Id, Segment = 0, bLast = true } },
+                        Guid.NewGuid(), "archived", "volume");
+                    Assert.True(WaitUntil(() =>
+                        Directory.GetFiles(writeCache, "*", SearchOption.AllDirectories).Length == 0));
+
+                    Assert.NotEqual("stored in the cloud\n", ChangesetBuilder.ReadContent(items, repId, file));
+                }
+            }
+            finally
+            {
+                Directory.Delete(caches, true);
+            }
+        }
+
         static void CheckInAndReadBack(
             string cloudConf, Func<RepId, List<string>> listBlobs, Func<RepId, string> blobsPrefix,
             bool bReadBack)

@@ -198,7 +198,8 @@ namespace DatalayerFs.Cloud
 
             // Earlier cached copies of each archived segment are deleted before the external data
             // marker replaces them.
-            CloudDeleteBlobs.DeleteArchiveSegments(repId, segments, repFolder, mReadCache);
+            CloudDeleteBlobs.DeleteArchiveSegments(
+                repId, segments, repFolder, OrganizationFolder.Get(orgId), mReadCache);
 
             int blobRepPrefixLength = mCalculateOrgIdRepIdPrefix.Invoke(mServerId, orgId, repId).Length;
 

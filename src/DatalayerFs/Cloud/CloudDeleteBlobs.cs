@@ -41,14 +41,13 @@ namespace DatalayerFs.Cloud
         }
 
         internal static void DeleteArchiveSegments(
-            RepId repId, ArchiveSegment[] segments, string repFolder, Proxy readCache)
+            RepId repId, ArchiveSegment[] segments, string repFolder, string organizationFolder,
+            Proxy readCache)
         {
             foreach (ArchiveSegment segment in segments)
             {
                 DeleteSegmentFromWriteCache(repFolder, segment.RevId, segment.Segment);
-                // Read cache deletion is given the write cache repository folder and not the
-                // organization folder.
-                readCache.DeleteData(repFolder, repId, segment.RevId, segment.Segment);
+                readCache.DeleteData(organizationFolder, repId, segment.RevId, segment.Segment);
             }
         }
 
