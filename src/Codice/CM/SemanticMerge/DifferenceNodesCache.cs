@@ -53,9 +53,8 @@ namespace Codice.CM.SemanticMerge
 
             internal void UpdateType(MovedType movedType)
             {
-                // Already holding any of the requested flags leaves the type unchanged, even if
-                // other new flags were passed.
-                if (MovedTypesOperator.ContainsAny(MovedType, movedType))
+                // Only a report whose flags are all held already leaves the type unchanged.
+                if ((MovedType & movedType) == movedType)
                     return;
 
                 MovedType |= movedType;
