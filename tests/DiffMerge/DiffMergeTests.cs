@@ -154,6 +154,22 @@ namespace Tests.DiffMerge
         }
 
         [Fact]
+        public void SemanticDiffParsesFileScopedNamespaceAndTopLevelStatements()
+        {
+            foreach (string head in new string[] { "namespace N;\n\n", "System.Console.WriteLine(1);\n\n" })
+            {
+                SemanticDiffInfo info = SemanticDiffInfoCalculator.CalculateDifferences(
+                    head + "class C\n{\n    int Old() { return 1; }\n}\n",
+                    head + "class C\n{\n    int New() { return 1; }\n}\n",
+                    new LanguageInfo(Language.CSharp, ".cs"),
+                    new TextComparer.Settings(4, true));
+
+                DiffMoved renamed = Assert.IsType<DiffMoved>(Assert.Single(info.DiffResult.Differences));
+                Assert.Equal("New", renamed.Declaration.Identifier);
+            }
+        }
+
+        [Fact]
         public void SemanticMergeDropsEqualMoveAfterConflictedMove()
         {
             string b = "class B\n{\n    int K() { return 0; }\n";

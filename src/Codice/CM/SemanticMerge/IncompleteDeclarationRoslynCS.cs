@@ -10,7 +10,7 @@ namespace Codice.CM.SemanticMerge
     {
         internal static IncompleteDeclaration Build(
             SyntaxTree tree,
-            IncompleteMemberSyntax incompleteSyntax)
+            MemberDeclarationSyntax incompleteSyntax)
         {
             // Incomplete members have no name, so every one gets the same empty identifier.
             string identifier = string.Empty; 

@@ -9,7 +9,7 @@ namespace Codice.CM.SemanticMerge
     {
         internal static NamespaceDeclaration Build(
             SyntaxTree tree,
-            NamespaceDeclarationSyntax namespaceSyntax)
+            BaseNamespaceDeclarationSyntax namespaceSyntax)
         {
             // Attributes never apply to namespaces, so the attribute list stays null.
             string identifier = GetNamespaceIdentifier(namespaceSyntax.Name);
@@ -21,16 +21,23 @@ namespace Codice.CM.SemanticMerge
             var prevComment = RoslynCommon.GetLeadingComments(namespaceSyntax);
             var nextcomment = RoslynCommon.GetTrailingComments(namespaceSyntax);
 
-            // Header text runs up to the open brace, which is appended separately as
+            // A file-scoped namespace has no braces: its semicolon opens the body and nothing
+            // closes it.
+            NamespaceDeclarationSyntax blockSyntax = namespaceSyntax as NamespaceDeclarationSyntax;
+            SyntaxToken beginToken = blockSyntax != null ? blockSyntax.OpenBraceToken :
+                ((FileScopedNamespaceDeclarationSyntax)namespaceSyntax).SemicolonToken;
+
+            // Header text runs up to the open brace or semicolon, which is appended separately as
             // beginBodyToken.
             string header = RoslynCommon.GetHeaderFromContainerNode(
                 namespaceSyntax,
-                namespaceSyntax.OpenBraceToken.FullSpan.Start);
+                beginToken.FullSpan.Start);
 
-            string beginBodyToken = namespaceSyntax.OpenBraceToken.ToFullString();
+            string beginBodyToken = beginToken.ToFullString();
             // SemicolonToken is usually missing, and then its text is empty, so only the brace
             // remains.
-            string endBodyToken = namespaceSyntax.CloseBraceToken.ToFullString() + namespaceSyntax.SemicolonToken.ToFullString();
+            string endBodyToken = blockSyntax == null ? string.Empty :
+                blockSyntax.CloseBraceToken.ToFullString() + blockSyntax.SemicolonToken.ToFullString();
             return new NamespaceDeclaration(
                 identifier, "namespace", attributeList, prevComment, nextcomment,
                 locationSpan, header + beginBodyToken, endBodyToken);

@@ -167,9 +167,9 @@ namespace Codice.CM.SemanticMerge
             {
                 foreach (MemberDeclarationSyntax memberNode in list)
                 {
-                    if (memberNode is NamespaceDeclarationSyntax)
+                    if (memberNode is BaseNamespaceDeclarationSyntax)
                     {
-                        parent.AddChild(ProcessNamespace(tree, memberNode as NamespaceDeclarationSyntax));
+                        parent.AddChild(ProcessNamespace(tree, memberNode as BaseNamespaceDeclarationSyntax));
                         continue;
                     }
 
@@ -217,10 +217,12 @@ namespace Codice.CM.SemanticMerge
                         continue;
                     }
 
-                    if (memberNode is IncompleteMemberSyntax)
+                    // Top-level statements have no name either, so they are kept as incomplete
+                    // members too.
+                    if (memberNode is IncompleteMemberSyntax || memberNode is GlobalStatementSyntax)
                     {
                         parent.AddChild(
-                            IncompleteDeclarationRoslynCS.Build(tree, memberNode as IncompleteMemberSyntax));
+                            IncompleteDeclarationRoslynCS.Build(tree, memberNode));
                         continue;
                     }
 
@@ -234,7 +236,7 @@ namespace Codice.CM.SemanticMerge
             /// </summary>
             static TreeNode ProcessNamespace(
                 SyntaxTree tree,
-                NamespaceDeclarationSyntax namespaceDeclarationSyntax)
+                BaseNamespaceDeclarationSyntax namespaceDeclarationSyntax)
             {
                 NamespaceDeclaration namespaceDeclaration = NamespaceDeclarationRoslynCS.
                     Build(tree, namespaceDeclarationSyntax);
