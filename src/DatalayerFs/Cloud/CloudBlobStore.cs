@@ -193,13 +193,15 @@ namespace DatalayerFs.Cloud
 
             uint orgId = Organizations.GetOrganizationIdFromName(mGetOrganizationId, orgName);
 
+            string organizationFolder = OrganizationFolder.Get(orgId);
+
             string repFolder = CacheRepositoryPath.Get(
-                OrganizationFolder.Get(orgId), repId, mWriteCachePath);
+                organizationFolder, repId, mWriteCachePath);
 
             // Earlier cached copies of each archived segment are deleted before the external data
             // marker replaces them.
             CloudDeleteBlobs.DeleteArchiveSegments(
-                repId, segments, repFolder, OrganizationFolder.Get(orgId), mReadCache);
+                repId, segments, repFolder, organizationFolder, mReadCache);
 
             int blobRepPrefixLength = mCalculateOrgIdRepIdPrefix.Invoke(mServerId, orgId, repId).Length;
 
