@@ -125,6 +125,31 @@ namespace Tests.WebAdmin
         }
 
         [Fact]
+        public void TheNewPlugPageChecksTheConnection()
+        {
+            HttpClient admin = SignIn();
+            string devops = Path.Combine(ServerPath.Get(), "devops");
+            Directory.CreateDirectory(devops);
+            File.WriteAllText(Path.Combine(devops, "plug.json"), "[{'name':'url','type':'string'}]");
+            try
+            {
+                Post(admin, "/devops/plugs/types/custom/new", admin.GetAsync("/devops/plugs/types/custom/new").Result
+                    .Content.ReadAsStringAsync().Result, new Dictionary<string, string>() { { "DisplayName", "slack" },
+                    { "Type", "Notifier" }, { "CommandLine", "/bin/true" }, { "TemplateFile", Path.Combine(devops, "plug.json") } });
+
+                string answer = Post(admin, "/devops/plugs/new/checkconnection?plugTypeName=slack",
+                    admin.GetAsync("/devops/plugs/new/slack").Result.Content.ReadAsStringAsync().Result,
+                    new Dictionary<string, string>() { { "DisplayName", "ok-chat" }, { "url", "http://chat" } })
+                    .Content.ReadAsStringAsync().Result;
+                Assert.Contains("\"success\":true", answer);
+            }
+            finally
+            {
+                Directory.Delete(devops, true);
+            }
+        }
+
+        [Fact]
         public void AdminPagesSendAnonymousVisitorsToTheLogin()
         {
             HttpResponseMessage response = mHost.NewClient().GetAsync("/configuration/network").Result;

@@ -178,6 +178,10 @@ namespace WebAdmin.Routing
 
             routes.MapAdminAreaRoute(AREA_NAME, "plugs-log", "plugs/log", "Plugs", "GetLog");
 
+            // Registered before the optional plugTypeName below, which would take "checkconnection".
+            routes.MapAdminAreaRoute(AREA_NAME, "plugs-new-checkconnection", "plugs/new/checkconnection",
+                                     "Plugs", "CheckPlugConnectionForCreation");
+
             // Both of these routes reach NewPlug. The second carries an extra plugType value taken
             // from the "category" path.
             routes.MapAdminAreaRoute(AREA_NAME, "plugs-new-from-scratch", "plugs/new/{plugTypeName?}", "Plugs", "NewPlug");
@@ -185,9 +189,6 @@ namespace WebAdmin.Routing
                                      "Plugs", "NewPlug");
 
             routes.MapAdminAreaRoute(AREA_NAME, "plugs-new-api-key", "plugs/api-key/new", "Plugs", "NewAPIKey");
-
-            routes.MapAdminAreaRoute(AREA_NAME, "plugs-new-checkconnection", "plugs/new/checkconnection",
-                                     "Plugs", "CheckPlugConnectionForCreation");
 
             routes.MapAdminAreaRoute(AREA_NAME, "plugs-edit-checkconnection", "plugs/edit/checkconnection",
                                      "Plugs", "CheckPlugConnectionForEdition");
