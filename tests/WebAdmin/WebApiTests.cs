@@ -169,6 +169,29 @@ namespace Tests.WebAdmin
         }
 
         [Fact]
+        public void APlainValueForAProfileGroupIsRefused()
+        {
+            string template = Path.Combine(ServerPath.GetStorageFolder(), "profiles", "profiletemplate.conf");
+            Directory.CreateDirectory(Path.GetDirectoryName(template));
+            File.WriteAllText(template, "[{'name':'slack','type':'group','items':[{'name':'user','type':'string'}]}]".Replace('\'', '"'));
+            try
+            {
+                HttpClient client = mHost.NewClient();
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Json(Send(client,
+                    HttpMethod.Post, "/api/v1/login", "{'user':'other','password':'secret'}")).GetProperty("accessToken").GetString());
+
+                Assert.Contains("me", Json(Send(client, HttpMethod.Patch,
+                    "/api/v1/users/other/profile", "{'slack':{'user':'me'}}")).ToString());
+                Assert.Equal(HttpStatusCode.BadRequest, Send(client, HttpMethod.Patch,
+                    "/api/v1/users/other/profile", "{'slack':'me'}").StatusCode);
+            }
+            finally
+            {
+                File.Delete(template);
+            }
+        }
+
+        [Fact]
         public void AnItemOfABranchLabelOrChangesetThatDoesNotExistIsNotFound()
         {
             mHost.Server.SetUser(TestServer.OWNER);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 
+using WebAdmin.WebApi.Controllers.ConfigUi;
 using WebAdmin.WebApi.Controllers.Template;
 
 namespace WebAdmin.WebApi.Controllers.Config
@@ -157,7 +158,7 @@ namespace WebAdmin.WebApi.Controllers.Config
 
         /// <summary>
         /// A patch name must exist in the template. For a choice entry, the value must also be one
-        /// of the template's item names.
+        /// of the template's item names, and a group takes no plain value.
         /// </summary>
         static bool VerifyConfigNames(
             Dictionary<string, string> configValuesByQualifiedNames,
@@ -168,6 +169,12 @@ namespace WebAdmin.WebApi.Controllers.Config
                 TemplateEntry templateEntry;
                 if (!templateEntriesByIds.TryGetValue(
                     configValuesByQualifiedName.Key, out templateEntry))
+                {
+                    return false;
+                }
+
+                if (ConfigUIBuilder.IsGroupType(templateEntry) &&
+                    configValuesByQualifiedName.Value != null)
                 {
                     return false;
                 }
