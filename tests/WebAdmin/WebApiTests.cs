@@ -192,6 +192,28 @@ namespace Tests.WebAdmin
         }
 
         [Fact]
+        public void ASingleBranchOrLabelShowsItsOwnOwnerToAnotherUser()
+        {
+            mHost.Server.SetUser(TestServer.OWNER);
+            RepositoryInfo rep = mHost.Server.CreateRepository("webowner");
+            long mainId = mHost.Server.Get<IBranchHandler>("BranchHandler").GetMainBranch(rep.Id).Id;
+            long cset = new ChangesetBuilder(mHost.Server.Get<IItemHandler>("ItemHandler"), rep.Id, 0)
+                .Add("readme.txt", "owned\n").CheckIn(mainId, "first").CreatedChangesetId;
+
+            HttpClient client = mHost.NewClient();
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Json(Send(client,
+                HttpMethod.Post, "/api/v1/login", "{'user':'owner','password':'secret'}")).GetProperty("accessToken").GetString());
+            Assert.Equal(HttpStatusCode.OK, Send(client, HttpMethod.Post, "/api/v1/repos/webowner/labels",
+                "{'name':'BL1','changeset':" + cset + "}").StatusCode);
+
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Json(Send(client,
+                HttpMethod.Post, "/api/v1/login", "{'user':'other','password':'secret'}")).GetProperty("accessToken").GetString());
+            foreach (string path in new string[] { "main-branch", "branches/main", "labels/BL1" })
+                Assert.Equal(TestServer.OWNER, Json(client.GetAsync("/api/v1/repos/webowner/" + path).Result)
+                    .GetProperty("owner").GetString());
+        }
+
+        [Fact]
         public void AnItemOfABranchLabelOrChangesetThatDoesNotExistIsNotFound()
         {
             mHost.Server.SetUser(TestServer.OWNER);

@@ -34,9 +34,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
         BranchModel IBranchesQuery.GetBranch(RepId repId, int branchId, SEID seid)
         {
             BranchInfo branchInfo = ObjectFinder.FindBranch(repId, branchId, seid);
-            // Owner is filled from seid.Data, the caller's identity, rather than from the branch
-            // itself.
-            return BuildBranchModel(repId, branchInfo, seid.Data);
+            return BuildBranchModel(repId, branchInfo, mSeidNameResolver.ResolveSeidName(branchInfo?.Owner));
         }
 
         static EnumQueryAttributeType GetDateFilterTargetObject(
@@ -50,13 +48,13 @@ namespace WebAdmin.WebApi.Controllers.Queries
         BranchModel IBranchesQuery.GetBranch(RepId repId, string branchName, SEID seid)
         {
             BranchInfo branchInfo = ObjectFinder.FindBranch(repId, branchName, seid);
-            return BuildBranchModel(repId, branchInfo, seid.Data);
+            return BuildBranchModel(repId, branchInfo, mSeidNameResolver.ResolveSeidName(branchInfo?.Owner));
         }
 
         BranchModel IBranchesQuery.GetMainBranch(RepId repId, SEID seid)
         {
             BranchInfo branchInfo = ObjectFinder.FindMainBranch(repId, seid);
-            return BuildBranchModel(repId, branchInfo, seid.Data);
+            return BuildBranchModel(repId, branchInfo, mSeidNameResolver.ResolveSeidName(branchInfo?.Owner));
         }
 
         static BranchModel BuildBranchModel(RepId repId, BranchInfo branchInfo, string owner)

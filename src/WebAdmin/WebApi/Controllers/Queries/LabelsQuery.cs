@@ -40,9 +40,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
             if (info == null)
                 return null;
 
-            // The model owner is the caller's own SEID data, not the label's resolved owner as in
-            // GetAll.
-            return BuildLabelModel(repId, info, seid.Data);
+            return BuildLabelModel(repId, info, mSeidNameResolver.ResolveSeidName(info.Owner));
         }
 
         static LabelModel BuildLabelModel(
