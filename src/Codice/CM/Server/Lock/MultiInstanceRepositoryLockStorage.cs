@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 
@@ -101,7 +102,8 @@ namespace Codice.CM.Server.Lock
         }
 
         /// <summary>
-        /// Any failure to query the pid, such as no such process, counts as abandoned.
+        /// Any failure to query the pid, such as no such process, counts as abandoned, except a
+        /// live process whose start time can't be read, such as one of another user.
         /// </summary>
         private bool IsAbandonedTransaction(int pid, long startTime)
         {
@@ -116,6 +118,10 @@ namespace Codice.CM.Server.Lock
                     // written.
                     return process.StartTime.Ticks != startTime;
                 }
+            }
+            catch (Win32Exception)
+            {
+                return false;
             }
             catch
             {
